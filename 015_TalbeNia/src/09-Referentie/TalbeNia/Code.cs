@@ -1,0 +1,9 @@
+namespace TalbeNia.Bewerken
+{
+    public struct Code
+    {
+        public int Waarde;
+        public int Offset;
+        public int Lengte;
+    }
+}

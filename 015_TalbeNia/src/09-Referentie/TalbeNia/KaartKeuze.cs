@@ -1,0 +1,8 @@
+namespace TalbeNia.Signing
+{
+    public enum KaartKeuze
+    {
+        OpnieuwZoeken,
+        DoorgaanZonder
+    }
+}

@@ -1,0 +1,13 @@
+namespace TalbeNia.Bewerken
+{
+    public enum OperandSoort
+    {
+        Getal,
+        Tekst,
+        Naam,
+        Array,
+        Dict,
+        Bool,
+        Null
+    }
+}

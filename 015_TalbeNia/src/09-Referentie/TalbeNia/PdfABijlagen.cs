@@ -1,0 +1,9 @@
+namespace TalbeNia.PdfA
+{
+    public enum PdfABijlagen
+    {
+        Behouden,
+        Verwijderen,
+        Weigeren
+    }
+}
