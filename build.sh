@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Builds the whole Evriza suite into bin/ and runs the xunit tests under Mono and Xvfb.
+# On a clean Debian machine (as root, or with sudo) it first installs what is missing.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+pakketten=(mono-devel libgdiplus xvfb xauth ghostscript)
+ontbreekt=()
+for p in "${pakketten[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || ontbreekt+=("$p"); done
+if [ ${#ontbreekt[@]} -gt 0 ]; then
+  als_root=""; [ "$(id -u)" = 0 ] || als_root=sudo
+  $als_root apt-get update
+  DEBIAN_FRONTEND=noninteractive $als_root apt-get install -y --no-install-recommends "${ontbreekt[@]}"
+fi
+
+dotnet build Evriza.sln -c Release -nologo
+
+pakketmap=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
+runner="$pakketmap/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# The tests get a HOME of their own: a clean HKCU (Mono keeps it under ~/.mono/registry) and LocalAppData.
+testhome=$(mktemp -d)
+trap 'rm -rf "$testhome"' EXIT
+HOME="$testhome" xvfb-run -a mono "$runner" bin/Evriza.Tests.dll -noshadow "$@"
