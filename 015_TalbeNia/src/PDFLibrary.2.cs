@@ -5,9 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using TalbeNia.Cos;
-using TalbeNia.Encryption;
-using TalbeNia.Filters;
-using TalbeNia.Imaging;
 using TalbeNia.PdfA;
 using TalbeNia.TextExtract;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using TalbeNia.Cos;
-using TalbeNia.Fonts;
 
 namespace TalbeNia
 {
@@ -723,9 +722,9 @@ namespace TalbeNia
         public string LastPdfAReport { get; private set; }
 
         // Gestructureerd resultaat van de laatste beoordeling / uitgevoerd herstel (null = geen).
-        public Pdf.PdfA.PdfAResultaat LastPdfAResult { get; private set; }
+        public TalbeNia.PdfA.PdfAResultaat LastPdfAResult { get; private set; }
 
         // Bijlagebeleid voor PDF/A-uitvoer.
-        public Pdf.PdfA.PdfABijlagen PdfABijlagenBeleid { get; set; }
+        public TalbeNia.PdfA.PdfABijlagen PdfABijlagenBeleid { get; set; }
     }
 }

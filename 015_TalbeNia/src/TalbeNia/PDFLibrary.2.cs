@@ -3,15 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using TalbeNia.Content;
 using TalbeNia.Cos;
-using TalbeNia.Document;
-using TalbeNia.Evaluation;
-using TalbeNia.Evaluation.Resources.Fonts;
-using TalbeNia.Graphics.Colors;
-using TalbeNia.Graphics.Xobjects;
-using TalbeNia.Render;
-using TalbeNia.Text;
 using System.Drawing.Imaging;
 
 namespace TalbeNia
@@ -506,11 +498,11 @@ namespace TalbeNia
         public int HerstelTekstkoppeling()
         {
             if (_sel == null) return 0;
-            try { LaatsteUnicodeHerstel = TalbeNia.Text.UnicodeHerstel.Herstel(_sel.Doc); return 1; }
+            try { LaatsteUnicodeHerstel = TalbeNia.UnicodeHerstel.Herstel(_sel.Doc); return 1; }
             catch (Exception) { return 0; }
         }
 
-        public TalbeNia.Text.UnicodeHerstel.Resultaat LaatsteUnicodeHerstel { get; private set; }
+        public TalbeNia.UnicodeHerstel.Resultaat LaatsteUnicodeHerstel { get; private set; }
 
         public int NormalizePage(int normalizeOptions)
         {

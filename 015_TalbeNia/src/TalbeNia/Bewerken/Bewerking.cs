@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using TalbeNia.Cos;
-using TalbeNia.Lezen;
 
 namespace TalbeNia.Bewerken
 {
