@@ -87,14 +87,14 @@ namespace RensaRio
                 {
                     PageCoverage cov = LetterheadTransparency.AnalyzePage(dpl, libDoc, 1, false);
 
-                    if ((cov & PageCoverage.White) != 0)
+                    if ((cov & PageCoverage.WhiteFill) != 0)
                     {
                         int c = WhiteRectDialog.Ask(owner);
                         if (c == 0) return null;                 // geannuleerd
                         if (c == 1) { LetterheadTransparency.AnalyzePage(dpl, libDoc, 1, true); didWhite = true; }
                         // c == 2 → as-is
                     }
-                    else if ((cov & PageCoverage.Image) != 0)
+                    else if ((cov & PageCoverage.FullPageImage) != 0)
                     {
                         // Paginavullend beeld (scan) zonder witte vlakken: vragen, niet afwijzen.
                         string q = T("lh_imp_scan", "Dit briefpapier is een paginavullende afbeelding (bv. een scan) en is daardoor niet doorzichtig: als extra laag bedekt het alles eronder. Als enige achtergrondlaag werkt het wel. Wil je het gebruiken?");

@@ -11,7 +11,7 @@ namespace PDFixer
     {
         /// <summary>
         /// Kijk op één pagina wat een tekening daar meekreeg. Bij een mislukte analyse
-        /// komt <see cref="PageCoverage.Unknown"/> terug: dan is er niets te melden.
+        /// komt <see cref="PageCoverage.None"/> terug: dan is er niets te melden.
         /// </summary>
         public static PageCoverage AnalyzePage(DebenuPDFLibraryDLL1611.PDFLibrary dpl, int docId,
                                                int page, bool removeWhiteFills)
@@ -30,10 +30,10 @@ namespace PDFixer
             try
             {
                 dpl.SelectDocument(docId);
-                if (dpl.SelectPage(page) != 1) return PageCoverage.Unknown;
+                if (dpl.SelectPage(page) != 1) return PageCoverage.None;
                 return dpl.AnalyzePageCoverage(removeWhiteFills, out removed);
             }
-            catch { return PageCoverage.Unknown; }
+            catch { return PageCoverage.None; }
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace PDFixer
                                                 IEnumerable<int> pages, bool removeWhiteFills,
                                                 int maxPages)
         {
-            PageCoverage gevonden = PageCoverage.Unknown;
+            PageCoverage gevonden = PageCoverage.None;
             int geteld = 0;
             foreach (int page in pages)
             {

@@ -138,7 +138,7 @@ namespace PDFixer
             catch (Exception) { return u; }
 
             // Geen vraag waar geen scan aangetroffen is.
-            if ((u.Gevonden & PageCoverage.Opaque) == 0 || eigenaar == null) return u;
+            if ((u.Gevonden & PageCoverage.FullPageImage) == 0 || eigenaar == null) return u;
 
             int antwoord = ScanDekkingDialoog.Vraag(eigenaar);
             if (antwoord == ScanDekkingDialoog.ANNULEER) { u.Afgebroken = true; return u; }

@@ -202,7 +202,7 @@ namespace TalbeNia.Signing
         }
         private static void CollectTimestampCerts(SignerInformation si, List<X509Certificate> dst)
         {
-            AttributeTable at = si.UnsignedAttributes;
+            Org.BouncyCastle.Asn1.Cms.AttributeTable at = si.UnsignedAttributes;
             if (at == null) return;
             Org.BouncyCastle.Asn1.Cms.Attribute a =
                 at[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
