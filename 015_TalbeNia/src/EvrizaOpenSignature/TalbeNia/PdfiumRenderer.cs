@@ -24,6 +24,12 @@ namespace TalbeNia
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibrary(string path);
 
+        // Buiten Windows: dlopen (RTLD_NOW | RTLD_GLOBAL); daarna vindt Mono "pdfium.dll" als de geladen libpdfium.so.
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string path, int flags);
+
+        private static readonly bool Windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+
         // ---------- PDFium kernbibliotheek (pdfium.dll: doc/page/bitmap/render) ----------
 
         [DllImport("pdfium.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -81,6 +87,7 @@ namespace TalbeNia
         /// </summary>
         private static string Architectuur()
         {
+            if (!Windows) return RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(); // x64, arm64
             return IntPtr.Size == 8 ? "x64" : "x86";
         }
 
@@ -89,10 +96,10 @@ namespace TalbeNia
         /// </summary>
         private static string[] Bibliotheeknamen()
         {
-            return new[] { "pdfium.dll" };
+            return new[] { Windows ? "pdfium.dll" : "libpdfium.so" };
         }
 
-        private static IntPtr Laad(string pad) { return LoadLibrary(pad); }
+        private static IntPtr Laad(string pad) { return Windows ? LoadLibrary(pad) : dlopen(pad, 0x102); }
 
         /// <summary>
         /// Laadt pdfium.dll en roept FPDF_InitLibrary aan.
