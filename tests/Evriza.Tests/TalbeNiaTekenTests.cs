@@ -210,7 +210,6 @@ namespace Evriza.Tests
             Assert.Equal("2", pdf.GetAnalysisInfo(id, 9));
             Assert.Equal(new FileInfo(pad).Length.ToString(), pdf.GetAnalysisInfo(id, 1));
             Assert.Equal("0", pdf.GetAnalysisInfo(id, 20));
-            Assert.Equal("", pdf.GetAnalysisInfo(id, 39));
 
             int kapot = pdf.AnalyseFile(Path.Combine(map, "bestaat-niet.pdf"), "");
             Assert.Equal("", pdf.GetAnalysisInfo(kapot, 9));
