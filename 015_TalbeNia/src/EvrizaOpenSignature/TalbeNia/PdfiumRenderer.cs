@@ -24,7 +24,7 @@ namespace TalbeNia
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibrary(string path);
 
-        // Buiten Windows: dlopen (RTLD_NOW | RTLD_GLOBAL); daarna vindt Mono "pdfium.dll" als de geladen libpdfium.so.
+        // Buiten Windows: dlopen (RTLD_NOW | RTLD_GLOBAL); Mono zelf vindt "pdfium.dll" via de dllmap in TalbeNia.dll.config.
         [DllImport("libdl.so.2")]
         private static extern IntPtr dlopen(string path, int flags);
 
