@@ -34,8 +34,15 @@ namespace Evriza.Tests
             return "<< " + dict + " /Length " + inhoud.Length + " >>\nstream\n" + inhoud + "\nendstream";
         }
 
-        /// <summary>One A4 page (object 3) with text in Helvetica (not embedded), an RGB and a CMYK fill; catalog 1, pages 2.</summary>
+        public const string Helvetica = "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>";
+
+        /// <summary>One A4 page (object 3) with text in a font (object 5, not embedded), an RGB and a CMYK fill; catalog 1, pages 2.</summary>
         public static string EenPagina(string pad, string catalogus = "", params string[] meer)
+        {
+            return EenPaginaMet(pad, Helvetica, catalogus, meer);
+        }
+
+        public static string EenPaginaMet(string pad, string font, string catalogus, params string[] meer)
         {
             var objecten = new List<string>
             {
@@ -43,7 +50,7 @@ namespace Evriza.Tests
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
                 Stroom("", "1 0 0 rg 50 700 100 50 re f 0 0 0 1 k 50 600 100 50 re f BT /F1 24 Tf 72 760 Td (Evriza archief) Tj ET"),
-                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+                font,
             };
             objecten.AddRange(meer);
             return Schrijf(pad, objecten.ToArray());

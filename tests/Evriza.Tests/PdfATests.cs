@@ -101,7 +101,10 @@ namespace Evriza.Tests
             const string xmp = "<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"><rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">"
                 + "<rdf:Description rdf:about=\"\" xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\" pdfaid:part=\"2\" pdfaid:conformance=\"U\"/>"
                 + "</rdf:RDF></x:xmpmeta>";
-            string bron = KleinePdf.EenPagina(Path.Combine(map, "claim.pdf"), "/Metadata 6 0 R",
+            // A TrueType font the file does not embed, with widths of its own.
+            string font = "<< /Type /Font /Subtype /TrueType /BaseFont /TimesNewRoman,Bold /FirstChar 32 /LastChar 126 /Widths ["
+                + string.Join(" ", Enumerable.Repeat("600", 95)) + "] /Encoding /WinAnsiEncoding >>";
+            string bron = KleinePdf.EenPaginaMet(Path.Combine(map, "claim.pdf"), font, "/Metadata 6 0 R",
                 KleinePdf.Stroom("/Type /Metadata /Subtype /XML", xmp));
 
             var pdf = new TalbeNia.PDFLibrary();
@@ -116,10 +119,10 @@ namespace Evriza.Tests
             PdfDocument d = PdfDocument.LoadFile(doel);
             Assert.NotNull(d.Catalog.Get("OutputIntents"));
             Assert.Contains("<pdfaid:conformance>U</pdfaid:conformance>", Metadata(d));
-            var font = d.ResolveDict(d.ResolveDict(d.ResolveDict(d.Pages[0].Dict.Get("Resources")).Get("Font")).Get("F1"));
-            Assert.NotNull(font.Get("ToUnicode"));
             string uit;
             Assert.True(KleinePdf.Gereedschap("qpdf", "--check \"" + doel + "\"", out uit) == 0, uit);
+            KleinePdf.Gereedschap("pdffonts", "\"" + doel + "\"", out uit);
+            Assert.Matches(@"\+TimesNewRoman,Bold\s+TrueType\s+WinAnsi\s+yes\s+yes\s+yes", uit);
 
             Assert.Equal(1, pdf.Encrypt("eigenaar", "geheim", 4, pdf.EncodePermissions(1, 1, 1, 1, 1, 1, 1, 1)));
             string beveiligd = Path.Combine(map, "beveiligd.pdf");

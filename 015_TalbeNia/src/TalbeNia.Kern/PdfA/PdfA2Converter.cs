@@ -350,9 +350,7 @@ namespace TalbeNia.PdfA
             beschr.Set("CapHeight", new PdfNumber(Math.Round(tt.CapHeight)));
             beschr.Set("StemV", new PdfNumber(Math.Round(tt.StemV)));
             beschr.Set("FontFile2", new PdfRef(bestandNum, 0));
-            PdfRef oudRef = fd.Get("FontDescriptor") as PdfRef;
-            if (oudRef != null && _doc.Objects.ContainsKey(oudRef.Num)) _doc.Objects[oudRef.Num] = beschr;
-            else fd.Set("FontDescriptor", new PdfRef(_doc.AddObject(beschr), 0));
+            fd.Set("FontDescriptor", new PdfRef(_doc.AddObject(beschr), 0));   // een eigen: de oude kan gedeeld zijn
 
             fd.Set("Subtype", new PdfName("TrueType"));
             fd.Set("BaseFont", new PdfName(psNaam));
