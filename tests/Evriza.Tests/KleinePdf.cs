@@ -68,5 +68,36 @@ namespace Evriza.Tests
                 return p.ExitCode;
             }
         }
+
+        /// <summary>A PDF with one A4 page per text, each page showing its text in Helvetica.</summary>
+        public static string Paginas(string pad, params string[] teksten)
+        {
+            var objecten = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, Helvetica };
+            var kids = new StringBuilder();
+            foreach (string t in teksten)
+            {
+                objecten.Add(Stroom("", "BT /F1 24 Tf 72 700 Td (" + t + ") Tj ET"));
+                objecten.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents "
+                             + objecten.Count + " 0 R >>");
+                kids.Append(objecten.Count).Append(" 0 R ");
+            }
+            objecten[1] = "<< /Type /Pages /Kids [" + kids + "] /Count " + teksten.Length + " >>";
+            return Schrijf(pad, objecten.ToArray());
+        }
+
+        /// <summary>The text of a PDF as pdftotext reads it, pages separated by form feeds.</summary>
+        public static string Tekst(string pdf, string wachtwoord = null)
+        {
+            string uit;
+            Gereedschap("pdftotext", (wachtwoord != null ? "-upw " + wachtwoord + " " : "") + "\"" + pdf + "\" -", out uit);
+            return uit;
+        }
+
+        /// <summary>True when qpdf finds no errors in the file.</summary>
+        public static bool QpdfAkkoord(string pdf, string wachtwoord = null)
+        {
+            string uit;
+            return Gereedschap("qpdf", "--check " + (wachtwoord != null ? "--password=" + wachtwoord + " " : "") + "\"" + pdf + "\"", out uit) == 0;
+        }
     }
 }
