@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Evriza_Language;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;

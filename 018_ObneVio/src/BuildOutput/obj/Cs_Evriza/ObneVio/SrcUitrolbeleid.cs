@@ -142,11 +142,11 @@ namespace ObneVio
                     var uitkomst = EvrizaCloudLicense.RegisterSeat(beleid.Sleutel);
                     Licentielog.Schrijf("uitrolbeleid (" + beleid.Bron + ", " + waar + "): aanmelden met "
                         + Licentielog.Sleutel(beleid.Sleutel) + " gaf " + uitkomst.ToString());
-                    return uitkomst == EvrizaCloudLicense.Status.Actief ? "actief" : uitkomst.ToString().ToLowerInvariant();
+                    return uitkomst == EvrizaCloudLicense.Status.Active ? "actief" : uitkomst.ToString().ToLowerInvariant();
                 }
 
                 if (EvrizaCloudLicense.IsActive()) return "al";
-                if (EvrizaCloudLicense.AanvraagStand() != EvrizaCloudLicense.Aanvraaguitkomst.Niets) return "aanvraag-loopt";
+                if (EvrizaCloudLicense.AanvraagStand() != EvrizaCloudLicense.Aanvraagstand.Geen) return "aanvraag-loopt";
                 // Een aanvraag die offline mislukte, telt niet als gedaan: die wordt bij een
                 // volgende beurt opnieuw verstuurd.
                 if (string.Equals(EvrizaCloudLicense.LeesStand("BeleidAanvraag"), beleid.Beheerder, StringComparison.OrdinalIgnoreCase))
