@@ -391,7 +391,7 @@ namespace RalriRel
             {
                 foreach (string eigenPad in Directory.GetFiles(EvrizaDir()))
                 {
-                if (BestandMag(eigenPad) && !ObneVio.Bestand.Kopieer(eigenPad, Path.Combine(werk, "files", Path.GetFileName(eigenPad)), true, ref fout))
+                if (BestandMag(eigenPad) && !ObneVio.Bestand.Kopieer(eigenPad, Path.Combine(werk, "files", Path.GetFileName(eigenPad)), true, out fout))
                 {
                     Console.Error.WriteLine(fout);
                 }
@@ -582,7 +582,7 @@ namespace RalriRel
             {
                 foreach (string bestandPad in Directory.GetFiles(map))
                 {
-                if (BestandMag(bestandPad) && !ObneVio.Bestand.Kopieer(bestandPad, Path.Combine(EvrizaDir(), Path.GetFileName(bestandPad)), true, ref kopieerFout))
+                if (BestandMag(bestandPad) && !ObneVio.Bestand.Kopieer(bestandPad, Path.Combine(EvrizaDir(), Path.GetFileName(bestandPad)), true, out kopieerFout))
                 {
                     uitkomst.Add("fout=" + kopieerFout);
                 }

@@ -2690,7 +2690,7 @@ namespace BradeTo
             {
                 string mislukt = "";
                 bool gelukt = false;
-                try { gelukt = FB.SendReadyPlekNemen(ref mislukt); }
+                try { gelukt = FB.SendReadyPlekNemen(out mislukt); }
                 catch (Exception ex) { mislukt = ex.Message; }
                 if (!gelukt)
                 {
@@ -2714,7 +2714,7 @@ namespace BradeTo
                 return false;
             string fout = "";
             bool aan = false;
-            try { aan = FB.SendReadyAanbodActiveer(ref fout); }
+            try { aan = FB.SendReadyAanbodActiveer(out fout); }
             catch (Exception ex) { fout = ex.Message; }
             if (!aan)
             {
@@ -2734,7 +2734,7 @@ namespace BradeTo
         {
             string mislukt = "";
             bool gelukt = false;
-            try { gelukt = FB.SendReadyPlekNemen(ref mislukt); }
+            try { gelukt = FB.SendReadyPlekNemen(out mislukt); }
             catch (Exception ex) { mislukt = ex.Message; }
             if (!gelukt)
             {

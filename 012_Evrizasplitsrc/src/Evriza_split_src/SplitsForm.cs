@@ -14,7 +14,7 @@ namespace TeltaNor
     {
 
         private readonly CheckBox cbsaveinmap = new System.Windows.Forms.CheckBox();
-        private string localdir = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\Fabreasy\";
+        private string localdir = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\Evriza\";
         private string userdoc = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
         private string tempdir = Path.GetTempPath();
         private string datesuf = @"\Teltanor_" + DateTime.Now.ToString("yyyyMMdd") + @"\";
@@ -601,7 +601,7 @@ namespace TeltaNor
                     }
                     if (new_full_name != newfileid)
                     {
-                        if (!ObneVio.Bestand.VervangDoor(newfileid, new_full_name, false, ref fout))
+                        if (!ObneVio.Bestand.VervangDoor(newfileid, new_full_name, false, out fout))
                         {
                             MessageBox.Show(fout, "Evriza");
                             return;

@@ -34,7 +34,7 @@ namespace PelroRen
             ObneVio.Foutvanger.Installeer("PelroRen", false);
 
             // wenn ObneVio noch nicht vorhanden ist dann Fehler und Programm wird gestoppt
-            string fn = AppDir + "\\ObneVio.dll";
+            string fn = System.IO.Path.Combine(AppDir, "ObneVio.dll");
             if (!System.IO.File.Exists(fn))
             {
                 MessageBox.Show("Evriza system is not installed !"
@@ -184,8 +184,7 @@ namespace PelroRen
 
         static void Check_translate_trace()
         {
-            string fn = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-                            + "\\Evriza\\Translate_trace.txt";
+            string fn = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza", "Translate_trace.txt");
 
             ListBox lstSource = new ListBox();
             lstSource.Sorted = true;
@@ -348,6 +347,8 @@ namespace PelroRen
 
         public static string getDisplayName()
         {
+            // secur32 is there only on Windows
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return System.Environment.UserName;
             try
             {
                 StringBuilder userName = new StringBuilder(255);
@@ -508,7 +509,7 @@ namespace PelroRen
 
         private static void Check_Import()
         {   // zoek .dat in Evriza soft dir
-            string asm = AppDir + "\\Evriza_Settings.Dat";
+            string asm = System.IO.Path.Combine(AppDir, "Evriza_Settings.Dat");
             if (!File.Exists(asm)) return;
             // determine changes based on file size and modify date
             FileInfo fif = new FileInfo(asm);
@@ -518,7 +519,7 @@ namespace PelroRen
             // Run import
             ProcessStartInfo StartInfo = new ProcessStartInfo();
             StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            StartInfo.FileName = System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\RalriRel.exe";
+            StartInfo.FileName = System.IO.Path.Combine(AppDir, "RalriRel.exe");
             StartInfo.UseShellExecute = false;
             StartInfo.CreateNoWindow = true;
             StartInfo.Arguments = "Import \"" + asm + "\"";
@@ -584,7 +585,7 @@ namespace PelroRen
 
                 lstSource.Items.Add(DateTime.Today.ToString("yyyy-MM-dd") + " Vandaag");
 
-                fn = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza";
+                fn = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
                 d = System.IO.File.GetCreationTime(fn);
                 lstSource.Items.Add(d.ToString("yyyy-MM-dd") + " Create date ini directory");
 
@@ -615,7 +616,7 @@ namespace PelroRen
 
                 // if no file exists create the file with date code in name
                 if (spyi == 0 & d75.AddDays(Convert.ToInt32("5")) < DateTime.Now)
-                    create_hidden_file(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\" + path
+                    create_hidden_file(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), path)
                                         , numofd75.ToString("f5").Substring(0, 5));
 
                 // if file exists, ensure hidden attribute
@@ -767,11 +768,12 @@ namespace PelroRen
 
         private static void directory_checker()
         {
-            if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza"))
-                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza");
-            if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\Temp"))
-                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\Temp");
-            string fn = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\temp\\serverfiles.txt";
+            string evriza = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
+            if (!Directory.Exists(evriza))
+                Directory.CreateDirectory(evriza);
+            if (!Directory.Exists(System.IO.Path.Combine(evriza, "Temp")))
+                Directory.CreateDirectory(System.IO.Path.Combine(evriza, "Temp"));
+            string fn = System.IO.Path.Combine(evriza, "Temp", "serverfiles.txt");
             if (!File.Exists(fn))
             {
                 File.Create(fn).Dispose();

@@ -182,9 +182,9 @@ namespace NortaVio
             valkey = valkey.Trim();
             bool geldig;
             if (EvrizaCloudLicense.IsCloudKey(valkey))
-                geldig = EvrizaCloudLicense.RegisterSeat(valkey) == EvrizaCloudLicense.Status.OK;
+                geldig = EvrizaCloudLicense.RegisterSeat(valkey) == EvrizaCloudLicense.Status.Active;
             else if (EvrizaLicentiebewijs.IsBewijs(valkey))
-                geldig = EvrizaCloudLicense.ActiveerBewijs(valkey) == EvrizaCloudLicense.Status.OK;
+                geldig = EvrizaCloudLicense.ActiveerBewijs(valkey) == EvrizaCloudLicense.Status.Active;
             else
                 geldig = EvrizaCloudLicense.ProbeerOvernameMetCode(valkey);      // oude legacy
             exit_code = geldig ? 0 : 4;

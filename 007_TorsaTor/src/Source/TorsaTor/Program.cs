@@ -49,7 +49,7 @@ namespace TorsaTor
 			}
 			if (log_path == "") // Evriza Standalone versie
 			{
-				log_path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\";
+				log_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
 				Directory.CreateDirectory(log_path);
 				log_file_path = Path.Combine(log_path, "SignReport.log");
 			}

@@ -18,12 +18,12 @@ namespace Fabreasy_PostInstall
 			Foutvanger.Installeer("Fabreasy PostInstall", false);
 			bool First_Install = true;
 			string appl_dir = AppDomain.CurrentDomain.BaseDirectory;
-			string localapplappdata = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\";
-			string fb = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Fabreasy\";
+			string localapplappdata = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + Path.DirectorySeparatorChar;
+			string fb = Path.Combine(localapplappdata, "Evriza");
 			string p = "";
 			string file_string = "";
 			Directory.CreateDirectory(fb);
-			p = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Fabreasy\temp\";
+			p = Path.Combine(fb, "Temp");
 			Directory.CreateDirectory(p);
 
 			try
@@ -34,35 +34,35 @@ namespace Fabreasy_PostInstall
 				RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE", writable: true);
 				if (registryKey != null)
 				{
-					RegistryKey reg_OpenSubKey = registryKey.OpenSubKey("TalbeNia Creator (Printer)", writable: true);
+					RegistryKey reg_OpenSubKey = registryKey.OpenSubKey("Evriza PDF Creator (Printer)", writable: true);
 					if (reg_OpenSubKey == null)
 					{
 						First_Install = true;
 
 						// nieuwe subkey maken
-						RegistryKey key = registryKey.CreateSubKey("TalbeNia Creator (Printer)");
+						RegistryKey key = registryKey.CreateSubKey("Evriza PDF Creator (Printer)");
 						key.Close();
-						registryKey = registryKey.OpenSubKey("TalbeNia Creator (Printer)", writable: true);
+						registryKey = registryKey.OpenSubKey("Evriza PDF Creator (Printer)", writable: true);
 						if (registryKey == null)
 						{
-							Log("sleutel 'TalbeNia Creator (Printer)' kon niet worden gemaakt; volgende start opnieuw");
+							Log("sleutel 'Evriza PDF Creator (Printer)' kon niet worden gemaakt; volgende start opnieuw");
 							return;
 						}
 					}
 
 					registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE", writable: true);
-					RegistryKey reg_OpenSubKeySettings = registryKey.OpenSubKey("TalbeNia Creator (Settings)", writable: true);
+					RegistryKey reg_OpenSubKeySettings = registryKey.OpenSubKey("Evriza PDF Creator (Settings)", writable: true);
 					if (reg_OpenSubKeySettings == null)
 					{
 						First_Install = true;
 
 						// nieuwe subkey maken
-						RegistryKey key = registryKey.CreateSubKey("TalbeNia Creator (Settings)");
+						RegistryKey key = registryKey.CreateSubKey("Evriza PDF Creator (Settings)");
 						key.Close();
-						registryKey = registryKey.OpenSubKey("TalbeNia Creator (Settings)", writable: true);
+						registryKey = registryKey.OpenSubKey("Evriza PDF Creator (Settings)", writable: true);
 						if (registryKey == null)
 						{
-							Log("sleutel 'TalbeNia Creator (Settings)' kon niet worden gemaakt; volgende start opnieuw");
+							Log("sleutel 'Evriza PDF Creator (Settings)' kon niet worden gemaakt; volgende start opnieuw");
 							return;
 						}
 					}
@@ -73,10 +73,10 @@ namespace Fabreasy_PostInstall
 						Log("HKCU\\SOFTWARE niet leesbaar; volgende start opnieuw");
 						return;
 					}
-					registryKey = registryKey.OpenSubKey("TalbeNia Creator (Printer)", writable: true);
+					registryKey = registryKey.OpenSubKey("Evriza PDF Creator (Printer)", writable: true);
 					if (registryKey == null)
 					{
-						Log("'TalbeNia Creator (Printer)' niet te openen; volgende start opnieuw");
+						Log("'Evriza PDF Creator (Printer)' niet te openen; volgende start opnieuw");
 						return;
 					}
 
@@ -88,17 +88,17 @@ namespace Fabreasy_PostInstall
 					{
 						registryKey.SetValue("InstallPath", file_string);
 						registryKey.SetValue("BypassSaveAs", "1");
-						file_string = "\"" + file_string + "\\fabreasy_toolbar.exe\" \"%1\"";
+						file_string = "\"" + Path.Combine(file_string, "evriza_toolbar.exe") + "\" \"%1\"";
 						registryKey.SetValue("EXE", file_string);
 					}
 					object value = registryKey.GetValue("VersionDate");
 					if (value != null) p = value as string;
 					registryKey.SetValue("VersionDate", p);
 					registryKey.SetValue("LocalAppData", localapplappdata);
-					registryKey.SetValue("OutputFile", localapplappdata + @"temp\");
+					registryKey.SetValue("OutputFile", Path.Combine(localapplappdata, "temp") + Path.DirectorySeparatorChar);
 					registryKey.SetValue("ViewPDF", "1");
 					registryKey.Close();
-					string dll = AppDomain.CurrentDomain.BaseDirectory + @"ObneVio.dll";
+					string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObneVio.dll");
 					if (!File.Exists(dll))
 					{
 						MessageBox.Show("Some components are missing, reinstall !");
@@ -181,7 +181,7 @@ namespace Fabreasy_PostInstall
 		public static string convert_ini()
 		{
 			FB.IniFile(null);
-			string fabreasy_ini = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Fabreasy\fabreasy.ini";
+			string fabreasy_ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza", "fabreasy.ini");
 			if (File.Exists(fabreasy_ini))
 			{
 				string section = "";
@@ -210,7 +210,7 @@ namespace Fabreasy_PostInstall
 		{
 			string country = "001";
 			string lang = System.Globalization.CultureInfo.CurrentCulture.IetfLanguageTag.ToUpper();
-			string ss = lang.Substring(0, 2);
+			string ss = lang.Length < 2 ? "" : lang.Substring(0, 2);
 			List<string> list = new List<string>();
 			list.Add("001EN");  // default
 			list.Add("007RU");
@@ -316,9 +316,9 @@ namespace Fabreasy_PostInstall
 				else
 				{
 					string fr = "Registry Read of Fabreasy OutputFile Failed.";
-					r2 = r2.OpenSubKey("TalbeNia Creator (Printer)", true);
-					if (r2 == null) lb.Items.Add("Registry read of : TalbeNia Creator (Printer) failed ");
-					string outfile = (string)Registry.CurrentUser.OpenSubKey(@"SOFTWARE\\" + "TalbeNia Creator (Printer)", false).GetValue("OutputFile");
+					r2 = r2.OpenSubKey("Evriza PDF Creator (Printer)", true);
+					if (r2 == null) lb.Items.Add("Registry read of : Evriza PDF Creator (Printer) failed ");
+					string outfile = (string)Registry.CurrentUser.OpenSubKey(@"SOFTWARE\\" + "Evriza PDF Creator (Printer)", false).GetValue("OutputFile");
 					if (outfile != null & outfile != "")
 					{
 						fr = "Registry Read of : Fabreasy Output directory = " + outfile;
@@ -330,7 +330,7 @@ namespace Fabreasy_PostInstall
 						lb.Items.Add(fr);
 					}
 					lb.Items.Add("");
-					logdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Fabreasy";
+					logdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
 					bn = logdir + @"\CheckExtLog.txt";
 					if (fout == "") lb.Items.Add("No errors found ");
 				}
