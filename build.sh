@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-pakketten=(mono-devel libgdiplus xvfb xauth ghostscript)
+pakketten=(mono-devel libgdiplus xvfb xauth ghostscript xdotool)
 ontbreekt=()
 for p in "${pakketten[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || ontbreekt+=("$p"); done
 if [ ${#ontbreekt[@]} -gt 0 ]; then

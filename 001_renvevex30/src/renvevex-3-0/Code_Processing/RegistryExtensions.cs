@@ -18,7 +18,7 @@ namespace PeldaVex
                 RegistryKey subKey = baseKeyName.OpenSubKey(subKeyName);
                 if (subKey != null)
                 {
-                    result = (T)subKey.GetValue(keyName.ToUpper());
+                    result = (T)subKey.GetValue(keyName);
                 }
 
             }
@@ -89,7 +89,7 @@ namespace PeldaVex
                 RegistryKey subKey = baseKeyName.CreateSubKey(subKeyName);
                 if (subKey != null)
                 {
-                    subKey.SetValue(keyName.ToUpper(), value);
+                    subKey.SetValue(keyName, value);
                 }
 
             }
