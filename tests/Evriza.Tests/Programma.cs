@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -20,6 +21,42 @@ namespace Evriza.Tests
             {
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(exe + " " + argumenten); }
                 return p.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// As Start, but answers the dialogs (message boxes) whose title contains <paramref name="venster"/> with Enter,
+        /// through xdotool on the test's X display; the titles answered end up in <paramref name="beantwoord"/>.
+        /// </summary>
+        public static int StartEnBeantwoord(string exe, string argumenten, string map, string venster, List<string> beantwoord)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Bin, exe), argumenten)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = map,
+            };
+            using (Process p = Process.Start(info))
+            {
+                for (int i = 0; !p.WaitForExit(1000); i++)
+                {
+                    if (i > 120) { p.Kill(); throw new TimeoutException(exe + " " + argumenten); }
+                    foreach (string id in Xdotool("search --name \"" + venster + "\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        beantwoord.Add(Xdotool("getwindowname " + id).Trim());
+                        Xdotool("key --window " + id + " Return");
+                    }
+                }
+                return p.ExitCode;
+            }
+        }
+
+        static string Xdotool(string argumenten)
+        {
+            using (Process x = Process.Start(new ProcessStartInfo("xdotool", argumenten) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string uit = x.StandardOutput.ReadToEnd();
+                x.WaitForExit();
+                return uit;
             }
         }
 

@@ -118,7 +118,7 @@ namespace RalriRel
             }
             if (filenaam == "")
             {
-                filenaam = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\Evriza_" + Environment.UserName + ".exp";
+                filenaam = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Evriza_" + Environment.UserName + ".exp");
             }
             return;
         }
@@ -127,16 +127,16 @@ namespace RalriRel
         // --------------------------------------------------------------------
         private static string EvrizaDir()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza";
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
         }
         // werkmap voor het in- en uitpakken
         private static string WerkDir()
         {
-            return Path.Combine(EvrizaDir(), "Temp\\impexp");
+            return Path.Combine(EvrizaDir(), "Temp", "impexp");
         }
         private static string UitkomstPad()
         {
-            return Path.Combine(EvrizaDir(), "Temp\\impexp-uitkomst.txt");
+            return Path.Combine(EvrizaDir(), "Temp", "impexp-uitkomst.txt");
         }
         // mag een bestand van Evriza zelf mee
         private static bool BestandMag(string pad)
@@ -206,7 +206,7 @@ namespace RalriRel
             {
             }
             // dubbelen weg; bestanden onderin EvrizaDir staan er al
-            string volkerenOnder = EvrizaDir().TrimEnd('\\').ToLowerInvariant() + "\\";
+            string volkerenOnder = EvrizaDir().TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar;
             List<string> bestanden = new List<string>();
             foreach (string pad in kandidaten)
             {

@@ -12,13 +12,11 @@ namespace ObneVio
     {
         private const string ANKER = "ingebouwde-demo";
         private const string FMT = "yyyy-MM-dd HH:mm:ss";
-        // De functies die de proef geeft: briefpapiersets (7) en SendReady (8), niet Confirm (11).
-        private static readonly int[] FUNCTIES = { 7, 8 };
 
-        /// <summary>Begint de proef als die op deze pc nog nooit liep; een eerdere begindatum blijft staan.</summary>
+        /// <summary>Begint de proef als die op deze pc nog nooit liep; een eerdere (ook een aangepaste) begindatum blijft staan.</summary>
         public static void StartIngebouwdeDemo()
         {
-            if (Begin().HasValue || Proefanker.Geknoeid(ANKER)) return;
+            if (FB.linivar("LicProc", "Demo_start", null) != null || Proefanker.Geknoeid(ANKER)) return;
             DateTime begin = Proefanker.Eerste(ANKER) ?? Proefanker.Nu();
             FB.Winivar_hash("LicProc", "Demo_start", begin.ToString(FMT, CultureInfo.InvariantCulture), "Demostart");
             Proefanker.Meld(ANKER, begin);
@@ -55,7 +53,13 @@ namespace ObneVio
 
         public static bool Active() { return DaysLeft() > 0; }
 
-        public static bool HeeftFeature(int nummer) { return Array.IndexOf(FUNCTIES, nummer) >= 0 && Active(); }
+        /// <summary>De proef geeft de briefpapiersets (7), en SendReady (8) als dat bij de installatie gekozen is of met het
+        /// aanbod van FB.SendReadyAanbod ("14") is aangezet; Confirm (11) niet.</summary>
+        public static bool HeeftFeature(int nummer)
+        {
+            bool sendReady = FB.SendReadyGewenst() || FB.Linivar_hash("LicProc", "Demo_sendready", "0", "Demosendready") == "1";
+            return (nummer == 7 || (nummer == 8 && sendReady)) && Active();
+        }
 
         private static bool Ingetrokken() { return FB.Linivar_hash("LicProc", "Demo_ingetrokken", "0", "Demoingetrokken") == "1"; }
 

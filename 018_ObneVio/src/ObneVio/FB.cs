@@ -161,11 +161,15 @@ namespace ObneVio
                 foreach (string ovl in Waardenamen("Overlay_DB\\Set_Def\\" + set))
                     db.Add("2;" + set + ";" + ovl);
             }
+            // de namen zoals de sets ze noemen (Mono geeft sleutelnamen in kleine letters terug)
+            Dictionary<string, string> namen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string r in db.Where(r => r.StartsWith("2;"))) namen[r.Substring(r.LastIndexOf(';') + 1)] = r.Substring(r.LastIndexOf(';') + 1);
             using (RegistryKey defs = Registry.CurrentUser.OpenSubKey(Tak("Overlay_DB\\Ovl_Def")))
                 foreach (string ovl in defs == null ? new string[0] : defs.GetSubKeyNames())
                 {
-                    string d = "Overlay_DB\\Ovl_Def\\" + ovl;
-                    db.Add("3;" + linivar(d, "Set", "") + ";" + ovl + ";" + linivar(d, "Opt1", "0") + ";" + linivar(d, "Opt2", "0")
+                    string d = "Overlay_DB\\Ovl_Def\\" + ovl, naam;
+                    if (!namen.TryGetValue(ovl, out naam)) naam = ovl;
+                    db.Add("3;" + linivar(d, "Set", "") + ";" + naam + ";" + linivar(d, "Opt1", "0") + ";" + linivar(d, "Opt2", "0")
                         + ";" + linivar(d, "PageRange", "") + ";" + linivar(d, "File", ""));
                 }
             db.AddRange(Get_Ovl_File_Names().Select(f => "5;" + f));
@@ -379,9 +383,15 @@ namespace ObneVio
                 fout = SendReadyPlekVolTekst();
                 return false;
             }
+            fout = "";
+            if (aanbod == "14")
+            {
+                // SendReady loopt mee met de ingebouwde proef en stopt met haar
+                Winivar_hash("LicProc", "Demo_sendready", "1", "Demosendready");
+                return true;
+            }
             string soort;
-            int dagen = aanbod == "30" ? 30 : Math.Max(1, EvrizaDemo.DaysLeft());
-            return EvrizaCloudLicense.ProefAanvragen(license_email, dagen, "sendready", out fout, out soort);
+            return EvrizaCloudLicense.ProefAanvragen(license_email, 30, "sendready", out fout, out soort);
         }
 
         public static bool SendReadyTrialBeschikbaar()
