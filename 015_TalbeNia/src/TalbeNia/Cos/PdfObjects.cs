@@ -166,6 +166,8 @@ namespace TalbeNia.Cos
 
             public IEnumerable<string> Keys { get { return _d._volgorde.ToArray(); } }
 
+            public PdfObject this[string key] { get { return _d.Get(key); } }
+
             public IEnumerable<PdfObject> Values
             {
                 get { foreach (KeyValuePair<string, PdfObject> kv in this) yield return kv.Value; }
