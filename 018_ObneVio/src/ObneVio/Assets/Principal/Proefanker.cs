@@ -54,6 +54,8 @@ namespace ObneVio
                     g = sleutel != null ? sleutel.GetValue("MachineGuid") as string ?? "" : "";
             }
             catch (Exception) { g = ""; }
+            // Buiten Windows: het machinekenmerk van systemd/D-Bus.
+            if (g.Length == 0 && File.Exists("/etc/machine-id")) g = File.ReadAllText("/etc/machine-id");
             machineGuid = g.Trim();
             return machineGuid;
         }
