@@ -50,7 +50,7 @@ namespace PDFixer
         private LetterheadSetEdit _edit;
         private string _loadedName = "";
         private bool _filling;
-        private readonly Bewaarmelder _melder = new Bewaarmelder();
+        private readonly ObneVio.Bewaarmelder _melder = new ObneVio.Bewaarmelder();
         private readonly List<Control> _rows = new List<Control>();
 
         public event EventHandler Closed;

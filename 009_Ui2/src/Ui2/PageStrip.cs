@@ -419,7 +419,7 @@ namespace PDFixer.Ui2
     {
         private readonly Label _titel = new Label();
         protected readonly Panel Inhoud = new Panel();
-        private readonly Bewaarmelder _melder = new Bewaarmelder();
+        private readonly ObneVio.Bewaarmelder _melder = new ObneVio.Bewaarmelder();
 
         /// <summary>
         /// Korte melding ‘Opgeslagen’ in de titelbalk.

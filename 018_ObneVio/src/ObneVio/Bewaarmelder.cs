@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace PDFixer
+namespace ObneVio
 {
     // Kleine, vanzelf verdwijnende melding na "Bewaren" — een uitgewist scherm
     // vertelt namelijk nooit of het opgeslagen werd.
@@ -26,6 +26,9 @@ namespace PDFixer
         public int RechterRand { get { return _rechterRand; } set { _rechterRand = value; Uitlijnen(); } }
 
         public void Toon(string tekst) { Zet("✓ " + tekst, Groen, 3000); }
+        public void Toon() { Toon(null); }
+        // Een bericht zonder vinkje, dat langer blijft staan.
+        public void Meld(string tekst) { Zet(tekst, Groen, 4000); }
         public void Waarschuw(string tekst) { Zet(tekst, Oranje, 6000); }
 
         private void Zet(string tekst, Color kleur, int minimaal)
@@ -42,6 +45,24 @@ namespace PDFixer
 
         private int _vrijLinks = -1;
         private int _rechtsMarge = -1;
+        private int _boven = -1, _ruimte = -1;
+        private int _uitwijkBoven = -1, _uitwijkLinks = -1;
+
+        // De gewone hoogte, en de breedte die daar vrij is.
+        public void NormalePlek(int boven, int ruimte)
+        {
+            _boven = boven;
+            _ruimte = ruimte;
+            Uitlijnen();
+        }
+
+        // Waar een melding heen gaat die breder is dan de vrije ruimte op de gewone plek.
+        public void Uitwijk(int boven, int links)
+        {
+            _uitwijkBoven = boven;
+            _uitwijkLinks = links;
+            Uitlijnen();
+        }
 
         // Gecentreerd in de ouder in plaats van links aangesloten, maar niet
         // links van de vrije rand en niet over de rechtermarge heen.
@@ -55,6 +76,13 @@ namespace PDFixer
 
         private void Uitlijnen()
         {
+            if (_uitwijkBoven >= 0 && _ruimte >= 0 && Width > _ruimte)
+            {
+                Top = _uitwijkBoven;
+                Left = _uitwijkLinks;
+                return;
+            }
+            if (_boven >= 0) Top = _boven;
             if (_vrijLinks >= 0 && Parent != null)
             {
                 int rechtsGrens = Parent.ClientSize.Width - _rechtsMarge;
