@@ -14,10 +14,10 @@ namespace TeltaNor
     {
 
         private readonly CheckBox cbsaveinmap = new System.Windows.Forms.CheckBox();
-        private string localdir = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + @"\Evriza\";
+        private string localdir = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Evriza") + Path.DirectorySeparatorChar;
         private string userdoc = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
         private string tempdir = Path.GetTempPath();
-        private string datesuf = @"\Teltanor_" + DateTime.Now.ToString("yyyyMMdd") + @"\";
+        private string datesuf = "Teltanor_" + DateTime.Now.ToString("yyyyMMdd");
         private ToolTip toolTip1 = new System.Windows.Forms.ToolTip();
 
         // ── Geometrie ────────────────────────────────────────────────────────────
@@ -289,12 +289,12 @@ namespace TeltaNor
             faqpdfsplitter = FB.trkw("faqpdfsplitter");
             usebriefpap.Text = FB.trkw("splituseset");
 
-            tempdir = localdir + @"temp\splitter\";
+            tempdir = Path.Combine(localdir, "temp", "splitter");
             Directory.CreateDirectory(tempdir);
             string[] subs = Directory.GetDirectories(tempdir, "*");
-            tempdir = tempdir + DateTime.Now.ToString("yyyyMMdd") + @"\";
+            tempdir = Path.Combine(tempdir, DateTime.Now.ToString("yyyyMMdd")) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(tempdir);
-            foreach (string oldtemp in subs) { if (oldtemp + @"\" != tempdir) Directory.Delete(oldtemp, true); }
+            foreach (string oldtemp in subs) { if (oldtemp + Path.DirectorySeparatorChar != tempdir) Directory.Delete(oldtemp, true); }
 
             DownloadState.setid = DnDdefault;
             comboBox2.Items.Clear();
@@ -593,11 +593,11 @@ namespace TeltaNor
                 if (seltask == 3) evriza_mwand(filename);
                 if (seltask == 0 | (seltask == 3 & directsave == "1"))
                 {
-                    if (cbsaveinmap.Checked) newfileid = DownloadState.outdir + @"\" + Path.GetFileName(new_full_name); else
+                    if (cbsaveinmap.Checked) newfileid = Path.Combine(DownloadState.outdir, Path.GetFileName(new_full_name)); else
                     {
-                        newdir = DownloadState.readydirs[itemindex] + datesuf;
+                        newdir = Path.Combine(DownloadState.readydirs[itemindex], datesuf);
                         Directory.CreateDirectory(newdir);
-                        newfileid = newdir + Path.GetFileName(filename);
+                        newfileid = Path.Combine(newdir, Path.GetFileName(filename));
                     }
                     if (new_full_name != newfileid)
                     {
@@ -634,25 +634,25 @@ namespace TeltaNor
         public void evriza_map(string file)
         {
             string setidreq = " /Setid=" + '"' + DownloadState.setid + '"';
-            string parm = '"' + file + '"' + " /f " + " /A+ /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
+            string parm = '"' + file + '"' + " /f " + " /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
             evriza_task(parm);
         }
         public void evriza_mail(string file)
         {
             string setidreq = " /Setid=" + '"' + DownloadState.setid + '"';
-            string parm = '"' + file + '"' + " /e" + " /A+  /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
+            string parm = '"' + file + '"' + " /e" + " /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
             evriza_task(parm);
         }
         public void evriza_print(string file)
         {
             string setidreq = " /Setid=" + '"' + DownloadState.setid + '"';
-            string parm = '"' + file + '"' + " /p " + " /A+  /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
+            string parm = '"' + file + '"' + " /p " + " /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
             evriza_task(parm);
         }
         public void evriza_mwand(string file)
         {
             string setidreq = " /Setid=" + '"' + DownloadState.setid + '"';
-            string parm = '"' + file + '"' + " /m " + " /A+  /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
+            string parm = '"' + file + '"' + " /m " + " /O+ " + " /dmro=d" + setidreq + metzonfun + " /FROMPGM=Splitter";
             evriza_task(parm);
         }
         #endregion
@@ -664,9 +664,7 @@ namespace TeltaNor
             ProcessStartInfo prpstartInfo = new System.Diagnostics.ProcessStartInfo()
             {
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
-                FileName = Path.GetDirectoryName(
-                    System.Windows.Forms.Application.ExecutablePath) +
-                    "\\Evriza.exe",
+                FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evriza.exe"),
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 Arguments = parm

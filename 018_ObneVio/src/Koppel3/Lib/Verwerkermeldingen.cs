@@ -15,7 +15,7 @@ namespace ObneVio
         {
             return System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Evriza\\Temp\\dnd-melding-" + procesId + ".txt");
+                "Evriza", "Temp", "dnd-melding-" + procesId + ".txt");
         }
 
         /// <summary>Geeft de gemelde tekst en wist het bestand; leeg wanneer er niets is.</summary>

@@ -85,8 +85,8 @@ namespace PelriBex
         private readonly ToolTip toolTip1 = new ToolTip();
         private readonly SaveFileDialog sfdialog = new SaveFileDialog();
 
-        private readonly string localdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\";
-        private readonly string tempdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\Temp\\";
+        private readonly string localdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza") + Path.DirectorySeparatorChar;
+        private readonly string tempdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza", "Temp") + Path.DirectorySeparatorChar;
         private string temp_filename = "";
         private readonly string mydocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 
@@ -416,7 +416,7 @@ namespace PelriBex
             int drop = int.Parse(FB.linivar("Merger", "Drop", "0"));
             if (drop >= 0 && drop < comboBox2.Items.Count)
                 comboBox2.SelectedIndex = drop;
-            lastoutput = FB.linivar("Merger", "Output", SharedState.outdir + "\\Output.pdf");
+            lastoutput = FB.linivar("Merger", "Output", Path.Combine(SharedState.outdir, "Output.pdf"));
             label4.Text = lastoutput;
             textBox1.Text = Path.GetFileName(lastoutput);
             wprt = FB.linivar("Merger", "UserOutput", "y");
@@ -591,13 +591,13 @@ namespace PelriBex
         private void Form1_Load(object sender, EventArgs e)
         {
             label4.Text = lastoutput;
-            mergedir = localdir + "Temp\\";
+            mergedir = Path.Combine(localdir, "Temp");
             Directory.CreateDirectory(mergedir);
-            mergedir = mergedir + "merger\\";
+            mergedir = Path.Combine(mergedir, "merger");
             Directory.CreateDirectory(mergedir);
-            mergedir = mergedir + DateTime.Now.ToString("yyyyMMdd") + "\\";
+            mergedir = Path.Combine(mergedir, DateTime.Now.ToString("yyyyMMdd"));
             Directory.CreateDirectory(mergedir);
-            temp_filename = mergedir + "Temp_Merged_File.pdf";
+            temp_filename = Path.Combine(mergedir, "Temp_Merged_File.pdf");
             FB.IniFile();
             SharedState.Setup_auth = FB.linivar("IconsBlocked", "Setup", "0");
             SharedState.Toggle_auth = FB.linivar("IconsBlocked", "Toggle", "0");
@@ -621,7 +621,7 @@ namespace PelriBex
             {
                 label5.Visible = true;
                 label5.Refresh();
-                string p = Path.GetDirectoryName(label4.Text);
+                string p = Path.GetDirectoryName(checkBox1.Checked ? label4.Text : lastoutput);
                 if (Directory.Exists(p))
                 {
                     PDF_Merger(lastoutput);
@@ -737,7 +737,7 @@ namespace PelriBex
             }
 
             string procsetid = " /Setid=\"" + SharedState.setid + "\"";
-            string parm = "\"" + fullname + "\" " + pp + " /A+ /O+  /dmro=d" + procsetid + metzonfun + " /FROMPGM=Merger";
+            string parm = "\"" + fullname + "\" " + pp + " /O+  /dmro=d" + procsetid + metzonfun + " /FROMPGM=Merger";
             evriza_task(parm, fullname);
         }
 
@@ -768,7 +768,7 @@ namespace PelriBex
                 var startInfo = new ProcessStartInfo
                 {
                     WindowStyle = ProcessWindowStyle.Hidden,
-                    FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\Evriza.exe",
+                    FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evriza.exe"),
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     Arguments = parm
@@ -786,7 +786,7 @@ namespace PelriBex
             {
                 label11.Text = SharedState.readyfiles[loc];
                 textBox1.Text = Path.GetFileName(label11.Text);
-                label4.Text = SharedState.outdir + "\\" + textBox1.Text;
+                label4.Text = Path.Combine(SharedState.outdir, textBox1.Text);
             }
         }
 
@@ -828,12 +828,12 @@ namespace PelriBex
         {
             if (checkBox1.Checked)
             {
-                lastoutput = SharedState.outdir + "\\" + textBox1.Text;
+                lastoutput = Path.Combine(SharedState.outdir, textBox1.Text);
                 label4.Text = lastoutput;
             }
             else
             {
-                lastoutput = mergedir + "\\" + textBox1.Text;
+                lastoutput = Path.Combine(mergedir, textBox1.Text);
                 label4.Text = "Temporary ";
             }
         }
@@ -860,7 +860,7 @@ namespace PelriBex
         #region subs
         private void NaamAfronden()
         {
-            lastoutput = SharedState.outdir + "\\" + textBox1.Text;
+            lastoutput = Path.Combine(SharedState.outdir, textBox1.Text);
             if (Path.GetExtension(lastoutput) == "")
             {
                 lastoutput += ".pdf";
