@@ -27,9 +27,9 @@ namespace EvrizaStandIn
                 naam + " " + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + Environment.NewLine);
             if (!naam.Equals("Evriza.exe", StringComparison.OrdinalIgnoreCase)) return 0;
 
-            string bestand = args.FirstOrDefault(a => !a.StartsWith("/"));
-            bool modus = args.Any(a => new[] { "/f", "/e", "/p", "/m" }.Contains(a.ToLowerInvariant()));
-            if (bestand == null || !modus) return 0;   // /s, /buy, /faq-ribbon: the engine's own windows
+            // the callers put the file first: "<file>" /f|/e|/p|/m ...; /s, /buy, /faq-ribbon open the engine's own windows
+            if (!args.Any(a => new[] { "/f", "/e", "/p", "/m" }.Contains(a.ToLowerInvariant()))) return 0;
+            string bestand = args[0];
 
             FB.winivar("Run", "LastCreatedFile", "");
             if (!FB.Processing_Allowed(""))

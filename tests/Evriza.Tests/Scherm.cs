@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Evriza.Tests
+{
+    /// <summary>
+    /// Runs a GUI program of the suite in this process through its own Main (from bin/, with its arguments) and drives
+    /// its window step by step on the UI thread. Every other window that opens (a message, a dialog, the error window)
+    /// is read and closed; their texts come back.
+    /// </summary>
+    static class Scherm
+    {
+        public static List<string> Draai(string exe, string argumenten, params Action<Form>[] stappen)
+        {
+            Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
+            var anderen = new List<string>();
+            var gezien = new HashSet<Form>();
+            Exception fout = null;
+            int stap = 0, tikken = 0;
+            // two timers: one tick does not start while the same timer's tick runs (a step waiting on a dialog)
+            var wachter = new Timer { Interval = 300 };
+            wachter.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
+                    {
+                        anderen.Add(string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text))));
+                        f.Close();
+                    }
+                if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
+            };
+            var klok = new Timer { Interval = 300 };
+            klok.Tick += (s, e) =>
+            {
+                Form hoofd = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Assembly == programma);
+                if (hoofd == null) return;
+                try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
+                catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
+            };
+            wachter.Start();
+            klok.Start();
+            try { programma.EntryPoint.Invoke(null, new object[] { argumenten.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) }); }
+            finally { klok.Dispose(); wachter.Dispose(); }
+            if (fout != null) throw new Exception(exe + ": step " + stap + " failed", fout);
+            return anderen;
+        }
+
+        static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
+
+        /// <summary>A control (or other field) of the window by its name in the code.</summary>
+        public static T Veld<T>(object venster, string naam)
+        {
+            return (T)venster.GetType().GetField(naam, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(venster);
+        }
+
+        /// <summary>Raises a control's event as the user does (OnDragDrop, OnDoubleClick, OnLeave ...); an error in the
+        /// program's handler goes where the message loop sends it, to Application.ThreadException.</summary>
+        public static void Doe(Control c, string methode, EventArgs e)
+        {
+            MethodInfo m = null;
+            for (Type t = c.GetType(); m == null; t = t.BaseType)
+                m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            try { m.Invoke(c, new object[] { e }); }
+            catch (TargetInvocationException ex) { Application.OnThreadException(ex.InnerException); }
+        }
+
+        /// <summary>Drops files and folders on a control, as from the file manager.</summary>
+        public static void Laat(Control doel, params string[] paden)
+        {
+            Doe(doel, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, paden), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+        }
+    }
+}
