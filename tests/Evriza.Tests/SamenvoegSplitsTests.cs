@@ -182,7 +182,7 @@ namespace Evriza.Tests
             Assert.Empty(Scherm.Draai("TeltaNor.exe", "/klassiek", venster =>
             {
                 Assert.Equal("TeltaNor.Form1", venster.GetType().FullName);
-                Scherm.Laat(Scherm.Veld<ListBox>(venster, "listBox1"), vijf);
+                Scherm.Laat(venster, vijf);
                 Scherm.Veld<TextBox>(venster, "textBox1").Text = "2";
                 Scherm.Veld<TextBox>(venster, "textBox3").Text = uit;
                 Scherm.Veld<Button>(venster, "button1").PerformClick();

@@ -1,11 +1,10 @@
+using DebenuPDFLibraryDLL1611;
+using ObneVio;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using DebenuPDFLibraryDLL1611;
-using ObneVio;
 
 namespace PelriBex
 {
@@ -15,8 +14,9 @@ namespace PelriBex
     /// </summary>
     public class Form1 : Form
     {
-        private readonly List<string> bestanden = new List<string>();
+        private readonly System.Collections.Generic.List<string> bestanden = new System.Collections.Generic.List<string>();
         private readonly ListBox listBox1 = new ListBox();
+        private readonly Label label2 = new Label { AutoSize = true };
         private readonly Button btnToevoegen = new Button { Text = "+" };
         private readonly Button btnOmhoog = new Button { Text = "▲" };
         private readonly Button btnOmlaag = new Button { Text = "▼" };
@@ -25,18 +25,17 @@ namespace PelriBex
         private readonly TextBox textBox1 = new TextBox();
         private readonly Button btnBlader = new Button { Text = "..." };
         private readonly Button button1 = new Button();
-        private readonly Label label2 = new Label { AutoSize = true };
 
         public Form1()
         {
+            ClientSize = new Size(460, 330);
+            FormBorderStyle = FormBorderStyle.FixedSingle;
+            MaximizeBox = false;
             FB.IniFile();
             FB.trinit(FB.linivar("Opties", "Country", "001"));
             Text = FB.trkw("TITMERGE");
             label1.Text = FB.trkw("mergoutput");
             button1.Text = FB.trkw("mergstart");
-            ClientSize = new Size(460, 330);
-            FormBorderStyle = FormBorderStyle.FixedSingle;
-            MaximizeBox = false;
 
             listBox1.SetBounds(12, 12, 392, 200);
             listBox1.AllowDrop = true;
@@ -63,7 +62,7 @@ namespace PelriBex
         {
             foreach (string p in paden ?? new string[0])
             {
-                IEnumerable<string> pdfs = Directory.Exists(p) ? Directory.GetFiles(p, "*.pdf", SearchOption.AllDirectories).OrderBy(f => f) : new[] { p };
+                var pdfs = Directory.Exists(p) ? Directory.GetFiles(p, "*.pdf", SearchOption.AllDirectories).OrderBy(f => f).ToArray() : new[] { p };
                 foreach (string f in pdfs.Where(f => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(f)))
                 {
                     bestanden.Add(f);

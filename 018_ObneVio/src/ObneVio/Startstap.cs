@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -50,7 +48,7 @@ namespace ObneVio
             try
             {
                 string argumenten = VLAG + kort + (string.IsNullOrEmpty(args) ? "" : " " + args);
-                return Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), argumenten) { UseShellExecute = false });
+                return Process.Start(new ProcessStartInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), argumenten) { UseShellExecute = false });
             }
             catch (Exception ex)
             {
@@ -312,7 +310,7 @@ namespace ObneVio
 
         public static void Stap(string naam)
         {
-            lock (_stappen) _stappen.Add(naam + " " + Sinds().ToString(CultureInfo.InvariantCulture) + " ms");
+            lock (_stappen) _stappen.Add(naam + " " + Sinds().ToString(System.Globalization.CultureInfo.InvariantCulture) + " ms");
         }
 
         public static void Klaar(string extra)
@@ -320,7 +318,7 @@ namespace ObneVio
             Stap("klaar");
             string regel;
             lock (_stappen) regel = string.Join(";", _stappen) + (string.IsNullOrEmpty(extra) ? "" : ";" + extra);
-            try { FB.winivar("DebugInfo", "Startmeting_" + Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]), regel); }
+            try { FB.winivar("DebugInfo", "Startmeting_" + System.IO.Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]), regel); }
             catch (Exception) { }
         }
     }
