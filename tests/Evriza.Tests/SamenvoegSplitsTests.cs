@@ -126,6 +126,7 @@ namespace Evriza.Tests
             Directory.CreateDirectory(uit);
             Ini.Zet("Splitter", "UserDirectory", uit);
             Ini.Zet("Splitter", "UseMap", "y");
+            Ini.Zet("Splitter", "Addletterhead", "0");
 
             Assert.Empty(Scherm.Draai("TeltaNor.exe", "", venster =>
             {
@@ -145,7 +146,7 @@ namespace Evriza.Tests
             Assert.Equal(new[] { "P5" }, Paginas(Path.Combine(uit, "vijf_D0002.pdf")));
             string standaard = Path.Combine(Map, "Teltanor_" + DateTime.Now.ToString("yyyyMMdd"));
             Assert.Equal(new[] { "P1", "P4", "P5" }, Paginas(Directory.GetFiles(standaard).Single()));
-            Assert.Equal(4, EvrizaAanroepen().Count(r => r.Contains(" /f ") && r.Contains("/FROMPGM=Splitter")));
+            Assert.Equal(4, EvrizaAanroepen().Count(r => r.Contains(" /f /O+ ") && r.Contains(" /A- ") && !r.Contains("/A+") && r.Contains("/FROMPGM=Splitter")));
         }
 
         [Fact]
