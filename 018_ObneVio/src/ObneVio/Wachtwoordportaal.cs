@@ -358,7 +358,7 @@ namespace ObneVio
             return Fout("{\"code\":\"" + code + "\"}");
         }
 
-        private static string Tekst(string sleutel, string terugval)
+        internal static string Tekst(string sleutel, string terugval)
         {
             try
             {

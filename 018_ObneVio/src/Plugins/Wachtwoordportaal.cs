@@ -47,7 +47,7 @@ namespace ObneVio
         private const int PLEKGEHEIM_HOOGUIT_PER_SEC = 60;
         private static string laatsteFout;
         public const string CONFIRM_SLUG = "confirm";
-        private static readonly string CONFIRM_API = Wachtwoordportaal.PORTAAL + "confirm/confirm.php";
+        private static string CONFIRM_API { get { return Wachtwoordportaal.PORTAAL + "confirm/confirm.php"; } }
         private static readonly string[] TagJa = { "akkoord" }; // goedgekeurd
         private static readonly string[] TagNee = { "niet_akkoord", "niet-akkoord", "afgewezen" };   // niet goedgekeurd
 
@@ -427,6 +427,7 @@ namespace ObneVio
                 case StartStap.Sleutel: return OrgAanwezig() && (ReadReg("OrgHierGemaakt") != "1" || ReadReg("OrgNoodkaart") == "1");
                 case StartStap.Proefrit: return ReadReg("ProefritRond") == "1" || (ProefritStatus().Length > 0 && Gereageerd(ProefritStatus()));
                 case StartStap.CollegasKlanten: return ReadReg("StartCollegasKlanten") == "1";
+                case StartStap.Bevestigingen: return ProefritToken().Length > 0 && !ProefritNogTonen();
                 default: return false;
             }
         }

@@ -109,14 +109,14 @@ namespace ObneVio
                 {
                     byte[] plat = ProtectedData.Unprotect(blob, null, DataProtectionScope.CurrentUser);
                     RSAParameters p = Deserialiseer(plat);
-                    rsa = new RSACng();
+                    rsa = NieuweRsa(0);
                     rsa.ImportParameters(p);
                 }
                 catch (Exception) { rsa = null; }
             }
             if (rsa == null)
             {
-                rsa = new RSACng(2048);
+                rsa = NieuweRsa(2048);
                 RSAParameters pr = rsa.ExportParameters(true);
                 blob = ProtectedData.Protect(Serialiseer(pr), null, DataProtectionScope.CurrentUser);
                 WriteReg("WwpSleutelVers", "1");
@@ -289,7 +289,7 @@ namespace ObneVio
             Buffer.BlockCopy(payload, 4, bewijs, 0, 32);
             byte[] param = new byte[payload.Length - 36];
             Buffer.BlockCopy(payload, 36, param, 0, param.Length);
-            var rsa = new RSACng();
+            var rsa = NieuweRsa(0);
             rsa.ImportParameters(Deserialiseer(param));
             _org = rsa;
             _orgBewijs = bewijs;
@@ -496,7 +496,7 @@ namespace ObneVio
             wachtwoord = ""; melding = "";
             try
             {
-                var k = new RSACng(2048);
+                var k = NieuweRsa(2048);
                 byte[] lading = new byte[32];
                 using (var rng = RandomNumberGenerator.Create()) { rng.GetBytes(lading); }
                 _org = k;

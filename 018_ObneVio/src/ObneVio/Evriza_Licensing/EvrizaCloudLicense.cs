@@ -627,7 +627,7 @@ namespace ObneVio
         /// <summary>
         /// Taal van het scherm, uit de landinstelling in de opties; Engels als terugval.
         /// </summary>
-        private static string SchermTaal()
+        internal static string SchermTaal()
         {
             try
             {
