@@ -212,7 +212,9 @@ namespace Evriza.Tests
         public void EenWijzigingTerwijlDeServerErNietIsWachtEnGaatAlsHijTerugIs()
         {
             string m;
+            List<Wachtwoordportaal.Collega> collegas;
             Assert.True(Wachtwoordportaal.Toevoegen("rob@voorbeeld.nl", "Rob", "", "persoon", 0, out m), m);
+            Assert.Single(Wachtwoordportaal.Adresbeheer(out collegas, out m));
             Stop();
 
             Assert.True(Wachtwoordportaal.Bewerken("rob@voorbeeld.nl", "Rob Jansen", "Garage", "persoon", 0, out m), m);
@@ -221,6 +223,9 @@ namespace Evriza.Tests
             Assert.True(Wachtwoordportaal.Storing());
             Assert.Equal(1, Wachtwoordportaal.WachtrijAantal());
             Assert.Equal("Rob Jansen", Wachtwoordportaal.GegevensVan("rob@voorbeeld.nl").Naam);
+            // the address management shows the last list it got
+            Assert.Equal("Rob", Wachtwoordportaal.Adresbeheer(out collegas, out m).Single().Naam);
+            Assert.NotEqual("", Wachtwoordportaal.LaatsteBeheerUitKopie);
             Start();
             // during the outage the server is not asked; SendReady's refresh lifts it
             Assert.Equal(-1, Wachtwoordportaal.Ophalen(out m));

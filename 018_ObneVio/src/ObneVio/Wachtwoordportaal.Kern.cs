@@ -32,7 +32,7 @@ namespace ObneVio
         /// De site van het portaal, met een slash erachter. Het portaal is een plugin op de site van de
         /// licentieserver (ApiAdres); de instelling WwpPortaal (ini, tak LicProcCloud) legt het elders.
         /// </summary>
-        public static string PORTAAL
+        private static string PORTAAL
         {
             get
             {
