@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using DebenuPDFLibraryDLL1611;
+using ObneVio;
 
 namespace RensaRio
 {

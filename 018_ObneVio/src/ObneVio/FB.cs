@@ -557,6 +557,20 @@ namespace ObneVio
             f.Location = new Point(w.Left + Math.Max(0, (w.Width - f.Width) / 2), w.Top + Math.Max(0, (w.Height - f.Height) / 2));
         }
 
+        /// <summary>Tekent een pagina van een PDF passend in het plaatje; met soort "name" komt de bestandsnaam in het label.
+        /// Kan het bestand niet getekend worden, dan blijft het plaatje leeg.</summary>
+        public static void Page_proj_image(string bestand, PictureBox pic, int pagina, string soort, Label naam)
+        {
+            if (naam != null && string.Equals(soort, "name", StringComparison.OrdinalIgnoreCase)) naam.Text = Path.GetFileName(bestand ?? "");
+            pic.Image = null;   // not disposed: callers hand the image on to other boxes
+            try
+            {
+                pic.SizeMode = PictureBoxSizeMode.Zoom;
+                pic.Image = TalbeNia.PdfiumRenderer.RenderPage(File.ReadAllBytes(bestand), pagina, 48);
+            }
+            catch (Exception) { }
+        }
+
         #endregion
 
         #region versleutelen

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using DebenuPDFLibraryDLL1611;
+using ObneVio;
 
 namespace RensaRio
 {

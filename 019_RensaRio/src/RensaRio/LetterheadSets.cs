@@ -702,13 +702,13 @@ namespace RensaRio
         public static void RemoveLibraryFile(string path)
         {
             if (string.IsNullOrEmpty(path)) return;
-            DelVal("Overlay_DB\\Ovl_Files", path.ToLowerInvariant());
+            DelVal("Overlay_DB\\Ovl_Files", path);
         }
 
         public static void EnsureLibraryFile(string path)
         {
             if (string.IsNullOrEmpty(path)) return;
-            SetVal("Overlay_DB\\Ovl_Files", path.ToLowerInvariant(), "0");
+            SetVal("Overlay_DB\\Ovl_Files", path, "0");
         }
 
         /// <summary>
@@ -727,7 +727,7 @@ namespace RensaRio
             SetVal(basis, "Opt1", soort.ToString());
             SetVal(basis, "Opt2", pageOpt.ToString());
             SetVal(basis, "PageRange", range ?? "");
-            SetVal(basis, "File", (file ?? "").ToLowerInvariant());
+            SetVal(basis, "File", file ?? "");
         }
 
         /// <summary>

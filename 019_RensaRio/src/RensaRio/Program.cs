@@ -189,7 +189,7 @@ namespace RensaRio
         {
             string detail;
             BriefpapierBron.Toestand t = BriefpapierBron.Beschikbaar(path, out detail);
-            if (t == BriefpapierBron.Toestand.Beschikbaar) return true;
+            if (t == BriefpapierBron.Toestand.Nu) return true;
 
             if (t == BriefpapierBron.Toestand.Online)
             {

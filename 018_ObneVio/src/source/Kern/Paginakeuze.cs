@@ -23,6 +23,15 @@ namespace ObneVio
         public const int LAATSTE = 8;
         public const int BEHALVE_LAATSTE = 9;
 
+        /// <summary>De Engelse namen die het klassieke beheer (Advance) voor de opties gebruikt.</summary>
+        public static class Opties
+        {
+            public const int OddPageOnly = ONEVEN;
+            public const int EvenPageOnly = EVEN;
+            public const int Lastpage = LAATSTE;
+            public const int NotLastPage = BEHALVE_LAATSTE;
+        }
+
         /// <summary>
         /// Op positie n staat "moet op pagina n een opdruk", pagina's vanaf 1; positie 0 ligt erbuiten.
         /// </summary>

@@ -1,13 +1,12 @@
 using System;
 using System.Drawing;
-using ObneVio;
 
-namespace BeldeTix
+namespace ObneVio
 {
     /// <summary>
     /// Vertaalde teksten via FB.trkw, met '\n' als regeleinde, en het lettertype voor de schermen.
     /// </summary>
-    static class Lang
+    public static class Lang
     {
         static string _naam;
 
