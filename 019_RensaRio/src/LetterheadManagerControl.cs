@@ -963,7 +963,7 @@ namespace RensaRio
                 LetterheadWriter.SaveSet(KopieVan(_edit, v), "");
             }
             string naam = _loadedName, nieuw;
-            nieuw = ObneVio.Naamkopie.Volgende(naam, LetterheadWriter.SetNameExists);
+            nieuw = LetterheadWriter.SafeName(ObneVio.Naamkopie.Volgende(naam, n => LetterheadWriter.SetNameExists(LetterheadWriter.SafeName(n))));
             LetterheadWriter.SaveSet(KopieVan(_edit, nieuw), "");
             ObneVio.SetBeveiliging.Kopieer(naam, nieuw);
             RefreshList(nieuw);

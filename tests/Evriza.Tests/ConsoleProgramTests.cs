@@ -29,6 +29,15 @@ namespace Evriza.Tests
             if (Directory.Exists(Lokaal)) Directory.Delete(Lokaal, true);
         }
 
+        /// <summary>A clean user (as <see cref="Schoon"/>) behind the built-in trial (NortaVio.exe /INSTALL); returns a new temp folder.</summary>
+        public static string InDeProef()
+        {
+            Schoon();
+            string map = Programma.TijdelijkeMap();
+            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", map));
+            return map;
+        }
+
         public static string Lees(string sectie, string naam)
         {
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Tak + "\\" + sectie))

@@ -15,9 +15,7 @@ namespace Evriza.Tests
 
         static void Begin()
         {
-            Ini.Schoon();
-            Map = Programma.TijdelijkeMap();
-            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", Map));
+            Map = Ini.InDeProef();
         }
 
         /// <summary>The pages of a PDF as pdftotext reads them, one text a page.</summary>

@@ -18,6 +18,7 @@ namespace Evriza.Tests
             Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
             var anderen = new List<string>();
             var gezien = new HashSet<Form>();
+            var beantwoord = new HashSet<Form>();
             Exception fout = null;
             int stap = 0, tikken = 0;
             // two timers: one tick does not start while the same timer's tick runs (a step waiting on a dialog)
@@ -25,9 +26,10 @@ namespace Evriza.Tests
             wachter.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
+                    if (f.Visible && Antwoord != null && f.Modal && beantwoord.Add(f) && Antwoord(f)) continue;
+                    else if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
                     {
-                        anderen.Add(string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text))));
+                        anderen.Add(string.Join("\n", new[] { f.Text, Bericht(f) }.Where(t => t != null).Concat(Alle(f).Select(c => c.Text))));
                         f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
@@ -43,12 +45,22 @@ namespace Evriza.Tests
             wachter.Start();
             klok.Start();
             try { programma.EntryPoint.Invoke(null, new object[] { argumenten.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) }); }
-            finally { klok.Dispose(); wachter.Dispose(); }
+            finally { klok.Dispose(); wachter.Dispose(); Antwoord = null; }
             if (fout != null) throw new Exception(exe + ": step " + stap + " failed", fout);
             return anderen;
         }
 
-        static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
+        /// <summary>The text of a message box (Mono draws it, no control holds it); null for other windows.</summary>
+        static string Bericht(Form f)
+        {
+            return f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+        }
+
+        /// <summary>Answers a dialog (the program's own or a message box) before it is closed: called once for each modal
+        /// window; true when it took the window. Cleared after each run.</summary>
+        public static Func<Form, bool> Antwoord;
+
+        public static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
         /// <summary>A control (or other field) of the window by its name in the code.</summary>
         public static T Veld<T>(object venster, string naam)

@@ -919,9 +919,9 @@ namespace ObneVio
                 Zet(p, sub, "Opt1", l.Soort.ToString(CultureInfo.InvariantCulture));
                 Zet(p, sub, "Opt2", l.PaginaKeuze.ToString(CultureInfo.InvariantCulture));
                 Zet(p, sub, "PageRange", l.Bereik ?? "");
-                Zet(p, sub, "File", (l.Bestand ?? "").ToLowerInvariant());
+                Zet(p, sub, "File", l.Bestand ?? "");
                 Zet(p, "Overlay_DB\\Set_Def\\" + naam, laagNaam, "");
-                Zet(p, "Overlay_DB\\Ovl_Files", (l.Bestand ?? "").ToLowerInvariant(), "0");
+                Zet(p, "Overlay_DB\\Ovl_Files", l.Bestand ?? "", "0");
             }
 
             var omNamen = new HashSet<string>(Waardenamen(p, "Overlay_DB\\Add_pages").Select(d => d.Split(';')[0]), StringComparer.OrdinalIgnoreCase);

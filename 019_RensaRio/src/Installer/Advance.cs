@@ -251,7 +251,7 @@ namespace RensaRio
             running = FB.trkw("running");
             coverselect = FB.trkw("coverselect");
             setsteveel = FB.trkw("setsteveel");
-            setnameinuse = FB.trkw("setnameinuse;");
+            setnameinuse = FB.trkw("setnameinuse");
             coverinuse = FB.trkw("coverinuse");
             advtabdefset.Text = FB.trkw("setdefset");
             advtabbewset.Text = FB.trkw("advmodset");

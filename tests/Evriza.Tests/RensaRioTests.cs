@@ -1,0 +1,535 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Evriza.Tests
+{
+    /// <summary>019 RensaRio.exe, the letterhead manager: its windows driven through its own Main, its switches started
+    /// from bin/; read back from the registry tree and the files. Under the built-in trial.</summary>
+    public class RensaRioTests
+    {
+        static string Map;
+
+        static void Begin()
+        {
+            Map = Ini.InDeProef();
+            Ini.Zet("Run", "PostInstall", "1");
+        }
+
+        static string[] Namen(string sectie)
+        {
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Ini.Tak + "\\" + sectie))
+                return k == null ? new string[0] : k.GetValueNames().OrderBy(n => n).ToArray();
+        }
+
+        /// <summary>A set as the manager writes it, the last one used: paper layers (letterhead, then follow-on paper) and front covers.</summary>
+        static void ZetSet(string naam, string[] lagen, params string[] voorbladen)
+        {
+            Ini.Zet("Run", "LastSet", naam);
+            Ini.Zet("Overlay_DB\\Setnames", naam, "001");
+            Ini.Zet("Overlay_DB\\Set_Def", naam, "1");
+            Ini.Zet("Overlay_DB\\Set_Opt\\" + naam, "FrontBack", "1");
+            for (int i = 0; i < lagen.Length; i++)
+            {
+                string laag = naam + "-laag-" + (i + 1);
+                Ini.Zet("Overlay_DB\\Set_Def\\" + naam, laag, "");
+                foreach (var (n, w) in new[] { ("Opt1", "0"), ("Opt2", i == 0 ? "2" : "3"), ("PageRange", ""), ("File", lagen[i]) })
+                    Ini.Zet("Overlay_DB\\Ovl_Def\\" + laag, n, w);
+            }
+            for (int i = 0; i < voorbladen.Length; i++)
+            {
+                Ini.Zet("Overlay_DB\\Add_pages", naam + "-voorblad-" + (i + 1) + ";0;" + voorbladen[i], "0");
+                Ini.Zet("Overlay_DB\\Add_pages_connect", naam + ";" + naam + "-voorblad-" + (i + 1), "0");
+            }
+        }
+
+        static string LaagBestand(string naam, int laag) { return Ini.Lees("Overlay_DB\\Ovl_Def\\" + naam + "-laag-" + laag, "File"); }
+
+        static string Bibliotheek(string naam) { Directory.CreateDirectory(Ini.Lokaal); return Path.Combine(Ini.Lokaal, naam); }
+
+        /// <summary>The program's dialogs, answered in this order as they come up (by class name: a dialog of the program,
+        /// Ja for a message box answered Yes, DialogForm for a file dialog, Form); message boxes not in the list are closed as usual.</summary>
+        static void Antwoorden(params (string soort, Action<Form> doe)[] rij)
+        {
+            var wachtrij = new Queue<(string soort, Action<Form> doe)>(rij);
+            Scherm.Antwoord = f =>
+            {
+                string soort = wachtrij.Count == 0 ? null : wachtrij.Peek().soort;
+                bool past = soort == "Ja" ? f.GetType().Name == "MessageBoxForm" && Scherm.Alle(f).Any(b => b.Text == "Yes") : f.GetType().Name == soort;
+                if (!past) return false;
+                f.BeginInvoke(wachtrij.Dequeue().doe, f);
+                return true;
+            };
+        }
+
+        static Action<Form> Klik(string tekst)
+        {
+            return f => Scherm.Alle(f).OfType<Button>().First(b => b.Text.Replace("&", "").StartsWith(tekst)).PerformClick();
+        }
+
+        /// <summary>Answers a file dialog (open or save) with this path.</summary>
+        static Action<Form> Bestand(string pad)
+        {
+            return f =>
+            {
+                Scherm.Alle(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = pad;
+                Scherm.Alle(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            };
+        }
+
+        /// <summary>Chooses this file in the library dialog and confirms.</summary>
+        static Action<Form> Kies(string bestand)
+        {
+            return f =>
+            {
+                foreach (ListViewItem i in Scherm.Veld<ListView>(f, "_lv").Items) i.Selected = Path.GetFileName((string)i.Tag) == bestand;
+                Scherm.Veld<Button>(f, "_btnOk").PerformClick();
+            };
+        }
+
+        /// <summary>Keeps the window going (its dialogs are answered meanwhile) until the program did what it does on its own.</summary>
+        static void Wacht(Func<bool> klaar)
+        {
+            for (int i = 0; i < 600 && !klaar(); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+        }
+
+        static Control Beheer(Form venster) { return Scherm.Veld<Control>(venster, "_mgr"); }
+
+        /// <summary>The row of a paper layer (or, with hoogte 42, of a cover) in the set editor.</summary>
+        static Panel Rij(Control beheer, int nummer, int hoogte = 66)
+        {
+            return Scherm.Veld<List<Control>>(beheer, "_rows").OfType<Panel>().Where(p => p.Height == hoogte).ElementAt(nummer);
+        }
+
+        static string Tekst(string pdf) { return KleinePdf.Tekst(pdf).Trim(); }
+
+        /// <summary>A page with a white box over the whole page under the text, as scanned letterhead often has.</summary>
+        static string MetWitVlak(string pad)
+        {
+            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                KleinePdf.Stroom("", "1 1 1 rg 0 0 595 842 re f 0 0 0 rg BT /F1 24 Tf 72 700 Td (WIT) Tj ET"), KleinePdf.Helvetica);
+        }
+
+        /// <summary>A page whose content stream is long and repetitive: well over 1 KB, and smaller once compressed.</summary>
+        static string Zwaar(string pad, string tekst)
+        {
+            string regels = string.Concat(Enumerable.Range(0, 120).Select(i => "BT /F1 8 Tf 40 " + (20 + i * 6) + " Td (" + tekst + " regel) Tj ET\n"));
+            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                KleinePdf.Stroom("", regels), KleinePdf.Helvetica);
+        }
+
+        /// <summary>A page with a 200 x 200 RGB image, raw, drawn at 300 dpi: shrinking recodes it smaller.</summary>
+        static string MetBeeld(string pad)
+        {
+            var pixels = new StringBuilder();
+            for (int y = 0; y < 200; y++) for (int x = 0; x < 200; x++) pixels.Append((char)x).Append((char)y).Append((char)128);
+            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /XObject << /Im1 5 0 R >> >> >>",
+                KleinePdf.Stroom("", "q 48 0 0 48 72 700 cm /Im1 Do Q"),
+                KleinePdf.Stroom("/Type /XObject /Subtype /Image /Width 200 /Height 200 /ColorSpace /DeviceRGB /BitsPerComponent 8", pixels.ToString()));
+        }
+
+        [Fact]
+        public void EenSetMetTweeLagenEnEenVoorbladMakenHernoemenKopierenEnVerwijderen()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
+            string volg = KleinePdf.Paginas(Bibliotheek("volg.pdf"), "VOLG");
+            string voorblad = KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "VOORBLAD");
+            Antwoorden(("NameDialog", f => { Scherm.Alle(f).OfType<TextBox>().First().Text = "Kantoor"; Klik("Opslaan")(f); }),
+                ("LetterheadLibraryDialog", Kies("brief.pdf")), ("LetterheadLibraryDialog", Kies("volg.pdf")),
+                ("LetterheadLibraryDialog", Kies("voorblad.pdf")), ("Ja", Klik("Yes")));
+
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Scherm.Veld<Button>(venster, "_btnNew").PerformClick();   // first start: the introduction, then a set of one's own
+                Control beheer = Beheer(venster);
+                Scherm.Veld<Button>(beheer, "btnAddLayer").PerformClick();
+                Scherm.Veld<Button>(beheer, "btnAddLayer").PerformClick();
+                Scherm.Veld<Button>(beheer, "btnAddFront").PerformClick();
+                Assert.Equal(new[] { "Kantoor" }, Namen("Overlay_DB\\Setnames"));
+                Assert.Equal(new[] { "Kantoor-laag-1", "Kantoor-laag-2" }, Namen("Overlay_DB\\Set_Def\\Kantoor"));
+                Assert.Equal(brief, LaagBestand("Kantoor", 1));
+                Assert.Equal(volg, LaagBestand("Kantoor", 2));
+                Assert.Equal(new[] { "2", "3" }, new[] { 1, 2 }.Select(n => Ini.Lees("Overlay_DB\\Ovl_Def\\Kantoor-laag-" + n, "Opt2")));
+
+                TextBox naam = Scherm.Veld<TextBox>(beheer, "txtName");
+                naam.Text = "Bureau";
+                Scherm.Doe(naam, "OnLeave", EventArgs.Empty);
+                Ini.Zet("Overlay_DB\\Set_Opt\\Bureau", "FileSuffix", "Brief");
+                Scherm.Veld<Button>(beheer, "btnDup").PerformClick();
+                Assert.Equal(new[] { "Bureau", "Bureau-kopie" }, Namen("Overlay_DB\\Setnames"));
+                Assert.Equal("Brief", Ini.Lees("Overlay_DB\\Set_Opt\\Bureau-kopie", "FileSuffix"));   // the copy keeps the set's options
+                Assert.Equal("Bureau-kopie", Scherm.Veld<ListBox>(beheer, "lstSets").SelectedItem);
+                Scherm.Veld<Button>(beheer, "btnDel").PerformClick();
+            }));
+
+            Assert.Equal(new[] { "Bureau" }, Namen("Overlay_DB\\Setnames"));
+            Assert.Equal(new[] { "Kantoor-laag-1", "Kantoor-laag-2" }, Namen("Overlay_DB\\Set_Def\\Bureau"));
+            Assert.Equal(new[] { "Kantoor-voorblad-1;0;" + voorblad }, Namen("Overlay_DB\\Add_pages"));
+            Assert.Equal(new[] { "Bureau;Kantoor-voorblad-1" }, Namen("Overlay_DB\\Add_pages_connect"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Ini.Tak + "\\Overlay_DB\\Set_Def\\Kantoor"));
+            Assert.Equal("BRIEF", Tekst(brief));
+        }
+
+        [Fact]
+        public void EenPdfAlsBriefpapierImporterenMetPaginakeuzeWitVlakEnGrootte()
+        {
+            Begin();
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            string drie = KleinePdf.Paginas(Path.Combine(Map, "drie.pdf"), "EEN", "TWEE", "DRIE");
+            string wit = MetWitVlak(Path.Combine(Map, "wit.pdf"));
+            string zwaar = Zwaar(Path.Combine(Map, "zwaar.pdf"), "ZWAAR");
+            Ini.Zet("Opties", "MaxBriefpapierKB", "1");
+            Antwoorden(("PageChoiceDialog", f => { Scherm.Veld<NumericUpDown>(f, "_num").Value = 2; Klik("Deze pagina gebruiken")(f); }),
+                ("WhiteRectDialog", Klik("Wit vlak verwijderen")),
+                ("SizeDialog", Klik("Annuleren")), ("SizeDialog", Klik("Zo gebruiken")));
+
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Control beheer = Beheer(venster);
+                Scherm.Laat(Rij(beheer, 0), drie);
+                string gekozen = LaagBestand("Kantoor", 1);
+                Assert.Equal(Bibliotheek("drie-p2.pdf"), gekozen);
+                Assert.Equal("TWEE", Tekst(gekozen));
+                Assert.Equal(drie, Ini.Lees("Briefpapier\\Bronnen\\drie-p2.pdf", "Bron"));
+                Assert.Equal(new[] { "2", "0" }, new[] { "Pagina", "Direct" }.Select(n => Ini.Lees("Briefpapier\\Bronnen\\drie-p2.pdf", n)));
+
+                Scherm.Laat(Rij(beheer, 0), wit);
+                Assert.Equal(Bibliotheek("wit.pdf"), LaagBestand("Kantoor", 1));
+                Assert.Equal("1", Ini.Lees("Briefpapier\\Bronnen\\wit.pdf", "WitVlak"));
+                Assert.Contains("1 1 1 rg", File.ReadAllText(wit));
+                var pdf = new TalbeNia.PDFLibrary();
+                Assert.Equal(1, pdf.LoadFromFile(Bibliotheek("wit.pdf"), ""));
+                Assert.Equal(TalbeNia.PageCoverage.None, pdf.AnalyzePageCoverage(false));
+
+                Scherm.Laat(Rij(beheer, 0), zwaar);   // over the guideline: cancelled, the layer stays
+                Assert.Equal(Bibliotheek("wit.pdf"), LaagBestand("Kantoor", 1));
+                Scherm.Laat(Rij(beheer, 0), zwaar);   // and used as it is
+                Assert.Equal(Bibliotheek("zwaar.pdf"), LaagBestand("Kantoor", 1));
+                Assert.Equal("1", Ini.Lees("Briefpapier\\Bronnen\\zwaar.pdf", "Direct"));
+            }));
+        }
+
+        [Fact]
+        public void DeBibliotheekVoegtToeWeigertVerwijderenVanWatInGebruikIsEnVerkleint()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
+            string los = KleinePdf.Paginas(Bibliotheek("los.pdf"), "LOS");
+            string zwaar = MetBeeld(Bibliotheek("zwaar.pdf"));
+            long groot = new FileInfo(zwaar).Length;
+            string nieuw = KleinePdf.Paginas(Path.Combine(Map, "nieuw.pdf"), "NIEUW");
+            ZetSet("Kantoor", new[] { brief });
+            Ini.Zet("Opties", "MaxBriefpapierKB", "1");
+            string detail = null;
+            Antwoorden(("LetterheadLibraryDialog", f =>
+                {
+                    ListView lijst = Scherm.Veld<ListView>(f, "_lv");
+                    Action<string> kies = naam => { foreach (ListViewItem i in lijst.Items) i.Selected = Path.GetFileName((string)i.Tag) == naam; };
+                    Scherm.Veld<Button>(f, "_btnAdd").PerformClick();
+                    Assert.Contains(Bibliotheek("nieuw.pdf"), lijst.Items.Cast<ListViewItem>().Select(i => (string)i.Tag));
+                    kies("brief.pdf");
+                    Scherm.Veld<Button>(f, "_btnDelete").PerformClick();
+                    kies("los.pdf");
+                    Scherm.Veld<Button>(f, "_btnDelete").PerformClick();
+                    kies("zwaar.pdf");
+                    Assert.True(Scherm.Veld<Button>(f, "_btnShrink").Visible);
+                    Scherm.Veld<Button>(f, "_btnShrink").PerformClick();
+                    kies("nieuw.pdf");
+                    detail = Scherm.Veld<Label>(f, "_lblDetail").Text;
+                    Klik("Annuleren")(f);
+                }),
+                ("DialogForm", Bestand(nieuw)), ("Ja", Klik("Yes")));
+
+            List<string> meldingen = Scherm.Draai("RensaRio.exe", "", venster =>
+                Scherm.Veld<Button>(Beheer(venster), "btnAddLayer").PerformClick());
+
+            Assert.Contains(meldingen, m => m.Contains("\"brief.pdf\" wordt gebruikt door: Kantoor"));
+            Assert.True(File.Exists(brief));
+            Assert.False(File.Exists(los));
+            Assert.True(new FileInfo(zwaar).Length < groot);
+            Assert.True(KleinePdf.QpdfAkkoord(zwaar));
+            Assert.Equal("NIEUW", Tekst(Bibliotheek("nieuw.pdf")));
+            Assert.Equal(nieuw, Ini.Lees("Briefpapier\\Bronnen\\nieuw.pdf", "Bron"));
+            Assert.Contains("Gekoppeld aan " + nieuw, detail);
+            Assert.Equal(brief, LaagBestand("Kantoor", 1));   // nothing chosen: the set is as it was
+        }
+
+        [Fact]
+        public void HetVoorbeeldToontDePaginasVanEenVel()
+        {
+            Begin();
+            string voorblad = KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "V1", "V2");
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") }, voorblad);
+            var gezien = new List<string>();
+            Antwoorden(("LetterheadPreviewDialog", f =>
+            {
+                gezien.Add(Scherm.Veld<Label>(f, "_lblPage").Text + "|" + (Scherm.Veld<PictureBox>(f, "_pic").Image != null));
+                Scherm.Veld<Button>(f, "_btnNext").PerformClick();
+                gezien.Add(Scherm.Veld<Label>(f, "_lblPage").Text + "|" + (Scherm.Veld<PictureBox>(f, "_pic").Image != null));
+                f.Close();
+            }));
+
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+                Rij(Beheer(venster), 0, 42).Controls.OfType<Button>().First().PerformClick()));
+
+            Assert.Equal(new[] { "Pagina 1 van 2|True", "Pagina 2 van 2|True" }, gezien);
+        }
+
+        [Fact]
+        public void EenSetDelenAlsFabsetEnInlezenUitHetVensterEnAlsArgument()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
+            ZetSet("Kantoor", new[] { brief }, KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "VOORBLAD"));
+            Ini.Zet("Overlay_DB\\Set_Opt\\Kantoor", "FileSuffix", "Brief");
+            string fabset = Path.Combine(Map, "kantoor.fabset");
+            Antwoorden(("DeelVenster", f => Scherm.Veld<Button>(f, "_opslaan").PerformClick()), ("DialogForm", Bestand(fabset)));
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster => Scherm.Veld<Button>(Beheer(venster), "btnShare").PerformClick()));
+            using (ZipArchive zip = ZipFile.OpenRead(fabset))
+                Assert.Equal(3, zip.Entries.Count);   // set.txt, the letterhead and the cover
+
+            foreach (bool alsArgument in new[] { true, false })
+            {
+                Begin();
+                Action<Form> inlezen = f => Scherm.Veld<Button>(f, "_inlezen").PerformClick();
+                if (alsArgument)
+                {
+                    // read in once the window is shown: the first step may come while its dialog is still open
+                    Antwoorden(("InleesVenster", inlezen));
+                    Assert.Empty(Scherm.Draai("RensaRio.exe", fabset, venster => { }, venster => Wacht(() => Namen("Overlay_DB\\Setnames").Length > 0)));
+                }
+                else
+                {
+                    ZetSet("Ander", new[] { KleinePdf.Paginas(Bibliotheek("ander.pdf"), "ANDER") });   // with no set at all the introduction shows
+                    Antwoorden(("DialogForm", Bestand(fabset)), ("InleesVenster", inlezen));
+                    Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster => Scherm.Veld<Button>(Beheer(venster), "btnImport").PerformClick()));
+                }
+
+                Assert.Contains("Kantoor", Namen("Overlay_DB\\Setnames"));
+                Assert.Equal("Brief", Ini.Lees("Overlay_DB\\Set_Opt\\Kantoor", "FileSuffix"));
+                string laag = Ini.Lees("Overlay_DB\\Ovl_Def\\" + Namen("Overlay_DB\\Set_Def\\Kantoor").Single(), "File");
+                Assert.Equal("BRIEF", Tekst(laag));
+                Assert.Equal("VOORBLAD", Tekst(Namen("Overlay_DB\\Add_pages").Single().Split(';')[2]));
+            }
+        }
+
+        [Fact]
+        public void EenSetKrijgtZijnEigenMailtekst()
+        {
+            Begin();
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            string taal = Bibliotheek("Email_user001.txt");
+            File.WriteAllText(taal, "Het standaardbericht");
+            Antwoorden(("edtemailForm", f =>
+            {
+                Assert.Equal("Het standaardbericht", Scherm.Veld<RichTextBox>(f, "_tekst").Text);
+                Scherm.Veld<RichTextBox>(f, "_tekst").Text = "Beste klant,\nHierbij de brief.";
+                Scherm.Veld<Button>(f, "_opslaan").PerformClick();
+            }));
+
+            string voorbeeld = null;
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Control mail = Scherm.Veld<Control>(Beheer(venster), "_mail");
+                Scherm.Veld<Button>(mail, "_bewerk").PerformClick();
+                voorbeeld = Scherm.Veld<Label>(mail, "_voorbeeld").Text;
+            }));
+
+            Assert.Equal("1", Ini.Lees("Overlay_DB\\Set_Opt\\Kantoor", "UseTemplate"));
+            Assert.Equal("Beste klant,\nHierbij de brief.", File.ReadAllText(Bibliotheek("Email_user_Kantoor.txt"), Encoding.Unicode).Replace("\r", ""));
+            Assert.Contains("Hierbij de brief.", File.ReadAllText(Bibliotheek("Email_user_Kantoor.rtf")));
+            Assert.Equal("Beste klant," + Environment.NewLine + "Hierbij de brief.", voorbeeld);
+            Assert.Equal("Het standaardbericht", File.ReadAllText(taal));
+            Assert.False(File.Exists(Bibliotheek("Email_user001.sav")));
+        }
+
+        [Fact]
+        public void OndertekenenPerSetWordtZonderSendReadyGeweigerdEnKanMetDeProefperiodeMee()
+        {
+            Begin();
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            var uitleg = new List<string>();
+            Action<Form> lees = f => uitleg.Add(string.Join("\n", Scherm.Alle(f).Select(c => c.Text)));
+            Antwoorden(("Form", f => { lees(f); Klik("Sluiten")(f); }), ("Form", f => { lees(f); Klik("Meenemen in mijn proefperiode")(f); }));
+
+            List<string> meldingen = Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                CheckBox aan = Scherm.Veld<CheckBox>(Scherm.Veld<Control>(Beheer(venster), "_sign"), "_aan");
+                aan.Checked = true;
+                Assert.False(aan.Checked);
+                Assert.Null(Ini.Lees("Set_Sign\\Kantoor", "Enabled"));
+                aan.Checked = true;
+                Assert.True(aan.Checked);
+            });
+
+            Assert.All(uitleg, t => Assert.Contains("Digitaal ondertekenen is een functie van Evriza PDF SendReady", t));
+            Assert.Equal("1", Ini.Lees("Set_Sign\\Kantoor", "Enabled"));
+            Assert.Equal("1", Ini.Lees("LicProc", "Demo_sendready"));
+            Assert.Contains(meldingen, m => m.Contains("SendReady staat aan"));
+        }
+
+        [Fact]
+        public void GeavanceerdeOptiesVanEenSetAchtervoegselWachtwoordenEnRechten()
+        {
+            Begin();
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            string status = null;
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Control blok = Scherm.Veld<Control>(Beheer(venster), "_adv");
+                TextBox suffix = Scherm.Veld<TextBox>(blok, "_suffix"), open = Scherm.Veld<TextBox>(blok, "_open"),
+                    herhaal = Scherm.Veld<TextBox>(blok, "_herhaal"), beperk = Scherm.Veld<TextBox>(blok, "_beperk");
+                suffix.Text = "Getekend";
+                Scherm.Doe(suffix, "OnLeave", EventArgs.Empty);
+                Scherm.Veld<CheckBox>(blok, "_beveilig").Checked = true;
+                open.Text = "geheim";
+                herhaal.Text = "anders";
+                Scherm.Doe(herhaal, "OnLeave", EventArgs.Empty);
+                status = Scherm.Veld<Label>(blok, "_status").Text;
+                Assert.Equal("", FB(Ini.Lees("Overlay_DB\\Set_Opt\\Kantoor", "PDFPassword")));
+                herhaal.Text = "geheim";
+                Scherm.Doe(herhaal, "OnLeave", EventArgs.Empty);
+                beperk.Text = "baas";
+                Scherm.Doe(beperk, "OnLeave", EventArgs.Empty);
+                Scherm.Veld<CheckBox>(blok, "_magAfdrukken").Checked = false;
+            }));
+
+            Assert.Equal("De twee wachtwoorden zijn niet gelijk; nog niet bewaard.", status);
+            string opt = "Overlay_DB\\Set_Opt\\Kantoor";
+            Assert.Equal(new[] { "Getekend", "1", "0", "0", "1" }, new[] { "FileSuffix", "Protect", "UsePassword", "CanPrint", "CanCopy" }.Select(n => Ini.Lees(opt, n)));
+            Assert.Equal("geheim", FB(Ini.Lees(opt, "PDFPassword")));
+            Assert.Equal("baas", FB(Ini.Lees(opt, "RestrictPassword")));
+        }
+
+        static string FB(string versleuteld) { return ObneVio.FB.pswd_FromCrypt(versleuteld); }
+
+        [Fact]
+        public void BibliotheekBijwerkenNeemtDeBedrijfsmapEnExterneBestandenOpEnVolgtEenNieuweVersie()
+        {
+            Begin();
+            string bedrijf = Path.Combine(Map, "bedrijf");
+            Directory.CreateDirectory(bedrijf);
+            string logo = KleinePdf.Paginas(Path.Combine(bedrijf, "logo.pdf"), "LOGO1");
+            string extern_ = KleinePdf.Paginas(Path.Combine(Map, "extern.pdf"), "EXTERN");
+            ZetSet("Kantoor", new[] { extern_ });
+            Ini.Zet("Briefpapier", "Bedrijfsmap", bedrijf);
+
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/bibliotheek-bijwerken", Map));
+            Assert.Equal("LOGO1", Tekst(Bibliotheek("logo.pdf")));
+            Assert.Equal(new[] { logo, "1", "1" }, new[] { "Bron", "Bedrijfsmap", "Direct" }.Select(n => Ini.Lees("Briefpapier\\Bronnen\\logo.pdf", n)));
+            Assert.Equal(Bibliotheek("extern.pdf"), LaagBestand("Kantoor", 1));
+            Assert.Equal(extern_, Ini.Lees("Briefpapier\\Bronnen\\extern.pdf", "Bron"));
+
+            KleinePdf.Paginas(logo, "LOGO2", "MEER");
+            File.SetLastWriteTimeUtc(logo, DateTime.UtcNow.AddMinutes(1));
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/bibliotheek-bijwerken", Map));
+            Assert.Equal("LOGO2\fMEER", Tekst(Bibliotheek("logo.pdf")).Replace("\n", ""));
+            Assert.Equal("0", Ini.Lees("Briefpapier\\Bronnen\\logo.pdf", "Nieuw"));
+            string log = File.ReadAllText(Bibliotheek("Briefpapierbron.log"));
+            Assert.Contains("bijgewerkt: logo.pdf <- " + logo, log);
+            Assert.Contains("in de bibliotheek opgenomen: extern.pdf <- " + extern_, log);
+        }
+
+        [Fact]
+        public void DeDemosetWordtGemaaktEnNaEenTaalwisselVerversd()
+        {
+            Begin();
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset-verversen", Map));   // refresh only: no set yet, none made
+            Assert.Empty(Namen("Overlay_DB\\Setnames"));
+
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset", Map));
+            string naam = Ini.Lees("Letterhead", "DemoSetName");
+            Assert.Equal(new[] { naam }, Namen("Overlay_DB\\Setnames"));
+            Assert.Equal(3, Namen("Overlay_DB\\Set_Def\\" + naam).Length);
+            Assert.Equal(2, Namen("Overlay_DB\\Add_pages_connect").Length);
+            string[] bestanden = Ini.Lees("Letterhead", "DemoFiles").Split('|');
+            Assert.Equal(5, bestanden.Length);
+            Assert.All(bestanden, b => Assert.True(KleinePdf.QpdfAkkoord(Bibliotheek(b))));
+
+            Ini.Zet("Letterhead", "DemoLang", "031");
+            File.Delete(Bibliotheek(bestanden[0]));
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset-verversen", Map));
+            Assert.Equal("001", Ini.Lees("Letterhead", "DemoLang"));
+            Assert.True(File.Exists(Bibliotheek(bestanden[0])));
+            Assert.Equal(new[] { naam }, Namen("Overlay_DB\\Setnames"));
+        }
+
+        [Fact]
+        public void HetKlassiekeBriefpapierWordtDeStandaardset()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Path.Combine(Map, "brief.pdf"), "BRIEF");
+            string volg = KleinePdf.Paginas(Path.Combine(Map, "volg.pdf"), "VOLG");
+            Ini.Zet("Overlay", "Brief papier", brief);
+            Ini.Zet("Overlay", "Volg papier", volg);
+            Ini.Zet("Opties", "BriefPapier", "2");
+            Ini.Zet("Opties", "VolgPapier", "3");
+
+            for (int keer = 0; keer < 2; keer++)
+                Assert.Equal(0, Programma.Start("RensaRio.exe", "/standaard-overzetten", Map));
+
+            Assert.Equal("Standaard", Ini.Lees("Overlay_DB", "Standaard_set"));
+            Assert.Equal(new[] { "Standaard" }, Namen("Overlay_DB\\Setnames"));
+            string[] lagen = Namen("Overlay_DB\\Set_Def\\Standaard");
+            Assert.Equal(new[] { brief + "|2", volg + "|3" }, lagen.Select(l => Ini.Lees("Overlay_DB\\Ovl_Def\\" + l, "File") + "|" + Ini.Lees("Overlay_DB\\Ovl_Def\\" + l, "Opt2")));
+        }
+
+        [Fact]
+        public void DeRondleidingenLatenDeSetsEnHetOndertekenenZienEnGaanDoorNaarDragAndDrop()
+        {
+            Begin();
+            string laatste = null;
+            List<string> rlh = Scherm.Draai("RensaRio.exe", "/startstap:rlh", venster => { }, venster =>
+            {
+                laatste = (string)Scherm.Veld<ListBox>(Beheer(venster), "lstSets").SelectedItem;
+                var actie = (ObneVio.Startstap.Actie)venster.GetType().GetMethod("Extra").Invoke(venster, new object[] { "rlh" });
+                Assert.Equal(3, actie.Paginas.Length);
+                actie.Paginas[2].Doe();   // "Door naar Drag & Drop"
+            });
+            Assert.Contains(rlh, t => t.StartsWith("Rondleiding: je PDF met briefpapier") && t.Contains("Links staan je sets"));
+            Assert.Equal(Ini.Lees("Letterhead", "DemoSetName"), laatste);
+            for (int i = 0; i < 100 && !File.Exists(Bibliotheek("standin.log")); i++) System.Threading.Thread.Sleep(100);   // started, not waited for
+            Assert.Contains("IxveNo.exe /startstap:rlh", File.ReadAllText(Bibliotheek("standin.log")));
+
+            List<string> rds = Scherm.Draai("RensaRio.exe", "/startstap:rds", venster => { });
+            Assert.Contains(rds, t => t.Contains("ondertekenen"));
+        }
+
+        [Fact]
+        public void HetKlassiekeBeheerBewerktDezelfdeSets()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
+            ZetSet("Kantoor", new[] { brief });
+            List<string> meldingen = Scherm.Draai("RensaRio.exe", "/klassiek", venster =>
+            {
+                Assert.Equal("RensaRio.Advance", venster.GetType().FullName);
+                ListBox sets = Scherm.Veld<ListBox>(venster, "lstfndsets");
+                Assert.Equal(new[] { "Kantoor" }, sets.Items.Cast<string>());
+                TextBox naam = Scherm.Veld<TextBox>(venster, "newsetname");
+                naam.Text = "Nieuw";
+                Scherm.Veld<Button>(venster, "btnaddset").PerformClick();
+                naam.Text = "kantoor";
+                Scherm.Veld<Button>(venster, "btnaddset").PerformClick();   // in use
+                Assert.Equal(new[] { "Kantoor", "Nieuw" }, Namen("Overlay_DB\\Setnames"));
+                sets.SelectedItem = "Kantoor";
+                Scherm.Veld<Button>(venster, "btnsetverw").PerformClick();
+            });
+
+            Assert.Equal(new[] { "This set name is already in use." }, meldingen.Select(m => m.Split('\n').Last(r => r.Length > 0)));
+            Assert.Equal(new[] { "Nieuw" }, Namen("Overlay_DB\\Setnames"));
+            Assert.Equal("Output", Ini.Lees("Overlay_DB\\Set_Opt\\Nieuw", "FileSuffix"));
+            Assert.Empty(Namen("Overlay_DB\\Set_Def\\Kantoor"));
+        }
+    }
+}
