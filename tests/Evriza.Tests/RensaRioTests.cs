@@ -19,7 +19,8 @@ namespace Evriza.Tests
         static void Begin()
         {
             Map = Ini.InDeProef();
-            Ini.Zet("Run", "PostInstall", "1");
+            Ini.Zet("Run", "PostInstall", "1");   // as Evriza_PostInstall leaves a user: done, with its Temp folder
+            Directory.CreateDirectory(Path.Combine(Ini.Lokaal, "Temp"));
         }
 
         static string[] Namen(string sectie)
@@ -34,7 +35,8 @@ namespace Evriza.Tests
             Ini.Zet("Run", "LastSet", naam);
             Ini.Zet("Overlay_DB\\Setnames", naam, "001");
             Ini.Zet("Overlay_DB\\Set_Def", naam, "1");
-            Ini.Zet("Overlay_DB\\Set_Opt\\" + naam, "FrontBack", "1");
+            foreach (var (n, w) in new[] { ("FrontBack", "1"), ("FileSuffix", "Output"), ("OverwritePDF", "0"), ("UseTemplate", "0"), ("UsePassword", "1") })
+                Ini.Zet("Overlay_DB\\Set_Opt\\" + naam, n, w);
             for (int i = 0; i < lagen.Length; i++)
             {
                 string laag = naam + "-laag-" + (i + 1);
@@ -511,7 +513,9 @@ namespace Evriza.Tests
             Begin();
             string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
             ZetSet("Kantoor", new[] { brief });
-            List<string> meldingen = Scherm.Draai("RensaRio.exe", "/klassiek", venster =>
+            Ini.Zet("Run", "Checkdated", Ini.Vandaag);   // PelroRen (started by the window's refresh) did its daily round today
+            // the first step may come while the window is still loading (its messages are modal)
+            List<string> meldingen = Scherm.Draai("RensaRio.exe", "/klassiek", venster => { }, venster =>
             {
                 Assert.Equal("RensaRio.Advance", venster.GetType().FullName);
                 ListBox sets = Scherm.Veld<ListBox>(venster, "lstfndsets");
@@ -526,7 +530,7 @@ namespace Evriza.Tests
                 Scherm.Veld<Button>(venster, "btnsetverw").PerformClick();
             });
 
-            Assert.Equal(new[] { "This set name is already in use." }, meldingen.Select(m => m.Split('\n').Last(r => r.Length > 0)));
+            Assert.Contains("RensaRio\nThis set name is already in use.\nOK", meldingen);
             Assert.Equal(new[] { "Nieuw" }, Namen("Overlay_DB\\Setnames"));
             Assert.Equal("Output", Ini.Lees("Overlay_DB\\Set_Opt\\Nieuw", "FileSuffix"));
             Assert.Empty(Namen("Overlay_DB\\Set_Def\\Kantoor"));

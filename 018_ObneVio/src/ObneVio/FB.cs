@@ -141,7 +141,7 @@ namespace ObneVio
         public static IEnumerable<string> Get_Add_pages() { return Waardenamen("Overlay_DB\\Add_pages"); }
 
         // De velden van een "1;"-regel (vanaf het vierde) in Overlay_DB\Set_Opt\<set>.
-        private static readonly string[] SetOpties = { "FrontBack", "FileSuffix", "Overwrite", "PDFPassword", "UseTemplate", "UsePassword" };
+        private static readonly string[] SetOpties = { "FrontBack", "FileSuffix", "OverwritePDF", "PDFPassword", "UseTemplate", "UsePassword" };
 
         /// <summary>
         /// De briefpapierdatabase als regels: 1;nr;set;opties... (Setnames en Set_Opt), 2;set;overlay (Set_Def),

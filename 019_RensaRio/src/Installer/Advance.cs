@@ -232,7 +232,7 @@ namespace RensaRio
             if (comboBox2.SelectedIndex == -1) { comboBox2.SelectedIndex = 0; }
 
             // constants in this form
-            localdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\";
+            localdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza") + Path.DirectorySeparatorChar;
 
             FB.trinit(FB.linivar("Opties", "Country", "001"));
             btnsluiten.Visible = true; panadvance.Visible = true;
@@ -410,7 +410,7 @@ namespace RensaRio
             ds.ovlsetsdb = FB.Get_OvlDB();
             renumber_setnames();
             FB.Put_OVLDB(ds.ovlsetsdb);
-            System.IO.File.WriteAllLines(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\Temp\\Overlaytab.txt", ds.ovlsetsdb, System.Text.Encoding.UTF8);
+            System.IO.File.WriteAllLines(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Evriza", "Temp", "Overlaytab.txt"), ds.ovlsetsdb, System.Text.Encoding.UTF8);
             btnrefresh.PerformClick();
             FB.form_locatie_get(this, "LetterheadSets");
         }
@@ -528,7 +528,7 @@ namespace RensaRio
 
         public void read_local_pdf_files()
         {
-            string folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\";
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza") + Path.DirectorySeparatorChar;
             string[] fnames = Directory.GetFiles(folder, "*.pdf");
             string sample_pdf = folder.ToLower() + "sample.pdf".ToLower();
             if (lbopenlib != null)
@@ -1347,7 +1347,7 @@ namespace RensaRio
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
             startInfo.Arguments = "DROPFILES";
             startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            startInfo.FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\PelroRen.exe";
+            startInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelroRen.exe");
             startInfo.CreateNoWindow = true;
             process.StartInfo = startInfo;
             process.Start();
