@@ -163,9 +163,9 @@ namespace PeldaVex
             string template = RegistryHelper.ReadValue<string>(Microsoft.Win32.Registry.CurrentUser, "Software\\Evriza PDF Creator (Printer)", "LocalAppData");
             if (string.IsNullOrEmpty(template))
             {
-                template = Environment.ExpandEnvironmentVariables("%localappdata%");
+                template = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             }
-            template += "\\Evriza\\";
+            template = Path.Combine(template, "Evriza");
             foreach (IAppender appender in LogManager.GetRepository().GetAppenders().Where(iAppender => iAppender is FileAppender))
             {
                 FileAppender fileAppender = appender as FileAppender;

@@ -6,7 +6,7 @@ namespace Microsoft.Office.Interop.Word
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
 
-    [ComImport, TypeIdentifier, DefaultMember("Name"), Guid("00020970-0000-0000-C000-000000000046")]
+    [ComImport, DefaultMember("Name"), Guid("00020970-0000-0000-C000-000000000046")]
     public interface _Application
     {
         [DispId(0)]
@@ -14,6 +14,9 @@ namespace Microsoft.Office.Interop.Word
 
         [DispId(6)]
         Documents Documents { [MethodImpl(MethodImplOptions.InternalCall), DispId(6)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+
+        [DispId(3)]
+        Document ActiveDocument { [MethodImpl(MethodImplOptions.InternalCall), DispId(3)] [return: MarshalAs(UnmanagedType.Interface)] get; }
 
         [DispId(23)]
         bool Visible { [MethodImpl(MethodImplOptions.InternalCall), DispId(23)] get; [MethodImpl(MethodImplOptions.InternalCall), DispId(23)] [param: In] set; }

@@ -6,11 +6,14 @@ namespace Microsoft.Office.Interop.Word
     using System.Runtime.InteropServices;
     using System.Runtime.CompilerServices;
 
-    [ComImport, TypeIdentifier, DefaultMember("Name"), Guid("0002096B-0000-0000-C000-000000000046")]
+    [ComImport, DefaultMember("Name"), Guid("0002096B-0000-0000-C000-000000000046")]
     public interface _Document
     {
         [DispId(0)]
         string Name { [return: MarshalAs(UnmanagedType.BStr)] [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] get; }
+
+        [DispId(1)]
+        string FullName { [return: MarshalAs(UnmanagedType.BStr)] [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] get; }
 
         [MethodImpl(MethodImplOptions.InternalCall), DispId(1105)]
         void Close([Optional, In, MarshalAs(UnmanagedType.Struct)] ref object SaveChanges, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object OriginalFormat, [Optional, In, MarshalAs(UnmanagedType.Struct)] ref object RouteDocument);

@@ -322,7 +322,7 @@ namespace PeldaVex
                             _strFileName = _strFileName + ".pdf";
                         }
 
-                        _strPrinterDir = _strPrinterDir + "\\temp\\" + _strFileName;
+                        _strPrinterDir = Path.Combine(_strPrinterDir, "temp", _strFileName);
                         _strSavedTempFileName = _strPrinterDir;
 
                         Logger.GetLogger(typeof(TalbeNiaHandler)).Info("Saving the word document to " + _strSavedTempFileName);
@@ -376,7 +376,7 @@ namespace PeldaVex
                            _strFileName = _strFileName + ".pdf";
                         }
 
-                        _strPrinterDir = _strPrinterDir + "\\temp\\" + _strFileName;
+                        _strPrinterDir = Path.Combine(_strPrinterDir, "temp", _strFileName);
                         _strSavedTempFileName = _strPrinterDir;
 
                         if (File.Exists(_strSavedTempFileName))
@@ -573,7 +573,7 @@ namespace PeldaVex
                     ProcessStartInfo pi = new ProcessStartInfo();
 
                     pi.WindowStyle = ProcessWindowStyle.Hidden;
-                    pi.FileName = _installDir + "\\Evriza.exe";
+                    pi.FileName = Path.Combine(_installDir, "Evriza.exe");
                     pi.CreateNoWindow = true;
 
                     pi.Arguments = strCommand;

@@ -65,12 +65,12 @@ namespace ObneVio
                     }
                     Zet(printer, "BypassSaveAs", "1", log, false);
                     Zet(printer, "ViewPDF", "1", log, false);
-                    Zet(printer, "LocalAppData", localApp + "\\", log, true);
+                    Zet(printer, "LocalAppData", localApp + Path.DirectorySeparatorChar, log, true);
                     string uitvoer = Lees(printer, "OutputFile");
                     bool uitvoer_ok = uitvoer != "" && (Directory.Exists(uitvoer) || (Path.HasExtension(uitvoer) && Directory.Exists(Path.GetDirectoryName(uitvoer))));
                     if (!uitvoer_ok)
                     {
-                        uitvoer = Path.Combine(localApp, "temp") + "\\";
+                        uitvoer = Path.Combine(localApp, "temp") + Path.DirectorySeparatorChar;
                         Directory.CreateDirectory(uitvoer);
                         Zet(printer, "OutputFile", uitvoer, log, true);
                     }
