@@ -1,6 +1,7 @@
 // Stand-in for the sibling programs of the Evriza suite that are not in the repo and that the code starts by name:
 // Evriza.exe (the PDF creator engine), IxveNo.exe (Drag & Drop), Evriza_Setup.exe, Evriza_License.exe and
-// evriza_toolbar.exe. The build copies this one program to bin/ under each name. Under every name it records its name
+// evriza_toolbar.exe; and the mail client that 016 OpenMailMgr starts (as thunderbird.exe, see examples/Mailvoorbeeld).
+// The build copies this one program to bin/ under each name. Under every name it records its name
 // and arguments, one line each, in LocalAppData/Evriza/standin.log. As Evriza.exe it does what its callers (005 PelriBex,
 // 012 TeltaNor, 014 AutoSignForm, 001 TalbeNiaHandler) read back: for "<pdf>" with /f, /e, /p or /m (save, mail, print,
 // magic wand) it writes the resulting PDF (/O+ or /o: over the file given, /O-: the same name with .pdf beside it) and

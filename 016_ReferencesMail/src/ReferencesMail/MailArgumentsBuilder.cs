@@ -58,23 +58,23 @@ namespace OpenMailNs
             
             if (Attachments.Count == 1)
                 tempZip = Attachments[0];
-            else
+            else if (Attachments.Count > 1)
             {
                 int tel = 0;
                 try
                 {
                     tel = 1;
-                    string __tempZip = (string)Registry.GetValue(Utils.HKCUTempFilePath, "LocalAppData", "none") + @"\Temp\Evriza";
+                    string __tempZip = Path.Combine((string)Registry.GetValue(Utils.HKCUTempFilePath, "LocalAppData", "none"), "Temp", "Evriza");
                     Directory.CreateDirectory(__tempZip);
                     tel = 2;
                     string basepath = __tempZip;
                     tel = 3;
                     Utils.CleanupJunkDirectories(basepath, Utils.DefaultCleaupTimeSpan);
                     tel = 4;
-                    string containerpath = string.Format(@"{0}\{1}", basepath, Guid.NewGuid());
-                    tempZip = string.Format(@"{0}\attachment.zip", containerpath);
+                    string containerpath = Path.Combine(basepath, Guid.NewGuid().ToString());
+                    tempZip = Path.Combine(containerpath, "attachment.zip");
                     tel = 5;
-                    string pdftmppath = string.Format(@"{0}\tmp", containerpath);
+                    string pdftmppath = Path.Combine(containerpath, "tmp");
                     tel = 6;
                     Directory.CreateDirectory(pdftmppath);
                     tel = 7;
@@ -82,7 +82,7 @@ namespace OpenMailNs
                         MessageBox.Show("Create Directory failed for : "+pdftmppath);
                     tel = 8;
                     foreach (string x in Attachments)
-                        File.Copy(x, string.Format(@"{0}\{1}", pdftmppath, Path.GetFileName(x)));
+                        File.Copy(x, Path.Combine(pdftmppath, Path.GetFileName(x)));
                     tel = 9;
                     ZipFile.CreateFromDirectory(pdftmppath, tempZip);
                     tel = 10;
@@ -94,7 +94,8 @@ namespace OpenMailNs
                 }
             }
 
-            arguments.Append(argumentHandler.AddAttachment(tempZip));
+            if (tempZip != "")
+                arguments.Append(argumentHandler.AddAttachment(tempZip));
 
 
             arguments.Append(argumentHandler.End());

@@ -36,7 +36,7 @@ namespace Evriza
             String extensie = fi.Extension;
             String pdf_bestand = bestand.Replace(extensie, ".pdf");
             // Temp-map is per gebruiker
-            string outpdf = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\temp\\" + pdf_bestand;
+            string outpdf = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Evriza", "temp", pdf_bestand);
             return outpdf;
         }
         /// <summary>
@@ -119,6 +119,17 @@ namespace Evriza
             GC.Collect();            // ruim RCW-referenties op
             GC.WaitForPendingFinalizers();
         }
+        /// <summary>
+        /// Start een Office-toepassing via COM. COM is er alleen onder Windows; elders de klasse met dezelfde CLSID
+        /// uit de interop-assembly (de stand-in).
+        /// </summary>
+        private static object Start(string clsid, Type soort)
+        {
+            Guid g = new Guid(clsid);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return Activator.CreateInstance(Marshal.GetTypeFromCLSID(g));
+            return Activator.CreateInstance(Array.Find(soort.Assembly.GetTypes(), t => t.IsClass && t.GUID == g));
+        }
         public static string MS_Doc(string input_file)
         {
             string outputfile = input_file;
@@ -129,8 +140,7 @@ namespace Evriza
             try
             {
                 // Late binding: Word via COM — geen PIA-assembly nodig
-                app = (Microsoft.Office.Interop.Word.Application)Activator.CreateInstance(
-                      Marshal.GetTypeFromCLSID(new Guid("000209FF-0000-0000-C000-000000000046")));
+                app = (Microsoft.Office.Interop.Word.Application)Start("000209FF-0000-0000-C000-000000000046", typeof(Microsoft.Office.Interop.Word.Application));
                 app.Visible = false;
                 app.ScreenUpdating = false;
                 object fileToAccess = input_file;
