@@ -59,8 +59,7 @@ namespace IxveNo
         if (!string.IsNullOrEmpty(vingerafdruk) && Kies(certs, vingerafdruk) == null)
           return T("DND_SIGN_OTHERCARD", "Het certificaat van deze set staat niet op de kaart die nu in de lezer zit.");
 
-        foreach (Pkcs11Certificaat c in certs)
-          if (c.Token != null && c.Token.PinGeblokkeerd)
+        if (_gevonden != null && _gevonden.Token != null && _gevonden.Token.PinGeblokkeerd)
             return T("DND_SIGN_BLOCKED", "De kaart is geblokkeerd. Deblokkeer hem met de PUK-code van uw uitgever.");
       }
       catch (Exception) { }
