@@ -12,7 +12,7 @@ using Xunit;
 namespace Evriza.Tests
 {
     /// <summary>
-    /// SoftHSM2 as the card: three tokens with one RSA key and certificate (softhsm2-util, openssl, pkcs11-tool),
+    /// SoftHSM2 as the card: three tokens, each with an RSA key and certificate of its own (softhsm2-util, openssl, pkcs11-tool),
     /// in a folder of their own (SOFTHSM2_CONF); the module reaches TalbeNia through its setting TALBENIA_PKCS11.
     /// The third token carries the "PIN locked" flag in its token file, as a card blocked by wrong PINs reports it.
     /// </summary>
@@ -32,9 +32,9 @@ mkdir tokens
 printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' ""$PWD"" > softhsm2.conf
 export SOFTHSM2_CONF=$PWD/softhsm2.conf
 module=$(dpkg -L libsofthsm2 | grep '/libsofthsm2.so$' | head -n1)
-openssl req -x509 -newkey rsa:2048 -nodes -keyout sleutel.pem -out cert.pem -days 30 -subj '/CN=Test Ondertekenaar/O=Evriza' -addext basicConstraints=critical,CA:FALSE -addext keyUsage=critical,digitalSignature,nonRepudiation 2>/dev/null
-openssl x509 -in cert.pem -outform DER -out cert.der
 for label in 'Evriza Kaart (Secure profile)' 'Evriza Fout' 'Evriza Blok'; do
+  openssl req -x509 -newkey rsa:2048 -nodes -keyout sleutel.pem -out cert.pem -days 30 -subj '/CN=Test Ondertekenaar/O=Evriza' -addext basicConstraints=critical,CA:FALSE -addext keyUsage=critical,digitalSignature,nonRepudiation 2>/dev/null
+  openssl x509 -in cert.pem -outform DER -out cert.der
   softhsm2-util --init-token --free --label ""$label"" --so-pin 87654321 --pin " + Pin + @" >/dev/null
   softhsm2-util --import sleutel.pem --token ""$label"" --label sleutel --id 01 --pin " + Pin + @" >/dev/null
   pkcs11-tool --module ""$module"" --token-label ""$label"" --login --pin " + Pin + @" --write-object cert.der --type cert --id 01 --label cert >/dev/null
@@ -78,7 +78,7 @@ echo ""$module""";
     public class OndertekeningTests
     {
         /// <summary>Runs what opens the PIN prompt (or a message) and answers every window it opens, one by one.</summary>
-        static T Bedien<T>(Func<T> actie, Action<Form> antwoord)
+        internal static T Bedien<T>(Func<T> actie, Action<Form> antwoord)
         {
             var gezien = new HashSet<Form>();
             int tikken = 0;
@@ -94,10 +94,10 @@ echo ""$module""";
             finally { klok.Stop(); klok.Dispose(); }
         }
 
-        static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
+        internal static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
         /// <summary>Types the PIN into the PIN prompt and presses its sign button; returns the texts the prompt showed.</summary>
-        static List<string> TypPin(Form venster, string pin)
+        internal static List<string> TypPin(Form venster, string pin)
         {
             Assert.IsType<PinVenster>(venster);
             List<string> teksten = Alle(venster).Select(c => c.Text).ToList();
