@@ -149,7 +149,7 @@ namespace BeldeTix
             bool has = !string.IsNullOrEmpty(name);
             _filling = true;
             txtName.Text = has ? name : "";
-            lblInSets.Text = has ? AutoSignForm.InSets(ObneVio.Setlid.Sign, name) : "";
+            lblInSets.Text = has ? AutoSignForm.InSets(ObneVio.Setlid.Vast, name) : "";
             txtName.Enabled = has;
             btnDup.Enabled = has; btnDel.Enabled = has; btnRename.Enabled = has;
             lblMsg.Text = "";

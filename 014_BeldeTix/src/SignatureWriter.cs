@@ -101,7 +101,7 @@ namespace BeldeTix
 
             // hernoemen via core (handtekenset)
             if (!string.IsNullOrEmpty(originalName) && !string.Equals(originalName, name, StringComparison.Ordinal))
-                ObneVio.Handtekeningsets.Hernoem(ObneVio.Setlid.Sign, originalName, name, null);
+                ObneVio.Handtekeningsets.Hernoem(ObneVio.Setlid.Vast, originalName, name, null);
 
             if (!string.IsNullOrEmpty(originalName) && !string.Equals(originalName, name, StringComparison.OrdinalIgnoreCase))
             {
@@ -189,7 +189,7 @@ namespace BeldeTix
             if (string.IsNullOrEmpty(setName)) return;
             RemoveSetLinks(setName);
             DelVal(DB + "\\Set_Names", setName);
-            ObneVio.Handtekeningsets.Verwijder(ObneVio.Setlid.Sign, setName, null);
+            ObneVio.Handtekeningsets.Verwijder(ObneVio.Setlid.Vast, setName, null);
         }
 
         public static void SavePlacement(SignPlacement p)

@@ -13,6 +13,10 @@ namespace Evriza.Tests
     /// </summary>
     static class Scherm
     {
+        /// <summary>Answers for the next modal windows that open (a dialog of the program, a message), in order: each
+        /// gets its window on the UI thread instead of being read and closed.</summary>
+        public static readonly Queue<Action<Form>> Antwoorden = new Queue<Action<Form>>();
+
         public static List<string> Draai(string exe, string argumenten, params Action<Form>[] stappen)
         {
             Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
@@ -25,7 +29,12 @@ namespace Evriza.Tests
             wachter.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
+                    if (f.Visible && f.Modal && Antwoorden.Count > 0 && gezien.Add(f))
+                    {
+                        Action<Form> antwoord = Antwoorden.Dequeue();
+                        f.BeginInvoke((Action)(() => { try { antwoord(f); } catch (Exception ex) { fout = fout ?? ex; f.Close(); } }));
+                    }
+                    else if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
                     {
                         anderen.Add(string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text))));
                         f.Close();
@@ -40,6 +49,7 @@ namespace Evriza.Tests
                 try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
                 catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
             };
+            Antwoorden.Clear();
             wachter.Start();
             klok.Start();
             try { programma.EntryPoint.Invoke(null, new object[] { argumenten.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) }); }
@@ -48,7 +58,7 @@ namespace Evriza.Tests
             return anderen;
         }
 
-        static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
+        public static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
         /// <summary>A control (or other field) of the window by its name in the code.</summary>
         public static T Veld<T>(object venster, string naam)

@@ -29,6 +29,12 @@ namespace SyreVik
 
         public PdfOverlayObject SelectedObject => _selected;
         public event EventHandler SelectionChanged;
+        /// <summary>Tijdens het slepen of schalen, bij elke muisbeweging.</summary>
+        public event Action<PdfOverlayObject> ObjectManipulating;
+        /// <summary>Na een sleep, schaal of pijltoets die het object verplaatste.</summary>
+        public event Action<PdfOverlayObject> ObjectManipulated;
+        /// <summary>Verhouding altijd vast bij het schalen (anders alleen met Shift).</summary>
+        public bool LockAspect { get; set; }
 
         // ── Constructor ───────────────────────────────────────────────
 
@@ -88,6 +94,12 @@ namespace SyreVik
             if (_redoStack.Count == 0) return;
             _undoStack.Push(TakeSnapshot());
             RestoreSnapshot(_redoStack.Pop());
+        }
+
+        /// <summary>Selecteert een object dat al op het canvas staat.</summary>
+        public void Select(PdfOverlayObject obj)
+        {
+            if (obj != null && _objects.Contains(obj)) DoSelect(obj);
         }
 
         /// <summary>Ontmarkeert huidig selectie.</summary>
@@ -184,7 +196,7 @@ namespace SyreVik
             {
                 // Aspect lock alleen bij resize-handles actief (niet bij Body)
                 float aspect = 0;
-                if ((ModifierKeys & Keys.Shift) != 0 && _activeHandle != ResizeHandle.Body
+                if ((LockAspect || (ModifierKeys & Keys.Shift) != 0) && _activeHandle != ResizeHandle.Body
                     && _dragOrigScreen.Height > 0)
                     aspect = _dragOrigScreen.Width / _dragOrigScreen.Height;
 
@@ -197,6 +209,7 @@ namespace SyreVik
                 if (ns.Bottom > Height) ns.Y = Height - ns.Height;
 
                 _selected.SetFromScreenBounds(ns, cs);
+                ObjectManipulating?.Invoke(_selected);
                 Invalidate();
             }
             else
@@ -218,10 +231,11 @@ namespace SyreVik
         {
             base.OnMouseUp(e);
             // Verwijder undo-state als er niets gewijzigd is (gewoon klik zonder sleep)
-            if (_activeHandle != ResizeHandle.None && _selected != null
-                && _selected.NormalizedBounds == _preDragNorm
-                && _undoStack.Count > 0)
-                _undoStack.Pop();
+            if (_activeHandle != ResizeHandle.None && _selected != null)
+            {
+                if (_selected.NormalizedBounds != _preDragNorm) ObjectManipulated?.Invoke(_selected);
+                else if (_undoStack.Count > 0) _undoStack.Pop();
+            }
             _activeHandle = ResizeHandle.None;
         }
 
@@ -266,6 +280,7 @@ namespace SyreVik
             sb.X = Math.Max(0f, Math.Min(Width  - sb.Width,  sb.X));
             sb.Y = Math.Max(0f, Math.Min(Height - sb.Height, sb.Y));
             _selected.SetFromScreenBounds(sb, cs);
+            ObjectManipulated?.Invoke(_selected);
             e.Handled = true;
             Invalidate();
         }

@@ -266,7 +266,7 @@ namespace BeldeTix
             top.SetBounds(100, 8, 620, 18);
             top.Font = Lang.UiFont(8.25f, FontStyle.Bold);
             top.AutoEllipsis = true;
-            top.Text = string.Format(T("sig_auto_rule_line", "Als \"{0}\" in de tekst staat"), r.Search) + "   ·   " + InSets(Setlid.Naam, r.Search);
+            top.Text = string.Format(T("sig_auto_rule_line", "Als \"{0}\" in de tekst staat"), r.Search) + "   ·   " + InSets(Setlid.Regel, r.Search);
 
             Label bottom = new Label();
             bottom.SetBounds(100, 28, 620, 18);
@@ -423,10 +423,10 @@ namespace BeldeTix
                         string line;
                         switch (h.Soort)
                         {
-                        case TrefferSoort.Naam: hits++; line = string.Format(T("sig_auto_hitline", "{0} · pagina {1} · \"{2}\" → {3}"), name, h.Pagina, h.Regel.Search, KorteNaam(h.Bestand)); break;
+                        case TrefferSoort.Regel: hits++; line = string.Format(T("sig_auto_hitline", "{0} · pagina {1} · \"{2}\" → {3}"), name, h.Pagina, h.Regel.Search, KorteNaam(h.Bestand)); break;
                         case TrefferSoort.Tag: hits++; line = string.Format(T("sig_auto_tagline", "{0} · pagina {1} · tag {2} → {3}"), name, h.Pagina, h.Code, KorteNaam(h.Bestand)); break;
                         case TrefferSoort.TagOnbekend: line = string.Format(T("sig_auto_tagunknown", "{0} · pagina {1} · {2}: er is geen tag \"{3}\" - typefout?"), name, h.Pagina, h.Code, h.Tagnaam); break;
-                        case TrefferSoort.HoofdletterVerschil: line = string.Format(T("SIG_AUTO_HOOFDLETTERS", "{0} · pagina {1} · \"{2}\" gevonden, maar de regel zoekt \"{3}\": hoofdletters tellen hier, dus geen handtekening"), name, h.Pagina, h.Code, h.Regel.Search); break;
+                        case TrefferSoort.RegelBijna: line = string.Format(T("SIG_AUTO_HOOFDLETTERS", "{0} · pagina {1} · \"{2}\" gevonden, maar de regel zoekt \"{3}\": hoofdletters tellen hier, dus geen handtekening"), name, h.Pagina, h.Code, h.Regel.Search); break;
                         default: line = string.Format(T("sig_auto_taginvalid", "{0} · pagina {1} · {2}: geen geldige tag (verwacht {3}naam-25%)"), name, h.Pagina, h.Code, tek.TagVoorvoegsel); break;
                         }
                         lstResult.Items.Add(line);

@@ -417,7 +417,7 @@ namespace BeldeTix
             foreach (var naam in n)
             {
                 var it = new ListViewItem(naam);
-                it.Checked = alles || hs.Bevat(Setlid.Setten, naam);
+                it.Checked = alles || hs.Bevat(Setlid.Vast, naam);
                 if (it.Checked) gekozenSets++;
                 lvSets.Items.Add(it);
             }
@@ -433,7 +433,7 @@ namespace BeldeTix
             {
                 var it = new ListViewItem(r.Search);
                 it.UseItemStyleForSubItems = false;
-                it.Checked = alles || hs.Bevat(Setlid.Regels, r.Search);
+                it.Checked = alles || hs.Bevat(Setlid.Regel, r.Search);
                 it.Tag = r;
                 it.SubItems.Add(Bestandsnaam(r.File)).ForeColor = grijs;
                 lvRegels.Items.Add(it);
@@ -452,7 +452,7 @@ namespace BeldeTix
             {
                 var it = new ListViewItem(scanId + t.Name + "-" + t.Size + "%");
                 it.UseItemStyleForSubItems = false;
-                it.Checked = alles || hs.Bevat(Setlid.Tags, t.Name);
+                it.Checked = alles || hs.Bevat(Setlid.Tag, t.Name);
                 it.Tag = t;
                 it.SubItems.Add(Bestandsnaam(t.File)).ForeColor = grijs;
                 lvTags.Items.Add(it);
@@ -518,9 +518,9 @@ namespace BeldeTix
             var it = lv.Items[e.Index];
             Setlid soort;
             string naam;
-            if (lv == lvSets) { soort = Setlid.Setten; naam = it.Text; }
-            else if (lv == lvRegels) { soort = Setlid.Regels; naam = ((Naamregel)it.Tag).Search; }
-            else { soort = Setlid.Tags; naam = ((Tagdefinitie)it.Tag).Name; }
+            if (lv == lvSets) { soort = Setlid.Vast; naam = it.Text; }
+            else if (lv == lvRegels) { soort = Setlid.Regel; naam = ((Naamregel)it.Tag).Search; }
+            else { soort = Setlid.Tag; naam = ((Tagdefinitie)it.Tag).Name; }
 
             var hs = Handtekeningsets.Lees(_hset);
             if (hs == null) return;
@@ -613,7 +613,7 @@ namespace BeldeTix
                     bool zelfde = start.Length > 0 && string.Equals(v, start, StringComparison.OrdinalIgnoreCase);
                     if (!Handtekeningsets.GeldigeNaam(v)) fout.Text = T("SIG_HSET_NAAM_FOUT", "Vul een naam in zonder : ; < of >.");
                     else if (best != null && !zelfde) fout.Text = T("sig_mgr_nameexists", "Er bestaat al een set met deze naam.");
-                    else if (v == start) { f.DialogResult = DialogResult.Cancel; }
+                    else if (v == start && best != null) { f.DialogResult = DialogResult.Cancel; }
                     else { uit = v; f.DialogResult = DialogResult.OK; }
                 };
                 return f.ShowDialog(this) == DialogResult.OK ? uit : null;

@@ -67,7 +67,7 @@ namespace BeldeTix
             // Hernoemen: in de handtekensets meenemen en de oude sleutel weg.
             if (!string.IsNullOrEmpty(originalSearch) && !string.Equals(originalSearch, s, StringComparison.Ordinal))
             {
-                Handtekeningsets.Hernoem(Setlid.Naamregel, originalSearch, s, null);
+                Handtekeningsets.Hernoem(Setlid.Regel, originalSearch, s, null);
                 DeleteKey(originalSearch);
             }
 
@@ -94,7 +94,7 @@ namespace BeldeTix
             if (string.IsNullOrEmpty(search)) return;
             DeleteKey(search);
             // en uit de handtekensets
-            Handtekeningsets.Verwijder(Setlid.Naamregel, search, null);
+            Handtekeningsets.Verwijder(Setlid.Regel, search, null);
         }
 
         static void DeleteKey(string search)

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using ObneVio;
+using SyreVik;
 
 namespace BeldeTix
 {
@@ -27,6 +28,7 @@ namespace BeldeTix
     }
 
     private readonly Naamregel _rule;          //de regel waaraan het geschreven wordt
+    private readonly string _oudeZoek;         //de zoektekst bij het openen; Rescan schrijft _rule.Search over
     private string _doc = "";                  //het gekozen voorbeelddocument
     private List<Treffer> _hits = new List<Treffer>();
     private int _hitIndex = 0;
@@ -96,6 +98,7 @@ namespace BeldeTix
     private RuleEditorDialog(Naamregel rule)
     {
       _rule = rule;
+      _oudeZoek = rule.Search ?? "";
       Text = T("sig_rule_title", "Regel voor automatisch tekenen");
       try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
@@ -239,7 +242,7 @@ namespace BeldeTix
       _chkActive.Checked = _rule.Active;
       _lblActiveTip.Text = string.IsNullOrEmpty(_rule.Search)
         ? T("SIG_RULE_SET_NIEUW", "Een nieuwe regel zit nog in geen enkele handtekeningset. Vink hem op het startscherm aan in de set waarin hij moet meedoen.")
-        : AutoSignForm.InSets(Setlid.Handtekeningen, _rule.Search) + ". " + T("SIG_RULE_SET_WAAR", "Aanvinken in een handtekeningset doe je op het startscherm.");
+        : AutoSignForm.InSets(Setlid.Regel, _rule.Search) + ". " + T("SIG_RULE_SET_WAAR", "Aanvinken in een handtekeningset doe je op het startscherm.");
       ShowSignature();
       _doc = SignatureStore.GetSampleDoc();
       Rescan();
@@ -302,8 +305,8 @@ namespace BeldeTix
           tijdelijk.Active = true;
           deOpslag.Regels.Add(tijdelijk);
           Zoekresultaat onderzoek = Stempelen.ZoekInBestand(_doc, deOpslag);
-          _hits = onderzoek.Treffers.FindAll(h => h.Soort != TrefferSoort.Waarschuwing);
-          Treffer mislukt = onderzoek.Treffers.Find(h => h.Soort == TrefferSoort.Waarschuwing);
+          _hits = onderzoek.Treffers.FindAll(h => h.Soort != TrefferSoort.RegelBijna);
+          Treffer mislukt = onderzoek.Treffers.Find(h => h.Soort == TrefferSoort.RegelBijna);
           if (onderzoek.Fout != null) { _status = onderzoek.Fout; }
           else if (_hits.Count == 0 && mislukt != null) { _status = string.Format(T("SIG_RULE_HOOFDLETTERS", "\"{0}\" staat in het document, maar de regel zoekt \"{1}\": hoofdletters tellen hier. Pas de zoektekst aan als dit dezelfde naam is."), mislukt.Code, _rule.Search); }
           else if (_hits.Count == 0 && !onderzoek.HeeftTekstlaag) { _status = T("sig_rule_notext2", "Dit document heeft geen tekstlaag (waarschijnlijk een scan); links zie je een nagebootste brief."); }
@@ -404,7 +407,7 @@ namespace BeldeTix
       if (string.IsNullOrEmpty(_rule.Search)) { return null; }
       Treffer t = new Treffer();
       t.Pagina = 1;
-      t.Soort = TrefferSoort.Naam;
+      t.Soort = TrefferSoort.Regel;
       t.Regel = _rule;
       t.Tekst = _rule.Search;
       t.TekstLinks = _pageW / 8d;
@@ -630,7 +633,7 @@ namespace BeldeTix
       if (string.IsNullOrEmpty(_rule.File)) { MessageBox.Show(this, T("sig_edit_nofile", "Kies eerst een handtekening."), "Evriza PDF Creator", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
       //Twee regels die alleen in hoofdletters verschillen mogen niet naast elkaar bestaan.
       string bestaat = TextRuleStore.BestaandeSchrijfwijze(zoek);
-      if (bestaat != null && !string.Equals(bestaat, _rule.Search ?? "", StringComparison.OrdinalIgnoreCase))
+      if (bestaat != null && !string.Equals(bestaat, _oudeZoek, StringComparison.OrdinalIgnoreCase))
       {
         MessageBox.Show(this, string.Format(T("SIG_RULE_BESTAAT", "Er is al een regel \"{0}\". Een regel zoekt hoofdlettergevoelig, maar twee regels die alleen in hoofdletters verschillen kunnen niet naast elkaar bestaan. Pas de bestaande regel aan."), bestaat), "Evriza PDF Creator", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return;

@@ -153,8 +153,10 @@ namespace ObneVio
                         using (RegistryKey k = sl.OpenSubKey(naam))
                         {
                             if (k == null) continue;
-                            Naamregel nr = Naamregel.UitRegister(naam,
-                                k.GetValue(naam) as string);
+                            // Mono geeft sleutelnamen in kleine letters terug; de waarde heeft de echte schrijfwijze
+                            string echt = Array.Find(k.GetValueNames(), v => string.Equals(v, naam, StringComparison.OrdinalIgnoreCase)) ?? naam;
+                            Naamregel nr = Naamregel.UitRegister(echt,
+                                k.GetValue(echt) as string);
                             if (nr != null)
                                 r.Add(nr);
                         }
