@@ -86,7 +86,7 @@ namespace BeldeTix
             {
                 var l = new Label { Text = tekst };
                 l.SetBounds(cx, y + 3, 200, 16);
-                n.Minimum = 0; n.Maximum = max; n.DecimalPlaces = 1; n.TextAlign = HorizontalAlignment.Right;
+                n.Minimum = 0; n.Maximum = max; n.DecimalPlaces = 1;
                 n.SetBounds(cx + 210, y, 80, 21);
                 n.ValueChanged += (s, e) => { if (!_vullen) PlaceObject(); };
                 kolom.Add(l); kolom.Add(n); y += 26;
