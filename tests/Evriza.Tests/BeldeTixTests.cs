@@ -16,12 +16,7 @@ namespace Evriza.Tests
     {
         static string Map;
 
-        static void Begin()
-        {
-            Ini.Schoon();
-            Map = Programma.TijdelijkeMap();
-            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", Map));
-        }
+        static void Begin() { Map = Programma.MetProef(); }
 
         /// <summary>A signature picture (PNG, 200 x 80), put in the library when asked.</summary>
         static string Beeld(string naam, bool inBibliotheek = true)

@@ -60,6 +60,16 @@ namespace Evriza.Tests
             }
         }
 
+        /// <summary>As on a new user (a clean HKCU and LocalAppData) with the built-in trial started by NortaVio.exe /INSTALL;
+        /// gives a new temp folder.</summary>
+        public static string MetProef()
+        {
+            Ini.Schoon();
+            string map = TijdelijkeMap();
+            Xunit.Assert.Equal(0, Start("NortaVio.exe", "/INSTALL", map));
+            return map;
+        }
+
         public static string TijdelijkeMap()
         {
             string map = Path.Combine(Path.GetTempPath(), "evriza-test-" + Guid.NewGuid().ToString("N"));

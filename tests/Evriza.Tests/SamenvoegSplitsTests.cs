@@ -13,12 +13,7 @@ namespace Evriza.Tests
     {
         static string Map;
 
-        static void Begin()
-        {
-            Ini.Schoon();
-            Map = Programma.TijdelijkeMap();
-            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", Map));
-        }
+        static void Begin() { Map = Programma.MetProef(); }
 
         /// <summary>The pages of a PDF as pdftotext reads them, one text a page.</summary>
         static string[] Paginas(string pdf)

@@ -13,13 +13,11 @@ namespace BeldeTix
     {
         private static string T(string key, string fallback) { return Lang.T(key, fallback); }
 
+        // links de sets met een naamvak voor een nieuwe; rechts de tabel met de plaatsingen; label1 meldt
         private readonly ListBox listBox1 = new ListBox();
         private readonly TextBox textBox1 = new TextBox();
-        private readonly Button btnNieuw = new Button();
-        private readonly Button btnWeg = new Button();
         private readonly DataGridView dataGridView1 = new DataGridView();
-        private readonly Button btnToevoegen = new Button();
-        private readonly Button btnOpslaan = new Button();
+        private readonly Button btnNieuw = new Button(), btnWeg = new Button(), btnToevoegen = new Button(), btnOpslaan = new Button();
         private readonly Label label1 = new Label();
         private readonly string[] _paginas = PlacementEditorDialog.PageOptionNames();
 

@@ -42,16 +42,14 @@ namespace BeldeTix
         private bool _vullen;
         private ImageOverlayObject _obj;
 
+        // links het plaatsblad; rechts de handtekening, de pagina's (met reeks) en links, boven en grootte in procenten
         private readonly Panel _host = new Panel();
         private readonly OverlayCanvas _canvas = new OverlayCanvas();
         private readonly SignThumb _thumb = new SignThumb();
-        private readonly Label _lblFile = new Label();
+        private readonly Label _lblFile = new Label(), _lblDoc = new Label();
         private readonly ComboBox _cmbPages = new ComboBox();
         private readonly TextBox _txtRange = new TextBox();
-        private readonly NumericUpDown _numLeft = new NumericUpDown();
-        private readonly NumericUpDown _numTop = new NumericUpDown();
-        private readonly NumericUpDown _numSize = new NumericUpDown();
-        private readonly Label _lblDoc = new Label();
+        private readonly NumericUpDown _numLeft = new NumericUpDown(), _numTop = new NumericUpDown(), _numSize = new NumericUpDown();
 
         private PlacementEditorDialog(SignPlacement p)
         {
@@ -187,15 +185,7 @@ namespace BeldeTix
             PlaceObject();
         }
 
-        private void LayoutSheet()
-        {
-            int w = _host.ClientSize.Width - 24, h = _host.ClientSize.Height - 24;
-            if (w < 40 || h < 40) return;
-            double aspect = _pageW / _pageH;
-            int bw = w, bh = (int)Math.Round(w / aspect);
-            if (bh > h) { bh = h; bw = (int)Math.Round(h * aspect); }
-            _canvas.SetBounds((_host.ClientSize.Width - bw) / 2, (_host.ClientSize.Height - bh) / 2, bw, bh);
-        }
+        private void LayoutSheet() { RuleEditorDialog.LayoutSheet(_host, _canvas, _pageW, _pageH); }
 
         /// <summary>De handtekening op het blad volgens de getallen; de hoogte volgt uit de breedte.</summary>
         private void PlaceObject()

@@ -462,17 +462,19 @@ namespace BeldeTix
       return brief;
     }
 
+    private void LayoutSheet() { LayoutSheet(_host, _canvas, _pageW, _pageH); }
+
     ///<summary>Het blad in het vak zo groot als past: de verhouding blijft wat hij is.</summary>
-    private void LayoutSheet()
+    internal static void LayoutSheet(Control host, Control canvas, double pageW, double pageH)
     {
       int pad = 12;
-      int w = _host.ClientSize.Width - 2 * pad;
-      int h = _host.ClientSize.Height - 2 * pad;
+      int w = host.ClientSize.Width - 2 * pad;
+      int h = host.ClientSize.Height - 2 * pad;
       if (w < 40 || h < 40) { return; }
-      double aspect = _pageW > 0 && _pageH > 0 ? _pageW / _pageH : A4Aspect;
+      double aspect = pageW > 0 && pageH > 0 ? pageW / pageH : A4Aspect;
       int bw = w, bh = (int)Math.Round(w / aspect);
       if (bh > h) { bh = h; bw = (int)Math.Round(h * aspect); }
-      _canvas.SetBounds(_host.ClientSize.Width / 2 - bw / 2, _host.ClientSize.Height / 2 - bh / 2, bw, bh);
+      canvas.SetBounds(host.ClientSize.Width / 2 - bw / 2, host.ClientSize.Height / 2 - bh / 2, bw, bh);
     }
 
     private void ShowSignature()
