@@ -1147,14 +1147,14 @@ namespace BradeTo
             if (_aanvraagBezig) return;
             try
             {
-                if (EvrizaCloudLicense.AanvraagStand() != EvrizaCloudLicense.Aanvraagstand.InBehandeling)
+                if (EvrizaCloudLicense.AanvraagStand() != EvrizaCloudLicense.Aanvraagstand.Wacht)
                     return;
             }
             catch { return; }
             _aanvraagBezig = true;
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
-                EvrizaCloudLicense.Aanvraagstand stand = EvrizaCloudLicense.Aanvraagstand.InBehandeling;
+                EvrizaCloudLicense.Aanvraagstand stand = EvrizaCloudLicense.Aanvraagstand.Wacht;
                 try { stand = EvrizaCloudLicense.AanvraagNakijken(false); }
                 catch { }
                 try
@@ -1171,12 +1171,12 @@ namespace BradeTo
 
         private void AanvraagUitkomst(EvrizaCloudLicense.Aanvraagstand stand)
         {
-            if (stand == EvrizaCloudLicense.Aanvraagstand.InBehandeling) return;
+            if (stand == EvrizaCloudLicense.Aanvraagstand.Wacht) return;
             try { FB.Get_license_info(); }
             catch { }
             LicentieBijwerken();
             HerbouwScherm();
-            if (stand == EvrizaCloudLicense.Aanvraagstand.Afgehandeld)
+            if (stand == EvrizaCloudLicense.Aanvraagstand.Goedgekeurd)
                 MessageBox.Show(this,
                     Tekst2("LIC_AANVRAAG_ACTIEF", "Goedgekeurd door uw beheerder: de licentie is actief."),
                     Merknaam(), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1226,7 +1226,7 @@ namespace BradeTo
                     {
                         string adres = ObneVio.EvrizaCloudLicense.AanvraagAdres();
                         if (adres != "" && ObneVio.EvrizaCloudLicense.AanvraagStand()
-                            == ObneVio.EvrizaCloudLicense.Aanvraagstand.InBehandeling)
+                            == ObneVio.EvrizaCloudLicense.Aanvraagstand.Wacht)
                             regel += "   ·   "
                                 + Tekst2("DASHB_AANVRAAG_LOOPT",
                                     "Licentie aangevraagd bij {adres}: wacht op goedkeuring")
@@ -2053,10 +2053,9 @@ namespace BradeTo
                     Vervaldatum.Stand stand = Vervaldatum.HuidigeStand();
                     if (stand == Vervaldatum.Stand.Verlopen)
                         kleur = Color.FromArgb(190, 45, 40);
-                    else if (stand == Vervaldatum.Stand.TeLaat
-                        || stand == Vervaldatum.Stand.VerlenenNietMeer)
+                    else if (stand == Vervaldatum.Stand.Laatste)
                         kleur = Color.FromArgb(170, 105, 15);
-                    else if (stand == Vervaldatum.Stand.BijnaVerlopen)
+                    else if (stand == Vervaldatum.Stand.Bijna)
                         kleur = Color.FromArgb(150, 120, 60);
                 }
             }
@@ -2655,7 +2654,7 @@ namespace BradeTo
             }
             if (!AanbodAanzetten(t.Aanbod))
                 return;
-            if (Proefkeuze.Toon(this) == Proefkeuze.Keuze.Proef)
+            if (Proefkeuze.Toon(this) == Proefkeuze.Keuze.Confirm)
             {
                 string mis;
                 if (FB.ServerProefStarten(out mis))
