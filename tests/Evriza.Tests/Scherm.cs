@@ -36,7 +36,7 @@ namespace Evriza.Tests
                     }
                     else if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
                     {
-                        anderen.Add(string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text))));
+                        anderen.Add(Tekst(f));
                         f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
@@ -58,6 +58,13 @@ namespace Evriza.Tests
             return anderen;
         }
 
+        /// <summary>The texts of a window: its title, its controls' and, in a message box of Mono (which draws it itself), the message.</summary>
+        public static string Tekst(Form f)
+        {
+            string bericht = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+            return string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text)).Concat(bericht == null ? new string[0] : new[] { bericht }));
+        }
+
         public static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
         /// <summary>A control (or other field) of the window by its name in the code.</summary>
@@ -72,7 +79,7 @@ namespace Evriza.Tests
         {
             MethodInfo m = null;
             for (Type t = c.GetType(); m == null; t = t.BaseType)
-                m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new[] { e.GetType() }, null);
             try { m.Invoke(c, new object[] { e }); }
             catch (TargetInvocationException ex) { Application.OnThreadException(ex.InnerException); }
         }

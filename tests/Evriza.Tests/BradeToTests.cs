@@ -1,0 +1,288 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Evriza.Tests
+{
+    /// <summary>011 BradeTo.exe, the dashboard, run through its Main and driven in its window by clicks on what it draws.
+    /// The licence stays as it is: none (a clean HOME), or the built-in trial of NortaVio.exe /INSTALL.</summary>
+    public class BradeToTests
+    {
+        /// <summary>Every start of BradeTo.exe is a session of its own: the form's session state starts empty.</summary>
+        static List<string> Dashboard(string argumenten, params Action<Form>[] stappen)
+        {
+            Type vorm = Assembly.LoadFrom(Path.Combine(Programma.Bin, "BradeTo.exe")).GetType("BradeTo.DashboardForm");
+            foreach (string veld in new[] { "_sendReady", "_aanbodGeteld", "_aanbodAf" })
+                vorm.GetField(veld, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, veld == "_sendReady" ? null : (object)false);
+            return Scherm.Draai("BradeTo.exe", argumenten, stappen);
+        }
+
+        static void Proef()
+        {
+            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", Programma.TijdelijkeMap()));
+        }
+
+        /// <summary>Clicks the middle of what the form drew last (read after a fresh paint).</summary>
+        static void Klik(Form venster, Func<Rectangle> vak)
+        {
+            venster.Refresh();
+            Rectangle r = vak();
+            Assert.False(r.IsEmpty);
+            Scherm.Doe(venster, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0));
+        }
+
+        static IEnumerable<object> Lijst(object bron, string veld) { return Scherm.Veld<IEnumerable>(bron, veld).Cast<object>(); }
+
+        static IEnumerable<object> Tegels(Form venster) { return Lijst(venster, "_groepen").SelectMany(g => Lijst(g, "Tegels")); }
+
+        static object Tegel(Form venster, string merk) { return Tegels(venster).Single(t => Scherm.Veld<string>(t, "Merk") == merk); }
+
+        static object Stap(Form venster, string kort) { return Lijst(venster, "_onbStappen").Single(s => Scherm.Veld<string>(s, "Kort") == kort); }
+
+        static string[] Gestart()
+        {
+            string log = Path.Combine(Ini.Lokaal, "standin.log");
+            return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        /// <summary>The runs of this program that this test process started (Mono names them all mono-sgen).</summary>
+        static List<Process> Kinderen(string exe)
+        {
+            string ik = Process.GetCurrentProcess().Id.ToString();
+            return Process.GetProcesses().Where(p =>
+            {
+                try { return File.ReadAllText("/proc/" + p.Id + "/stat").Split(')')[1].Split(' ')[2] == ik && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe); }
+                catch (Exception) { return false; }
+            }).ToList();
+        }
+
+        static void WachtOp(Func<bool> klaar)
+        {
+            for (int i = 0; i < 100 && !klaar(); i++) Thread.Sleep(200);
+            Assert.True(klaar());
+        }
+
+        [Fact]
+        public void ElkeTegelStartZijnProgrammaUitBinEnMetExitSluitHetDashboardNaDeStart()
+        {
+            Ini.Schoon();
+            Ini.Zet("DashBoard", "Exit", "0");
+            var exes = new List<string>();
+            List<string> meldingen = Dashboard("", venster =>
+            {
+                foreach (object tegel in Tegels(venster).Where(t => Scherm.Veld<string>(t, "Exe") != ""))
+                {
+                    exes.Add(Scherm.Veld<string>(tegel, "Exe"));
+                    Klik(venster, () => Scherm.Veld<Rectangle>(tegel, "Vak"));
+                    Assert.True(venster.Visible);
+                }
+                Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_licInvoerVak"));
+            });
+
+            Assert.Equal(new[] { "IxveNo.exe", "TalbeNiaixer.exe", "PelriBex.exe", "TeltaNor.exe", "EvrizaSignatureTool.exe",
+                "BeldeTix.exe", "RensaRio.exe", "Evriza_Setup.exe" }, exes);
+            foreach (string exe in exes)
+            {
+                if (!File.Exists(Path.Combine(Programma.Bin, exe)))
+                    Assert.Contains(meldingen, m => m.Contains(exe + "\n\nThis program was not found in the Evriza folder."));
+                else
+                    WachtOp(() => Gestart().Contains(exe + " ") || Kinderen(exe).Any());
+                foreach (Process p in Kinderen(exe)) { p.Kill(); p.WaitForExit(); }
+            }
+            WachtOp(() => Gestart().Contains("Evriza_License.exe /invoeren"));
+            Assert.Equal("0", Ini.Lees("DashBoard", "Exit"));
+
+            // with DashBoard\Exit=1 the first start closes the dashboard
+            Ini.Zet("DashBoard", "Exit", "1");
+            bool open = false;
+            Assert.Empty(Dashboard("", venster => Klik(venster, () => Scherm.Veld<Rectangle>(Tegel(venster, "drop"), "Vak")), venster => open = true));
+            Assert.False(open);
+            WachtOp(() => Gestart().Count(r => r == "IxveNo.exe ") == 2);
+            Assert.Equal("1", Ini.Lees("DashBoard", "Exit"));
+        }
+
+        [Fact]
+        public void DeOnboardingLijstVolgtHetGekozenDoelStartDeStapEnSluitHetDoelAfAlsDeStapKlaarIs()
+        {
+            Ini.Schoon();
+            Assert.Empty(Dashboard("", venster =>
+            {
+                Assert.True(Scherm.Veld<bool>(venster, "_onbActief"));
+                Assert.Equal("", Scherm.Veld<string>(venster, "_onbDoel"));
+                // the goals, without "akk" (no Confirm on this licence); the fourth is "send"
+                Klik(venster, () => Scherm.Veld<Rectangle[]>(venster, "_onbChipVak")[3]);
+                Assert.Equal("send", Ini.Lees("Onboarding", "Doel"));
+                Assert.Equal(new[] { "inst", "rsr" }, Lijst(venster, "_onbStappen").Select(s => Scherm.Veld<string>(s, "Kort")));
+                Assert.Equal("rsr", Scherm.Veld<string>(venster, "_onbOpenKort"));
+                Klik(venster, () => Scherm.Veld<Rectangle>(Stap(venster, "rsr"), "KnopVak"));
+            }, venster =>
+            {
+                // the tour marks its step done in the other program; back on the dashboard the goal is done
+                WachtOp(() => Gestart().Contains("IxveNo.exe /startstap:rsr"));
+                Ini.Zet("Onboarding", "Klaar_rsr", "1");
+                Scherm.Doe(venster, "OnActivated", EventArgs.Empty);
+                Assert.Equal("1", Ini.Lees("Onboarding", "DoelKlaar_send"));
+                Assert.Equal("", Ini.Lees("Onboarding", "Doel"));
+                Assert.Equal("", Scherm.Veld<string>(venster, "_onbDoel"));
+                Assert.True(Scherm.Veld<bool>(venster, "_onbActief"));
+                // closed with the cross, opened again from the footer
+                Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_onbSluitVak"));
+                Assert.False(Scherm.Veld<bool>(venster, "_onbActief"));
+                Assert.Equal("1", Ini.Lees("Onboarding", "Weg"));
+                Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_onbOpnieuwVak"));
+                Assert.True(Scherm.Veld<bool>(venster, "_onbActief"));
+                Assert.Equal("1", Ini.Lees("Onboarding", "Heropend"));
+            }));
+        }
+
+        /// <summary>Clicks the banner's button; the next step runs while the AanbodForm it opens is shown.</summary>
+        static void BannerKnop(Form venster)
+        {
+            venster.Refresh();
+            Rectangle r = Scherm.Veld<Rectangle>(venster, "_bannerKnopVak");
+            venster.BeginInvoke(new Action(() => Scherm.Doe(venster, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0))));
+        }
+
+        static Form Aanbodvenster() { return Application.OpenForms.Cast<Form>().Single(f => f.GetType().Name == "AanbodForm"); }
+
+        [Fact]
+        public void HetAanbodbordVraagtInAanbodFormHetAdresVoorDeGidsOfVoorHetAanbodVanDeServer()
+        {
+            Ini.Schoon();
+            Ini.Zet("Statistiek", "EersteStart", DateTime.Now.AddDays(-5).ToString("yyyy-MM-dd"));
+            List<string> meldingen = Dashboard("", venster =>
+            {
+                Assert.True(Scherm.Veld<bool>(venster, "_bannerMail"));
+                BannerKnop(venster);
+            }, venster =>
+            {
+                Form aanbod = Aanbodvenster();
+                Assert.Equal("The Evriza guide", aanbod.Text);
+                Scherm.Veld<TextBox>(aanbod, "txtEmail").Text = " klant@voorbeeld.nl ";
+                Scherm.Veld<CheckBox>(aanbod, "chkToestemming").Checked = true;
+                aanbod.DialogResult = DialogResult.OK;
+            }, venster => { /* the thanks message goes first */ }, venster => Assert.False(Scherm.Veld<bool>(venster, "_bannerMail")));
+            Assert.Contains("Dank je - je hoort van ons.", meldingen.Single());
+            Assert.Equal("klant@voorbeeld.nl", Ini.Lees("Aanbod", "Email"));
+            Assert.Equal("1", Ini.Lees("Aanbod", "Toestemming"));
+            Assert.Equal("1", Ini.Lees("Aanbod", "Gevraagd"));
+            Assert.Contains("email=klant%40voorbeeld.nl&toestemming=1", Ini.Lees("Aanbod", "Wachtrij"));   // the server is out of reach
+            Assert.Null(Ini.Lees("Aanbod", "Nooit"));
+
+            // today's offer of the server goes first; "never again" without an address
+            Ini.Zet("Aanbod", "SrvDatum", DateTime.Now.ToString("yyyy-MM-dd"));
+            Ini.Zet("Aanbod", "SrvAanbod", "{\"aanbod\":\"gids\",\"id\":\"a7\",\"titel\":\"Twee maanden extra\",\"tekst\":\"Meld je aan.\",\"knop\":\"Aanmelden\"}");
+            Assert.Empty(Dashboard("", venster =>
+            {
+                Assert.NotNull(Scherm.Veld<object>(venster, "_bannerServer"));
+                BannerKnop(venster);
+            }, venster =>
+            {
+                Form aanbod = Aanbodvenster();
+                Assert.Equal("Twee maanden extra", aanbod.Text);
+                Assert.Contains(Scherm.Veld<TextBox>(aanbod, "txtEmail").Parent.Controls.Cast<Control>(), c => c.Text == "Meld je aan.");
+                Scherm.Veld<CheckBox>(aanbod, "chkNooitMeer").Checked = true;
+                aanbod.DialogResult = DialogResult.Cancel;
+            }, venster => Assert.Null(Scherm.Veld<object>(venster, "_bannerServer"))));
+            Assert.Equal("1", Ini.Lees("Aanbod", "Nooit"));
+            Assert.Equal("klant@voorbeeld.nl", Ini.Lees("Aanbod", "Email"));
+        }
+
+        [Fact]
+        public void DeLicentieDeVervalEnDeVersieregelVolgenDeLicentiestand()
+        {
+            // a new user: the post-install step sets no version ("----"), the program's own one shows
+            Ini.Schoon();
+            Assert.Empty(Dashboard("", venster =>
+            {
+                Assert.Equal("Version 3.0.104", Scherm.Veld<string>(venster, "_versie"));
+                Assert.Equal("Your trial period has ended.", Scherm.Veld<string>(venster, "_proefVerlopen"));
+                Assert.StartsWith("Licence valid until    ·   Licence type: Trial version   ·   Licentie van een vorige versie?", Scherm.Veld<string>(venster, "_licentie"));
+                venster.Refresh();
+                Assert.True(Scherm.Veld<Rectangle>(venster, "_verlengVak").IsEmpty);
+                Assert.False(Scherm.Veld<Rectangle>(venster, "_licInvoerVak").IsEmpty);
+            }));
+
+            // under the built-in trial: its end date, no "ended"; another current version reads as 3.0.104, a newer one is named
+            Proef();
+            Ini.Zet("Version", "Current", "2.9");
+            Ini.Zet("Version", "Next", "3.1.0");
+            Assert.Empty(Dashboard("", venster =>
+            {
+                Assert.Equal("Version 3.0.104   ·   New version 3.1.0", Scherm.Veld<string>(venster, "_versie"));
+                Assert.Equal("", Scherm.Veld<string>(venster, "_proefVerlopen"));
+                Assert.StartsWith("Licence valid until " + DateTime.Now.AddDays(30).ToString("dd-MM-yyyy") + "   ·   Licence type: Trial version", Scherm.Veld<string>(venster, "_licentie"));
+                venster.Refresh();
+                Assert.True(Scherm.Veld<Rectangle>(venster, "_verlengVak").IsEmpty);   // no expiry line during a trial
+            }));
+        }
+
+        [Fact]
+        public void DeSendReadyProefWordtGeweigerdZonderProefEnToegestaanInDeIngebouwdeProef()
+        {
+            // no licence, no trial: no offer on the card, the start argument does nothing, the SendReady step is refused
+            Ini.Schoon();
+            Ini.Zet("Onboarding", "Doel", "conf");
+            List<string> meldingen = Dashboard("/sendreadyproef", venster =>
+            {
+                object kaart = Tegel(venster, "profiler");
+                Assert.Equal("", Scherm.Veld<string>(kaart, "Aanbod"));
+                Assert.Equal("", Scherm.Veld<string>(kaart, "Exe"));
+                Assert.Equal("Apart product - niet actief op deze installatie", Scherm.Veld<string>(kaart, "Noot"));
+                Klik(venster, () => Scherm.Veld<Rectangle>(Stap(venster, "conf"), "KnopVak"));
+            });
+            Assert.Equal("Evriza PDF Creator\nOK\nApart product - niet actief op deze installatie", meldingen.Single());
+            Assert.Null(Ini.Lees("LicProc", "Demo_sendready"));
+
+            // in the built-in trial the start argument runs the card's offer: asked, answered OK, granted
+            Ini.Schoon();
+            Proef();
+            Scherm.Knop = "OK";
+            meldingen = Dashboard("/sendreadyproef", Enumerable.Repeat<Action<Form>>(venster => { /* the dialogs go first */ }, 4).ToArray());
+            Assert.Contains(meldingen, m => m.Contains("Wil je SendReady laten meelopen met je proefperiode?"));
+            Assert.Contains(meldingen, m => m.StartsWith("Evriza PDF SendReady proberen"));
+            Assert.Equal("1", Ini.Lees("LicProc", "Demo_sendready"));
+            Assert.Equal("send", Ini.Lees("Onboarding", "Doel"));
+            Assert.Empty(Dashboard("", venster =>
+            {
+                object kaart = Tegel(venster, "profiler");
+                Assert.Equal("Evriza_SendReady.exe", Scherm.Veld<string>(kaart, "Exe"));
+                Assert.Equal("", Scherm.Veld<string>(kaart, "Aanbod"));
+                Assert.Equal("Evriza PDF SendReady & Tools  Dashboard", venster.Text);
+            }));
+        }
+
+        [Fact]
+        public void EenLopendeLicentieaanvraagStaatInDeRegelEnWordtNagekekenEenAfgeslotenNiet()
+        {
+            Ini.Schoon();
+            Ini.Zet("LicProcCloud", "AanvraagId", "a1");
+            Ini.Zet("LicProcCloud", "AanvraagAdres", "beheer@voorbeeld.nl");
+            Ini.Zet("LicProcCloud", "AanvraagOp", DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss"));
+            Ini.Zet("LicProcCloud", "AanvraagStand", "wacht");
+            Assert.Empty(Dashboard("", venster =>
+            {
+                Assert.Contains("Licentie aangevraagd bij beheer@voorbeeld.nl: wacht op goedkeuring", Scherm.Veld<string>(venster, "_licentie"));
+                System.Windows.Forms.Timer klok = Scherm.Veld<System.Windows.Forms.Timer>(venster, "_aanvraagKlok");
+                Assert.True(klok.Enabled);
+                Assert.Equal(60000, klok.Interval);
+            }));
+            WachtOp(() => (Ini.Lees("LicProcCloud", "AanvraagNakeken") ?? "").StartsWith(DateTime.Now.ToString("yyyy-MM-dd")));
+            Assert.Equal("wacht", Ini.Lees("LicProcCloud", "AanvraagStand"));   // the server is out of reach: still waiting
+
+            Ini.Zet("LicProcCloud", "AanvraagNakeken", "");
+            Ini.Zet("LicProcCloud", "AanvraagStand", "afgesloten");
+            Assert.Empty(Dashboard("", venster =>
+                Assert.Contains("Licentie van een vorige versie?", Scherm.Veld<string>(venster, "_licentie"))));
+            Assert.Equal("", Ini.Lees("LicProcCloud", "AanvraagNakeken"));
+        }
+    }
+}
