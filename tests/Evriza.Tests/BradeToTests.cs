@@ -67,7 +67,7 @@ namespace Evriza.Tests
         static void WachtOp(Func<bool> klaar)
         {
             for (int i = 0; i < 100 && !klaar(); i++) Thread.Sleep(200);
-            Assert.True(klaar());
+            Assert.True(klaar(), "standin.log:\n" + string.Join("\n", Gestart()));
         }
 
         [Fact]
@@ -80,9 +80,13 @@ namespace Evriza.Tests
             {
                 foreach (object tegel in Tegels(venster).Where(t => Scherm.Veld<string>(t, "Exe") != ""))
                 {
-                    exes.Add(Scherm.Veld<string>(tegel, "Exe"));
+                    string exe = Scherm.Veld<string>(tegel, "Exe");
+                    exes.Add(exe);
                     Klik(venster, () => Scherm.Veld<Rectangle>(tegel, "Vak"));
                     Assert.True(venster.Visible);
+                    // one start at a time: stand-ins started together can lose a line of their log
+                    if (File.Exists(Path.Combine(Programma.Bin, exe)))
+                        WachtOp(() => Gestart().Contains(exe + " ") || Kinderen(exe).Any());
                 }
                 Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_licInvoerVak"));
             });
@@ -93,8 +97,6 @@ namespace Evriza.Tests
             {
                 if (!File.Exists(Path.Combine(Programma.Bin, exe)))
                     Assert.Contains(meldingen, m => m.Contains(exe + "\n\nThis program was not found in the Evriza folder."));
-                else
-                    WachtOp(() => Gestart().Contains(exe + " ") || Kinderen(exe).Any());
                 foreach (Process p in Kinderen(exe)) { p.Kill(); p.WaitForExit(); }
             }
             WachtOp(() => Gestart().Contains("Evriza_License.exe /invoeren"));
@@ -199,11 +201,14 @@ namespace Evriza.Tests
         [Fact]
         public void DeLicentieDeVervalEnDeVersieregelVolgenDeLicentiestand()
         {
-            // a new user: the post-install step sets no version ("----"), the program's own one shows
+            // no licence: the trial has "ended"; the version and a newer one are named
             Ini.Schoon();
+            Ini.Zet("Run", "PostInstall", "1");
+            Ini.Zet("Version", "Current", "3.0.104");
+            Ini.Zet("Version", "Next", "3.1.0");
             Assert.Empty(Dashboard("", venster =>
             {
-                Assert.Equal("Version 3.0.104", Scherm.Veld<string>(venster, "_versie"));
+                Assert.Equal("Version 3.0.104   ·   New version 3.1.0", Scherm.Veld<string>(venster, "_versie"));
                 Assert.Equal("Your trial period has ended.", Scherm.Veld<string>(venster, "_proefVerlopen"));
                 Assert.StartsWith("Licence valid until    ·   Licence type: Trial version   ·   Licentie van een vorige versie?", Scherm.Veld<string>(venster, "_licentie"));
                 venster.Refresh();
@@ -211,13 +216,14 @@ namespace Evriza.Tests
                 Assert.False(Scherm.Veld<Rectangle>(venster, "_licInvoerVak").IsEmpty);
             }));
 
-            // under the built-in trial: its end date, no "ended"; another current version reads as 3.0.104, a newer one is named
+            // under the built-in trial: its end date, no "ended"; another current version reads as 3.0.104
+            Ini.Schoon();
             Proef();
+            Ini.Zet("Run", "PostInstall", "1");
             Ini.Zet("Version", "Current", "2.9");
-            Ini.Zet("Version", "Next", "3.1.0");
             Assert.Empty(Dashboard("", venster =>
             {
-                Assert.Equal("Version 3.0.104   ·   New version 3.1.0", Scherm.Veld<string>(venster, "_versie"));
+                Assert.Equal("Version 3.0.104", Scherm.Veld<string>(venster, "_versie"));
                 Assert.Equal("", Scherm.Veld<string>(venster, "_proefVerlopen"));
                 Assert.StartsWith("Licence valid until " + DateTime.Now.AddDays(30).ToString("dd-MM-yyyy") + "   ·   Licence type: Trial version", Scherm.Veld<string>(venster, "_licentie"));
                 venster.Refresh();
