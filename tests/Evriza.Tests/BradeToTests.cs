@@ -25,11 +25,6 @@ namespace Evriza.Tests
             return Scherm.Draai("BradeTo.exe", argumenten, stappen);
         }
 
-        static void Proef()
-        {
-            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", Programma.TijdelijkeMap()));
-        }
-
         /// <summary>Clicks the middle of what the form drew last (read after a fresh paint).</summary>
         static void Klik(Form venster, Func<Rectangle> vak)
         {
@@ -145,16 +140,6 @@ namespace Evriza.Tests
             }));
         }
 
-        /// <summary>Clicks the banner's button; the next step runs while the AanbodForm it opens is shown.</summary>
-        static void BannerKnop(Form venster)
-        {
-            venster.Refresh();
-            Rectangle r = Scherm.Veld<Rectangle>(venster, "_bannerKnopVak");
-            venster.BeginInvoke(new Action(() => Scherm.Doe(venster, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0))));
-        }
-
-        static Form Aanbodvenster() { return Application.OpenForms.Cast<Form>().Single(f => f.GetType().Name == "AanbodForm"); }
-
         [Fact]
         public void HetAanbodbordVraagtInAanbodFormHetAdresVoorDeGidsOfVoorHetAanbodVanDeServer()
         {
@@ -163,15 +148,16 @@ namespace Evriza.Tests
             List<string> meldingen = Dashboard("", venster =>
             {
                 Assert.True(Scherm.Veld<bool>(venster, "_bannerMail"));
-                BannerKnop(venster);
-            }, venster =>
-            {
-                Form aanbod = Aanbodvenster();
-                Assert.Equal("The Evriza guide", aanbod.Text);
-                Scherm.Veld<TextBox>(aanbod, "txtEmail").Text = " klant@voorbeeld.nl ";
-                Scherm.Veld<CheckBox>(aanbod, "chkToestemming").Checked = true;
-                aanbod.DialogResult = DialogResult.OK;
-            }, venster => { /* the thanks message goes first */ }, venster => Assert.False(Scherm.Veld<bool>(venster, "_bannerMail")));
+                Scherm.Antwoorden.Enqueue(aanbod =>
+                {
+                    Assert.Equal("The Evriza guide", aanbod.Text);
+                    Scherm.Veld<TextBox>(aanbod, "txtEmail").Text = " klant@voorbeeld.nl ";
+                    Scherm.Veld<CheckBox>(aanbod, "chkToestemming").Checked = true;
+                    aanbod.DialogResult = DialogResult.OK;
+                });
+                Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_bannerKnopVak"));
+                Assert.False(Scherm.Veld<bool>(venster, "_bannerMail"));
+            });
             Assert.Contains("Dank je - je hoort van ons.", meldingen.Single());
             Assert.Equal("klant@voorbeeld.nl", Ini.Lees("Aanbod", "Email"));
             Assert.Equal("1", Ini.Lees("Aanbod", "Toestemming"));
@@ -185,15 +171,16 @@ namespace Evriza.Tests
             Assert.Empty(Dashboard("", venster =>
             {
                 Assert.NotNull(Scherm.Veld<object>(venster, "_bannerServer"));
-                BannerKnop(venster);
-            }, venster =>
-            {
-                Form aanbod = Aanbodvenster();
-                Assert.Equal("Twee maanden extra", aanbod.Text);
-                Assert.Contains(Scherm.Veld<TextBox>(aanbod, "txtEmail").Parent.Controls.Cast<Control>(), c => c.Text == "Meld je aan.");
-                Scherm.Veld<CheckBox>(aanbod, "chkNooitMeer").Checked = true;
-                aanbod.DialogResult = DialogResult.Cancel;
-            }, venster => Assert.Null(Scherm.Veld<object>(venster, "_bannerServer"))));
+                Scherm.Antwoorden.Enqueue(aanbod =>
+                {
+                    Assert.Equal("Twee maanden extra", aanbod.Text);
+                    Assert.Contains(Scherm.Alle(aanbod), c => c.Text == "Meld je aan.");
+                    Scherm.Veld<CheckBox>(aanbod, "chkNooitMeer").Checked = true;
+                    aanbod.DialogResult = DialogResult.Cancel;
+                });
+                Klik(venster, () => Scherm.Veld<Rectangle>(venster, "_bannerKnopVak"));
+                Assert.Null(Scherm.Veld<object>(venster, "_bannerServer"));
+            }));
             Assert.Equal("1", Ini.Lees("Aanbod", "Nooit"));
             Assert.Equal("klant@voorbeeld.nl", Ini.Lees("Aanbod", "Email"));
         }
@@ -217,8 +204,7 @@ namespace Evriza.Tests
             }));
 
             // under the built-in trial: its end date, no "ended"; another current version reads as 3.0.104
-            Ini.Schoon();
-            Proef();
+            Programma.MetProef();
             Ini.Zet("Run", "PostInstall", "1");
             Ini.Zet("Version", "Current", "2.9");
             Assert.Empty(Dashboard("", venster =>
@@ -248,22 +234,27 @@ namespace Evriza.Tests
             Assert.Equal("Evriza PDF Creator\nOK\nApart product - niet actief op deze installatie", meldingen.Single());
             Assert.Null(Ini.Lees("LicProc", "Demo_sendready"));
 
-            // in the built-in trial the start argument runs the card's offer: asked, answered OK, granted
-            Ini.Schoon();
-            Proef();
-            Scherm.Knop = "OK";
-            meldingen = Dashboard("/sendreadyproef", Enumerable.Repeat<Action<Form>>(venster => { /* the dialogs go first */ }, 4).ToArray());
-            Assert.Contains(meldingen, m => m.Contains("Wil je SendReady laten meelopen met je proefperiode?"));
-            Assert.Contains(meldingen, m => m.StartsWith("Evriza PDF SendReady proberen"));
-            Assert.Equal("1", Ini.Lees("LicProc", "Demo_sendready"));
-            Assert.Equal("send", Ini.Lees("Onboarding", "Doel"));
+            // in the built-in trial the start argument asks the card's offer at once (here it is cancelled)
+            Programma.MetProef();
+            meldingen = Dashboard("/sendreadyproef", Enumerable.Repeat<Action<Form>>(venster => { /* the question goes first */ }, 3).ToArray());
+            Assert.Contains("Wil je SendReady laten meelopen met je proefperiode?", meldingen.Single());
+            Assert.Null(Ini.Lees("LicProc", "Demo_sendready"));
+
+            // the card's button: asked, answered OK, granted; the card opens SendReady
             Assert.Empty(Dashboard("", venster =>
             {
-                object kaart = Tegel(venster, "profiler");
-                Assert.Equal("Evriza_SendReady.exe", Scherm.Veld<string>(kaart, "Exe"));
-                Assert.Equal("", Scherm.Veld<string>(kaart, "Aanbod"));
+                Scherm.Antwoorden.Enqueue(vraag => vraag.DialogResult = DialogResult.OK);
+                Scherm.Antwoorden.Enqueue(keuze =>
+                {
+                    Assert.Equal("Evriza PDF SendReady proberen", keuze.Text);
+                    keuze.DialogResult = DialogResult.OK;   // begin with SendReady
+                });
+                Klik(venster, () => Scherm.Veld<Rectangle>(Tegel(venster, "profiler"), "KnopVak"));
+                Assert.Equal("Evriza_SendReady.exe", Scherm.Veld<string>(Tegel(venster, "profiler"), "Exe"));
                 Assert.Equal("Evriza PDF SendReady & Tools  Dashboard", venster.Text);
             }));
+            Assert.Equal("1", Ini.Lees("LicProc", "Demo_sendready"));
+            Assert.Equal("send", Ini.Lees("Onboarding", "Doel"));
         }
 
         [Fact]
