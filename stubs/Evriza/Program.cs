@@ -12,6 +12,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using ObneVio;
 
 namespace EvrizaStandIn
@@ -24,8 +25,11 @@ namespace EvrizaStandIn
         {
             string naam = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
             Directory.CreateDirectory(Lokaal);
-            File.AppendAllText(Path.Combine(Lokaal, "standin.log"),
+            // several stand-ins may start at once: one write per line, the log shared
+            byte[] regel = Encoding.UTF8.GetBytes(
                 naam + " " + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + Environment.NewLine);
+            using (var log = new FileStream(Path.Combine(Lokaal, "standin.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                log.Write(regel, 0, regel.Length);
             if (!naam.Equals("Evriza.exe", StringComparison.OrdinalIgnoreCase)) return 0;
 
             // the callers put the file first: "<file>" /f|/e|/p|/m ...; /s, /buy, /faq-ribbon open the engine's own windows
