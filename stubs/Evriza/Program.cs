@@ -28,8 +28,16 @@ namespace EvrizaStandIn
             // several stand-ins may start at once: one write per line, the log shared
             byte[] regel = Encoding.UTF8.GetBytes(
                 naam + " " + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + Environment.NewLine);
-            using (var log = new FileStream(Path.Combine(Lokaal, "standin.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+            using (var log = new FileStream(Path.Combine(Lokaal, "standin.log"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+            {
+                for (int poging = 0; ; poging++)
+                    try { log.Lock(0, 1); break; }
+                    catch (IOException) when (poging < 200) { System.Threading.Thread.Sleep(10); }
+                log.Seek(0, SeekOrigin.End);
                 log.Write(regel, 0, regel.Length);
+                log.Flush();
+                log.Unlock(0, 1);
+            }
             if (!naam.Equals("Evriza.exe", StringComparison.OrdinalIgnoreCase)) return 0;
 
             // the callers put the file first: "<file>" /f|/e|/p|/m ...; /s, /buy, /faq-ribbon open the engine's own windows
