@@ -1,6 +1,7 @@
 // Stand-in for the sibling programs of the Evriza suite that are not in the repo and that the code starts by name:
 // Evriza.exe (the PDF creator engine), IxveNo.exe (Drag & Drop), Evriza_Setup.exe, Evriza_License.exe and
-// evriza_toolbar.exe. The build copies this one program to bin/ under each name. Under every name it records its name
+// evriza_toolbar.exe; and the mail client that 016 OpenMailMgr starts (as thunderbird.exe, see examples/Mailvoorbeeld).
+// The build copies this one program to bin/ under each name. Under every name it records its name
 // and arguments, one line each, in LocalAppData/Evriza/standin.log. As Evriza.exe it does what its callers (005 PelriBex,
 // 012 TeltaNor, 014 AutoSignForm, 001 TalbeNiaHandler) read back: for "<pdf>" with /f, /e, /p or /m (save, mail, print,
 // magic wand) it writes the resulting PDF (/O+ or /o: over the file given, /O-: the same name with .pdf beside it) and
@@ -11,6 +12,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using ObneVio;
 
 namespace EvrizaStandIn
@@ -23,8 +25,19 @@ namespace EvrizaStandIn
         {
             string naam = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
             Directory.CreateDirectory(Lokaal);
-            File.AppendAllText(Path.Combine(Lokaal, "standin.log"),
+            // several stand-ins may start at once: one write per line, the log shared
+            byte[] regel = Encoding.UTF8.GetBytes(
                 naam + " " + string.Join(" ", args.Select(a => a.Contains(" ") ? "\"" + a + "\"" : a)) + Environment.NewLine);
+            using (var log = new FileStream(Path.Combine(Lokaal, "standin.log"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+            {
+                for (int poging = 0; ; poging++)
+                    try { log.Lock(0, 1); break; }
+                    catch (IOException) when (poging < 200) { System.Threading.Thread.Sleep(10); }
+                log.Seek(0, SeekOrigin.End);
+                log.Write(regel, 0, regel.Length);
+                log.Flush();
+                log.Unlock(0, 1);
+            }
             if (!naam.Equals("Evriza.exe", StringComparison.OrdinalIgnoreCase)) return 0;
 
             // the callers put the file first: "<file>" /f|/e|/p|/m ...; /s, /buy, /faq-ribbon open the engine's own windows

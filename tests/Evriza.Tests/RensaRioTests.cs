@@ -18,7 +18,7 @@ namespace Evriza.Tests
 
         static void Begin()
         {
-            Map = Ini.InDeProef();
+            Map = Programma.MetProef();
             Ini.Zet("Run", "PostInstall", "1");   // as Evriza_PostInstall leaves a user: done, with its Temp folder
             Directory.CreateDirectory(Path.Combine(Ini.Lokaal, "Temp"));
         }
@@ -55,19 +55,10 @@ namespace Evriza.Tests
 
         static string Bibliotheek(string naam) { Directory.CreateDirectory(Ini.Lokaal); return Path.Combine(Ini.Lokaal, naam); }
 
-        /// <summary>The program's dialogs, answered in this order as they come up (by class name: a dialog of the program,
-        /// Ja for a message box answered Yes, DialogForm for a file dialog, Form); message boxes not in the list are closed as usual.</summary>
-        static void Antwoorden(params (string soort, Action<Form> doe)[] rij)
+        /// <summary>The answers to the program's next modal windows (its dialogs, message boxes, file dialogs), in order.</summary>
+        static void Antwoorden(params Action<Form>[] rij)
         {
-            var wachtrij = new Queue<(string soort, Action<Form> doe)>(rij);
-            Scherm.Antwoord = f =>
-            {
-                string soort = wachtrij.Count == 0 ? null : wachtrij.Peek().soort;
-                bool past = soort == "Ja" ? f.GetType().Name == "MessageBoxForm" && Scherm.Alle(f).Any(b => b.Text == "Yes") : f.GetType().Name == soort;
-                if (!past) return false;
-                f.BeginInvoke(wachtrij.Dequeue().doe, f);
-                return true;
-            };
+            foreach (Action<Form> a in rij) Scherm.Antwoorden.Enqueue(a);
         }
 
         static Action<Form> Klik(string tekst)
@@ -146,12 +137,10 @@ namespace Evriza.Tests
             string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
             string volg = KleinePdf.Paginas(Bibliotheek("volg.pdf"), "VOLG");
             string voorblad = KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "VOORBLAD");
-            Antwoorden(("NameDialog", f => { Scherm.Alle(f).OfType<TextBox>().First().Text = "Kantoor"; Klik("Opslaan")(f); }),
-                ("LetterheadLibraryDialog", Kies("brief.pdf")), ("LetterheadLibraryDialog", Kies("volg.pdf")),
-                ("LetterheadLibraryDialog", Kies("voorblad.pdf")), ("Ja", Klik("Yes")));
-
             Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
             {
+                Antwoorden(f => { Scherm.Alle(f).OfType<TextBox>().First().Text = "Kantoor"; Klik("Opslaan")(f); },
+                    Kies("brief.pdf"), Kies("volg.pdf"), Kies("voorblad.pdf"), Klik("Yes"));
                 Scherm.Veld<Button>(venster, "_btnNew").PerformClick();   // first start: the introduction, then a set of one's own
                 Control beheer = Beheer(venster);
                 Scherm.Veld<Button>(beheer, "btnAddLayer").PerformClick();
@@ -191,12 +180,10 @@ namespace Evriza.Tests
             string wit = MetWitVlak(Path.Combine(Map, "wit.pdf"));
             string zwaar = Zwaar(Path.Combine(Map, "zwaar.pdf"), "ZWAAR");
             Ini.Zet("Opties", "MaxBriefpapierKB", "1");
-            Antwoorden(("PageChoiceDialog", f => { Scherm.Veld<NumericUpDown>(f, "_num").Value = 2; Klik("Deze pagina gebruiken")(f); }),
-                ("WhiteRectDialog", Klik("Wit vlak verwijderen")),
-                ("SizeDialog", Klik("Annuleren")), ("SizeDialog", Klik("Zo gebruiken")));
-
             Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
             {
+                Antwoorden(f => { Scherm.Veld<NumericUpDown>(f, "_num").Value = 2; Klik("Deze pagina gebruiken")(f); },
+                    Klik("Wit vlak verwijderen"), Klik("Annuleren"), Klik("Zo gebruiken"));
                 Control beheer = Beheer(venster);
                 Scherm.Laat(Rij(beheer, 0), drie);
                 string gekozen = LaagBestand("Kantoor", 1);
@@ -232,8 +219,8 @@ namespace Evriza.Tests
             string nieuw = KleinePdf.Paginas(Path.Combine(Map, "nieuw.pdf"), "NIEUW");
             ZetSet("Kantoor", new[] { brief });
             Ini.Zet("Opties", "MaxBriefpapierKB", "1");
-            string detail = null;
-            Antwoorden(("LetterheadLibraryDialog", f =>
+            string detail = null, geblokkeerd = null;
+            Action<Form> bibliotheek = f =>
                 {
                     ListView lijst = Scherm.Veld<ListView>(f, "_lv");
                     Action<string> kies = naam => { foreach (ListViewItem i in lijst.Items) i.Selected = Path.GetFileName((string)i.Tag) == naam; };
@@ -249,13 +236,15 @@ namespace Evriza.Tests
                     kies("nieuw.pdf");
                     detail = Scherm.Veld<Label>(f, "_lblDetail").Text;
                     Klik("Annuleren")(f);
-                }),
-                ("DialogForm", Bestand(nieuw)), ("Ja", Klik("Yes")));
+                };
 
-            List<string> meldingen = Scherm.Draai("RensaRio.exe", "", venster =>
-                Scherm.Veld<Button>(Beheer(venster), "btnAddLayer").PerformClick());
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Antwoorden(bibliotheek, Bestand(nieuw), f => { geblokkeerd = Scherm.Tekst(f); Klik("OK")(f); }, Klik("Yes"));
+                Scherm.Veld<Button>(Beheer(venster), "btnAddLayer").PerformClick();
+            }));
 
-            Assert.Contains(meldingen, m => m.Contains("\"brief.pdf\" wordt gebruikt door: Kantoor"));
+            Assert.Contains("\"brief.pdf\" wordt gebruikt door: Kantoor", geblokkeerd);
             Assert.True(File.Exists(brief));
             Assert.False(File.Exists(los));
             Assert.True(new FileInfo(zwaar).Length < groot);
@@ -273,16 +262,19 @@ namespace Evriza.Tests
             string voorblad = KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "V1", "V2");
             ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") }, voorblad);
             var gezien = new List<string>();
-            Antwoorden(("LetterheadPreviewDialog", f =>
+            Action<Form> voorbeeld = f =>
             {
                 gezien.Add(Scherm.Veld<Label>(f, "_lblPage").Text + "|" + (Scherm.Veld<PictureBox>(f, "_pic").Image != null));
                 Scherm.Veld<Button>(f, "_btnNext").PerformClick();
                 gezien.Add(Scherm.Veld<Label>(f, "_lblPage").Text + "|" + (Scherm.Veld<PictureBox>(f, "_pic").Image != null));
                 f.Close();
-            }));
+            };
 
             Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
-                Rij(Beheer(venster), 0, 42).Controls.OfType<Button>().First().PerformClick()));
+            {
+                Antwoorden(voorbeeld);
+                Rij(Beheer(venster), 0, 42).Controls.OfType<Button>().First().PerformClick();
+            }));
 
             Assert.Equal(new[] { "Pagina 1 van 2|True", "Pagina 2 van 2|True" }, gezien);
         }
@@ -295,8 +287,11 @@ namespace Evriza.Tests
             ZetSet("Kantoor", new[] { brief }, KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "VOORBLAD"));
             Ini.Zet("Overlay_DB\\Set_Opt\\Kantoor", "FileSuffix", "Brief");
             string fabset = Path.Combine(Map, "kantoor.fabset");
-            Antwoorden(("DeelVenster", f => Scherm.Veld<Button>(f, "_opslaan").PerformClick()), ("DialogForm", Bestand(fabset)));
-            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster => Scherm.Veld<Button>(Beheer(venster), "btnShare").PerformClick()));
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Antwoorden(f => Scherm.Veld<Button>(f, "_opslaan").PerformClick(), Bestand(fabset));
+                Scherm.Veld<Button>(Beheer(venster), "btnShare").PerformClick();
+            }));
             using (ZipArchive zip = ZipFile.OpenRead(fabset))
                 Assert.Equal(3, zip.Entries.Count);   // set.txt, the letterhead and the cover
 
@@ -307,14 +302,17 @@ namespace Evriza.Tests
                 if (alsArgument)
                 {
                     // read in once the window is shown: the first step may come while its dialog is still open
-                    Antwoorden(("InleesVenster", inlezen));
-                    Assert.Empty(Scherm.Draai("RensaRio.exe", fabset, venster => { }, venster => Wacht(() => Namen("Overlay_DB\\Setnames").Length > 0)));
+                    Assert.Empty(Scherm.Draai("RensaRio.exe", fabset, venster => Antwoorden(inlezen), venster => { },
+                        venster => Wacht(() => Namen("Overlay_DB\\Setnames").Length > 0)));
                 }
                 else
                 {
                     ZetSet("Ander", new[] { KleinePdf.Paginas(Bibliotheek("ander.pdf"), "ANDER") });   // with no set at all the introduction shows
-                    Antwoorden(("DialogForm", Bestand(fabset)), ("InleesVenster", inlezen));
-                    Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster => Scherm.Veld<Button>(Beheer(venster), "btnImport").PerformClick()));
+                    Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+                    {
+                        Antwoorden(Bestand(fabset), inlezen);
+                        Scherm.Veld<Button>(Beheer(venster), "btnImport").PerformClick();
+                    }));
                 }
 
                 Assert.Contains("Kantoor", Namen("Overlay_DB\\Setnames"));
@@ -332,16 +330,17 @@ namespace Evriza.Tests
             ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
             string taal = Bibliotheek("Email_user001.txt");
             File.WriteAllText(taal, "Het standaardbericht");
-            Antwoorden(("edtemailForm", f =>
+            Action<Form> bewerker = f =>
             {
                 Assert.Equal("Het standaardbericht", Scherm.Veld<RichTextBox>(f, "_tekst").Text);
                 Scherm.Veld<RichTextBox>(f, "_tekst").Text = "Beste klant,\nHierbij de brief.";
                 Scherm.Veld<Button>(f, "_opslaan").PerformClick();
-            }));
+            };
 
             string voorbeeld = null;
             Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
             {
+                Antwoorden(bewerker);
                 Control mail = Scherm.Veld<Control>(Beheer(venster), "_mail");
                 Scherm.Veld<Button>(mail, "_bewerk").PerformClick();
                 voorbeeld = Scherm.Veld<Label>(mail, "_voorbeeld").Text;
@@ -362,10 +361,9 @@ namespace Evriza.Tests
             ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
             var uitleg = new List<string>();
             Action<Form> lees = f => uitleg.Add(string.Join("\n", Scherm.Alle(f).Select(c => c.Text)));
-            Antwoorden(("Form", f => { lees(f); Klik("Sluiten")(f); }), ("Form", f => { lees(f); Klik("Meenemen in mijn proefperiode")(f); }));
-
             List<string> meldingen = Scherm.Draai("RensaRio.exe", "", venster =>
             {
+                Antwoorden(f => { lees(f); Klik("Sluiten")(f); }, f => { lees(f); Klik("Meenemen in mijn proefperiode")(f); });
                 CheckBox aan = Scherm.Veld<CheckBox>(Scherm.Veld<Control>(Beheer(venster), "_sign"), "_aan");
                 aan.Checked = true;
                 Assert.False(aan.Checked);
@@ -530,7 +528,7 @@ namespace Evriza.Tests
                 Scherm.Veld<Button>(venster, "btnsetverw").PerformClick();
             });
 
-            Assert.Contains("RensaRio\nThis set name is already in use.\nOK", meldingen);
+            Assert.Contains(meldingen, m => m.StartsWith("RensaRio\n") && m.EndsWith("This set name is already in use."));
             Assert.Equal(new[] { "Nieuw" }, Namen("Overlay_DB\\Setnames"));
             Assert.Equal("Output", Ini.Lees("Overlay_DB\\Set_Opt\\Nieuw", "FileSuffix"));
             Assert.Empty(Namen("Overlay_DB\\Set_Def\\Kantoor"));

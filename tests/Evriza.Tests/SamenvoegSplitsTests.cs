@@ -13,10 +13,7 @@ namespace Evriza.Tests
     {
         static string Map;
 
-        static void Begin()
-        {
-            Map = Ini.InDeProef();
-        }
+        static void Begin() { Map = Programma.MetProef(); }
 
         /// <summary>The pages of a PDF as pdftotext reads them, one text a page.</summary>
         static string[] Paginas(string pdf)

@@ -13,12 +13,15 @@ namespace Evriza.Tests
     /// </summary>
     static class Scherm
     {
+        /// <summary>Answers for the next modal windows that open (a dialog of the program, a message), in order: each
+        /// gets its window on the UI thread instead of being read and closed.</summary>
+        public static readonly Queue<Action<Form>> Antwoorden = new Queue<Action<Form>>();
+
         public static List<string> Draai(string exe, string argumenten, params Action<Form>[] stappen)
         {
             Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
             var anderen = new List<string>();
             var gezien = new HashSet<Form>();
-            var beantwoord = new HashSet<Form>();
             Exception fout = null;
             int stap = 0, tikken = 0;
             // two timers: one tick does not start while the same timer's tick runs (a step waiting on a dialog)
@@ -26,10 +29,14 @@ namespace Evriza.Tests
             wachter.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && Antwoord != null && f.Modal && beantwoord.Add(f) && Antwoord(f)) continue;
+                    if (f.Visible && f.Modal && Antwoorden.Count > 0 && gezien.Add(f))
+                    {
+                        Action<Form> antwoord = Antwoorden.Dequeue();
+                        f.BeginInvoke((Action)(() => { try { antwoord(f); } catch (Exception ex) { fout = fout ?? ex; f.Close(); } }));
+                    }
                     else if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
                     {
-                        anderen.Add(string.Join("\n", new[] { f.Text, Bericht(f) }.Where(t => t != null).Concat(Alle(f).Select(c => c.Text))));
+                        anderen.Add(Tekst(f));
                         f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
@@ -42,23 +49,21 @@ namespace Evriza.Tests
                 try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
                 catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
             };
+            Antwoorden.Clear();
             wachter.Start();
             klok.Start();
             try { programma.EntryPoint.Invoke(null, new object[] { argumenten.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries) }); }
-            finally { klok.Dispose(); wachter.Dispose(); Antwoord = null; }
+            finally { klok.Dispose(); wachter.Dispose(); }
             if (fout != null) throw new Exception(exe + ": step " + stap + " failed", fout);
             return anderen;
         }
 
-        /// <summary>The text of a message box (Mono draws it, no control holds it); null for other windows.</summary>
-        static string Bericht(Form f)
+        /// <summary>The texts of a window: its title, its controls' and, in a message box of Mono (which draws it itself), the message.</summary>
+        public static string Tekst(Form f)
         {
-            return f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+            string bericht = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+            return string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text)).Concat(bericht == null ? new string[0] : new[] { bericht }));
         }
-
-        /// <summary>Answers a dialog (the program's own or a message box) before it is closed: called once for each modal
-        /// window; true when it took the window. Cleared after each run.</summary>
-        public static Func<Form, bool> Antwoord;
 
         public static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
@@ -74,7 +79,7 @@ namespace Evriza.Tests
         {
             MethodInfo m = null;
             for (Type t = c.GetType(); m == null; t = t.BaseType)
-                m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new[] { e.GetType() }, null);
             try { m.Invoke(c, new object[] { e }); }
             catch (TargetInvocationException ex) { Application.OnThreadException(ex.InnerException); }
         }
