@@ -359,6 +359,7 @@ namespace Evriza.Tests
         {
             Begin();
             ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            ObneVio.SetOndertekening.HerlaadLicentie();   // as in a new process: what an earlier test in this one cached goes
             var uitleg = new List<string>();
             Action<Form> lees = f => uitleg.Add(string.Join("\n", Scherm.Alle(f).Select(c => c.Text)));
             List<string> meldingen = Scherm.Draai("RensaRio.exe", "", venster =>
