@@ -401,7 +401,7 @@ namespace RalviTra
         }
 
         #endregion
-        public static string localdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza\\";
+        public static string localdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza") + Path.DirectorySeparatorChar;
         public static string basedir = AppDomain.CurrentDomain.BaseDirectory;
         public static List<string> alldata = new List<string>();
 
@@ -442,7 +442,7 @@ namespace RalviTra
                 if (Wachtwoordportaal.LaatsteContact().Length > 0) System.Threading.Thread.Sleep(new Random().Next(0, 10000));
 
                 // De organisatiestand wordt gevraagd zolang er geen organisatie is of die nog niet gecontroleerd is.
-                if (!Wachtwoordportaal.OrgAanwezig() || !orgGecontroleerd) stand = Wachtwoordportaal.OrgStand(ref m);
+                if (!Wachtwoordportaal.OrgAanwezig() || !orgGecontroleerd) stand = Wachtwoordportaal.OrgStand(out m);
 
                 n = Wachtwoordportaal.OphalenAlsNodigAantal(0.25);
             }

@@ -15,15 +15,11 @@ namespace RalviTra
     {
         internal enum Vk
         {
-            Groep = 0, Adres = 1, Set = 2, SetNieuw = 3, Info = 4
+            Groep = 0, Adres = 1, Set = 2, SetNieuw = 3, Info = 4,
+            HsetGeen, Hset, Toevoegen, TakSet, TakHand, TakAdres, TakVast, TakAuto, Org, Leeg, Confirm, Tags, Tag, Regels, Regel
         }
 
-        /// <summary>Eén knooppunt in De Verkenner. Het gegevensobject zit in Tag.</summary>
-        internal class VkKnoop
-        {
-            public Vk Soort;
-            public string Sleutel, Tekst, Sub, Meta;
-        }
+        // VkKnoop: the copy built is BraneNor_Verkenner.cs's (it also carries Slot, Open and Data)
 
         private void MaakPaginas()
         {
@@ -252,7 +248,7 @@ namespace RalviTra
                     if (chkPswd.Visible) { chkPswd.SetBounds(marge, y, breedte - S(10), S(22)); y += S(24); }
 
                     y += S(6);
-                    foreach (Control[] rij in new[] { new[] { lblCc, tbCc, btnCcKies }, new[] { lblBcc, tbBcc, btnBccKies } })
+                    foreach (Control[] rij in new[] { new Control[] { lblCc, tbCc, btnCcKies }, new Control[] { lblBcc, tbBcc, btnBccKies } })
                     {
                         int naLabel = rij[0].Top - rij[1].Top;
                         rij[1].Top = y; rij[2].Top = y; rij[0].Top = y + naLabel;

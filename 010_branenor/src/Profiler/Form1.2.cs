@@ -89,8 +89,8 @@ namespace RalviTra
             ds.mysizew = this.Size.Width;
             ds.mysizeh = this.Size.Height;
             dsem.cur_land = ds.cur_land;
-            string lokdir = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Evriza";
-            ds.emailbody = lokdir + "\\Email_user_" + lblabels.SelectedItem.ToString() + ".txt";
+            string lokdir = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Evriza");
+            ds.emailbody = Path.Combine(lokdir, "Email_user_" + lblabels.SelectedItem.ToString() + ".txt");
             ds.lastlabel = lblabels.SelectedItem.ToString();
             EditBody dlg = new EditBody();
             dlg.AlleSets = alleSets.Count > 0
@@ -101,7 +101,7 @@ namespace RalviTra
             dlg.ShowDialog();
             // Alleen herladen als er ook echt is opgeslagen
             if (dlg.Opgeslagen) start_timer();
-            String rtfpad = lokdir + "\\Email_user_" + ds.lastlabel + ".rtf";
+            String rtfpad = Path.Combine(lokdir, "Email_user_" + ds.lastlabel + ".rtf");
             if (System.IO.File.Exists(rtfpad)) lbtekst.LoadFile(rtfpad, RichTextBoxStreamType.RichText);
             try
             {

@@ -501,7 +501,7 @@ namespace RalviTra
                         {
                             srRegels = true;
                             try { FB.Get_license_info(); } catch (Exception) { }
-                            if (Proefkeuze.Toon(null) == Proefkeuze.Keuze.Verzenddiensten)
+                            if (Proefkeuze.Toon(null) == Proefkeuze.Keuze.Confirm)
                                 OpenConfirm = true;
                         }
                         else
@@ -524,7 +524,7 @@ namespace RalviTra
                             srRegels = true;
                             try { FB.Get_license_info(); } catch (Exception) { }
                             if (Startstap.StapBij(this) == "" &&
-                                Proefkeuze.Toon(null) == Proefkeuze.Keuze.Verzenddiensten)
+                                Proefkeuze.Toon(null) == Proefkeuze.Keuze.Confirm)
                                 OpenConfirm = true;
                         }
                         else
@@ -615,10 +615,10 @@ namespace RalviTra
         {
             try
             {
-                if (emaillst.FindStringExact("support@evriza.com") >= 0) return;
+                if (emaillst.FindStringExact("support@vendor.example") >= 0) return;
                 if (FB.linivar("SendReady", "DemoProfielVerwijderd", "0") == "1") return; // bewust opgeruimd
                 // Alleen herstellen als de demo eerder gemaakt is.
-                string lv_h = FB.linivar(@"\Profiles\Emailadr\support@evriza.com", "support@evriza.com", "");
+                string lv_h = FB.linivar(@"\Profiles\Emailadr\support@vendor.example", "support@vendor.example", "");
                 if (lv_h == "")
                 {
                     bool lv_bestaat = FB.linivar("SendReady", "DemoGemaakt", "0") == "1";
@@ -634,7 +634,7 @@ namespace RalviTra
                     if (!lv_bestaat) return;
                 }
                 SendReadyDemo.HerstelProfiel();
-                if (FB.linivar(@"\Profiles\Emailadr\support@evriza.com", "support@evriza.com", "") == "") return; // herstel mislukt: lijst niet ophalen
+                if (FB.linivar(@"\Profiles\Emailadr\support@vendor.example", "support@vendor.example", "") == "") return; // herstel mislukt: lijst niet ophalen
                 HerlaadNaDemo();
             }
             catch (Exception) { }
@@ -650,11 +650,11 @@ namespace RalviTra
                 email_adresses_load(Profiles);
                 vul_emaillst_from_profiles();
                 VulSetLijst(lblabels);
-                int emIx = emaillst.FindStringExact("support@evriza.com");
+                int emIx = emaillst.FindStringExact("support@vendor.example");
                 if (emIx >= 0)
                 {
                     emaillst.SetSelected(emIx, true);
-                    current_email = "support@evriza.com";
+                    current_email = "support@vendor.example";
                     Get_all_data_of(current_email);
                 }
                 int setIx = lblabels.FindStringExact(SendReadyDemo.DemosetNaam());

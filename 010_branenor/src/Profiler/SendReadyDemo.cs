@@ -73,7 +73,7 @@ namespace RalviTra
                 ObneVio.FB.winivar("SendReady", "DemoProfielVerwijderd", "0");
                 ObneVio.AanbodOphalen.Gebeurtenis("onboarding-srdemo", "gemaakt");
                 if (document != "" && System.IO.File.Exists(document))
-                    System.Diagnostics.Process.Start(document);
+                    try { System.Diagnostics.Process.Start(document); } catch (Exception) { }   // zonder programma voor .docx (hier) blijft het bij klaarzetten
                 return true;
             }
             catch

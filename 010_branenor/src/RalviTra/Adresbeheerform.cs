@@ -247,7 +247,7 @@ namespace RalviTra {
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 Cursor = Cursors.WaitCursor;
                 int gelukt = 0; int misluk = 0; string fout = null;
-                bool ok = Wachtwoordportaal.VerplaatsenMeer(sel.ConvertAll(delegate(LicentieAdres a) { return a.Email; }), f.Laag, f.AfdelingId, ref gelukt, ref misluk, ref fout);
+                bool ok = Wachtwoordportaal.VerplaatsenMeer(sel.ConvertAll(delegate(LicentieAdres a) { return a.Email; }), f.Laag, f.AfdelingId, out gelukt, out misluk, out fout);
                 Cursor = Cursors.Default;
                 if (!ok) { MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return; }
                 status.Text = string.Format(Tekst("SR_AB_VERPLAATST", "{0} adres(sen) verplaatst."), gelukt) + (fout.Length > 0 ? "  " + fout : "");
@@ -287,7 +287,7 @@ namespace RalviTra {
                 if (s.ShowDialog(this) != DialogResult.OK) return;
                 Cursor = Cursors.WaitCursor;
                 int aantal = 0; string fout = null;
-                bool ok = Wachtwoordportaal.ReservekopieOpslaan(s.FileName, ref aantal, ref fout);
+                bool ok = Wachtwoordportaal.ReservekopieOpslaan(s.FileName, out aantal, out fout);
                 Cursor = Cursors.Default;
                 MessageBox.Show(ok ? string.Format(Tekst("SR_RK_OPGESLAGEN", "{0} adressen opgeslagen in {1}.\n\nHet bestand is versleuteld met de organisatiesleutel; bewaar het organisatiewachtwoord apart."), aantal, s.FileName) : fout, Tekst("TITSENDREADY", "Evriza SendReady"));
             }
@@ -304,7 +304,7 @@ namespace RalviTra {
             // het organisatiewachtwoord en openen we de verzegelde sleutel uit het
             // bestand. Is het wachtwoord fout, dan vragen we het opnieuw.
             string org = null; string fout = null; int aantal = 0; string gemaakt = null; bool ander = false; bool moetWW = false;
-            while (!Wachtwoordportaal.ReservekopieInfo(pad, org, ref gemaakt, ref aantal, ref ander, ref moetWW, ref fout)) {
+            while (!Wachtwoordportaal.ReservekopieInfo(pad, org, out gemaakt, out aantal, out ander, out moetWW, out fout)) {
                 if (!moetWW) { MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return; }
                 using (WachtwoordVraagForm f = new WachtwoordVraagForm(Tekst("SR_RK_ORG_KOP", "Organisatiewachtwoord"),
                     Tekst("SR_RK_ORG_UITLEG", "Deze pc heeft de organisatiesleutel niet. Voer het organisatiewachtwoord in om de reservekopie te lezen; de sleutel zit verzegeld in het bestand."))) {
@@ -317,7 +317,7 @@ namespace RalviTra {
             if (MessageBox.Show(vraag, Tekst("TITSENDREADY", "Evriza SendReady"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             Cursor = Cursors.WaitCursor;
             int bijgewerkt = 0; int nieuw = 0; int bleef = 0;
-            bool ok = Wachtwoordportaal.ReservekopieTerugzetten(pad, ref bijgewerkt, ref nieuw, ref bleef, ref fout);
+            bool ok = Wachtwoordportaal.ReservekopieTerugzetten(pad, out bijgewerkt, out nieuw, out bleef, out fout);
             Cursor = Cursors.Default;
             MessageBox.Show(string.Format(Tekst("SR_RK_TERUG_KLAAR", "{0} adressen op deze pc bijgewerkt; op de server {1} nieuw en {2} bijgewerkt."), bijgewerkt, nieuw, bleef) + (ok ? "" : "\n\n" + fout), Tekst("TITSENDREADY", "Evriza SendReady"));
             Laad();
@@ -380,7 +380,7 @@ namespace RalviTra {
             if (sel.Count == 0) { MessageBox.Show(Tekst("SR_AB_KIES", "Selecteer eerst een adres in de lijst."), Tekst("TITSENDREADY", "Evriza SendReady")); return; }
             Cursor = Cursors.WaitCursor;
             int gelukt = 0; string fout = null;
-            bool ok = Wachtwoordportaal.Terughalen(sel, ref gelukt, ref fout);
+            bool ok = Wachtwoordportaal.Terughalen(sel, out gelukt, out fout);
             Cursor = Cursors.Default;
             if (!ok) { MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return; }
             status.Text = string.Format(Tekst("SR_AB_TERUGGEHAALD", "{0} adres(sen) teruggehaald."), gelukt);
@@ -395,7 +395,7 @@ namespace RalviTra {
             ag.Naam = nu.Naam; ag.Bedrijf = nu.Bedrijf; ag.Laag = nu.Laag; ag.AfdelingId = nu.AfdelingId; ag.Afdeling = nu.Afdeling; ag.Mag = nu.Mag;
             using (AdresForm f = new AdresForm(nu.Email, ag)) {
                 if (f.ShowDialog(this) != DialogResult.OK) return;
-                if (!Wachtwoordportaal.Bewerken(nu.Email, f.Keuze.Naam, f.Keuze.Bedrijf, f.Keuze.Laag, f.Keuze.AfdelingId, ref fout)) {
+                if (!Wachtwoordportaal.Bewerken(nu.Email, f.Keuze.Naam, f.Keuze.Bedrijf, f.Keuze.Laag, f.Keuze.AfdelingId, out fout)) {
                     MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return;
                 }
                 nu.Naam = f.Keuze.Naam ?? ""; nu.Bedrijf = f.Keuze.Bedrijf ?? "";
@@ -460,8 +460,8 @@ namespace RalviTra {
             Cursor = Cursors.WaitCursor;
             int gelukt = 0; int mislukt = 0; string xfout = ""; string fout = null;
             if (wissen.Count == 1) {
-                if (Wachtwoordportaal.VerwijderenUit(wissen[0].Email, ref fout, ref xfout)) gelukt = 1;
-            } else if (!Wachtwoordportaal.VerwijderenMeer(wissen.ConvertAll<string>(delegate (LicentieAdres a) { return a.Email; }), ref gelukt, ref mislukt, ref xfout)) {
+                if (Wachtwoordportaal.VerwijderenUit(wissen[0].Email, out fout, out xfout)) gelukt = 1;
+            } else if (!Wachtwoordportaal.VerwijderenMeer(wissen.ConvertAll<string>(delegate (LicentieAdres a) { return a.Email; }), out gelukt, out mislukt, out xfout)) {
                 Cursor = Cursors.Default; MessageBox.Show(xfout, Tekst("TITSENDREADY", "Evriza SendReady")); return;
             }
             Cursor = Cursors.Default;

@@ -35,7 +35,7 @@ namespace RalviTra
             }
 
             string fout = null;
-            if (!ConfirmVerslagOpslaan(b, pad, ref fout))
+            if (!ConfirmVerslagOpslaan(b, pad, out fout))
             {
                 MessageBox.Show(eigenaar, T("SR_CONFIRM_PDF_MISLUKT", "De pdf kon niet worden opgeslagen. Staat hij open in een pdf-lezer?")
                     + "\n\n" + fout, Titel(), MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -49,7 +49,7 @@ namespace RalviTra
             var icoon = MessageBoxIcon.Information;
             string vingerafdruk = null;
             bool teTekenen = b.Stempel != ConfirmStempelStaat.Behandeld
-                && SetOndertekening.KantoorCertificaat(ref vingerafdruk)
+                && SetOndertekening.KantoorCertificaat(out vingerafdruk)
                 && MessageBox.Show(eigenaar, T("SR_CONFIRM_PDF_TEKENEN_VRAAG", "De pdf ook ondertekenen met uw certificaat?\n\nDan laat elke pdf-lezer zien of hij sinds het opslaan is veranderd. Het is uw eigen handtekening; Evriza ondertekent niets.").Replace("\\n", "\n"),
                     Titel(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
             if (teTekenen)

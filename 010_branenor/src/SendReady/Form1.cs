@@ -95,8 +95,8 @@ namespace RalviTra
       int cur_language = FB.trinit(ds.cur_land);
 
       string line = "";
-      string bteksttemp = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Evriza";
-      string brtftemp = bteksttemp + "\\Email_user" + ds.cur_land + ".rtf";
+      string bteksttemp = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza");
+      string brtftemp = Path.Combine(bteksttemp, "Email_user" + ds.cur_land + ".rtf");
 
       if (!File.Exists(brtftemp))
       {
@@ -109,8 +109,8 @@ namespace RalviTra
           if (i != 2 && i != 3 && i != 4) rt.AppendText(line + Environment.NewLine);
         }
 
-        rt.SaveFile(bteksttemp + "\\Email_user" + ds.cur_land + ".txt", RichTextBoxStreamType.UnicodePlainText);
-        rt.SaveFile(bteksttemp + "\\Email_user" + ds.cur_land + ".rtf", RichTextBoxStreamType.RichText);
+        rt.SaveFile(Path.Combine(bteksttemp, "Email_user" + ds.cur_land + ".txt"), RichTextBoxStreamType.UnicodePlainText);
+        rt.SaveFile(Path.Combine(bteksttemp, "Email_user" + ds.cur_land + ".rtf"), RichTextBoxStreamType.RichText);
       }
     }
     private static void get_labels_from_files(ListBox lblabels)

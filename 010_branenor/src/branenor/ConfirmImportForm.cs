@@ -331,7 +331,7 @@ namespace RalviTra
             for (int i = 0; i < rijen.Count; i += 500)
             {
                 List<string> deel = rijen.GetRange(i, Math.Min(500, rijen.Count - i));
-                if (ObneVio.Wachtwoordportaal.Importeren(deel, laagNam, laagId, ref n, ref nb, ref ov, ref fout))
+                if (ObneVio.Wachtwoordportaal.Importeren(deel, laagNam, laagId, out n, out nb, out ov, out fout))
                 {
                     toegevoegd += n; bestonden += nb; mislukt += ov;
                 }

@@ -84,7 +84,7 @@ namespace RalviTra
                 return;
             string mis = null;
             List<Wachtwoordportaal.LicentieAdres> kand =
-                Wachtwoordportaal.AdressenVanCollegas(ref mis);
+                Wachtwoordportaal.AdressenVanCollegas(out mis);
             if (kand is null)
             {
                 MessageBox.Show(mis, Tekst("TITSENDREADY", "Evriza SendReady"));
@@ -105,7 +105,7 @@ namespace RalviTra
                 string krijgtFocus = null;
                 foreach (Wachtwoordportaal.LicentieAdres k in f.Gekozen)
                 {
-                    if (Wachtwoordportaal.Overnemen(k, ref mis))
+                    if (Wachtwoordportaal.Overnemen(k, out mis))
                     { n++; krijgtFocus = k.Email; }
                     else
                         MessageBox.Show(k.Email + ": " + mis,
@@ -220,7 +220,7 @@ namespace RalviTra
                         else if (q == DialogResult.Yes)
                         {
                             string mis = null;
-                            ok = Wachtwoordportaal.Meenemen(email, oud, ref mis);
+                            ok = Wachtwoordportaal.Meenemen(email, oud, out mis);
                             if (!ok)
                                 MessageBox.Show(mis, Tekst("TITSENDREADY", "Evriza SendReady"));
                         }
@@ -613,7 +613,7 @@ namespace RalviTra
             if (Wachtwoordportaal.OrgAanwezig() && orgGecontroleerd)
                 return true;  // een keuze geldt het programma
             string mis = null;
-            string stand = Wachtwoordportaal.OrgStand(ref mis);
+            string stand = Wachtwoordportaal.OrgStand(out mis);
             return OrgZorgMet(stand, mis, stil);
         }
 
@@ -659,7 +659,7 @@ namespace RalviTra
                         MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                     toegestaan = Adresreserve.Wachtwoord();
                 string oW = null;
-                if (!Wachtwoordportaal.OrgAanmaken(toegestaan, ref oW, ref m))
+                if (!Wachtwoordportaal.OrgAanmaken(toegestaan, out oW, out m))
                 {
                     if (!VwoGeweigerd())  // bij weigeren: de overeenkomst-vraag spreekt
                         MessageBox.Show(m, Tekst("TITSENDREADY", "Evriza SendReady"));
@@ -754,7 +754,7 @@ namespace RalviTra
                 {
                     string m = null;
                     if (!Wachtwoordportaal.Bewerken(email, keuze.Naam, keuze.Bedrijf,
-                            keuze.Laag, keuze.AfdelingId, ref m))
+                            keuze.Laag, keuze.AfdelingId, out m))
                     {
                         MessageBox.Show(m, Tekst("TITSENDREADY", "Evriza SendReady"));
                         return;
@@ -776,7 +776,7 @@ namespace RalviTra
                     string mis = null;
                     if (!Wachtwoordportaal.Toevoegen(email, keuze.Naam,
                         keuze.Bedrijf, keuze.Laag, keuze.AfdelingId,
-                        ref mis))
+                        out mis))
                         MessageBox.Show(mis, Tekst("TITSENDREADY", "Evriza SendReady"));
                     else if (Wachtwoordportaal.LaatsteUitgesteld)
                         ChangeSavedTonen(mis);

@@ -578,7 +578,7 @@ namespace RalviTra
                 BewaarOpenKopie();
                 kopieAdres = adres;
                 string cc = null, bcc = null;
-                Labelkopie.Lees(adres, ref cc, ref bcc);
+                Labelkopie.Lees(adres, out cc, out bcc);
                 bool was = uiBezig;
                 uiBezig = true;
                 tbCc.Text = cc;
