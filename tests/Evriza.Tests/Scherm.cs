@@ -15,6 +15,13 @@ namespace Evriza.Tests
     {
         public static List<string> Draai(string exe, string argumenten, params Action<Form>[] stappen)
         {
+            return Draai(exe, argumenten, new Dictionary<string, Action<Form>>(), stappen);
+        }
+
+        /// <summary>As Draai; a window whose type is named in <paramref name="antwoorden"/> (a dialog of the program itself,
+        /// Mono's MessageBoxForm) is answered by its action instead of closed.</summary>
+        public static List<string> Draai(string exe, string argumenten, Dictionary<string, Action<Form>> antwoorden, params Action<Form>[] stappen)
+        {
             Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
             var anderen = new List<string>();
             var gezien = new HashSet<Form>();
@@ -25,10 +32,12 @@ namespace Evriza.Tests
             wachter.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
+                    if (f.Visible && (f.GetType().Assembly != programma || antwoorden.ContainsKey(f.GetType().Name)) && gezien.Add(f))
                     {
                         anderen.Add(string.Join("\n", new[] { f.Text }.Concat(Alle(f).Select(c => c.Text))));
-                        f.Close();
+                        Action<Form> antwoord;
+                        if (antwoorden.TryGetValue(f.GetType().Name, out antwoord)) antwoord(f);
+                        else f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
             };
@@ -46,6 +55,12 @@ namespace Evriza.Tests
             finally { klok.Dispose(); wachter.Dispose(); }
             if (fout != null) throw new Exception(exe + ": step " + stap + " failed", fout);
             return anderen;
+        }
+
+        /// <summary>Presses the first button of a message box or dialog with one of these texts (Mono's message box: "Yes", "OK").</summary>
+        public static void Knop(Form venster, params string[] teksten)
+        {
+            Alle(venster).OfType<Button>().First(b => teksten.Contains(b.Text.Replace("&", ""))).PerformClick();
         }
 
         static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }

@@ -526,7 +526,7 @@ namespace RalviTra
 
         #endregion
         #region Scherm en tekst
-        private int S(int px) { return (int)Math.Round(px * DeviceDpi / 96.0); }
+        private int S(int px) { return (int)Math.Round(px * Beeld.Dpi(this) / 96.0); }
         private Panel MaakKaart(int x, int y, int b, int h)
         {
             Panel p = new Panel();

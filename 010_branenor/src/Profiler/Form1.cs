@@ -363,6 +363,8 @@ namespace RalviTra
             string newdata = current_email + ";" + deflabel + ";" + Wachtwoordveld.VeldIn(tbpswd.Text) + ";" + FB.MD5Hash(tbpswd.Text) + ";" + dlstat + ";;Future use;Directory;MetOfZonder";
             Profiles.Items.Add(newdata);
 
+            // Mono meldt een nieuwe keuze als het adres voor het gekozen adres in de gesorteerde lijst komt (en zet current_email om)
+            emaillst.SelectedIndex = -1;
             emaillst.Items.Add(current_email);
             email_adresses_save(Profiles);
 

@@ -397,8 +397,8 @@ namespace RalviTra
                 foreach (Control c in new Control[] { kop, filters, uitleg, leeg, acties, onder })
                     if (c.Visible) bediening += c.Height + c.Margin.Vertical;
                 if (Compact) return bediening;
-                int rij = lijst.Items.Count > 0 ? lijst.Items[0].Bounds.Height : (int)(22 * DeviceDpi / 96F);
-                return bediening + (int)(30 * DeviceDpi / 96F) + 5 * rij + 4;
+                int rij = lijst.Items.Count > 0 ? lijst.Items[0].Bounds.Height : (int)(22 * Beeld.Dpi(this) / 96F);
+                return bediening + (int)(30 * Beeld.Dpi(this) / 96F) + 5 * rij + 4;
             }
         }
 
@@ -438,7 +438,7 @@ namespace RalviTra
         private void Kolommen()
         {
             if (!verkenner || lijst.Columns.Count < 6) return;
-            float f = DeviceDpi / 96f;
+            float f = Beeld.Dpi(this) / 96f;
             int datum = (int)(118 * f), versie = (int)(56 * f);
             int breed = Math.Max((int)(240 * f), lijst.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 2 * datum - versie);
             bool een = adressen != null && adressen.Count == 1;
