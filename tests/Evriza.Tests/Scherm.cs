@@ -63,7 +63,7 @@ namespace Evriza.Tests
             Alle(venster).OfType<Button>().First(b => teksten.Contains(b.Text.Replace("&", ""))).PerformClick();
         }
 
-        static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
+        public static IEnumerable<Control> Alle(Control c) { return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Alle(k))); }
 
         /// <summary>A control (or other field) of the window by its name in the code.</summary>
         public static T Veld<T>(object venster, string naam)

@@ -110,5 +110,57 @@ namespace Evriza.Tests
             Assert.Contains(vensters, v => v.StartsWith("RalviTra"));   // the message pfteveeladr
             Assert.DoesNotContain(vensters, v => v.Contains("Er is iets misgegaan"));
         }
+    
+        [Fact]
+        public void HetBerichtVanEenBriefpapiersetBewerkenEnHetLabelVanAdresEnSet()
+        {
+            Begin();
+            Ini.Zet(@"Overlay_DB\Setnames", "offerte", "1");
+            Ini.Zet(@"Overlay_DB\Setnames", "factuur", "2");
+            string regkey = FB.IniFile(null);
+            Profielopslag.Lees(regkey);
+            Profielopslag.Bewaar(regkey, new[] { "jan@voorbeeld.nl;nolabel;;;1;;Future use;Directory;MetOfZonder" });
+            var antwoorden = Antwoorden(("EditBody", f =>
+            {
+                Scherm.Alle(f).OfType<TextBox>().Single().Text = "Geachte #AANHEF#,\r\nHierbij de offerte.";
+                Scherm.Knop(f, "Bewaren");
+            }));
+
+            Scherm.Draai("Evriza_SendReady.exe", "", antwoorden, venster =>
+            {
+                ListBox sets = Scherm.Veld<ListBox>(venster, "lblabels");
+                Assert.Subset(new HashSet<string>(sets.Items.Cast<string>()), new HashSet<string> { "factuur", "offerte" });
+                sets.SelectedItem = "offerte";
+                Scherm.Veld<ListBox>(venster, "emaillst").SelectedItem = "jan@voorbeeld.nl";
+                Scherm.Doe(Scherm.Veld<Button>(venster, "button4"), "OnClick", EventArgs.Empty);
+
+                Assert.Contains("Hierbij de offerte.", Scherm.Veld<RichTextBox>(venster, "lbtekst").Text);
+                Assert.Equal("TO:jan@voorbeeld.nl:offerte", Scherm.Veld<Label>(venster, "label14").Text);
+                Assert.True(Scherm.Veld<Button>(venster, "button7").Enabled);   // copy the label
+            });
+
+            Assert.Contains("Hierbij de offerte.", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_offerte.txt")));
+            Assert.True(File.Exists(Path.Combine(Ini.Lokaal, "Email_user_offerte.rtf")));
+            Assert.Equal("offerte", Ini.Lees("Profiler", "LastLabel"));
+        }
+
+        [Fact]
+        public void VanuitHetDashboardZetDeDemoHaarDocumentEnAdresKlaar()
+        {
+            Begin();
+            string adres = null;
+            List<string> vensters = Scherm.Draai("Evriza_SendReady.exe", "/demostart", Antwoorden(("MessageBoxForm", Ja)),
+                venster => { }, venster => adres = (string)Scherm.Veld<ListBox>(venster, "emaillst").SelectedItem);
+
+            Assert.Equal("support@vendor.example", adres);
+            Assert.Equal("123123", Regel("support@vendor.example").Split(';')[2]);
+            Assert.Equal("verkenner", Ini.Lees("SendReady", "Indeling"));
+            string demo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SendReady-demo.docx");
+            using (var zip = System.IO.Compression.ZipFile.OpenRead(demo))
+            using (var lezer = new StreamReader(zip.GetEntry("word/document.xml").Open()))
+                Assert.Contains("TO:support@vendor.example:Demo-letterhead", lezer.ReadToEnd());
+            Assert.Contains("// Evriza SendReady demo v3", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_Demo-letterhead.txt")));
+            Assert.Contains(vensters, v => v.StartsWith("Evriza PDF SendReady"));   // asked first
+        }
     }
 }
