@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq;
 using System.Windows.Forms;
 using ObneVio;
@@ -161,6 +164,95 @@ namespace Evriza.Tests
                 Assert.Contains("TO:support@vendor.example:Demo-letterhead", lezer.ReadToEnd());
             Assert.Contains("// Evriza SendReady demo v3", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_Demo-letterhead.txt")));
             Assert.Contains(vensters, v => v.StartsWith("Evriza PDF SendReady"));   // asked first
+        }
+    
+        /// <summary>The portal stand-in on a free port, the licence state its check would leave, the organisation key made here.</summary>
+        static Process Portaal(string map)
+        {
+            TcpListener vrij = new TcpListener(IPAddress.Loopback, 0);
+            vrij.Start();
+            int poort = ((IPEndPoint)vrij.LocalEndpoint).Port;
+            vrij.Stop();
+            Process server = Process.Start(new ProcessStartInfo(Path.Combine(Programma.Bin, "Portaal.exe"), poort + " \"" + Path.Combine(map, "server") + "\"")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            Ini.Zet("LicProcCloud", "Active", "1");
+            Ini.Zet("LicProcCloud", "Key", "FBR-ABCDE-FGHIJ-KLMNP");
+            Ini.Zet("LicProcCloud", "WwpPortaal", "http://127.0.0.1:" + poort + "/");
+            string m, ww;
+            Assert.True(Wachtwoordportaal.SleutelAanmelden("", out m), m);
+            Assert.True(Wachtwoordportaal.OrgAanmaken(out ww, out m), m);
+            return server;
+        }
+
+        [Fact]
+        public void AdresbeheerVanHetPortaalMetCsvImportEnDeReservekopieVanDeAdressen()
+        {
+            string map = Begin();
+            Process server = Portaal(map);
+            try
+            {
+                string m;
+                Assert.True(Wachtwoordportaal.Toevoegen("anna@voorbeeld.nl", "Anna", "Bakkerij", "organisatie", 0, out m), m);
+                string csv = Path.Combine(map, "klanten.csv");
+                File.WriteAllText(csv, "E-mail;Naam;Bedrijf\r\npiet@voorbeeld.nl;Piet;Garage\r\nkees@voorbeeld.nl;Kees;Bakkerij\r\ngeen adres;X;Y\r\n");
+                string regkey = FB.IniFile(null);
+                Profielopslag.Lees(regkey);
+                Profielopslag.Bewaar(regkey, new[] { "vast@voorbeeld.nl;nolabel;" + Wachtwoordveld.VeldIn("Vast-456") + ";" + FB.MD5Hash("Vast-456") + ";0;;Future use;Directory;MetOfZonder" });
+                int voor = -1, na = -1;
+                string import = null;
+                var antwoorden = Antwoorden(("MessageBoxForm", Ja),
+                    ("AdresbeheerForm", f => f.BeginInvoke(new Action(() =>
+                    {
+                        ListView lijst = Scherm.Veld<ListView>(f, "lijst");
+                        voor = lijst.Items.Count;
+                        Scherm.Veld<Button>(f, "importeer").PerformClick();
+                        na = lijst.Items.Count;
+                        f.Close();
+                    }))),
+                    ("ImportForm", f => f.BeginInvoke(new Action(() =>
+                    {
+                        Scherm.Knop(f, "Kiezen...");
+                        Scherm.Veld<Button>(f, "knopImport").PerformClick();
+                        import = Scherm.Veld<Label>(f, "uitkomst").Text;
+                        f.Close();
+                    }))),
+                    ("DialogForm", f =>
+                    {
+                        Scherm.Alle(f).OfType<ComboBox>().First(c => c.Visible && c.DropDownStyle == ComboBoxStyle.DropDown).Text = csv;
+                        Scherm.Knop(f, "Open");
+                    }),
+                    ("ReservekopieForm", f => f.BeginInvoke(new Action(() =>
+                    {
+                        List<Control> alle = Scherm.Alle(f).ToList();
+                        string ww = alle.OfType<TextBox>().First(t => t.ReadOnly).Text;   // the backup password shown, before the folder
+                        alle.OfType<TextBox>().First(t => t.MaxLength == 12).Text = ww.Substring(ww.Length - 4);
+                        alle.OfType<CheckBox>().Last().Checked = true;
+                        Scherm.Knop(f, "Aanzetten");
+                    }))));
+
+                Scherm.Draai("Evriza_SendReady.exe", "", antwoorden, venster =>
+                {
+                    Scherm.Doe(Scherm.Veld<Button>(venster, "btnAdresbeheer"), "OnClick", EventArgs.Empty);
+                    Assert.Equal(new[] { "anna@voorbeeld.nl", "kees@voorbeeld.nl", "piet@voorbeeld.nl", "vast@voorbeeld.nl" },
+                        Scherm.Veld<ListBox>(venster, "emaillst").Items.Cast<string>());
+                }, venster =>
+                {
+                    TreeView boom = Scherm.Veld<TreeView>(venster, "boom");
+                    boom.SelectedNode = boom.Nodes.Find("adr", false)[0];
+                    LinkLabel reserve = Scherm.Veld<LinkLabel>(venster, "vkLnkReserve");
+                    Scherm.Doe(reserve, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(reserve.Links[0]));
+                });
+
+                Assert.Equal(new[] { 1, 3 }, new[] { voor, na });
+                Assert.StartsWith("Klaar: 2 nieuw, 0 bestonden al, 0 mislukt.", import);
+                Assert.Equal("Piet", Wachtwoordportaal.GegevensVan("piet@voorbeeld.nl").Naam);
+                string reserve = Adresreserve.Bestand(Adresreserve.Map());
+                Assert.True(File.Exists(reserve));
+                Assert.DoesNotContain("Vast-456", File.ReadAllText(reserve));
+                Assert.Equal(4, Adresreserve.LaatsteAantal());
+            }
+            finally { server.Kill(); server.WaitForExit(); }
         }
     }
 }
