@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Linq;
 using System.Windows.Forms;
 using ObneVio;
+using TalbeNia.Signing;
 using Xunit;
 
 namespace Evriza.Tests
@@ -251,6 +252,82 @@ namespace Evriza.Tests
                 Assert.True(File.Exists(reserve));
                 Assert.DoesNotContain("Vast-456", File.ReadAllText(reserve));
                 Assert.Equal(4, Adresreserve.LaatsteAantal());
+            }
+            finally { server.Kill(); server.WaitForExit(); }
+        }
+    
+        [Fact]
+        public void HetConfirmOverzichtMetInstellingenEenReactieAlsOndertekendePdfEnHetOverzichtAlsCsv()
+        {
+            string map = Begin();
+            Process server = Portaal(map);
+            try
+            {
+                string doc = KleinePdf.EenPagina(Path.Combine(map, "Offerte.pdf")), hash = Wachtwoordportaal.ConfirmHash(doc), m;
+                string link = Wachtwoordportaal.ConfirmRegistreer("klant@voorbeeld.nl", "Offerte.pdf", hash, false, doc);
+                using (WebClient ontvanger = new WebClient())
+                {
+                    ontvanger.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                    ontvanger.UploadString(link, "reactie=akkoord&opmerking=Prima");
+                }
+                Assert.Equal(1, Wachtwoordportaal.ConfirmOphalen(out m));
+                // the office certificate of a letterhead set, on the card
+                Ini.Zet(@"Set_Sign\kantoor", "Enabled", "1");
+                Ini.Zet(@"Set_Sign\kantoor", "Thumbprint", SoftHsmKaart.Op("Evriza Kaart").Certificaat.Thumbprint);
+                SetOndertekening.HerlaadLicentie();
+                string pdf = Path.Combine(map, "reactie.pdf"), csv = Path.Combine(map, "Confirm.csv");
+                var bestanden = new Queue<string>(new[] { pdf, csv });
+                bool standaard = Wachtwoordportaal.ConfirmStandaard();
+                int regels = -1;
+                var antwoorden = Antwoorden(("MessageBoxForm", Ja),
+                    ("DialogForm", f =>
+                    {
+                        Scherm.Alle(f).OfType<ComboBox>().First(c => c.Visible && c.DropDownStyle == ComboBoxStyle.DropDown).Text = bestanden.Dequeue();
+                        Scherm.Knop(f, "Save");
+                    }),
+                    ("PinVenster", f =>
+                    {
+                        Scherm.Alle(f).OfType<TextBox>().Single().Text = SoftHsmKaart.Pin;
+                        Scherm.Knop(f, new PinTeksten().Ok, "Onderteken");
+                    }),
+                    ("ConfirmInstellingenForm", f =>
+                    {
+                        CheckBox elk = Scherm.Veld<CheckBox>(f, "chkStandaard");
+                        elk.Checked = !elk.Checked;
+                        f.Close();
+                    }),
+                    ("ConfirmForm", f => f.BeginInvoke(new Action(() =>
+                    {
+                        Button ververs = Scherm.Alle(f).OfType<Button>().First(b => b.Text == "Verversen");
+                        for (DateTime tot = DateTime.Now.AddSeconds(30); !ververs.Enabled && DateTime.Now < tot; ) Application.DoEvents();   // fetched from the portal
+                        ListView lijst = Scherm.Alle(f).OfType<ListView>().Single();
+                        regels = lijst.Items.Count;
+                        Scherm.Knop(f, "Instellingen...");
+                        lijst.Items[0].Selected = true;
+                        Scherm.Knop(f, "Pdf van deze reactie opslaan...");
+                        Scherm.Knop(f, "Overzicht exporteren...");
+                        f.Close();
+                    }))));
+
+                List<string> vensters = Scherm.Draai("Evriza_SendReady.exe", "", antwoorden, venster =>
+                {
+                    // without feature 11 the button keeps to the licence: the explanation and trial, not the overview
+                    Scherm.Doe(Scherm.Veld<Button>(venster, "btnConfirm"), "OnClick", EventArgs.Empty);
+                    Assert.False(FB.license_feature11);
+                    Form overzicht = (Form)Activator.CreateInstance(venster.GetType().Assembly.GetType("RalviTra.ConfirmForm"), true);
+                    overzicht.GetType().GetField("Eigenaar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(overzicht, venster);
+                    overzicht.ShowDialog(venster);
+                });
+
+                Assert.Equal(1, regels);
+                Assert.Equal(!standaard, Wachtwoordportaal.ConfirmStandaard());
+                string verslag = KleinePdf.Tekst(pdf);
+                Assert.Contains("klant@voorbeeld.nl", verslag);
+                Assert.Contains("Prima", verslag);
+                OndertekeningInfo getekend = OndertekeningScan.Onderzoek(pdf);
+                Assert.True(getekend.Aantal == 1 && getekend.Intact == true, string.Join("|", vensters));
+                Assert.Equal("Test Ondertekenaar", getekend.Ondertekenaar);
+                Assert.Contains("Offerte.pdf;1;" + hash + ";klant@voorbeeld.nl;akkoord;", File.ReadAllText(csv));
             }
             finally { server.Kill(); server.WaitForExit(); }
         }
