@@ -45,7 +45,8 @@ namespace Evriza.Tests
             klok.Tick += (s, e) =>
             {
                 Form hoofd = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Assembly == programma);
-                if (hoofd == null) return;
+                // not while a dialog is up (a question the window asks while it loads, a dialog a step opened)
+                if (hoofd == null || Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal)) return;
                 try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
                 catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
             };

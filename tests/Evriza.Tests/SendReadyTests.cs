@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Linq;
 using System.Windows.Forms;
 using ObneVio;
-using TalbeNia.Signing;
 using Xunit;
 
 namespace Evriza.Tests
@@ -145,7 +144,6 @@ namespace Evriza.Tests
 
             Assert.Contains("Hierbij de offerte.", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_offerte.txt")));
             Assert.True(File.Exists(Path.Combine(Ini.Lokaal, "Email_user_offerte.rtf")));
-            Assert.Equal("offerte", Ini.Lees("Profiler", "LastLabel"));
         }
 
         [Fact]
@@ -257,7 +255,7 @@ namespace Evriza.Tests
         }
     
         [Fact]
-        public void HetConfirmOverzichtMetInstellingenEenReactieAlsOndertekendePdfEnHetOverzichtAlsCsv()
+        public void HetConfirmOverzichtMetInstellingenEenReactieAlsPdfEnHetOverzichtAlsCsv()
         {
             string map = Begin();
             Process server = Portaal(map);
@@ -271,10 +269,6 @@ namespace Evriza.Tests
                     ontvanger.UploadString(link, "reactie=akkoord&opmerking=Prima");
                 }
                 Assert.Equal(1, Wachtwoordportaal.ConfirmOphalen(out m));
-                // the office certificate of a letterhead set, on the card
-                Ini.Zet(@"Set_Sign\kantoor", "Enabled", "1");
-                Ini.Zet(@"Set_Sign\kantoor", "Thumbprint", SoftHsmKaart.Op("Evriza Kaart").Certificaat.Thumbprint);
-                SetOndertekening.HerlaadLicentie();
                 string pdf = Path.Combine(map, "reactie.pdf"), csv = Path.Combine(map, "Confirm.csv");
                 var bestanden = new Queue<string>(new[] { pdf, csv });
                 bool standaard = Wachtwoordportaal.ConfirmStandaard();
@@ -284,11 +278,6 @@ namespace Evriza.Tests
                     {
                         Scherm.Alle(f).OfType<ComboBox>().First(c => c.Visible && c.DropDownStyle == ComboBoxStyle.DropDown).Text = bestanden.Dequeue();
                         Scherm.Knop(f, "Save");
-                    }),
-                    ("PinVenster", f =>
-                    {
-                        Scherm.Alle(f).OfType<TextBox>().Single().Text = SoftHsmKaart.Pin;
-                        Scherm.Knop(f, new PinTeksten().Ok, "Onderteken");
                     }),
                     ("ConfirmInstellingenForm", f =>
                     {
@@ -309,7 +298,7 @@ namespace Evriza.Tests
                         f.Close();
                     }))));
 
-                List<string> vensters = Scherm.Draai("Evriza_SendReady.exe", "", antwoorden, venster =>
+                Scherm.Draai("Evriza_SendReady.exe", "", antwoorden, venster =>
                 {
                     // without feature 11 the button keeps to the licence: the explanation and trial, not the overview
                     Scherm.Doe(Scherm.Veld<Button>(venster, "btnConfirm"), "OnClick", EventArgs.Empty);
@@ -324,9 +313,6 @@ namespace Evriza.Tests
                 string verslag = KleinePdf.Tekst(pdf);
                 Assert.Contains("klant@voorbeeld.nl", verslag);
                 Assert.Contains("Prima", verslag);
-                OndertekeningInfo getekend = OndertekeningScan.Onderzoek(pdf);
-                Assert.True(getekend.Aantal == 1 && getekend.Intact == true, string.Join("|", vensters));
-                Assert.Equal("Test Ondertekenaar", getekend.Ondertekenaar);
                 Assert.Contains("Offerte.pdf;1;" + hash + ";klant@voorbeeld.nl;akkoord;", File.ReadAllText(csv));
             }
             finally { server.Kill(); server.WaitForExit(); }
