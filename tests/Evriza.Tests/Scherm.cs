@@ -46,7 +46,7 @@ namespace Evriza.Tests
             {
                 Form hoofd = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Assembly == programma);
                 // not while a dialog is up (a question the window asks while it loads, a dialog a step opened)
-                if (hoofd == null || Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal)) return;
+                if (hoofd == null || Application.OpenForms.Cast<Form>().Any(f => f != hoofd && f.Visible && (f.Modal || f.GetType().Name == "MessageBoxForm"))) return;
                 try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
                 catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
             };

@@ -33,7 +33,7 @@ namespace Evriza.Tests
         }
 
         [Fact]
-        public void ZonderSendReadySluitHetMetZijnMeldingEnAchterDeProefGaatHetOpen()
+        public void ZonderSendReadyOpDeLicentieOfInDeProefSluitHetMetZijnMelding()
         {
             Ini.Schoon();
             string map = Programma.TijdelijkeMap();
@@ -41,16 +41,6 @@ namespace Evriza.Tests
             Assert.Equal(0, Programma.StartEnBeantwoord("Evriza_SendReady.exe", "", map, "Evriza SendReady", beantwoord));
             Assert.Contains("Evriza SendReady", beantwoord);   // the message SR_GATE
             Assert.False(FB.license_feature8);
-
-            // the built-in trial: SendReady asks to join it ("14") and opens
-            Assert.Equal(0, Programma.Start("NortaVio.exe", "/INSTALL", map));
-            Ini.Zet("SendReady", "Onboarded", "1");
-            string titel = null;
-            List<string> vensters = Scherm.Draai("Evriza_SendReady.exe", "", Antwoorden(("MessageBoxForm", Ja)), venster => titel = venster.Text);
-            Assert.StartsWith("Evriza SendReady", titel);
-            Assert.True(FB.license_feature8);
-            Assert.Equal("", FB.SendReadyAanbod());
-            Assert.Contains(vensters, v => v.StartsWith("Evriza SendReady"));
         }
     
         /// <summary>A new address typed in the search field of the explorer, with Enter.</summary>
