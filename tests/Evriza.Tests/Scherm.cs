@@ -19,6 +19,13 @@ namespace Evriza.Tests
 
         public static List<string> Draai(string exe, string argumenten, params Action<Form>[] stappen)
         {
+            return Draai(exe, argumenten, new Dictionary<string, Action<Form>>(), stappen);
+        }
+
+        /// <summary>As Draai; a window whose type is named in <paramref name="antwoorden"/> (a dialog of the program itself,
+        /// Mono's MessageBoxForm) is answered by its action instead of closed, and no step runs while a dialog is up.</summary>
+        public static List<string> Draai(string exe, string argumenten, Dictionary<string, Action<Form>> antwoorden, params Action<Form>[] stappen)
+        {
             Assembly programma = Assembly.LoadFrom(System.IO.Path.Combine(Programma.Bin, exe));
             var anderen = new List<string>();
             var gezien = new HashSet<Form>();
@@ -34,10 +41,12 @@ namespace Evriza.Tests
                         Action<Form> antwoord = Antwoorden.Dequeue();
                         f.BeginInvoke((Action)(() => { try { antwoord(f); } catch (Exception ex) { fout = fout ?? ex; f.Close(); } }));
                     }
-                    else if (f.Visible && f.GetType().Assembly != programma && gezien.Add(f))
+                    else if (f.Visible && (f.GetType().Assembly != programma || antwoorden.ContainsKey(f.GetType().Name)) && gezien.Add(f))
                     {
                         anderen.Add(Tekst(f));
-                        f.Close();
+                        Action<Form> antwoord;
+                        if (antwoorden.TryGetValue(f.GetType().Name, out antwoord)) antwoord(f);
+                        else f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
             };
@@ -45,7 +54,8 @@ namespace Evriza.Tests
             klok.Tick += (s, e) =>
             {
                 Form hoofd = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Assembly == programma);
-                if (hoofd == null) return;
+                // with named answers: not while a dialog is up (a question the window asks while it loads, a dialog a step opened)
+                if (hoofd == null || antwoorden.Count > 0 && Application.OpenForms.Cast<Form>().Any(f => f != hoofd && f.Visible && (f.Modal || f.GetType().Name == "MessageBoxForm"))) return;
                 try { if (stap < stappen.Length) stappen[stap++](hoofd); else hoofd.Close(); }
                 catch (Exception ex) { fout = fout ?? ex; hoofd.Close(); }
             };
@@ -56,6 +66,12 @@ namespace Evriza.Tests
             finally { klok.Dispose(); wachter.Dispose(); }
             if (fout != null) throw new Exception(exe + ": step " + stap + " failed", fout);
             return anderen;
+        }
+
+        /// <summary>Presses the first button of a message box or dialog with one of these texts (Mono's message box: "Yes", "OK").</summary>
+        public static void Knop(Form venster, params string[] teksten)
+        {
+            Alle(venster).OfType<Button>().First(b => teksten.Contains(b.Text.Replace("&", ""))).PerformClick();
         }
 
         /// <summary>The texts of a window: its title, its controls' and, in a message box of Mono (which draws it itself), the message.</summary>

@@ -363,6 +363,8 @@ namespace RalviTra
             string newdata = current_email + ";" + deflabel + ";" + Wachtwoordveld.VeldIn(tbpswd.Text) + ";" + FB.MD5Hash(tbpswd.Text) + ";" + dlstat + ";;Future use;Directory;MetOfZonder";
             Profiles.Items.Add(newdata);
 
+            // Mono meldt een nieuwe keuze als het adres voor het gekozen adres in de gesorteerde lijst komt (en zet current_email om)
+            emaillst.SelectedIndex = -1;
             emaillst.Items.Add(current_email);
             email_adresses_save(Profiles);
 
@@ -501,7 +503,7 @@ namespace RalviTra
                         {
                             srRegels = true;
                             try { FB.Get_license_info(); } catch (Exception) { }
-                            if (Proefkeuze.Toon(null) == Proefkeuze.Keuze.Verzenddiensten)
+                            if (Proefkeuze.Toon(null) == Proefkeuze.Keuze.Confirm)
                                 OpenConfirm = true;
                         }
                         else
@@ -524,7 +526,7 @@ namespace RalviTra
                             srRegels = true;
                             try { FB.Get_license_info(); } catch (Exception) { }
                             if (Startstap.StapBij(this) == "" &&
-                                Proefkeuze.Toon(null) == Proefkeuze.Keuze.Verzenddiensten)
+                                Proefkeuze.Toon(null) == Proefkeuze.Keuze.Confirm)
                                 OpenConfirm = true;
                         }
                         else
@@ -615,10 +617,10 @@ namespace RalviTra
         {
             try
             {
-                if (emaillst.FindStringExact("support@evriza.com") >= 0) return;
+                if (emaillst.FindStringExact("support@vendor.example") >= 0) return;
                 if (FB.linivar("SendReady", "DemoProfielVerwijderd", "0") == "1") return; // bewust opgeruimd
                 // Alleen herstellen als de demo eerder gemaakt is.
-                string lv_h = FB.linivar(@"\Profiles\Emailadr\support@evriza.com", "support@evriza.com", "");
+                string lv_h = FB.linivar(@"\Profiles\Emailadr\support@vendor.example", "support@vendor.example", "");
                 if (lv_h == "")
                 {
                     bool lv_bestaat = FB.linivar("SendReady", "DemoGemaakt", "0") == "1";
@@ -634,7 +636,7 @@ namespace RalviTra
                     if (!lv_bestaat) return;
                 }
                 SendReadyDemo.HerstelProfiel();
-                if (FB.linivar(@"\Profiles\Emailadr\support@evriza.com", "support@evriza.com", "") == "") return; // herstel mislukt: lijst niet ophalen
+                if (FB.linivar(@"\Profiles\Emailadr\support@vendor.example", "support@vendor.example", "") == "") return; // herstel mislukt: lijst niet ophalen
                 HerlaadNaDemo();
             }
             catch (Exception) { }
@@ -650,11 +652,11 @@ namespace RalviTra
                 email_adresses_load(Profiles);
                 vul_emaillst_from_profiles();
                 VulSetLijst(lblabels);
-                int emIx = emaillst.FindStringExact("support@evriza.com");
+                int emIx = emaillst.FindStringExact("support@vendor.example");
                 if (emIx >= 0)
                 {
                     emaillst.SetSelected(emIx, true);
-                    current_email = "support@evriza.com";
+                    current_email = "support@vendor.example";
                     Get_all_data_of(current_email);
                 }
                 int setIx = lblabels.FindStringExact(SendReadyDemo.DemosetNaam());
