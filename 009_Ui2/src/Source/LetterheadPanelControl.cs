@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using RensaRio;
 
 namespace PDFixer {
     // Briefpapier-deelscherm in de rechterkolom. Pure presentatie: toont setkeuze, toepasknop en

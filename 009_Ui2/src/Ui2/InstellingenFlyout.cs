@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
-using PDFixer.Lib;
-using PDFixer.Pdf;
 
 namespace PDFixer.Ui2
 {

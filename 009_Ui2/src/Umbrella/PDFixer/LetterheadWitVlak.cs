@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using RensaRio;
 
 namespace PDFixer
 {

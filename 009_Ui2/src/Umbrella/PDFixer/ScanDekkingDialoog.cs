@@ -2,6 +2,7 @@ using TalbeNia;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using RensaRio;
 
 namespace PDFixer
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Evriza;
 using TalbeNia;
 
 namespace PDFixer.Ui2
