@@ -1,3 +1,5 @@
+using PDFixer.Ui2;
+
 namespace PDFixer {
     public partial class Form1 : System.Windows.Forms.Form {
         private void AddEase_Preview() {

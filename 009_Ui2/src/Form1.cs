@@ -10,6 +10,7 @@ using PDFixer;
 using System.IO;
 using TalbeNia;
 using TalbeNiaLib = TalbeNia.PDFLibrary;
+using RensaRio;
 
 namespace PDFixer
 {
@@ -658,7 +659,7 @@ namespace PDFixer
             pageview.DrawToBitmap(bmp, new Rectangle(0, 0, pageview.Width, pageview.Height));
 
             using (Graphics g = Graphics.FromImage(bmp))
-                _overlayCanvas.PaintObjectsOnly(g, skipUnselected: true);
+                _overlayCanvas.PaintObjectsOnly(g, skipDetected: true);
 
             var resized = new Bitmap(target.Width, target.Height);
             using (Graphics g = Graphics.FromImage(resized))

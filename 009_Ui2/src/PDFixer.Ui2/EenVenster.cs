@@ -45,8 +45,12 @@ namespace PDFixer.Ui2
 
                     // Geef het venster van dit proces toestemming zich op de voorgrond te zetten.
                     int serverPid;
-                    if (GetNamedPipeServerProcessId(pijp.SafePipeHandle.DangerousGetHandle(), out serverPid))
-                        AllowSetForegroundWindow(serverPid);
+                    try
+                    {
+                        if (GetNamedPipeServerProcessId(pijp.SafePipeHandle.DangerousGetHandle(), out serverPid))
+                            AllowSetForegroundWindow(serverPid);
+                    }
+                    catch (Exception ex) when (GeenWindows(ex)) { }
 
                     byte[] bytes = Encoding.UTF8.GetBytes(string.Join("\n", paden));
                     pijp.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
@@ -122,7 +126,8 @@ namespace PDFixer.Ui2
                             // Bevestig pas nadat het venster de paden heeft overgenomen.
                             server.WriteByte(ontvangen ? (byte)1 : (byte)0);
                             server.Flush();
-                            server.WaitForPipeDrain();
+                            try { server.WaitForPipeDrain(); }
+                            catch (PlatformNotSupportedException) { } // Mono buiten Windows: de bevestiging is al verstuurd
                         }
                     }
                     catch (IOException)
@@ -160,12 +165,12 @@ namespace PDFixer.Ui2
 
             // Een modaal dialoogvenster staat in de weg: wie daarnaast een PDF opent,
             // moet gewoon worden meegenomen. We wachten kort tot het dialoog weer weg is.
-            if (!IsWindowEnabled(venster.Handle))
+            if (!Bedienbaar(venster))
             {
                 var t = new System.Windows.Forms.Timer { Interval = 500 };
                 t.Tick += (s, e) =>
                 {
-                    if (venster.IsDisposed || IsWindowEnabled(venster.Handle))
+                    if (venster.IsDisposed || Bedienbaar(venster))
                     {
                         t.Dispose();
                         Ontvang(venster, paden);
@@ -180,7 +185,8 @@ namespace PDFixer.Ui2
                 if (venster.WindowState == FormWindowState.Minimized)
                     venster.WindowState = FormWindowState.Normal;
                 venster.Activate();
-                SetForegroundWindow(venster.Handle);
+                try { SetForegroundWindow(venster.Handle); }
+                catch (Exception ex) when (GeenWindows(ex)) { }
             }
 
             foreach (string pad in paden)
@@ -188,6 +194,18 @@ namespace PDFixer.Ui2
                 if (pad.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(pad))
                     venster.OpenBestand(pad);
             }
+        }
+
+        // Buiten Windows (Mono) ontbreken deze user32/kernel32-functies; het doorgeven werkt dan zonder.
+        private static bool GeenWindows(Exception ex)
+        {
+            return ex is DllNotFoundException || ex is EntryPointNotFoundException;
+        }
+
+        private static bool Bedienbaar(Form venster)
+        {
+            try { return IsWindowEnabled(venster.Handle); }
+            catch (Exception ex) when (GeenWindows(ex)) { return venster.Enabled; }
         }
 
         [DllImport("user32.dll")]

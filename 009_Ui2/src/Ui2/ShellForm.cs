@@ -2644,7 +2644,8 @@ namespace PDFixer.Ui2
 			{
 				if (_eigenKader == null)
 				{
-					try { _eigenKader = Settings.Get("UI", "TabsInTitelbalk", "1") != "0"; }
+					// the own title bar lives on Windows' non-client messages (user32); elsewhere the window manager draws the frame
+					try { _eigenKader = Environment.OSVersion.Platform == PlatformID.Win32NT && Settings.Get("UI", "TabsInTitelbalk", "1") != "0"; }
 					catch { _eigenKader = true; }
 				}
 				return _eigenKader.Value;

@@ -313,7 +313,7 @@ namespace PDFixer.Ui2
             {
                 var size = new SizeF(_overlay.Width, _overlay.Height);
                 var gekozen = _overlay.SelectedObject;
-                if (gekozen != null && gekozen.HitTest(p, size) != PdfOverlayObject.HitZone.None) return true;
+                if (gekozen != null && gekozen.HitTest(p, size) != ResizeHandle.None) return true;
                 foreach (var obj in _overlay.GetObjects())
                     if (obj.GetScreenBounds(size).Contains(p)) return true;
             }

@@ -68,7 +68,7 @@ namespace PDFixer.Ui2
             if (afb != null)
             {
                 x = VoegKnop(x, 30, "", null, RailIcoon.Actie.Draaien, () => Draai(afb), TekstFlyout.Vertaal("ui2_ctx_rotate", "Een kwartslag draaien"));
-                x = VoegKnop(x, 30, "", null, afb.Achter ? RailIcoon.Actie.LaagVoor : RailIcoon.Actie.LaagAchter, () => WisselLaag(afb),
+                x = VoegKnop(x, 30, "", null, afb.Achter ? RailIcoon.Actie.LaagBoven : RailIcoon.Actie.LaagOnder, () => WisselLaag(afb),
                     afb.Achter
                         ? TekstFlyout.Vertaal("ui2_ctx_front", "Boven de tekst leggen")
                         : TekstFlyout.Vertaal("ui2_ctx_back", "Onder de tekst leggen"));

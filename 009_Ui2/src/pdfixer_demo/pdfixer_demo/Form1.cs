@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using TalbeNia;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using DPLReaderOps;
-using Evriza;
 using System.Drawing;
-using pdfsign;
 using Image = System.Drawing.Image;
 namespace PDFixer
 {

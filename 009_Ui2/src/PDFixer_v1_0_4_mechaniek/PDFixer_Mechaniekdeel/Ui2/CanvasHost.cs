@@ -58,7 +58,7 @@ namespace PDFixer.Ui2
         private void GeplaatstMenuOp(Point p)
         {
             PdfOverlayObject sel = _overlay.SelectedObject;
-            if (sel == null || sel.HitTest(p, new SizeF(_overlay.Width, _overlay.Height)) == PdfOverlayObject.ToegangsModus.Geen)
+            if (sel == null || sel.HitTest(p, new SizeF(_overlay.Width, _overlay.Height)) == ResizeHandle.None)
             {
                 return;
             }

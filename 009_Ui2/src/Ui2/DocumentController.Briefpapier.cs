@@ -1,0 +1,416 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using RensaRio;
+using PDFLibrary = DebenuPDFLibraryDLL1611.PDFLibrary;
+
+namespace PDFixer.Ui2
+{
+    // Briefpapier (de sets van 019), het voorbeeld met omslagpagina's, het watermerk en tekstherkenning.
+    public sealed partial class DocumentController
+    {
+        private byte[] _voorbeeld;                      // de werkversie met briefpapier, voor in beeld
+        private List<KeyValuePair<byte[], int>> _voor, _achter;   // omslagpagina's: bestand en paginanummer
+
+        /// <summary>Na het werk van anderen met de gedeelde motor (setbeheer, demoset) de eigen instellingen terug.</summary>
+        public void HerstelStand()
+        {
+            try { _dpl.SetOrigin(0); _dpl.SetMeasurementUnits(0); } catch (Exception) { }
+        }
+
+        public bool BriefpapierToegepast { get { return IsOpen && _t.BriefpapierSet != null; } }
+        public string ToegepasteSet { get { return _t.BriefpapierSet ?? ""; } }
+
+        private static string GekozenSet()
+        {
+            try { return LetterheadStore.GetLastSet() ?? ""; } catch (Exception) { return ""; }
+        }
+
+        /// <summary>Het briefpapier gaat mee bij opslaan (instelling Letterhead/ApplyOnSave), als het er nog niet in zit.</summary>
+        private bool BriefpapierBijOpslaan()
+        {
+            return IsOpen && _t.BriefpapierSet == null && Settings.Get("Letterhead", "ApplyOnSave", "0") == "1" && GekozenSet().Length > 0;
+        }
+
+        /// <summary>Het voorbeeld van het briefpapier staat in beeld.</summary>
+        public bool VoorbeeldActief
+        {
+            get { return IsOpen && _voorbeeld != null && _t.BriefpapierSet == null && Settings.Get("Letterhead", "ShowPreview", "0") == "1"; }
+        }
+
+        /// <summary>Wat in beeld staat, komt bij opslaan ook in het bestand.</summary>
+        public bool VoorbeeldWordtBewaard { get { return VoorbeeldActief && BriefpapierBijOpslaan(); } }
+
+        /// <summary>Het voorbeeld opnieuw opbouwen na een andere set of instelling.</summary>
+        public void VernieuwBriefpapierVoorbeeld()
+        {
+            _voorbeeld = null;
+            VergeetOmslagen();
+            if (IsOpen && _t.BriefpapierSet == null && Settings.Get("Letterhead", "ShowPreview", "0") == "1"
+                && Settings.Get("Letterhead", "ApplyOnSave", "0") == "1" && GekozenSet().Length > 0)
+            {
+                string reden;
+                _voorbeeld = MetBriefpapier(_t.Data, out reden, false);
+            }
+            LaatCachesLos(_t);
+            var h = DocumentGewijzigd; if (h != null) h(this, EventArgs.Empty);
+        }
+
+        public void VergeetOmslagen() { _voor = null; _achter = null; }
+
+        public bool HeeftOmslagen { get { int v, a; OmslagAantallen(out v, out a); return v + a > 0 || (VoorbeeldActief && OmslagenInSet()); } }
+
+        public bool OmslagenTonen
+        {
+            get { return _t.OmslagenTonen; }
+            set { _t.OmslagenTonen = value; _t.OmslagInBeeld = 0; VergeetOmslagen(); LaatCachesLos(_t); var h = DocumentGewijzigd; if (h != null) h(this, EventArgs.Empty); }
+        }
+
+        /// <summary>Er staat een omslagpagina (geen documentpagina) in beeld.</summary>
+        public bool OmslagInBeeld { get { return IsOpen && _t.OmslagInBeeld > 0 && _t.OmslagInBeeld <= WeergaveAantal; } }
+
+        private bool OmslagenInSet()
+        {
+            var set = SetOfNull(GekozenSet());
+            return set != null && (set.HasFrontCover() || set.HasBackCover());
+        }
+
+        private static LetterheadSet SetOfNull(string naam)
+        {
+            if (string.IsNullOrEmpty(naam)) return null;
+            try { return LetterheadStore.GetSet(naam); } catch (Exception) { return null; }
+        }
+
+        private void OmslagAantallen(out int voor, out int achter)
+        {
+            voor = achter = 0;
+            if (!VoorbeeldActief || !_t.OmslagenTonen) return;
+            if (_voor == null) LaadOmslagen();
+            voor = _voor.Count; achter = _achter.Count;
+        }
+
+        private bool OmslagBron(int weergave, out byte[] bron, out int nr)
+        {
+            bron = null; nr = 0;
+            int v, a; OmslagAantallen(out v, out a);
+            int n = PaginaAantal;
+            KeyValuePair<byte[], int> kv;
+            if (weergave >= 1 && weergave <= v) kv = _voor[weergave - 1];
+            else if (weergave > v + n && weergave <= v + n + a) kv = _achter[weergave - v - n - 1];
+            else return false;
+            bron = kv.Key; nr = kv.Value;
+            return bron != null;
+        }
+
+        private void LaadOmslagen()
+        {
+            _voor = new List<KeyValuePair<byte[], int>>();
+            _achter = new List<KeyValuePair<byte[], int>>();
+            var set = SetOfNull(GekozenSet());
+            if (set == null) return;
+            foreach (var bestand in OmslagBestanden(set, true)) VoegOmslagToe(_voor, bestand);
+            foreach (var bestand in OmslagBestanden(set, false)) VoegOmslagToe(_achter, bestand);
+        }
+
+        private static void VoegOmslagToe(List<KeyValuePair<byte[], int>> lijst, string bestand)
+        {
+            try
+            {
+                byte[] d = File.ReadAllBytes(bestand);
+                int n = TalbeNia.PdfDocument.Load(d).PageCount;
+                for (int p = 1; p <= n; p++) lijst.Add(new KeyValuePair<byte[], int>(d, p));
+            }
+            catch (Exception ex) { Ui2Log.Fout("omslag " + bestand, ex); }
+        }
+
+        private static List<string> OmslagBestanden(LetterheadSet set, bool voor)
+        {
+            var l = new List<string>();
+            foreach (var c in set.Covers) if (c.Function == (voor ? 0 : 1) && File.Exists(c.File)) l.Add(c.File);
+            foreach (var o in set.Overlays) if (o.Soort == (voor ? 1 : 2) && File.Exists(o.File)) l.Add(o.File);
+            return l;
+        }
+
+        /// <summary>Krijgt pagina p (van n) het vel met deze paginakeuze (0 uit, 1 alle, 2 eerste, 3 vanaf 2, 4 reeks, 5 oneven, 6 even, 7 elke n-de, 8 laatste, 9 behalve de laatste)?</summary>
+        private static bool PaginaKrijgtVel(LetterheadOverlay o, int p, int n)
+        {
+            switch (o.PageOpt)
+            {
+                case 0: return false;
+                case 1: return true;
+                case 2: return p == 1;
+                case 3: return p >= 2;
+                case 4: return InReeks(o.PageRange, p, n);
+                case 5: return p % 2 == 1;
+                case 6: return p % 2 == 0;
+                case 7: { int k; return int.TryParse((o.PageRange ?? "").Trim(), out k) && k > 0 && (p - 1) % k == 0; }
+                case 8: return p == n;
+                case 9: return p < n;
+                default: return true;
+            }
+        }
+
+        private static bool InReeks(string reeks, int p, int n)
+        {
+            foreach (string deel in (reeks ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string d = deel.Trim();
+                int streep = d.IndexOf('-');
+                int van, tot;
+                if (streep < 0) { if (int.TryParse(d, out van) && van == p) return true; continue; }
+                if (!int.TryParse(d.Substring(0, streep).Trim(), out van)) continue;
+                string rest = d.Substring(streep + 1).Trim();
+                if (rest.Length == 0) tot = n; else if (!int.TryParse(rest, out tot)) continue;
+                if (p >= van && p <= tot) return true;
+            }
+            return false;
+        }
+
+        private byte[] MetBriefpapier(byte[] data, out string reden) { return MetBriefpapier(data, out reden, true); }
+
+        /// <summary>De gekozen set op de werkversie: de vellen op hun pagina's (achter of voor de inhoud), met omslagen.</summary>
+        private byte[] MetBriefpapier(byte[] data, out string reden, bool omslagen)
+        {
+            reden = null;
+            string naam = GekozenSet();
+            if (naam.Length == 0) { reden = "geenset"; return null; }
+            var set = SetOfNull(naam);
+            if (set == null) { reden = "setweg:" + naam; return null; }
+            var vellen = set.Overlays.Where(o => o.Soort == 0 && o.PageOpt != 0).ToList();
+            foreach (var o in vellen) if (!File.Exists(o.File)) { reden = "ontbreekt:" + o.File; return null; }
+            var voor = omslagen ? OmslagBestanden(set, true) : new List<string>();
+            var achter = omslagen ? OmslagBestanden(set, false) : new List<string>();
+            bool achterInhoud = set.FrontBack != 0;
+            bool iets = false;
+            string fout = null;
+            byte[] uit = MetDocument(data, dpl =>
+            {
+                int hoofd = dpl.SelectedDocument();
+                int n = dpl.PageCount();
+                foreach (var o in vellen)
+                {
+                    var doelen = Enumerable.Range(1, n).Where(p => PaginaKrijgtVel(o, p, n)).ToList();
+                    if (doelen.Count == 0) continue;
+                    if (dpl.LoadFromFile(o.File, "") != 1) { fout = "ontbreekt:" + o.File; return false; }
+                    int bron = dpl.SelectedDocument();
+                    dpl.SelectDocument(hoofd);
+                    dpl.MergeDocument(bron);
+                    dpl.RemoveDocument(bron);
+                    dpl.SelectDocument(hoofd);
+                    int vel = dpl.CapturePage(dpl.PageCount());
+                    // Alleen de eerste pagina van het vel telt; eventuele volgende weer weg.
+                    while (dpl.PageCount() > n) dpl.DeletePages(dpl.PageCount(), 1);
+                    if (vel == 0) continue;
+                    dpl.MarkeerCaptureAlsBriefpapier(vel);
+                    foreach (int p in doelen)
+                    {
+                        dpl.SelectPage(p);
+                        dpl.SetOrigin(1); dpl.SetMeasurementUnits(0);
+                        dpl.NormalizePage(3);
+                        NieuweStroom(dpl);
+                        dpl.DrawCapturedPage(vel, 0, 0, dpl.PageWidth(), dpl.PageHeight());
+                        if (achterInhoud)
+                        {
+                            int laatste = dpl.ContentStreamCount();
+                            dpl.MoveContentStream(laatste, 1);
+                            if (set.WitVlakWeg) { int weg; dpl.AnalyzePageCoverage(true, out weg); }
+                        }
+                        iets = true;
+                    }
+                }
+                int ervoor = 0;
+                foreach (string b in voor) ervoor += VoegPaginasIn(dpl, hoofd, b, ervoor);
+                foreach (string b in achter) VoegPaginasIn(dpl, hoofd, b, dpl.PageCount());
+                iets |= voor.Count + achter.Count > 0;
+                return iets;
+            });
+            if (uit == null) reden = fout ?? (iets ? "fout" : "leeg");
+            return uit;
+        }
+
+        /// <summary>Alle pagina's van bestand invoegen na positie; geeft het aantal.</summary>
+        private static int VoegPaginasIn(PDFLibrary dpl, int hoofd, string bestand, int positie)
+        {
+            int n = dpl.PageCount();
+            if (dpl.LoadFromFile(bestand, "") != 1) { dpl.SelectDocument(hoofd); return 0; }
+            int bron = dpl.SelectedDocument();
+            int erbij = dpl.PageCount();
+            dpl.SelectDocument(hoofd);
+            dpl.MergeDocument(bron);
+            dpl.RemoveDocument(bron);
+            dpl.SelectDocument(hoofd);
+            for (int i = 0; i < erbij; i++) { dpl.SelectPage(n + 1 + i); dpl.MovePage(positie + 1 + i); }
+            return erbij;
+        }
+
+        /// <summary>Het gekozen briefpapier nu in het document zetten (terug te draaien).</summary>
+        public bool PasBriefpapierNuToe(out string reden)
+        {
+            reden = null;
+            if (!IsOpen) { reden = "fout"; return false; }
+            byte[] nieuw = MetBriefpapier(_t.Data, out reden);
+            if (nieuw == null) return false;
+            string set = GekozenSet();
+            _t.AlleenVelden = false;
+            var oud = KopieOverlays(_t.Overlays);
+            var oudG = new Dictionary<int, OverlayCanvas.History>(_t.Geschiedenis);
+            int n = PaginaAantal;
+            ZetData(nieuw, "Briefpapier", HuidigePagina, true);
+            // Omslagen vooraan schuiven de pagina's op.
+            int voor = 0;
+            var s = SetOfNull(set);
+            if (s != null) foreach (string b in OmslagBestanden(s, true)) voor += PaginasIn(b);
+            if (voor > 0)
+            {
+                var volgorde = Enumerable.Repeat(0, voor).Concat(Enumerable.Range(1, n)).ToList();
+                HernummerObjecten(volgorde, oud, oudG);
+                _t.Pagina += voor;
+            }
+            _t.BriefpapierSet = set;
+            _t.BriefpapierStap = _t.DocTerug.Count - 1;
+            _voorbeeld = null;
+            VergeetOmslagen();
+            MeldDocument();
+            return true;
+        }
+
+        /// <summary>Hoeveel documentbewerkingen na het briefpapier kwamen; -1 als het niet meer los terug te draaien is.</summary>
+        public int BewerkingenNaBriefpapier()
+        {
+            if (!BriefpapierToegepast || _t.BriefpapierStap < 0 || _t.BriefpapierStap >= _t.DocTerug.Count) return -1;
+            return _t.DocTerug.Count - 1 - _t.BriefpapierStap;
+        }
+
+        /// <summary>Terug naar de versie van vóór het briefpapier; geplaatste objecten blijven staan.</summary>
+        public bool ZetTerugVoorBriefpapier()
+        {
+            if (BewerkingenNaBriefpapier() < 0) return false;
+            var voor = _t.DocTerug[_t.BriefpapierStap];
+            _t.BriefpapierSet = null;
+            var huidig = _t.Pagina;
+            ZetData(voor.Data, "Briefpapier eraf", huidig, true);
+            _t.BriefpapierStap = -1;
+            VernieuwBriefpapierVoorbeeld();
+            MeldDocument();
+            return true;
+        }
+
+        // ------------------------------------------------------------------
+        // Watermerk: per document, getekend door de canvas, ingebakken bij opslaan.
+
+        internal WatermerkInstelling Watermerk { get { return IsOpen ? _t.Watermerk : null; } }
+
+        internal void ZetWatermerk(WatermerkInstelling w)
+        {
+            if (!IsOpen) return;
+            _t.Watermerk = w == null || string.IsNullOrEmpty(w.Tekst) ? null : w.Kopie();
+            _t.Gewijzigd = true;
+            var h = ObjectenGewijzigd; if (h != null) h(this, EventArgs.Empty);
+        }
+
+        // ------------------------------------------------------------------
+        // Tekstherkenning: pagina's zonder tekstlaag krijgen onzichtbare tekst (Tesseract).
+
+        public bool MaakDoorzoekbaar(Action<int, int> voortgang, out int paginas, out int woorden)
+        {
+            paginas = 0; woorden = 0;
+            if (!IsOpen) return false;
+            int n = PaginaAantal;
+            var zonder = new List<int>();
+            var data = _t.Data;
+            MetDocument(data, dpl =>
+            {
+                for (int p = 1; p <= n; p++) { dpl.SelectPage(p); if (dpl.PaginaRegels().Count == 0) zonder.Add(p); }
+                return false;
+            });
+            if (zonder.Count == 0) return true;
+            const int dpi = 300;
+            var herkend = new Dictionary<int, List<OcrWoord>>();
+            int gedaan = 0;
+            foreach (int p in zonder)
+            {
+                if (voortgang != null) voortgang(gedaan, zonder.Count);
+                try { herkend[p] = Herken(data, p, dpi); }
+                catch (Exception ex) { Ui2Log.Fout("tekstherkenning pagina " + p, ex); return false; }
+                gedaan++;
+            }
+            if (voortgang != null) voortgang(gedaan, zonder.Count);
+            int totaal = herkend.Values.Sum(l => l.Count);
+            if (totaal == 0) return true;
+            bool ok = false;
+            lock (_dpl)
+                ok = Wijzig("Tekst herkennen", zonder[0], dpl =>
+                {
+                    foreach (var kv in herkend)
+                    {
+                        if (kv.Value.Count == 0) continue;
+                        dpl.SelectPage(kv.Key);
+                        dpl.SetOrigin(1); dpl.SetMeasurementUnits(0);
+                        dpl.NormalizePage(3);
+                        NieuweStroom(dpl);
+                        int f = dpl.AddStandardFont(4);
+                        if (f != 0) dpl.SelectFont(f);
+                        double schaal = 72.0 / dpi;
+                        foreach (var w in kv.Value)
+                        {
+                            double korps = Math.Max(4, w.H * schaal * 0.9);
+                            dpl.SetTextSize(korps);
+                            dpl.DrawInvisibleText(w.X * schaal, (w.Y + w.H) * schaal - korps * 0.2, w.W * schaal, w.Tekst);
+                        }
+                    }
+                    return true;
+                });
+            if (ok) { paginas = herkend.Count(kv => kv.Value.Count > 0); woorden = totaal; }
+            return ok;
+        }
+
+        private sealed class OcrWoord { public int X, Y, W, H; public string Tekst; }
+
+        /// <summary>Eén pagina renderen en door Tesseract halen (TSV: woorden met hun vak in pixels).</summary>
+        private List<OcrWoord> Herken(byte[] data, int pagina, int dpi)
+        {
+            var l = new List<OcrWoord>();
+            string beeld = Path.Combine(_temp, "ocr_" + pagina + ".png");
+            string uit = Path.Combine(_temp, "ocr_" + pagina);
+            using (var bmp = TalbeNia.PdfiumRenderer.RenderPage(data, pagina, dpi))
+                bmp.Save(beeld, System.Drawing.Imaging.ImageFormat.Png);
+            try
+            {
+                string taal = "nld+eng";
+                var psi = new ProcessStartInfo("tesseract", "\"" + beeld + "\" \"" + uit + "\" -l " + taal + " tsv")
+                { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
+                using (var p = Process.Start(psi))
+                {
+                    p.StandardError.ReadToEnd();
+                    p.WaitForExit();
+                    if (p.ExitCode != 0 && taal != "eng")
+                    {
+                        psi.Arguments = "\"" + beeld + "\" \"" + uit + "\" -l eng tsv";
+                        using (var q = Process.Start(psi)) { q.StandardError.ReadToEnd(); q.WaitForExit(); }
+                    }
+                }
+                string tsv = uit + ".tsv";
+                if (!File.Exists(tsv)) throw new InvalidOperationException("tesseract gaf geen uitvoer");
+                foreach (string regel in File.ReadAllLines(tsv).Skip(1))
+                {
+                    string[] k = regel.Split('\t');
+                    if (k.Length < 12 || k[0] != "5") continue;
+                    string tekst = k[11].Trim();
+                    if (tekst.Length == 0) continue;
+                    l.Add(new OcrWoord
+                    {
+                        X = int.Parse(k[6], CultureInfo.InvariantCulture), Y = int.Parse(k[7], CultureInfo.InvariantCulture),
+                        W = int.Parse(k[8], CultureInfo.InvariantCulture), H = int.Parse(k[9], CultureInfo.InvariantCulture), Tekst = tekst
+                    });
+                }
+                try { File.Delete(tsv); } catch (Exception) { }
+            }
+            finally { try { File.Delete(beeld); } catch (Exception) { } }
+            return l;
+        }
+    }
+}
