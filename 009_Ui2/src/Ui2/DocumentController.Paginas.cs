@@ -138,24 +138,19 @@ namespace PDFixer.Ui2
         // ------------------------------------------------------------------
         // Renderen (PDFium, via 015).
 
-        /// <summary>De pagina in beeld (weergavenummer) als plaatje op dpi; bewaard tot het document verandert.</summary>
+        /// <summary>De pagina in beeld (weergavenummer) als plaatje op dpi; de aanroeper bewaart en ruimt het op.</summary>
         public Image RenderPagina(int weergave, int dpi)
         {
             if (!IsOpen) return null;
             int doc = NaarDocument(weergave);
-            string sleutel = weergave.ToString(CultureInfo.InvariantCulture) + "@" + dpi.ToString(CultureInfo.InvariantCulture) + (VoorbeeldActief ? "v" : "");
-            Image b;
-            if (_t.Beelden.TryGetValue(sleutel, out b)) return b;
             try
             {
                 byte[] bron; int nr;
                 if (doc == 0) { if (!OmslagBron(weergave, out bron, out nr)) return null; }
                 else { bron = VoorbeeldActief ? (_voorbeeld ?? _t.Data) : _t.Data; nr = doc; }
-                b = TalbeNia.PdfiumRenderer.RenderPage(bron, nr, dpi);
+                return TalbeNia.PdfiumRenderer.RenderPage(bron, nr, dpi);
             }
             catch (Exception ex) { Ui2Log.Fout("renderen pagina " + weergave, ex); return null; }
-            _t.Beelden[sleutel] = b;
-            return b;
         }
 
         /// <summary>Een pagina van een bestand op schijf renderen (afdrukken, afdrukvoorbeeld); geeft ook het aantal pagina's.</summary>

@@ -34,7 +34,6 @@ namespace PDFixer.Ui2
             internal readonly List<Stap> Terug = new List<Stap>();
             internal readonly List<Stap> Vooruit = new List<Stap>();
             internal readonly List<PaginaInfo> Paginas = new List<PaginaInfo>();
-            internal readonly Dictionary<string, Image> Beelden = new Dictionary<string, Image>();
             internal readonly Dictionary<int, List<RegelTreffer>> Regels = new Dictionary<int, List<RegelTreffer>>();
             internal readonly Dictionary<int, List<BlokTreffer>> Blokken = new Dictionary<int, List<BlokTreffer>>();
             internal WatermerkInstelling Watermerk;
@@ -227,12 +226,10 @@ namespace PDFixer.Ui2
             if (melden) MeldDocument();
         }
 
-        /// <summary>De gerenderde pagina's van een toestand vrijgeven (ze worden weer gemaakt als ze nodig zijn).</summary>
+        /// <summary>De gelezen regels en blokken van een toestand vrijgeven (ze worden weer gelezen als ze nodig zijn).</summary>
         public static void LaatCachesLos(Toestand t)
         {
             if (t == null) return;
-            foreach (var b in t.Beelden.Values) { try { b.Dispose(); } catch (Exception) { } }
-            t.Beelden.Clear();
             t.Regels.Clear();
             t.Blokken.Clear();
         }
