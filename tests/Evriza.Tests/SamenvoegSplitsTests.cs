@@ -105,6 +105,9 @@ namespace Evriza.Tests
                 Scherm.Laat(lijst, b, a);
                 lijst.SelectedIndex = 1;
                 Scherm.Veld<Button>(venster, "btnOmhoog").PerformClick();
+                Scherm.Veld<TextBox>(venster, "textBox1").Text = Path.Combine(Map, "geen map", "x.pdf");   // a folder that is not there
+                Scherm.Veld<Button>(venster, "button1").PerformClick();
+                Assert.Equal("The PDF file could not be saved. ", Scherm.Veld<Label>(venster, "label2").Text);
                 Scherm.Veld<TextBox>(venster, "textBox1").Text = uit;
                 Scherm.Veld<Button>(venster, "button1").PerformClick();
             }));

@@ -152,6 +152,7 @@ namespace Evriza.Tests
             using (var lezer = new StreamReader(zip.GetEntry("word/document.xml").Open()))
                 Assert.Contains("TO:support@vendor.example:Demo-letterhead", lezer.ReadToEnd());
             Assert.Contains("// Evriza SendReady demo v3", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_Demo-letterhead.txt")));
+            Assert.Equal("Demo-letterhead", Ini.Lees("Letterhead", "DemoSetName"));   // the set RensaRio's /demoset made is the one the label names
             Assert.Contains(vensters, v => v.StartsWith("Evriza PDF SendReady"));   // asked first
         }
     

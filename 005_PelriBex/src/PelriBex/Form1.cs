@@ -120,7 +120,7 @@ namespace PelriBex
                 pdfL.MergeDocument(mergdoc);
             }
             bool klaar = pdfL.SaveToFile(textBox1.Text) == 1;
-            label2.Text = klaar ? "Merge " + FB.trkw("Doonready") : FB.trkw("DEBENU" + (400 + pdfL.LastErrorCode()).ToString("D3"));
+            label2.Text = klaar ? "Merge " + FB.trkw("Doonready") : FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3"));
             if (klaar) FB.winivar("Merger", "Output", textBox1.Text);
         }
     }

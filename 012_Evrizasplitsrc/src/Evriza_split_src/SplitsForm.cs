@@ -489,7 +489,7 @@ namespace TeltaNor
                 if (docload != 1)
                 {
                     errorcode = pdf.LastErrorCode();
-                    string runerr = "DEBENU" + (400 + errorcode).ToString("D3");
+                    string runerr = "DEBENU" + errorcode.ToString("D3");
                     string debnuerr = FB.trkw(runerr);
                     MessageBox.Show(debnuerr + errorcode.ToString() + " :" + fn, "TeltaNor");
                 }
