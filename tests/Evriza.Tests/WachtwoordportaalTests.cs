@@ -257,6 +257,11 @@ namespace Evriza.Tests
             // now it was read: taken out of the list, it goes
             Profielopslag.Bewaar(regkey, nu.Where(r => r.StartsWith("eigen")));
             Assert.Equal(new[] { "eigen@voorbeeld.nl;nolabel;Eigen-1;x;0;;;;" }, Profielopslag.Lees(regkey));
+            // a changed password stays protected in SendReady's line: at the next save that is no address that came in
+            string beschermd = "eigen@voorbeeld.nl;nolabel;" + Wachtwoordveld.VeldIn("Eigen-2") + ";x;0;;;;";
+            Profielopslag.Bewaar(regkey, new[] { beschermd });
+            Profielopslag.Bewaar(regkey, new[] { beschermd });
+            Assert.Empty(Profielopslag.LaatsteVanBuiten);
         }
 
         [Fact]

@@ -51,10 +51,10 @@ namespace ObneVio
             List<string> vanBuiten = new List<string>();
             foreach (string regel in lijst)
             {
-                string adres = Adres(regel), oud, daar;
+                string adres = Adres(regel), oud, daar, leesbaar = Wachtwoordveld.RegelLezen(regel);
                 if (adres.Length == 0) continue;
-                bool ongewijzigd = gelezen.TryGetValue(adres, out oud) && oud == regel;
-                if (ongewijzigd && nu.TryGetValue(adres, out daar) && daar != regel)
+                bool ongewijzigd = gelezen.TryGetValue(adres, out oud) && Wachtwoordveld.RegelLezen(oud) == leesbaar;
+                if (ongewijzigd && nu.TryGetValue(adres, out daar) && daar != leesbaar)
                 {
                     bewaard[adres] = daar;
                     vanBuiten.Add(adres);
