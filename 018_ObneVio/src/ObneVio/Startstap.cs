@@ -240,7 +240,7 @@ namespace ObneVio
 
         private void Knop(string tekst, bool primair, Action doe)
         {
-            AccentKnop k = new AccentKnop { Text = tekst, Primair = primair, Font = Font };
+            AccentKnop k = new AccentKnop { Text = tekst.Replace("&", "&&"), Primair = primair, Font = Font };
             k.PasBreedte(80);
             k.Click += delegate { doe?.Invoke(); };
             _knoppen.Controls.Add(k);
