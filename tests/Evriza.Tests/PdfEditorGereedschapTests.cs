@@ -1,0 +1,247 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Evriza.Tests
+{
+    /// <summary>009 TalbeNiaixer.exe (issue M): the tool rail's panels applied to a page and saved, and EvrizaSignatureTool.exe.</summary>
+    public class PdfEditorGereedschapTests
+    {
+        private readonly string _map = Programma.MetProef();
+
+        /// <summary>Opens the PDF in TalbeNiaixer.exe, opens the tool as its rail button does, lets <paramref name="doe"/>
+        /// work the panel (null for a tool without one) and saves over the file; the tool's dialogs get <paramref name="antwoorden"/>.</summary>
+        private static List<string> Bewerk(string pdf, string gereedschap, Action<Form, Control> doe, params Action<Form>[] antwoorden)
+        {
+            // in this process the command line is the runner's: the file comes in as a dropped file does
+            return Scherm.Draai("TalbeNiaixer.exe", "", venster => Roep(venster, "OpenBestand", pdf), venster =>
+            {
+                foreach (Action<Form> a in antwoorden) Scherm.Antwoorden.Enqueue(a);
+                Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), gereedschap));
+                IList open = Scherm.Veld<IList>(venster, "_open");
+                doe(venster, open.Count > 0 ? (Control)open[0] : null);
+            }, venster => Assert.True((bool)Roep(venster, "Opslaan", false)));
+        }
+
+        /// <summary>Calls a method of the program's own (by name and number of arguments), as its buttons do.</summary>
+        private static object Roep(object o, string naam, params object[] args)
+        {
+            MethodInfo m = o.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(x => x.Name == naam && x.GetParameters().Length == args.Length);
+            return m.Invoke(o, args);
+        }
+
+        private static void Klik(Control paneel, string knop) { Scherm.Doe(Scherm.Veld<Control>(paneel, knop), "OnClick", EventArgs.Empty); }
+
+        /// <summary>Presses the panel's "Plaats op pagina".</summary>
+        private static void Plaats(Control paneel) { Scherm.Doe(Scherm.Alle(paneel).First(c => c.Text == "Plaats op pagina"), "OnClick", EventArgs.Empty); }
+
+        /// <summary>A PNG with a bar of this colour on white, as a photo or a signature on paper.</summary>
+        private static string Beeld(string pad, System.Drawing.Color kleur)
+        {
+            using (var b = new System.Drawing.Bitmap(120, 40))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(b))
+                {
+                    g.Clear(System.Drawing.Color.White);
+                    using (var kwast = new System.Drawing.SolidBrush(kleur)) g.FillRectangle(kwast, 10, 10, 100, 20);
+                }
+                b.Save(pad, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return pad;
+        }
+
+        /// <summary>Answers a file dialog (open or save) with this path, as typed in and confirmed.</summary>
+        private static Action<Form> Bestand(string pad)
+        {
+            return f =>
+            {
+                Scherm.Alle(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = pad;
+                Scherm.Alle(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            };
+        }
+
+        /// <summary>A PDF of one page that is only a scan: a JPEG of the text, no text layer.</summary>
+        private static string Scan(string pad, string tekst)
+        {
+            var jpeg = new MemoryStream();
+            using (var b = new System.Drawing.Bitmap(1200, 300))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(b))
+                using (var f = new System.Drawing.Font("DejaVu Sans", 72, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Pixel))
+                {
+                    g.Clear(System.Drawing.Color.White);
+                    g.DrawString(tekst, f, System.Drawing.Brushes.Black, 40, 100);
+                }
+                b.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /XObject << /Im0 5 0 R >> >> >>",
+                KleinePdf.Stroom("", "q 595 0 0 149 0 600 cm /Im0 Do Q"),
+                KleinePdf.Stroom("/Type /XObject /Subtype /Image /Width 1200 /Height 300 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode",
+                    System.Text.Encoding.GetEncoding(28591).GetString(jpeg.ToArray())));
+        }
+
+        /// <summary>The file as qpdf --qdf writes it: every object and content stream readable.</summary>
+        private static string Qdf(string pdf)
+        {
+            string uit = pdf + ".qdf", log;
+            KleinePdf.Gereedschap("qpdf", "--qdf --object-streams=disable \"" + pdf + "\" \"" + uit + "\"", out log);
+            return File.ReadAllText(uit, System.Text.Encoding.GetEncoding(28591));
+        }
+
+        /// <summary>The colour of page 1 rendered by pdftoppm (72 dpi, so points) at x, y from the top left.</summary>
+        private static System.Drawing.Color Pixel(string pdf, int x, int y)
+        {
+            string log;
+            KleinePdf.Gereedschap("pdftoppm", "-png -r 72 -f 1 -l 1 -singlefile \"" + pdf + "\" \"" + pdf + "\"", out log);
+            using (var b = new System.Drawing.Bitmap(pdf + ".png")) return b.GetPixel(x, y);
+        }
+
+        [Fact]
+        public void TekstKomtInDePdf()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Tekst", (venster, paneel) =>
+            {
+                Scherm.Veld<TextBox>(paneel, "_tekst").Text = "Gezien door Evriza";
+                Klik(paneel, "_plaats");
+            });
+            Assert.Contains("Gezien door Evriza", KleinePdf.Tekst(pdf));
+        }
+
+        [Fact]
+        public void AfbeeldingUitHetBestandskeuzevenster()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            string png = Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Red);
+            Bewerk(pdf, "Afbeelding", (venster, paneel) => Assert.Null(paneel),
+                Bestand(png));
+            Assert.Contains("/Subtype /Image", Qdf(pdf));
+        }
+
+        [Fact]
+        public void HandtekeningUitDeBibliotheek()
+        {
+            Directory.CreateDirectory(Path.Combine(Ini.Lokaal, "Handtekeningen"));
+            Beeld(Path.Combine(Ini.Lokaal, "Handtekeningen", "Piet.png"), System.Drawing.Color.Blue);
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Handtekening", (venster, paneel) =>
+            {
+                Assert.Equal("Piet", Scherm.Veld<ComboBox>(paneel, "_lijst").SelectedItem);
+                Klik(paneel, "_plaats");
+            });
+            Assert.Contains("/Subtype /Image", Qdf(pdf));
+        }
+
+        [Fact]
+        public void Stempel()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Stempel", (venster, paneel) => Klik(paneel, "_plaats"));
+            Assert.Contains("/Subtype /Image", Qdf(pdf));
+        }
+
+        [Fact]
+        public void Invulveld()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Invulveld", (venster, paneel) =>
+            {
+                Scherm.Veld<TextBox>(paneel, "_label").Text = "Klantnummer";
+                Plaats(paneel);
+            });
+            Assert.Matches(@"/FT /Tx[\s\S]*/T \(Klantnummer|/T \(Klantnummer[\s\S]*/FT /Tx", Qdf(pdf));
+        }
+
+        [Fact]
+        public void SymboolOpDeAangeklikteplek()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Symbool", (venster, paneel) =>
+            {
+                Scherm.Doe(Scherm.Alle(paneel).First(c => c.Text == "Kruis"), "OnClick", EventArgs.Empty);
+                Control overlay = Scherm.Veld<Control>(Scherm.Veld<object>(venster, "_canvas"), "_overlay");
+                foreach (string m in new[] { "OnMouseDown", "OnMouseUp" })
+                    Scherm.Doe(overlay, m, new MouseEventArgs(MouseButtons.Left, 1, overlay.Width / 2, overlay.Height / 2, 0));
+            });
+            Assert.True(Pixel(pdf, 297, 421).R < 128);   // the cross's middle where the click was, mid page
+        }
+
+        [Fact]
+        public void VerbergenMaaktWit()
+        {
+            string pdf = KleinePdf.Schrijf(Path.Combine(_map, "zwart.pdf"), "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R >>",
+                KleinePdf.Stroom("", "0 g 0 0 595 842 re f"));
+            Bewerk(pdf, "Verbergen", (venster, paneel) => Plaats(paneel));
+            Assert.Equal(System.Drawing.Color.White.ToArgb(), Pixel(pdf, 297, 421).ToArgb());   // mid page, where the panel puts it
+            Assert.Equal(System.Drawing.Color.Black.ToArgb(), Pixel(pdf, 20, 20).ToArgb());
+        }
+
+        [Fact]
+        public void Watermerk()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
+            Bewerk(pdf, "Watermerk", (venster, paneel) => Scherm.Veld<ComboBox>(paneel, "_tekst").Text = "CONCEPT");
+            string tekst;
+            KleinePdf.Gereedschap("pdftotext", "-raw \"" + pdf + "\" -", out tekst);   // diagonal: one letter a line
+            Assert.Contains("CONCEPT", tekst.Replace("\n", ""));
+        }
+    
+        [Fact]
+        public void BriefpapierUitEenSet()
+        {
+            string brief = KleinePdf.Paginas(Path.Combine(_map, "brief.pdf"), "KANTOOR BRIEFPAPIER");
+            Ini.Zet("Run", "LastSet", "Kantoor");   // a set of one letterhead layer, as 019's manager writes it
+            Ini.Zet("Overlay_DB\\Setnames", "Kantoor", "001");
+            Ini.Zet("Overlay_DB\\Set_Def", "Kantoor", "1");
+            Ini.Zet("Overlay_DB\\Set_Def\\Kantoor", "Kantoor-laag-1", "");
+            foreach (var (n, w) in new[] { ("Opt1", "0"), ("Opt2", "2"), ("PageRange", ""), ("File", brief) })
+                Ini.Zet("Overlay_DB\\Ovl_Def\\Kantoor-laag-1", n, w);
+            string pdf = KleinePdf.EenPagina(Path.Combine(_map, "a.pdf"));
+            Bewerk(pdf, "Briefpapier", (venster, paneel) =>
+            {
+                Assert.Equal("Kantoor", Scherm.Veld<ComboBox>(paneel, "_sets").SelectedItem);
+                Klik(paneel, "_nuToepassen");
+            });
+            Assert.Contains("BRIEFPAPIER", KleinePdf.Tekst(pdf));
+            Assert.Contains("Evriza archief", KleinePdf.Tekst(pdf));
+        }
+
+        [Fact]
+        public void TekstherkenningOpEenScan()
+        {
+            string pdf = Scan(Path.Combine(_map, "scan.pdf"), "EVRIZA SCAN");
+            Assert.DoesNotContain("EVRIZA", KleinePdf.Tekst(pdf));
+            Bewerk(pdf, "Ocr", (venster, paneel) => Assert.Null(paneel), vraag => Scherm.Knop(vraag, "OK"), wacht => { });
+            Assert.Contains("EVRIZA", KleinePdf.Tekst(pdf));
+        }
+
+        [Fact]
+        public void HandtekeningtoolBewaartEenHandtekeningDieBeldeTixAanbiedt()
+        {
+            string foto = Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Black), opgeslagen = Path.Combine(_map, "mijn-handtekening.png");
+            // SignToolForm is TalbeNiaixer's: the window is answered as a named one, and works after the answer returns
+            Scherm.Draai("EvrizaSignatureTool.exe", "", new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
+            {
+                Scherm.Antwoorden.Enqueue(Bestand(foto));
+                Scherm.Veld<Button>(venster, "btnSelectPicture").PerformClick();
+                Scherm.Veld<Button>(venster, "btnSkipCrop").PerformClick();
+                Scherm.Antwoorden.Enqueue(Bestand(opgeslagen));
+                Scherm.Veld<Button>(venster, "btnSaveSignature").PerformClick();
+            })) });
+            using (var b = new System.Drawing.Bitmap(opgeslagen)) Assert.Equal(0, b.GetPixel(2, 2).A);   // the paper made transparent
+
+            // BeldeTix reads it under Signtool (the registry's names know no case): its example set places it
+            Scherm.Draai("BeldeTix.exe", "/voorbeeld", venster => { });
+            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Ini.Tak + "\\Sign_DB\\Sign_Files"))
+                Assert.Contains(opgeslagen, k.GetValueNames());
+        }
+    }
+}
