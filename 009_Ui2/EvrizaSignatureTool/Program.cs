@@ -13,6 +13,8 @@ namespace PDFixer
             Application.EnableVisualStyles();
             Foutvanger.Installeer("Evriza SignatureTool");
             Application.SetCompatibleTextRenderingDefault(false);
+            // the suite's language, as TalbeNiaixer's window sets it
+            try { Settings.Init(); Lang.Init(SuiteConfig.SuiteLanguage()); } catch (Exception ex) { Ui2.Ui2Log.Fout("taal starten", ex); }
             Application.Run(Voorgrond.Bij(Startstap.Koppel(new SignToolForm(), args, null, null)));
         }
     }
