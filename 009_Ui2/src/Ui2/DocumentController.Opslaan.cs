@@ -156,13 +156,21 @@ namespace PDFixer.Ui2
         /// <summary>Versleutelen volgens de wens, anders met het wachtwoord waarmee het bestand open ging.</summary>
         private byte[] Beveiligd(byte[] data)
         {
+            if (!Versleutelt) return data;
+            return MetDocument(data, Versleutel);
+        }
+
+        private bool Versleutelt { get { return Beveiliging != null || !string.IsNullOrEmpty(_t.Wachtwoord); } }
+
+        /// <summary>Het geselecteerde document in de motor versleutelt bij het bewaren.</summary>
+        private bool Versleutel(PDFLibrary dpl)
+        {
             var wens = Beveiliging;
-            if (wens == null && string.IsNullOrEmpty(_t.Wachtwoord)) return data;
             string open = wens != null ? (wens.Openwachtwoord ?? "") : _t.Wachtwoord;
             string eigen = wens != null ? (string.IsNullOrEmpty(wens.Rechtenwachtwoord) ? open : wens.Rechtenwachtwoord) : _t.Wachtwoord;
             int rechten = wens != null ? wens.Rechten : Rechtenwaarde(null);
             if (string.IsNullOrEmpty(eigen)) eigen = Guid.NewGuid().ToString("N");
-            return MetDocument(data, dpl => dpl.Encrypt(eigen, open, 4, rechten) == 1 || dpl.Encrypt(eigen, open, 3, rechten) == 1);
+            return dpl.Encrypt(eigen, open, 4, rechten) == 1 || dpl.Encrypt(eigen, open, 3, rechten) == 1;
         }
 
         /// <summary>Of opslaan de digitale handtekening laat staan: alleen velden ingevuld, als toevoeging achteraan.</summary>
@@ -214,16 +222,15 @@ namespace PDFixer.Ui2
                     PdfAResultaat = res;
                     if (werk == null) return false;
                 }
-                byte[] klaar = Beveiligd(werk);
-                if (klaar == null) return false;
-
-                // Via de motor naar het doel, zodat de PDF/A-bewaking van 015 meekijkt.
-                int id = Laad(klaar);
+                // Via de motor naar het doel, zodat de PDF/A-bewaking van 015 meekijkt; de motor
+                // versleutelt bij dat bewaren (een versleuteld bestand laadt hij zonder wachtwoord niet).
+                int id = Laad(werk);
                 if (id == 0) return false;
                 try
                 {
+                    if (Versleutelt && !Versleutel(_dpl)) return false;
                     string tijdelijk = pad + ".tmp";
-                    if (_dpl.SaveToFile(tijdelijk) != 1) { File.WriteAllBytes(tijdelijk, klaar); }
+                    if (_dpl.SaveToFile(tijdelijk) != 1) { if (Versleutelt) return false; File.WriteAllBytes(tijdelijk, werk); }
                     PdfAOpslag = _dpl.LastPdfAOpslag;
                     if (File.Exists(pad)) File.Delete(pad);
                     File.Move(tijdelijk, pad);

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Evriza.Tests
+{
+    /// <summary>009 TalbeNiaixer.exe: the save menu's PDF/A, password, certificate, preview and revert; the classic window.</summary>
+    public class PdfEditorOpslagTests
+    {
+        /// <summary>Runs an item of the save menu (ToonOpslaanMenu's handlers) in the main window.</summary>
+        static void Menu(Form venster, string handler)
+        {
+            MethodInfo m = venster.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
+            try { m.Invoke(venster, null); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        /// <summary>Answers Mono's save dialog with this path.</summary>
+        static Action<Form> SlaOpAls(string pad)
+        {
+            return f =>
+            {
+                Scherm.Alle(f).OfType<ComboBox>().First(c => c.Text.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)).Text = pad;
+                Scherm.Knop(f, "Save");
+            };
+        }
+
+        /// <summary>Opens the PDF as when it is dropped on the canvas (in this process the window cannot see Main's arguments:
+        /// it reads them from the command line).</summary>
+        static Action<Form> Open(string pdf)
+        {
+            return venster => Scherm.Laat(Scherm.Veld<Control>(venster, "_canvas"), pdf);
+        }
+
+        static string Uit(string programma, string argumenten)
+        {
+            string uit;
+            KleinePdf.Gereedschap(programma, argumenten, out uit);
+            return uit;
+        }
+
+        /// <summary>The file uncompressed (qpdf's QDF form) as text, to look for markers in streams and dictionaries.</summary>
+        static string Ontleed(string pdf, string wachtwoord = null)
+        {
+            string qdf = pdf + ".qdf";
+            Uit("qpdf", "--qdf --object-streams=disable " + (wachtwoord != null ? "--password=" + wachtwoord + " --decrypt " : "") + "\"" + pdf + "\" \"" + qdf + "\"");
+            return File.ReadAllText(qdf);
+        }
+
+        [Fact]
+        public void OpslaanAlsPdfAMetBijlageGeeftPdfA3MetXmpEnOutputIntent()
+        {
+            string map = Programma.MetProef();
+            string bron = KleinePdf.EenPagina(Path.Combine(map, "factuur.pdf"),
+                "/Names << /EmbeddedFiles << /Names [(factuur.xml) 6 0 R] >> >>",
+                "<< /Type /Filespec /F (factuur.xml) /UF (factuur.xml) /EF << /F 7 0 R >> >>",
+                KleinePdf.Stroom("/Type /EmbeddedFile /Subtype /text#2Fxml", "<factuur/>"));
+            string doel = Path.Combine(map, "archief.pdf");
+            var vensters = Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                Scherm.Antwoorden.Enqueue(f => Scherm.Knop(f, "Bijlagen behouden (PDF/A-3, aanbevolen)"));
+                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Menu(venster, "OpslaanAlsPdfA");
+            });
+            Assert.True(File.Exists(doel), string.Join("\n---\n", vensters));
+            string qdf = Ontleed(doel);
+            Assert.Contains("<pdfaid:part>3</pdfaid:part>", qdf);
+            Assert.Contains("/OutputIntents", qdf);
+            Assert.Contains("factuur.xml", Uit("qpdf", "--list-attachments \"" + doel + "\""));
+        }
+    
+        /// <summary>The document model of the window (DocumentController), to read what the window shows of it.</summary>
+        static object Doc(Form venster, string eigenschap)
+        {
+            object doc = Scherm.Veld<object>(venster, "_doc");
+            return doc.GetType().GetProperty(eigenschap).GetValue(doc);
+        }
+
+        [Fact]
+        public void BeveiligdOpslaanVersleuteltMetAes256EnRechtenEnVraagtHetWachtwoordBijHetOpenen()
+        {
+            string map = Programma.MetProef();
+            string bron = KleinePdf.Paginas(Path.Combine(map, "brief.pdf"), "Geheime brief");
+            string doel = Path.Combine(map, "beveiligd.pdf");
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                Scherm.Antwoorden.Enqueue(f =>
+                {
+                    TextBox[] velden = Scherm.Alle(f).OfType<TextBox>().ToArray();
+                    velden[0].Text = velden[1].Text = "open123";
+                    Scherm.Alle(f).OfType<CheckBox>().First(c => c.Text == "Afdrukken toestaan").Checked = false;
+                    velden[2].Text = "eigenaar9";
+                    Scherm.Knop(f, "OK");
+                });
+                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Menu(venster, "OpslaanMetWachtwoord");
+            });
+            string versleuteling = Uit("qpdf", "--password=open123 --show-encryption \"" + doel + "\"");
+            Assert.Contains("R = 6", versleuteling);
+            Assert.Contains("AESv3", versleuteling);
+            Assert.Contains("print low resolution: not allowed", versleuteling);
+            Assert.Contains("extract for any purpose: allowed", versleuteling);
+            Assert.Contains("Geheime brief", KleinePdf.Tekst(doel, "open123"));
+
+            // opened again: the window asks for the password, a wrong one once more, and then shows the file
+            var gevraagd = new List<string>();
+            Action<Form> typ(string wachtwoord) => f => { gevraagd.Add(Scherm.Tekst(f)); Scherm.Alle(f).OfType<TextBox>().Single().Text = wachtwoord; Scherm.Knop(f, "OK"); };
+            int paginas = 0;
+            Scherm.Draai("TalbeNiaixer.exe", "", venster =>
+            {
+                Scherm.Antwoorden.Enqueue(typ("fout"));
+                Scherm.Antwoorden.Enqueue(typ("open123"));
+                Open(doel)(venster);
+                paginas = (int)Doc(venster, "PaginaAantal");
+            });
+            Assert.Equal(2, gevraagd.Count);
+            Assert.Contains("“beveiligd.pdf” is beveiligd met een wachtwoord.", gevraagd[0]);
+            Assert.Equal(1, paginas);
+        }
+    }
+}
