@@ -121,5 +121,68 @@ namespace Evriza.Tests
             Assert.Contains("“beveiligd.pdf” is beveiligd met een wachtwoord.", gevraagd[0]);
             Assert.Equal(1, paginas);
         }
+    
+        [Fact]
+        public void OndertekenenMetHetCertificaatOpDeKaartGeeftEenIntacteHandtekeningDieDeStatusbalkToont()
+        {
+            string map = Programma.MetProef();
+            // signing is SendReady's: joined to the trial as its own offer does, the feature read anew as in a new process
+            Assert.True(ObneVio.FB.SendReadyAanbodActiveer(out string fout), fout);
+            ObneVio.SetOndertekening.HerlaadLicentie();
+            SoftHsmKaart.Klaar();
+            Ini.Zet("Ondertekenen", "TsaUrl", "http://127.0.0.1:9/");   // no timestamp service here
+            string bron = KleinePdf.EenPagina(Path.Combine(map, "contract.pdf"));
+            string doel = Path.Combine(map, "getekend.pdf");
+            var kiezer = new List<string>();
+            string balk = null;
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                Scherm.Antwoorden.Enqueue(f =>
+                {
+                    kiezer.Add(Scherm.Tekst(f));
+                    ListView lijst = Scherm.Veld<ListView>(f, "_lijst");
+                    lijst.Items.Cast<ListViewItem>().First(i => i.SubItems[3].Text.StartsWith("Evriza Kaart")).Selected = true;
+                    Scherm.Veld<Button>(f, "_ok").PerformClick();
+                });
+                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Scherm.Antwoorden.Enqueue(f => OndertekeningTests.TypPin(f, SoftHsmKaart.Pin));
+                Menu(venster, "OpslaanOndertekend");
+            }, venster => { }, venster =>
+            {
+                Control infoBalk = Scherm.Veld<Control>(venster, "_infoBalk");
+                balk = infoBalk.Visible ? Scherm.Veld<Label>(infoBalk, "_tekst").Text : null;
+            });
+            Assert.Contains("Ondertekenen met mijn certificaat", kiezer[0]);
+            TalbeNia.Signing.OndertekeningInfo info = TalbeNia.Signing.OndertekeningScan.Onderzoek(doel);
+            Assert.Equal(1, info.Aantal);
+            Assert.True(info.Intact);
+            Assert.Equal("Test Ondertekenaar", info.Ondertekenaar);
+            Assert.StartsWith("Digitaal ondertekend door Test Ondertekenaar", balk);
+            Assert.Contains("niet gewijzigd", balk);
+        }
+    
+        [Fact]
+        public void HetEindresultaatGaatAlsKopieNaarDeStandaardviewer()
+        {
+            string map = Programma.MetProef();
+            // Mono opens a file by its type with xdg-open from PATH (the desktop's default viewer); here one that notes the file
+            string viewer = Path.Combine(map, "viewer");
+            Directory.CreateDirectory(viewer);
+            string gezien = Path.Combine(map, "viewer.log");
+            File.WriteAllText(Path.Combine(viewer, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + gezien + "\"\n");
+            Uit("chmod", "+x \"" + Path.Combine(viewer, "xdg-open") + "\"");
+            Environment.SetEnvironmentVariable("PATH", viewer + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string bron = KleinePdf.Paginas(Path.Combine(map, "offerte.pdf"), "Offerte 12");
+            string kopie = null, tekst = null;
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster => Menu(venster, "ToonEindresultaat"), venster =>
+            {
+                for (int i = 0; i < 50 && !File.Exists(gezien); i++) System.Threading.Thread.Sleep(100);
+                kopie = File.ReadAllText(gezien).Trim();
+                tekst = KleinePdf.Tekst(kopie);   // while the window is open: its temp folder goes when it closes
+            });
+            Assert.Equal("offerte - voorbeeld.pdf", Path.GetFileName(kopie));
+            Assert.NotEqual(bron, kopie);
+            Assert.Contains("Offerte 12", tekst);
+        }
     }
 }

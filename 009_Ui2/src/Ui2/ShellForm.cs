@@ -1691,7 +1691,13 @@ namespace PDFixer.Ui2
 				MessageBox.Show(this, TekstFlyout.Vertaal("ui2_preview_failed", "Het eindresultaat kon niet worden klaargezet."), "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			try { System.Diagnostics.Process.Start(pad); Telemetry.ViewerOpened(); }
+			try
+			{
+				// Buiten Windows opent Mono een bestand niet met zijn standaardprogramma: daar doet xdg-open dat.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(pad);
+				else System.Diagnostics.Process.Start("xdg-open", "\"" + pad + "\"");
+				Telemetry.ViewerOpened();
+			}
 			catch (Exception ex) { Ui2Log.Fout("viewer openen", ex); }
 		}
 
