@@ -184,5 +184,27 @@ namespace Evriza.Tests
             Assert.NotEqual(bron, kopie);
             Assert.Contains("Offerte 12", tekst);
         }
+    
+        [Fact]
+        public void TerugzettenNaarDeOpgeslagenVersieNaEenVraagHaaltDeWijzigingenWeg()
+        {
+            string map = Programma.MetProef();
+            string bron = KleinePdf.Paginas(Path.Combine(map, "twee.pdf"), "Een", "Twee");
+            var vragen = new List<string>();
+            var stand = new List<object>();
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                object doc = Scherm.Veld<object>(venster, "_doc");
+                doc.GetType().GetMethod("VerwijderPagina").Invoke(doc, new object[] { 2 });   // as the page strip's menu does
+                stand.Add(Doc(venster, "PaginaAantal"));
+                Scherm.Antwoorden.Enqueue(f => { vragen.Add(Scherm.Tekst(f)); Scherm.Knop(f, "Yes"); });
+                Menu(venster, "OrigineelHerladen");
+                stand.Add(Doc(venster, "PaginaAantal"));
+                stand.Add(Doc(venster, "Gewijzigd"));
+            });
+            Assert.Contains("Terug naar de versie die op schijf staat.", Assert.Single(vragen));
+            Assert.Equal(new object[] { 1, 2, false }, stand);
+            Assert.Equal("Een\fTwee\f", KleinePdf.Tekst(bron).Replace("\n", ""));
+        }
     }
 }
