@@ -7,6 +7,9 @@ namespace PDFixer
         public Form1()
         {
             InitializeComponent();
+            // Een PDF op de startweergave of de pagina slepen opent hem.
+            WireDropTarget(_startView);
+            WireDropTarget(bp1panel);
         }
 
         protected override void Dispose(bool disposing)

@@ -206,5 +206,25 @@ namespace Evriza.Tests
             Assert.Equal(new object[] { 1, 2, false }, stand);
             Assert.Equal("Een\fTwee\f", KleinePdf.Tekst(bron).Replace("\n", ""));
         }
+    
+        [Fact]
+        public void MetUiShell1OpentHetKlassiekeVensterDatEenPaginaDraaitEnOpslaat()
+        {
+            string map = Programma.MetProef();
+            Ini.Zet("UI", "Shell", "1");
+            string pdf = KleinePdf.Paginas(Path.Combine(map, "scan.pdf"), "Scan");
+            string venstersoort = null;
+            Scherm.Draai("TalbeNiaixer.exe", "", venster =>
+            {
+                venstersoort = venster.GetType().FullName;
+                // in this process the command line is the test runner's, which the window takes as a file sent to it
+                venster.GetType().GetField("parmfilename", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(venster, "");
+                Scherm.Laat(Scherm.Veld<Control>(venster, "_startView"), pdf);
+            }, venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnrotatepage"), "OnClick", EventArgs.Empty),
+               venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnsavefile"), "OnClick", EventArgs.Empty));
+            Assert.Equal("PDFixer.Form1", venstersoort);
+            Assert.Contains("Page rot:        90", Uit("pdfinfo", "\"" + pdf + "\""));
+            Assert.Contains("Scan", KleinePdf.Tekst(pdf));
+        }
     }
 }
