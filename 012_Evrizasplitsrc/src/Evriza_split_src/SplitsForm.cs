@@ -91,9 +91,9 @@ namespace TeltaNor
         private void Form1_Load(object sender, EventArgs e)
         {
             FB.IniFile();
-            splitdir = localdir + @"Temp\";
+            splitdir = localdir + "Temp" + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(splitdir);
-            splitdir = splitdir + @"splitter\";
+            splitdir = splitdir + "splitter" + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(splitdir);
 
             FB.Run_postinstall_check();

@@ -23,7 +23,7 @@ namespace BeldeTix
         {
             _tempDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Evriza\\temp");
+                "Evriza", "temp");
             try { Directory.CreateDirectory(_tempDir); } catch { }
 
             try

@@ -243,8 +243,8 @@ namespace PelroRen
             try
             {
                 DateTime userdt = DateTime.Today.Date;
-                string fn = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
-                            + "\\Evriza\\Temp";
+                string fn = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                            "Evriza", "Temp");
                 string[] files = System.IO.Directory.GetFiles(fn, "*.*", SearchOption.AllDirectories);
                 foreach (string fx in files)
                 {

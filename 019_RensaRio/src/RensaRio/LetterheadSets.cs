@@ -200,7 +200,7 @@ namespace RensaRio
                 string p = Path.Combine(
                     Environment.GetFolderPath(
                         Environment.SpecialFolder.LocalApplicationData),
-                    "Evriza\\sample.pdf");
+                    "Evriza", "sample.pdf");
                 return File.Exists(p) ? p : "";
             }
             catch { return ""; }

@@ -169,7 +169,7 @@ namespace RensaRio
             }
             catch { }
 
-            _tempDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza\\temp");
+            _tempDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza", "temp");
             try { Directory.CreateDirectory(_tempDir); } catch { }
             try
             {

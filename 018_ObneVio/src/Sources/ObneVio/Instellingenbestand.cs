@@ -496,14 +496,15 @@ namespace ObneVio
 
     public static Func<string, string> NaamNaarOntvanger(Inhoud inhoud, string lokaal, string profiel)
     {
-      string bl = (inhoud.BronLokaal ?? "").TrimEnd('\\');
-      string bp = (inhoud.BronProfiel ?? "").TrimEnd('\\');
-      lokaal = (lokaal ?? "").TrimEnd('\\');
-      profiel = (profiel ?? "").TrimEnd('\\');
+      char s = Path.DirectorySeparatorChar;
+      string bl = (inhoud.BronLokaal ?? "").TrimEnd(s);
+      string bp = (inhoud.BronProfiel ?? "").TrimEnd(s);
+      lokaal = (lokaal ?? "").TrimEnd(s);
+      profiel = (profiel ?? "").TrimEnd(s);
       return t => {
         if (string.IsNullOrEmpty(t)) return t;
-        if (bl.Length > 0 && lokaal.Length > 0) t = VervangOngevoelig(t, bl + "\\", lokaal + "\\");
-        if (bp.Length > 0 && profiel.Length > 0) t = VervangOngevoelig(t, bp + "\\", profiel + "\\");
+        if (bl.Length > 0 && lokaal.Length > 0) t = VervangOngevoelig(t, bl + s, lokaal + s);
+        if (bp.Length > 0 && profiel.Length > 0) t = VervangOngevoelig(t, bp + s, profiel + s);
         return t;
       };
     }

@@ -840,7 +840,7 @@ namespace PelriBex
 
         private void button2_Click(object sender, EventArgs e)
         {
-            sfdialog.FileName = mydocs + "\\" + textBox1.Text;
+            sfdialog.FileName = Path.Combine(mydocs, textBox1.Text);
             sfdialog.Filter = "PDF Files|*.pdf";
             sfdialog.DefaultExt = "pdf";
             sfdialog.AddExtension = true;
@@ -915,7 +915,7 @@ namespace PelriBex
                 var startInfo = new ProcessStartInfo
                 {
                     WindowStyle = ProcessWindowStyle.Hidden,
-                    FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\TalbeNiaixer.exe",
+                    FileName = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "TalbeNiaixer.exe"),
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     Arguments = "\"" + label4.Text + "\""

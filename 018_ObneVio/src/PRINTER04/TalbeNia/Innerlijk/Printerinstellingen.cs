@@ -25,7 +25,7 @@ namespace ObneVio
         // De praktische map van de pstill-parameters.
         public static string PstillMap()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"evriza\pstill");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evriza", "pstill");
         }
 
         // Controleert en herstelt telkens: alleen wat afwijkt wordt bijgewerkt, dus een tweede run verandert niets.
@@ -85,7 +85,7 @@ namespace ObneVio
                 using (RegistryKey pstill = Registry.CurrentUser.CreateSubKey(PSTILL))
                 {
                     actief = Lees(pstill, "AtOptions");
-                    bool actief_ok = actief != "" && File.Exists(actief) && (actief.StartsWith(praktischemap + "\\", StringComparison.OrdinalIgnoreCase) || Schrijfbaar(actief));
+                    bool actief_ok = actief != "" && File.Exists(actief) && (actief.StartsWith(praktischemap + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || Schrijfbaar(actief));
                     if (!actief_ok)
                     {
                         // Het actieve bestand ontbreekt of is niet te beschrijven: verhuizen naar de praktische map.
