@@ -123,7 +123,7 @@ namespace BeldeTix
                 n++;
                 string defName = (!string.IsNullOrEmpty(p.Name)) ? p.Name : UniquePlacementName(name + " plaatsing " + n);
                 WritePlacement(defName, p);
-                SetVal(DB + "\\Set_Defines\\" + name, defName, "");
+                SetVal(DB + "\\Set_Defines\\" + name, defName, n.ToString());
                 EnsureLibraryFile(p.File);
                 p.Name = defName;
             }

@@ -168,7 +168,7 @@ namespace BeldeTix
 
             SignSet s = new SignSet();
             s.Name = setName;
-            foreach (string defName in ValueNames(DB + @"\Set_Defines\" + setName))
+            foreach (string defName in FB.WaardenamenOpVolgorde(BaseKey + @"\" + DB + @"\Set_Defines\" + setName))
             {
                 SignPlacement p = GetPlacement(defName);
                 if (p != null) s.Placements.Add(p);

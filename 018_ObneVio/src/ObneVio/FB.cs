@@ -133,7 +133,19 @@ namespace ObneVio
             catch (Exception) { return new string[0]; }
         }
 
-        public static string[] Get_SetNames() { return Waardenamen("Overlay_DB\\Setnames"); }
+        /// <summary>De waardenamen van een sleutel (onder HKCU) op het getal in hun waarde (setnummer, volgnummer): Mono geeft ze
+        /// in de volgorde van zijn hashtabel, niet in die van het schrijven. Zonder getal blijft de volgorde van het register.</summary>
+        public static string[] WaardenamenOpVolgorde(string sleutel)
+        {
+            try
+            {
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(sleutel))
+                    return k == null ? new string[0] : k.GetValueNames().OrderBy(n => int.TryParse(Convert.ToString(k.GetValue(n)), out int i) ? i : 0).ToArray();
+            }
+            catch (Exception) { return new string[0]; }
+        }
+
+        public static string[] Get_SetNames() { return WaardenamenOpVolgorde(Tak("Overlay_DB\\Setnames")); }
         public static string[] Get_Sign_Set_Names() { return Waardenamen("Sign_DB\\Set_Names"); }
         public static IEnumerable<string> Get_Sign_File_Names() { return Waardenamen("Sign_DB\\Sign_Files"); }
         public static IEnumerable<string> Get_Ovl_File_Names() { return Waardenamen("Overlay_DB\\Ovl_Files"); }
@@ -158,7 +170,7 @@ namespace ObneVio
                 v[1] = SetVeldIn(v[1]);
                 v[3] = SetVeldIn(pswd_FromCrypt(v[3]));
                 db.Add("1;" + linivar("Overlay_DB\\Setnames", set, "") + ";" + set + ";" + string.Join(";", v));
-                foreach (string ovl in Waardenamen("Overlay_DB\\Set_Def\\" + set))
+                foreach (string ovl in WaardenamenOpVolgorde(Tak("Overlay_DB\\Set_Def\\" + set)))
                     db.Add("2;" + set + ";" + ovl);
             }
             // de namen zoals de sets ze noemen (Mono geeft sleutelnamen in kleine letters terug)
@@ -198,7 +210,7 @@ namespace ObneVio
                         }
                         break;
                     case "2":
-                        if (d.Length > 2) winivar("Overlay_DB\\Set_Def\\" + d[1], d[2], "");
+                        if (d.Length > 2) winivar("Overlay_DB\\Set_Def\\" + d[1], d[2], (Waardenamen("Overlay_DB\\Set_Def\\" + d[1]).Length + 1).ToString());
                         break;
                     case "3":
                         if (d.Length < 7) break;

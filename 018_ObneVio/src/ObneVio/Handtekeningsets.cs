@@ -121,7 +121,8 @@ namespace ObneVio
             try
             {
                 using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Tak(root)))
-                    if (rk != null) foreach (string n in rk.GetSubKeyNames()) if (!IsAlleAan(n)) lijst.Add(n);
+                    if (rk != null) foreach (string n in rk.GetSubKeyNames()) if (!IsAlleAan(n))
+                        using (RegistryKey s = rk.OpenSubKey(n)) lijst.Add(s?.GetValue("Naam") as string ?? n); // Mono geeft sleutelnamen in kleine letters
             }
             catch (Exception) { }
             lijst.Sort(StringComparer.CurrentCultureIgnoreCase);
@@ -195,6 +196,7 @@ namespace ObneVio
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Tak(root) + "\\" + s.Naam.Trim()))
                 {
                     if (k == null) return false;
+                    k.SetValue("Naam", s.Naam.Trim());
                     k.SetValue("Vast", s.Vast.ToArray(), RegistryValueKind.MultiString);
                     k.SetValue("Regels", s.Regels.ToArray(), RegistryValueKind.MultiString);
                     k.SetValue("Tags", s.Tags.ToArray(), RegistryValueKind.MultiString);

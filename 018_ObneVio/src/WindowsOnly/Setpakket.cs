@@ -248,7 +248,7 @@ namespace ObneVio
             s.Voorgrond = int.TryParse(Lees(p, sub, "FrontBack", Lees(p, "Overlay_DB\\Set_Def", naam, "1")), out int f0) && f0 == 0 ? 0 : 1;
 
             // de lagen
-            foreach (string banda in Waardenamen(p, "Overlay_DB\\Set_Def\\" + naam))
+            foreach (string banda in FB.WaardenamenOpVolgorde(p.Tak + "\\Overlay_DB\\Set_Def\\" + naam))
             {
                 string lag = "Overlay_DB\\Ovl_Def\\" + banda;
                 string bestand = Lees(p, lag, "File", "");
@@ -920,7 +920,7 @@ namespace ObneVio
                 Zet(p, sub, "Opt2", l.PaginaKeuze.ToString(CultureInfo.InvariantCulture));
                 Zet(p, sub, "PageRange", l.Bereik ?? "");
                 Zet(p, sub, "File", l.Bestand ?? "");
-                Zet(p, "Overlay_DB\\Set_Def\\" + naam, laagNaam, "");
+                Zet(p, "Overlay_DB\\Set_Def\\" + naam, laagNaam, nr.ToString(CultureInfo.InvariantCulture));
                 Zet(p, "Overlay_DB\\Ovl_Files", l.Bestand ?? "", "0");
             }
 

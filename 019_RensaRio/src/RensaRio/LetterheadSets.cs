@@ -315,7 +315,7 @@ namespace RensaRio
                 ReadValue("Overlay_DB\\Set_Opt\\" + setName, "FileSuffix",
                     "Output");
 
-            foreach (string ovlName in ValueNames("Overlay_DB\\Set_Def\\" + setName))
+            foreach (string ovlName in FB.WaardenamenOpVolgorde(BaseKey + "\\Overlay_DB\\Set_Def\\" + setName))
             {
                 string basis = "Overlay_DB\\Ovl_Def\\" + ovlName;
                 string file = ReadValue(basis, "File", "");
@@ -815,7 +815,7 @@ namespace RensaRio
                     : l.ExistingName;
                 string range = NormalizeRange(l.PageRange, l.PageOpt);
                 WriteOverlay(oname, 0, l.PageOpt, range, l.File);
-                SetVal("Overlay_DB\\Set_Def\\" + naam, oname, "");
+                SetVal("Overlay_DB\\Set_Def\\" + naam, oname, laag.ToString());
                 EnsureLibraryFile(l.File);
             }
 
