@@ -224,6 +224,8 @@ namespace RalviTra
                 {
                     int marge = S(10);
                     int breedte = detailVlak.ClientSize.Width - 2 * marge;
+                    // de vakken zijn zo breed als de tekst: links uitgelijnd (Mono knipt de eerste letter van een rechts uitgelijnde link af)
+                    lnkBewerk.TextAlign = vkLnkNieuw.TextAlign = ContentAlignment.TopLeft;
                     int bewerkBreed = TextRenderer.MeasureText(lnkBewerk.Text, lnkBewerk.Font).Width + S(4);
                     lnkBewerk.SetBounds(marge + breedte - bewerkBreed, lnkBewerk.Top, bewerkBreed, lnkBewerk.Height);
                     int nieuwRechts = lnkBewerk.Visible ? lnkBewerk.Left - S(14) : marge + breedte;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -259,7 +260,7 @@ namespace RalviTra
             {
                 Process MyProcess = Process.GetCurrentProcess();
 
-                Process[] allProcess = Process.GetProcessesByName(MyProcess.ProcessName);
+                Process[] allProcess = Exemplaren(MyProcess);
                 int instance = Array.FindAll(allProcess, prc => prc.SessionId == MyProcess.SessionId).Length;
 
                 // Vlag /wissel: kort wachten tot het oude exemplaar weg is (hooguit 10 sec).
@@ -269,7 +270,7 @@ namespace RalviTra
                     for (int poging = 0; poging < 100 && instance > 1; poging++)
                     {
                         System.Threading.Thread.Sleep(100);
-                        instance = Array.FindAll(Process.GetProcessesByName(MyProcess.ProcessName),
+                        instance = Array.FindAll(Exemplaren(MyProcess),
                             prc => prc.SessionId == MyProcess.SessionId).Length;
                     }
                 }
@@ -278,6 +279,20 @@ namespace RalviTra
                     Environment.Exit(111);
                 }
             }
+        }
+
+        // Onder Mono heten de andere exemplaren naar de runtime (mono, mono-sgen): hun opdrachtregel noemt dit programma.
+        static Process[] Exemplaren(Process ik)
+        {
+            Process[] zelfde = Process.GetProcessesByName(ik.ProcessName);
+            if (Type.GetType("Mono.Runtime") == null) return zelfde;
+            string exe = Assembly.GetEntryAssembly().Location;
+            return zelfde.Concat(Process.GetProcesses().Where(p => p.ProcessName.StartsWith("mono") && Opdrachtregel(p).Contains(exe))).ToArray();
+        }
+
+        static string[] Opdrachtregel(Process p)
+        {
+            try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0'); } catch (Exception) { return new string[0]; }
         }
 
         // Getypt adres toevoegen aan de lijst

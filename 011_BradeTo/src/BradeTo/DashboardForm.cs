@@ -1031,8 +1031,8 @@ namespace BradeTo
                 _versie += "   ·   " + FB.trkw("lanewvers") + " " + nxt;
 
             LicentieBijwerken();
-            ZetMaat();
             try { FB.form_locatie_get(this, "DashBoard"); } catch { }
+            ZetMaat();   // na de plek: de bewaarde maat niet over de maat van de inhoud heen
         }
 
         /// <summary>

@@ -91,7 +91,6 @@ namespace BeldeTix
             lbl.SetBounds(16, 500, 120, 18);
             Controls.Add(lbl);
             _num.Minimum = 1; _num.Maximum = 400; _num.Value = startMaat;
-            _num.TextAlign = HorizontalAlignment.Right;
             _num.SetBounds(140, 497, 70, 21);
             _num.ValueChanged += delegate
             {

@@ -369,11 +369,16 @@ namespace BeldeTix
         private static bool? _word, _excel;
         public static bool HeeftWord
         {
-            get { if (!_word.HasValue) _word = Type.GetTypeFromProgID("Word.Application") != null; return _word.Value; }
+            get { if (!_word.HasValue) _word = Geinstalleerd("Word.Application"); return _word.Value; }
         }
         public static bool HeeftExcel
         {
-            get { if (!_excel.HasValue) _excel = Type.GetTypeFromProgID("Excel.Application") != null; return _excel.Value; }
+            get { if (!_excel.HasValue) _excel = Geinstalleerd("Excel.Application"); return _excel.Value; }
+        }
+        // Mono kent geen ProgID's (NotImplementedException): dan niet geïnstalleerd.
+        private static bool Geinstalleerd(string progId)
+        {
+            try { return Type.GetTypeFromProgID(progId) != null; } catch (NotImplementedException) { return false; }
         }
 
         public static string Office()

@@ -528,7 +528,6 @@ namespace BeldeTix
     private void ZetGetal(NumericUpDown n, int min, int max)
     {
       n.Minimum = min; n.Maximum = max; n.DecimalPlaces = 0;
-      n.TextAlign = HorizontalAlignment.Right;
       n.ValueChanged += (s, e) => GetalGewijzigd();
     }
 

@@ -178,6 +178,12 @@ namespace ObneVio
         /// <summary>
         /// Het uitlegscherm van Confirm: wat het doet, de grens ervan en de proefrit.
         /// </summary>
+        // Mono meet een label met MaximumSize op één regel, ook als het afbreekt: de kolom krijgt minstens de hoogte tot zijn onderste deel.
+        private static void TotOnder(Form f, Control kolom)
+        {
+            f.Load += delegate { Control laatste = kolom.Controls[kolom.Controls.Count - 1]; kolom.MinimumSize = new System.Drawing.Size(0, laatste.Bottom + laatste.Margin.Bottom); };
+        }
+
         private static Form BouwConfirmUitleg(bool losVenster)
         {
             Form f = new Form();
@@ -199,6 +205,7 @@ namespace ObneVio
             kolom.Dock = DockStyle.Fill;
             kolom.BackColor = Suitestijl.Fond;
             f.Controls.Add(kolom);
+            TotOnder(f, kolom);
 
             System.Drawing.Font gewoon = f.Font;
             System.Drawing.Font vet = new System.Drawing.Font(f.Font.FontFamily, f.Font.Size + 3f, System.Drawing.FontStyle.Bold);
@@ -294,6 +301,7 @@ namespace ObneVio
             kolom.Dock = DockStyle.Fill;
             kolom.BackColor = Suitestijl.Fond;
             f.Controls.Add(kolom);
+            TotOnder(f, kolom);
 
             System.Drawing.Font gewoon = f.Font;
             System.Drawing.Font vet = new System.Drawing.Font(f.Font.FontFamily, f.Font.Size + 3f, System.Drawing.FontStyle.Bold);
@@ -413,6 +421,7 @@ namespace ObneVio
                 kolom.Dock = DockStyle.Fill;
                 kolom.BackColor = Suitestijl.Fond;
                 f.Controls.Add(kolom);
+                TotOnder(f, kolom);
 
                 Func<string, System.Drawing.Font, System.Drawing.Color, int, Label> tekst = delegate(string t, System.Drawing.Font font, System.Drawing.Color kleur, int boven)
                 {

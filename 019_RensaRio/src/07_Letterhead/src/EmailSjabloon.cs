@@ -74,7 +74,7 @@ namespace RensaRio
                 {
                     using (var box = new RichTextBox())
                     {
-                        box.LoadFile(eigen, RichTextBoxStreamType.UnicodePlainText);
+                        box.Text = File.ReadAllText(eigen, System.Text.Encoding.Unicode); // as LoadFile(UnicodePlainText), which Mono reads a byte a character
                         box.SaveFile(Map + "Email_user_" + set + ".rtf", RichTextBoxStreamType.RichText);
                     }
                 }
