@@ -20,4 +20,4 @@ runner="$pakketmap/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 # The tests get a HOME and TMPDIR of their own: a clean HKCU (Mono keeps it under ~/.mono/registry), LocalAppData and temp.
 testhome=$(mktemp -d)
 trap 'rm -rf "$testhome"' EXIT
-HOME="$testhome" TMPDIR="$testhome" xvfb-run -a mono "$runner" bin/Evriza.Tests.dll -noshadow "$@"
+HOME="$testhome" TMPDIR="$testhome" PATH="$PWD/bin/path:$PATH" xvfb-run -a mono "$runner" bin/Evriza.Tests.dll -noshadow "$@"
