@@ -247,6 +247,7 @@ namespace Evriza.Tests
                 Scherm.Antwoorden.Enqueue(keuze =>
                 {
                     Assert.Equal("Evriza PDF SendReady proberen", keuze.Text);
+                    Assert.All(Scherm.Alle(keuze).OfType<Button>(), b => Assert.True(keuze.ClientRectangle.Contains(keuze.RectangleToClient(b.RectangleToScreen(b.ClientRectangle)))));
                     keuze.DialogResult = DialogResult.OK;   // begin with SendReady
                 });
                 Klik(venster, () => Scherm.Veld<Rectangle>(Tegel(venster, "profiler"), "KnopVak"));

@@ -349,6 +349,7 @@ namespace Evriza.Tests
             Assert.Equal("1", Ini.Lees("Overlay_DB\\Set_Opt\\Kantoor", "UseTemplate"));
             Assert.Equal("Beste klant,\nHierbij de brief.", File.ReadAllText(Bibliotheek("Email_user_Kantoor.txt"), Encoding.Unicode).Replace("\r", ""));
             Assert.Contains("Hierbij de brief.", File.ReadAllText(Bibliotheek("Email_user_Kantoor.rtf")));
+            Assert.DoesNotContain("\0", File.ReadAllText(Bibliotheek("Email_user_Kantoor.rtf")));
             Assert.Equal("Beste klant," + Environment.NewLine + "Hierbij de brief.", voorbeeld);
             Assert.Equal("Het standaardbericht", File.ReadAllText(taal));
             Assert.False(File.Exists(Bibliotheek("Email_user001.sav")));

@@ -142,6 +142,7 @@ namespace Evriza.Tests
             string standaard = Path.Combine(Map, "Teltanor_" + DateTime.Now.ToString("yyyyMMdd"));
             Assert.Equal(new[] { "P1", "P4", "P5" }, Paginas(Directory.GetFiles(standaard).Single()));
             Assert.Equal(4, EvrizaAanroepen().Count(r => r.Contains(" /f /O+ ") && r.Contains(" /A- ") && !r.Contains("/A+") && r.Contains("/FROMPGM=Splitter")));
+            Assert.True(Directory.Exists(Path.Combine(Ini.Lokaal, "Temp", "splitter")));
         }
 
         [Fact]

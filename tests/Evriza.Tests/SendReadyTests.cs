@@ -33,6 +33,22 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void EenTweedeStartVanSendReadyLaatHetEersteVenster()
+        {
+            string map = Begin();
+            using (Process eerste = Process.Start(new ProcessStartInfo(Path.Combine(Programma.Bin, "Evriza_SendReady.exe")) { UseShellExecute = false, WorkingDirectory = map }))
+            {
+                try
+                {
+                    System.Threading.Thread.Sleep(8000);
+                    Assert.False(eerste.HasExited);
+                    Assert.Equal(111, Programma.Start("Evriza_SendReady.exe", "", map));
+                }
+                finally { if (!eerste.HasExited) eerste.Kill(); }
+            }
+        }
+
+        [Fact]
         public void ZonderSendReadyOpDeLicentieOfInDeProefSluitHetMetZijnMelding()
         {
             Ini.Schoon();
