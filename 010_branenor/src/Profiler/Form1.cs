@@ -286,8 +286,8 @@ namespace RalviTra
         {
             Process[] zelfde = Process.GetProcessesByName(ik.ProcessName);
             if (Type.GetType("Mono.Runtime") == null) return zelfde;
-            string exe = Assembly.GetEntryAssembly().Location;
-            return zelfde.Concat(Process.GetProcesses().Where(p => p.ProcessName.StartsWith("mono") && Opdrachtregel(p).Contains(exe))).ToArray();
+            string exe = Assembly.GetExecutingAssembly().Location;
+            return zelfde.Concat(Process.GetProcesses().Where(p => zelfde.All(z => z.Id != p.Id) && Opdrachtregel(p).Contains(exe))).ToArray();
         }
 
         static string[] Opdrachtregel(Process p)
