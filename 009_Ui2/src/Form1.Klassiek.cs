@@ -81,7 +81,7 @@ namespace PDFixer
         // De opslaan-knop toont of er iets te bewaren is.
         private void knoptext()
         {
-            string t = ObneVio.Lang.Get("savefile");
+            string t = Lang.Get("savefile");
             if (string.IsNullOrEmpty(t)) t = "Opslaan";
             btnsavefile.Text = change_in_doc1 > 0 ? t + " *" : t;
         }
@@ -222,7 +222,7 @@ namespace PDFixer
         private void btndelpage_Click(object sender, EventArgs e)
         {
             if (docid == 0 || curpdf_maxpag <= 1) return;
-            string vraag = ObneVio.Lang.Get("besure0");
+            string vraag = Lang.Get("besure0");
             if (string.IsNullOrEmpty(vraag)) vraag = "Deze pagina verwijderen?";
             if (MessageBox.Show(this, vraag, "PDFixer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             SaveCurrentPageOverlays();
@@ -371,7 +371,7 @@ namespace PDFixer
 
         private string LicenseUi_FaqUrl()
         {
-            return ObneVio.Lang.Get("faq_url");
+            return Lang.Get("faq_url");
         }
 
         // ---------------------------------------------------------------
