@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using RensaRio;
@@ -135,41 +133,6 @@ namespace PDFixer.Ui2
             return l;
         }
 
-        /// <summary>Krijgt pagina p (van n) het vel met deze paginakeuze (0 uit, 1 alle, 2 eerste, 3 vanaf 2, 4 reeks, 5 oneven, 6 even, 7 elke n-de, 8 laatste, 9 behalve de laatste)?</summary>
-        private static bool PaginaKrijgtVel(LetterheadOverlay o, int p, int n)
-        {
-            switch (o.PageOpt)
-            {
-                case 0: return false;
-                case 1: return true;
-                case 2: return p == 1;
-                case 3: return p >= 2;
-                case 4: return InReeks(o.PageRange, p, n);
-                case 5: return p % 2 == 1;
-                case 6: return p % 2 == 0;
-                case 7: { int k; return int.TryParse((o.PageRange ?? "").Trim(), out k) && k > 0 && (p - 1) % k == 0; }
-                case 8: return p == n;
-                case 9: return p < n;
-                default: return true;
-            }
-        }
-
-        private static bool InReeks(string reeks, int p, int n)
-        {
-            foreach (string deel in (reeks ?? "").Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string d = deel.Trim();
-                int streep = d.IndexOf('-');
-                int van, tot;
-                if (streep < 0) { if (int.TryParse(d, out van) && van == p) return true; continue; }
-                if (!int.TryParse(d.Substring(0, streep).Trim(), out van)) continue;
-                string rest = d.Substring(streep + 1).Trim();
-                if (rest.Length == 0) tot = n; else if (!int.TryParse(rest, out tot)) continue;
-                if (p >= van && p <= tot) return true;
-            }
-            return false;
-        }
-
         private byte[] MetBriefpapier(byte[] data, out string reden) { return MetBriefpapier(data, out reden, true); }
 
         /// <summary>De gekozen set op de werkversie: de vellen op hun pagina's (achter of voor de inhoud), met omslagen.</summary>
@@ -193,7 +156,8 @@ namespace PDFixer.Ui2
                 int n = dpl.PageCount();
                 foreach (var o in vellen)
                 {
-                    var doelen = Enumerable.Range(1, n).Where(p => PaginaKrijgtVel(o, p, n)).ToList();
+                    bool[] masker = ObneVio.Paginakeuze.Masker(o.PageOpt, o.PageRange, n);
+                    var doelen = Enumerable.Range(1, n).Where(p => masker[p]).ToList();
                     if (doelen.Count == 0) continue;
                     if (dpl.LoadFromFile(o.File, "") != 1) { fout = "ontbreekt:" + o.File; return false; }
                     int bron = dpl.SelectedDocument();
@@ -354,12 +318,10 @@ namespace PDFixer.Ui2
                         NieuweStroom(dpl);
                         int f = dpl.AddStandardFont(4);
                         if (f != 0) dpl.SelectFont(f);
-                        double schaal = 72.0 / dpi;
                         foreach (var w in kv.Value)
                         {
-                            double korps = Math.Max(4, w.H * schaal * 0.9);
-                            dpl.SetTextSize(korps);
-                            dpl.DrawInvisibleText(w.X * schaal, (w.Y + w.H) * schaal - korps * 0.2, w.W * schaal, w.Tekst);
+                            dpl.SetTextSize(w.Grootte);
+                            dpl.DrawInvisibleText(w.X, w.Basislijn, w.Breedte, w.Tekst);
                         }
                     }
                     return true;
@@ -368,49 +330,14 @@ namespace PDFixer.Ui2
             return ok;
         }
 
-        private sealed class OcrWoord { public int X, Y, W, H; public string Tekst; }
-
-        /// <summary>Eén pagina renderen en door Tesseract halen (TSV: woorden met hun vak in pixels).</summary>
+        /// <summary>Eén pagina renderen en door Tesseract (<see cref="OcrLaag"/>) halen.</summary>
         private List<OcrWoord> Herken(byte[] data, int pagina, int dpi)
         {
-            var l = new List<OcrWoord>();
             string beeld = Path.Combine(_temp, "ocr_" + pagina + ".png");
-            string uit = Path.Combine(_temp, "ocr_" + pagina);
             using (var bmp = TalbeNia.PdfiumRenderer.RenderPage(data, pagina, dpi))
                 bmp.Save(beeld, System.Drawing.Imaging.ImageFormat.Png);
-            try
-            {
-                string taal = "nld+eng";
-                var psi = new ProcessStartInfo("tesseract", "\"" + beeld + "\" \"" + uit + "\" -l " + taal + " tsv")
-                { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-                using (var p = Process.Start(psi))
-                {
-                    p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    if (p.ExitCode != 0 && taal != "eng")
-                    {
-                        psi.Arguments = "\"" + beeld + "\" \"" + uit + "\" -l eng tsv";
-                        using (var q = Process.Start(psi)) { q.StandardError.ReadToEnd(); q.WaitForExit(); }
-                    }
-                }
-                string tsv = uit + ".tsv";
-                if (!File.Exists(tsv)) throw new InvalidOperationException("tesseract gaf geen uitvoer");
-                foreach (string regel in File.ReadAllLines(tsv).Skip(1))
-                {
-                    string[] k = regel.Split('\t');
-                    if (k.Length < 12 || k[0] != "5") continue;
-                    string tekst = k[11].Trim();
-                    if (tekst.Length == 0) continue;
-                    l.Add(new OcrWoord
-                    {
-                        X = int.Parse(k[6], CultureInfo.InvariantCulture), Y = int.Parse(k[7], CultureInfo.InvariantCulture),
-                        W = int.Parse(k[8], CultureInfo.InvariantCulture), H = int.Parse(k[9], CultureInfo.InvariantCulture), Tekst = tekst
-                    });
-                }
-                try { File.Delete(tsv); } catch (Exception) { }
-            }
+            try { return OcrLaag.Herken(beeld, dpi); }
             finally { try { File.Delete(beeld); } catch (Exception) { } }
-            return l;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -23,6 +24,31 @@ namespace PDFixer.Ui2
         {
             Zoek();
             return _programma != null && !string.IsNullOrEmpty(_talen);
+        }
+
+        /// <summary>De woorden op een paginabeeld van <paramref name="dpi"/>, in punten vanaf linksboven (TSV van Tesseract: woorden met hun vak in pixels).</summary>
+        public static List<OcrWoord> Herken(string beeld, int dpi)
+        {
+            Zoek();
+            var woorden = new List<OcrWoord>();
+            double schaal = 72.0 / dpi;
+            string[] regels = Voer("\"" + beeld + "\" stdout -l " + _talen + " tsv").Split('\n');
+            for (int i = 1; i < regels.Length; i++)
+            {
+                string[] k = regels[i].TrimEnd('\r').Split('\t');
+                if (k.Length < 12 || k[0] != "5" || k[11].Trim().Length == 0) continue;
+                double y = int.Parse(k[7], CultureInfo.InvariantCulture) * schaal, h = int.Parse(k[9], CultureInfo.InvariantCulture) * schaal;
+                double grootte = Math.Max(4, h * 0.9);
+                woorden.Add(new OcrWoord
+                {
+                    Tekst = k[11].Trim(),
+                    X = int.Parse(k[6], CultureInfo.InvariantCulture) * schaal,
+                    Basislijn = y + h - grootte * 0.2,
+                    Breedte = int.Parse(k[8], CultureInfo.InvariantCulture) * schaal,
+                    Grootte = grootte,
+                });
+            }
+            return woorden;
         }
 
         private static void Zoek()
