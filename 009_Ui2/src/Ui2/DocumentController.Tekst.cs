@@ -483,7 +483,7 @@ namespace PDFixer.Ui2
         {
             wijze = ""; fout = "";
             double l, o, r, t;
-            VakNaarPdf(pagina, vak, out l, out o, out r, out t);
+            VakNaarPdf(pagina, vak.IsEmpty && blok != null ? blok.WeergaveVak : vak, out l, out o, out r, out t);
             string gekozen = "";
             var w = blok != null && blok.Regels.Count > 0 ? LeesWoordAttributen(new WoordTreffer { Regel = blok.Regels[0] }) : null;
             bool ok = BewerkPagina(pagina, blok == null ? "Tekst toevoegen" : "Tekst bewerken", b =>
@@ -505,7 +505,7 @@ namespace PDFixer.Ui2
                 double rechts = opmaak != null && !double.IsNaN(opmaak.NieuwRechts) ? opmaak.NieuwRechts : r;
                 double afstand = opmaak != null && opmaak.Regelafstand > 0 ? opmaak.Regelafstand : korps * 1.2;
                 var regels = new List<TekstRegel>();
-                double y = t - korps;
+                double y = eerste != null ? eerste.Y : t - korps;
                 foreach (var deel in tekst.Replace("\r\n", "\n").Split('\n'))
                 {
                     foreach (var br in Zetwerk.Indeling(deel, Math.Max(10, rechts - links), s => plan.Meet(s) * korps / Math.Max(1, stijl.Korps)))
