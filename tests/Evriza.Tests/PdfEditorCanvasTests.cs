@@ -166,6 +166,7 @@ namespace Evriza.Tests
             KleinePdf.Gereedschap("qpdf", "--qdf --object-streams=disable \"" + pdf + "\" -", out qdf);
             Assert.Contains("/V (EUR 1.234,50)", qdf);
             Assert.Contains("/V (01-01-2024)", qdf);
+            Assert.Contains("EUR 1.234,50", KleinePdf.Tekst(pdf));   // and shown on the page
 
             // a date in another notation is written in the field's own
             Assert.Empty(Bewerk(pdf, venster =>
@@ -242,6 +243,23 @@ namespace Evriza.Tests
             Assert.True(Blauw(Pixel(pdf, 183, 290)) && Wit(Pixel(pdf, 183, 345)));     // its copy 8 pt right and down
         }
 
+        /// <summary>How many pixels of the canvas as drawn have the orange of a search hit.</summary>
+        static int Gemarkeerd(Control canvas)
+        {
+            using (var b = new Bitmap(canvas.Width, canvas.Height))
+            {
+                canvas.DrawToBitmap(b, new Rectangle(0, 0, b.Width, b.Height));
+                int n = 0;
+                for (int x = 0; x < b.Width; x++)
+                    for (int y = 0; y < b.Height; y++)
+                    {
+                        Color c = b.GetPixel(x, y);
+                        if (c.R > 240 && c.G > 150 && c.G < 225 && c.B < 150) n++;
+                    }
+                return n;
+            }
+        }
+
         [Fact]
         public void ZoekenSpringtNaarDePaginaVanDeTreffer()
         {
@@ -253,8 +271,10 @@ namespace Evriza.Tests
                 Typ(Scherm.Veld<TextBox>(balk, "_vak"), "FACTUUR");
                 Assert.Equal("1/1", Scherm.Veld<Label>(balk, "_telling").Text);
                 Assert.Equal(2, (int)Scherm.Veld<object>(venster, "_doc").GetType().GetProperty("HuidigePagina").GetValue(Scherm.Veld<object>(venster, "_doc")));
+                Assert.True(Gemarkeerd(Canvas(venster)) > 20);   // the hit is marked in orange on the page
                 Typ(Scherm.Veld<TextBox>(balk, "_vak"), "offerte");
                 Assert.Equal("geen", Scherm.Veld<Label>(balk, "_telling").Text);
+                Assert.Equal(0, Gemarkeerd(Canvas(venster)));
             }));
         }
 }
