@@ -161,8 +161,8 @@ namespace Evriza.Tests
 
             Assert.Equal(0, Programma.StartEnBeantwoord("PelroRen.exe", "DAILY", Programma.TijdelijkeMap(), "PelroRen", dialogen));
 
-            // the suite is not whole in bin/ yet: the round names what is missing
-            Assert.Equal(new[] { "PelroRen_all Files" }, dialogen);
+            // the suite is whole in bin/: the round names nothing as missing
+            Assert.Empty(dialogen);
             Assert.True(File.Exists(Path.Combine(Ini.Lokaal, "Temp", "serverfiles.txt")));
             Assert.Equal("None", Ini.Lees("Opties", "PDFConverter"));
             Assert.Equal(Ini.Vandaag, Ini.Lees("Run", "Checkdated"));

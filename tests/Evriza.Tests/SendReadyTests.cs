@@ -54,7 +54,8 @@ namespace Evriza.Tests
             Ini.Schoon();
             string map = Programma.TijdelijkeMap();
             var beantwoord = new List<string>();
-            Assert.Equal(0, Programma.StartEnBeantwoord("Evriza_SendReady.exe", "", map, "Evriza SendReady", beantwoord));
+            // only the message itself: the main window's title ("Evriza SendReady 3.0 build ...") may show before it
+            Assert.Equal(0, Programma.StartEnBeantwoord("Evriza_SendReady.exe", "", map, "^Evriza SendReady$", beantwoord));
             Assert.Contains("Evriza SendReady", beantwoord);   // the message SR_GATE
             Assert.False(FB.license_feature8);
         }
