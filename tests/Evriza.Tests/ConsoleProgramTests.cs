@@ -109,7 +109,7 @@ namespace Evriza.Tests
 
             Ini.Schoon();
             var dialogen = new List<string>();
-            // after the import the check round (PelroRen) runs and names the suite's programs missing from bin/
+            // after the import the check round (PelroRen) runs
             Assert.Equal(0, Programma.StartEnBeantwoord("RalriRel.exe", "Import \"" + exp + "\"", map, "PelroRen", dialogen));
 
             Assert.Equal("031", Ini.Lees("Opties", "Country"));
