@@ -261,10 +261,10 @@ namespace PDFixer.Ui2
 		{
 			try
 			{
-				string[] args = Environment.GetCommandLineArgs();
-				for (int i = 1; i < args.Length; i++)
+				// De PDF's die Main meekreeg.
+				foreach (string arg in Program.StartPdfs)
 				{
-					string pad = (args[i] ?? "").Trim('"');
+					string pad = (arg ?? "").Trim('"');
 					if (pad.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(pad))
 						OpenBestand(pad);
 				}
