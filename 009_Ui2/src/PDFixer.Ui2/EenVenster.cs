@@ -61,7 +61,7 @@ namespace PDFixer.Ui2
                     var bevestiging = new byte[1];
                     IAsyncResult klaar = pijp.BeginRead(bevestiging, 0, 1, null, null);
                     if (!klaar.AsyncWaitHandle.WaitOne(3000)) return false;
-                    return pijp.EndRead(klaar) == 1;
+                    return pijp.EndRead(klaar) == 1 && bevestiging[0] == 1;   // 0: het venster sloot net en nam niets over
                 }
             }
             catch (TimeoutException) { return false; }
