@@ -25,11 +25,15 @@ namespace PDFixer.Ui2
 
         public static bool MagOpslaan(IWin32Window eigenaar)
         {
+            bool mag;
             try
             {
-                return ObneVio.FB.Processing_Allowed(null);
+                mag = ObneVio.FB.Processing_Allowed(null);
             }
-            catch { return false; }
+            catch { mag = false; }
+            // Geweigerd: zeg waarom (de stille variant hieronder zegt niets).
+            if (!mag) MessageBox.Show(eigenaar, PDFixer.Lang.Get("clnovalidlic"), "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return mag;
         }
 
         // De stille variant: laat geen eigen venster zien.
