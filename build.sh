@@ -4,13 +4,21 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-pakketten=(mono-devel libgdiplus xvfb xauth ghostscript fonts-liberation2 fonts-dejavu-core qpdf poppler-utils softhsm2 opensc openssl xdotool)
+pakketten=(mono-devel libgdiplus xvfb xauth ghostscript fonts-liberation2 fonts-dejavu-core qpdf poppler-utils softhsm2 opensc openssl xdotool cups printer-driver-cups-pdf)
 ontbreekt=()
 for p in "${pakketten[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || ontbreekt+=("$p"); done
 if [ ${#ontbreekt[@]} -gt 0 ]; then
   als_root=""; [ "$(id -u)" = 0 ] || als_root=sudo
   $als_root apt-get update
   DEBIAN_FRONTEND=noninteractive $als_root apt-get install -y --no-install-recommends "${ontbreekt[@]}"
+fi
+
+# The printer the PDF editor's print test prints to: CUPS with cups-pdf, which writes each job as a PDF in /var/spool/cups-pdf/evriza.
+als_root=""; [ "$(id -u)" = 0 ] || als_root=sudo
+lpstat -r 2>/dev/null | grep -q "is running" || $als_root cupsd
+if ! lpstat -p Evriza-PDF >/dev/null 2>&1; then
+  printf 'Out /var/spool/cups-pdf/evriza\nAnonDirName /var/spool/cups-pdf/evriza\n' | $als_root tee /etc/cups/cups-pdf-evriza.conf >/dev/null
+  $als_root lpadmin -p Evriza-PDF -E -v cups-pdf:/evriza -m lsb/usr/cups-pdf/CUPS-PDF_noopt.ppd
 fi
 
 dotnet build Evriza.sln -c Release -nologo
