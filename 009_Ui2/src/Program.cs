@@ -21,9 +21,6 @@ namespace PDFixer
             return Foutvanger.LogPad;
         }
 
-        /// <summary>De PDF's waarmee Main is gestart; het venster opent ze zodra het er staat.</summary>
-        internal static List<string> StartPdfs = new List<string>();
-
         [STAThread]
         static void Main(string[] args)
         {
@@ -48,7 +45,6 @@ namespace PDFixer
                 if (pad.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(pad)) pdfs.Add(Path.GetFullPath(pad));
             }
             if (EenVenster.StuurNaarLopende(pdfs)) return;
-            StartPdfs = pdfs;
 
             ShellForm shell = new ShellForm();
             EenVenster.Luister(shell);

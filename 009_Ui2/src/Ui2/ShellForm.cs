@@ -261,10 +261,10 @@ namespace PDFixer.Ui2
 		{
 			try
 			{
-				// De PDF's die Main meekreeg.
-				foreach (string arg in Program.StartPdfs)
+				string[] args = Environment.GetCommandLineArgs();
+				for (int i = 1; i < args.Length; i++)
 				{
-					string pad = (arg ?? "").Trim('"');
+					string pad = (args[i] ?? "").Trim('"');
 					if (pad.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && File.Exists(pad))
 						OpenBestand(pad);
 				}
