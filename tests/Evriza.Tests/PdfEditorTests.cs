@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Evriza.Tests
 {
-    /// <summary>009 TalbeNiaixer.exe (the PDF editor, PDFixer.Ui2.ShellForm), run through its Main with PDF arguments and
+    /// <summary>009 TalbeNiaixer.exe (the PDF editor, PDFixer.Ui2.ShellForm), run through its Main and
     /// driven in its window, under the built-in trial.</summary>
     public class PdfEditorTests
     {
@@ -38,8 +38,12 @@ namespace Evriza.Tests
             };
         }
 
-        /// <summary>A first step that lets the window open the PDFs of its start (just after it is shown).</summary>
-        static void Wacht(Form venster) { }
+        /// <summary>A first step that opens the PDFs as dropped on the window: in-process the window reads the test runner's
+        /// command line, not Main's arguments (EenTweedeStart... starts the program with its arguments).</summary>
+        static Action<Form> Open(params string[] pdfs)
+        {
+            return venster => Scherm.Laat(Scherm.Veld<Control>(venster, "_canvas"), pdfs);
+        }
 
         static string[] Paginas(string pdf)
         {
@@ -53,13 +57,13 @@ namespace Evriza.Tests
             string a = KleinePdf.Paginas(Path.Combine(map, "a.pdf"), "A1", "A2");
             string b = KleinePdf.Paginas(Path.Combine(map, "b.pdf"), "B1");
 
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", a, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(a), venster =>
             {
                 Assert.Single(Scherm.Veld<IList>(venster, "_tabs"));
                 Assert.Equal(2, Van<int>(Doc(venster), "PaginaAantal"));
                 Assert.StartsWith("a.pdf", venster.Text);
             }));
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", a + " " + b, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(a, b), venster =>
             {
                 Assert.Equal(2, Scherm.Veld<IList>(venster, "_tabs").Count);
                 Assert.Equal(b, Van<string>(Doc(venster), "BestandsPad"));
@@ -76,14 +80,14 @@ namespace Evriza.Tests
             string uit;
             Assert.Equal(0, KleinePdf.Gereedschap("qpdf", "--encrypt geheim eigenaar 256 -- \"" + open + "\" \"" + dicht + "\"", out uit));
 
-            var vragen = Scherm.Draai("TalbeNiaixer.exe", dicht, new Dictionary<string, Action<Form>>
+            var vragen = Scherm.Draai("TalbeNiaixer.exe", "", new Dictionary<string, Action<Form>>
             {
                 ["Form"] = d =>
                 {
                     Scherm.Alle(d).OfType<TextBox>().Single().Text = "geheim";
                     Scherm.Knop(d, "OK");
                 },
-            }, Wacht, venster =>
+            }, Open(dicht), venster =>
             {
                 Assert.Equal(dicht, Van<string>(Doc(venster), "BestandsPad"));
                 Assert.Equal("geheim", Van<string>(Doc(venster), "Openwachtwoord"));
@@ -104,7 +108,7 @@ namespace Evriza.Tests
             string pdf = KleinePdf.Paginas(Path.Combine(map, "a.pdf"), "A1", "A2", "A3");
             string erbij = KleinePdf.Paginas(Path.Combine(map, "erbij.pdf"), "Erbij");
 
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", pdf, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
             {
                 object doc = Doc(venster);
                 Roep(venster, "PaginaToevoegen");
@@ -145,7 +149,7 @@ namespace Evriza.Tests
             byte[] voor = File.ReadAllBytes(pdf);
             string nieuw = Path.Combine(map, "kopie.pdf");
 
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", pdf, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
             {
                 Roep(Doc(venster), "VerwijderPagina", 1);
                 Scherm.Antwoorden.Enqueue(Bestand(nieuw));
@@ -171,7 +175,7 @@ namespace Evriza.Tests
             byte[] voor = File.ReadAllBytes(formulier);
             string plat = Path.Combine(map, "plat.pdf");
 
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", formulier, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(formulier), venster =>
             {
                 Scherm.Antwoorden.Enqueue(Bestand(plat));
                 Roep(venster, "OpslaanPlat");
@@ -192,7 +196,7 @@ namespace Evriza.Tests
             string pdf = KleinePdf.Paginas(Path.Combine(map, "afdruk.pdf"), "P1", "P2");
             DateTime begin = DateTime.UtcNow.AddSeconds(-1);
 
-            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", pdf, Wacht, venster =>
+            Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
             {
                 Scherm.Antwoorden.Enqueue(d =>
                 {
@@ -247,7 +251,7 @@ namespace Evriza.Tests
             string pdf = KleinePdf.Paginas(Path.Combine(map, "a.pdf"), "A1", "A2");
             byte[] voor = File.ReadAllBytes(pdf);
 
-            var meldingen = Scherm.Draai("TalbeNiaixer.exe", pdf, Wacht, venster =>
+            var meldingen = Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
                 Assert.False((bool)Roep(venster, "Opslaan", false)));
             Assert.Contains(meldingen, m => m.Contains("cannot save without a valid licence"));
             Assert.Equal(voor, File.ReadAllBytes(pdf));
