@@ -51,9 +51,9 @@ namespace PDFixer.Ui2
                 string type = FB.Linivar_hash("LicProc", "License_Type", "0", "License_type");
                 if (type == "1" || type == "2" || EvrizaCloudLicense.IsActive()) return "";
                 int dagen = EvrizaDemo.DaysLeft();
-                if (dagen > 0) return string.Format(ObneVio.Lang.T("ui2_trial_days", "Proefversie: nog {0} dagen"), dagen);
+                if (dagen > 0) return string.Format(TekstFlyout.Vertaal("ui2_trial_days", "Proefversie: nog {0} dagen"), dagen);
                 string meld = FB.trkw("licevalexp");
-                return string.IsNullOrEmpty(meld) || meld == "*" ? ObneVio.Lang.T("ui2_trial_over", "Proefperiode verlopen") : meld.Trim();
+                return string.IsNullOrEmpty(meld) || meld == "*" ? TekstFlyout.Vertaal("ui2_trial_over", "Proefperiode verlopen") : meld.Trim();
             }
             catch { return ""; }
         }
