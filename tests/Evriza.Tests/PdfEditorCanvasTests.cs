@@ -52,11 +52,6 @@ namespace Evriza.Tests
             Scherm.Doe(vak, "OnKeyDown", new KeyEventArgs(Keys.Return));
         }
 
-        static object Roep(object o, string methode, params object[] argumenten)
-        {
-            return o.GetType().GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).Invoke(o, argumenten);
-        }
-
         /// <summary>Opens the PDF by dropping it on the canvas, runs the steps and saves with Ctrl+S.</summary>
         static List<string> Bewerk(string pdf, params Action<Form>[] stappen)
         {
@@ -78,16 +73,6 @@ namespace Evriza.Tests
         static bool Rood(Color c) { return c.R > 200 && c.G < 60 && c.B < 60; }
         static bool Blauw(Color c) { return c.B > 200 && c.R < 60 && c.G < 60; }
         static bool Wit(Color c) { return c.R > 230 && c.G > 230 && c.B > 230; }
-
-        /// <summary>Answers Mono's open-file dialog with a file.</summary>
-        static Action<Form> Kies(string pad)
-        {
-            return dialoog =>
-            {
-                Scherm.Alle(dialoog).OfType<ComboBox>().First(c => c.Text == "").Text = pad;
-                Scherm.Knop(dialoog, "Open");
-            };
-        }
 
         /// <summary>A PNG of one colour.</summary>
         static string Plaatje(string pad, Color kleur)
@@ -199,8 +184,8 @@ namespace Evriza.Tests
             Assert.Empty(Bewerk(pdf, venster => Sleep(venster, 150, 450, 350, 250), venster =>
             {
                 Control canvas = Canvas(venster);
-                Scherm.Antwoorden.Enqueue(Kies(blauw));
-                Roep(canvas, "KiesVervangendeAfbeelding", Roep(canvas, "AfbeeldingOp", Op(venster, 350, 250)));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(blauw));
+                Scherm.Roep(canvas, "KiesVervangendeAfbeelding", Scherm.Roep(canvas, "AfbeeldingOp", Op(venster, 350, 250)));
             }));
             Assert.True(Wit(Pixel(pdf, 150, 450)));
             Assert.True(Blauw(Pixel(pdf, 350, 250)));
@@ -215,9 +200,9 @@ namespace Evriza.Tests
             Assert.Empty(Bewerk(pdf, venster =>
             {
                 // the image tool places both in the middle; then each is put in its own spot
-                Roep(venster, "PlaatsAfbeelding", rood, false);
-                Roep(venster, "PlaatsAfbeelding", blauw, false);
-                var objecten = (System.Collections.IList)Roep(Vlak(venster), "GetObjects");
+                Scherm.Roep(venster, "PlaatsAfbeelding", rood, false);
+                Scherm.Roep(venster, "PlaatsAfbeelding", blauw, false);
+                var objecten = (System.Collections.IList)Scherm.Roep(Vlak(venster), "GetObjects");
                 dynamic a = objecten[0], b = objecten[1];
                 a.NormalizedBounds = new RectangleF(0.2f, 0.4f, 0.1f, 0.1f);
                 b.NormalizedBounds = new RectangleF(0.5f, 0.6f, 0.1f, 0.1f);

@@ -19,21 +19,13 @@ namespace Evriza.Tests
         private static List<string> Bewerk(string pdf, string gereedschap, Action<Form, Control> doe, params Action<Form>[] antwoorden)
         {
             // in this process the command line is the runner's: the file comes in as a dropped file does
-            return Scherm.Draai("TalbeNiaixer.exe", "", venster => Roep(venster, "OpenBestand", pdf), venster =>
+            return Scherm.Draai("TalbeNiaixer.exe", "", venster => Scherm.Roep(venster, "OpenBestand", pdf), venster =>
             {
                 foreach (Action<Form> a in antwoorden) Scherm.Antwoorden.Enqueue(a);
-                Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), gereedschap));
+                Scherm.Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), gereedschap));
                 IList open = Scherm.Veld<IList>(venster, "_open");
                 doe(venster, open.Count > 0 ? (Control)open[0] : null);
-            }, venster => Assert.True((bool)Roep(venster, "Opslaan", false)));
-        }
-
-        /// <summary>Calls a method of the program's own (by name and number of arguments), as its buttons do.</summary>
-        private static object Roep(object o, string naam, params object[] args)
-        {
-            MethodInfo m = o.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
-                .First(x => x.Name == naam && x.GetParameters().Length == args.Length);
-            return m.Invoke(o, args);
+            }, venster => Assert.True((bool)Scherm.Roep(venster, "Opslaan", false)));
         }
 
         private static void Klik(Control paneel, string knop) { Scherm.Doe(Scherm.Veld<Control>(paneel, knop), "OnClick", EventArgs.Empty); }
@@ -54,16 +46,6 @@ namespace Evriza.Tests
                 b.Save(pad, System.Drawing.Imaging.ImageFormat.Png);
             }
             return pad;
-        }
-
-        /// <summary>Answers a file dialog (open or save) with this path, as typed in and confirmed.</summary>
-        private static Action<Form> Bestand(string pad)
-        {
-            return f =>
-            {
-                Scherm.Alle(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = pad;
-                Scherm.Alle(f).OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
-            };
         }
 
         /// <summary>A PDF of one page that is only a scan: a JPEG of the text, no text layer.</summary>
@@ -121,7 +103,7 @@ namespace Evriza.Tests
             string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
             string png = Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Red);
             Bewerk(pdf, "Afbeelding", (venster, paneel) => Assert.Null(paneel),
-                Bestand(png));
+                Scherm.Bestand(png));
             Assert.Contains("/Subtype /Image", Qdf(pdf));
         }
 
@@ -230,10 +212,10 @@ namespace Evriza.Tests
             // SignToolForm is TalbeNiaixer's: the window is answered as a named one, and works after the answer returns
             Scherm.Draai("EvrizaSignatureTool.exe", "", new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
             {
-                Scherm.Antwoorden.Enqueue(Bestand(foto));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(foto));
                 Scherm.Veld<Button>(venster, "btnSelectPicture").PerformClick();
                 Scherm.Veld<Button>(venster, "btnSkipCrop").PerformClick();
-                Scherm.Antwoorden.Enqueue(Bestand(opgeslagen));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(opgeslagen));
                 Scherm.Veld<Button>(venster, "btnSaveSignature").PerformClick();
             })) });
             using (var b = new System.Drawing.Bitmap(opgeslagen)) Assert.Equal(0, b.GetPixel(2, 2).A);   // the paper made transparent

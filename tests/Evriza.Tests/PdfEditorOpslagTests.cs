@@ -19,16 +19,6 @@ namespace Evriza.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
-        /// <summary>Answers Mono's save dialog with this path.</summary>
-        static Action<Form> SlaOpAls(string pad)
-        {
-            return f =>
-            {
-                Scherm.Alle(f).OfType<ComboBox>().First(c => c.Text.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)).Text = pad;
-                Scherm.Knop(f, "Save");
-            };
-        }
-
         /// <summary>Opens the PDF as when it is dropped on the canvas (in this process the window cannot see Main's arguments:
         /// it reads them from the command line).</summary>
         static Action<Form> Open(string pdf)
@@ -63,7 +53,7 @@ namespace Evriza.Tests
             var vensters = Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
             {
                 Scherm.Antwoorden.Enqueue(f => Scherm.Knop(f, "Bijlagen behouden (PDF/A-3, aanbevolen)"));
-                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(doel));
                 Menu(venster, "OpslaanAlsPdfA");
             });
             Assert.True(File.Exists(doel), string.Join("\n---\n", vensters));
@@ -96,7 +86,7 @@ namespace Evriza.Tests
                     velden[2].Text = "eigenaar9";
                     Scherm.Knop(f, "OK");
                 });
-                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(doel));
                 Menu(venster, "OpslaanMetWachtwoord");
             });
             string versleuteling = Uit("qpdf", "--password=open123 --show-encryption \"" + doel + "\"");
@@ -144,7 +134,7 @@ namespace Evriza.Tests
                     lijst.Items.Cast<ListViewItem>().First(i => i.SubItems[3].Text.StartsWith("Evriza Kaart")).Selected = true;
                     Scherm.Veld<Button>(f, "_ok").PerformClick();
                 });
-                Scherm.Antwoorden.Enqueue(SlaOpAls(doel));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(doel));
                 Scherm.Antwoorden.Enqueue(f => OndertekeningTests.TypPin(f, SoftHsmKaart.Pin));
                 Menu(venster, "OpslaanOndertekend");
             }, venster => { }, venster =>

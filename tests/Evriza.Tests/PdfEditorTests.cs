@@ -17,26 +17,9 @@ namespace Evriza.Tests
     {
         const BindingFlags Alles = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
-        /// <summary>A private method of the window (or another object), as its menu item or button calls it.</summary>
-        static object Roep(object o, string naam, params object[] args)
-        {
-            return o.GetType().GetMethods(Alles).First(m => m.Name == naam && m.GetParameters().Length == args.Length).Invoke(o, args);
-        }
-
         static object Doc(Form venster) { return Scherm.Veld<object>(venster, "_doc"); }
 
         static T Van<T>(object o, string eigenschap) { return (T)o.GetType().GetProperty(eigenschap, Alles).GetValue(o); }
-
-        /// <summary>Answers Mono's open or save dialog with a file name.</summary>
-        static Action<Form> Bestand(string pad)
-        {
-            return d =>
-            {
-                var dlg = (FileDialog)d.GetType().GetField("owner", Alles).GetValue(d);
-                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Alles).GetValue(dlg)).Text = pad;
-                typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Alles).Invoke(dlg, new object[] { null, EventArgs.Empty });
-            };
-        }
 
         /// <summary>A first step that opens the PDFs as dropped on the window: in-process the window reads the test runner's
         /// command line, not Main's arguments (EenTweedeStart... starts the program with its arguments).</summary>
@@ -111,22 +94,22 @@ namespace Evriza.Tests
             Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
             {
                 object doc = Doc(venster);
-                Roep(venster, "PaginaToevoegen");
+                Scherm.Roep(venster, "PaginaToevoegen");
                 Control invoegen = Paneel(venster, "PaginaInvoegenFlyout");
                 Scherm.Veld<RadioButton>(invoegen, "_achteraan").Checked = true;
-                Scherm.Antwoorden.Enqueue(Bestand(erbij));
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(erbij));
                 Scherm.Doe(Scherm.Veld<Control>(invoegen, "_kies"), "OnClick", EventArgs.Empty);
                 Assert.Equal(4, Van<int>(doc, "PaginaAantal"));
 
-                Roep(venster, "Nummering");
+                Scherm.Roep(venster, "Nummering");
                 Control nummering = Paneel(venster, "NummeringFlyout");
                 Scherm.Doe(Scherm.Veld<Control>(nummering, "_toepassen"), "OnClick", EventArgs.Empty);
 
                 // the page menu's items: rotate page 1, page 4 up, delete page 2
-                Roep(doc, "RoteerPagina", 1, 90);
-                Roep(doc, "VerplaatsPagina", 4, 3);
-                Roep(doc, "VerwijderPagina", 2);
-                Roep(venster, "Opslaan", false);
+                Scherm.Roep(doc, "RoteerPagina", 1, 90);
+                Scherm.Roep(doc, "VerplaatsPagina", 4, 3);
+                Scherm.Roep(doc, "VerwijderPagina", 2);
+                Scherm.Roep(venster, "Opslaan", false);
             }));
 
             string[] paginas = Paginas(pdf);
@@ -151,9 +134,9 @@ namespace Evriza.Tests
 
             Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
             {
-                Roep(Doc(venster), "VerwijderPagina", 1);
-                Scherm.Antwoorden.Enqueue(Bestand(nieuw));
-                Assert.True((bool)Roep(venster, "Opslaan", true));
+                Scherm.Roep(Doc(venster), "VerwijderPagina", 1);
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(nieuw));
+                Assert.True((bool)Scherm.Roep(venster, "Opslaan", true));
                 Assert.Equal(nieuw, Van<string>(Doc(venster), "BestandsPad"));
                 Assert.StartsWith("kopie.pdf", venster.Text);
             }));
@@ -177,8 +160,8 @@ namespace Evriza.Tests
 
             Assert.Empty(Scherm.Draai("TalbeNiaixer.exe", "", Open(formulier), venster =>
             {
-                Scherm.Antwoorden.Enqueue(Bestand(plat));
-                Roep(venster, "OpslaanPlat");
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(plat));
+                Scherm.Roep(venster, "OpslaanPlat");
             }));
             Assert.Contains("Jansen", KleinePdf.Tekst(plat));
             string uit;
@@ -203,7 +186,7 @@ namespace Evriza.Tests
                     Scherm.Veld<ComboBox>(d, "_printer").SelectedItem = printer;
                     d.DialogResult = DialogResult.OK;
                 });
-                Roep(venster, "Afdrukken");
+                Scherm.Roep(venster, "Afdrukken");
             }));
             // Mono gives CUPS no job title: cups-pdf names every job "Untitled", so the print is the file written now,
             // once cups-pdf has finished it
@@ -252,7 +235,7 @@ namespace Evriza.Tests
             byte[] voor = File.ReadAllBytes(pdf);
 
             var meldingen = Scherm.Draai("TalbeNiaixer.exe", "", Open(pdf), venster =>
-                Assert.False((bool)Roep(venster, "Opslaan", false)));
+                Assert.False((bool)Scherm.Roep(venster, "Opslaan", false)));
             Assert.Contains(meldingen, m => m.Contains("cannot save without a valid licence"));
             Assert.Equal(voor, File.ReadAllBytes(pdf));
         }

@@ -100,6 +100,23 @@ namespace Evriza.Tests
             catch (TargetInvocationException ex) { Application.OnThreadException(ex.InnerException); }
         }
 
+        /// <summary>Answers a file dialog (Mono's open or save dialog) with this path, as typed in and confirmed.</summary>
+        public static Action<Form> Bestand(string pad)
+        {
+            return f =>
+            {
+                Alle(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = pad;
+                Knop(f, "Open", "Save");
+            };
+        }
+
+        /// <summary>Calls a method of the program's own (by name and number of arguments), as its buttons and menu items do.</summary>
+        public static object Roep(object o, string naam, params object[] args)
+        {
+            return o.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(m => m.Name == naam && m.GetParameters().Length == args.Length).Invoke(o, args);
+        }
+
         /// <summary>Drops files and folders on a control, as from the file manager.</summary>
         public static void Laat(Control doel, params string[] paden)
         {
