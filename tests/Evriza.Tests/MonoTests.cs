@@ -94,8 +94,7 @@ namespace Evriza.Tests
         [Fact]
         public void HetKlassiekeBeheerHoudtDeNummersVanDeSets()
         {
-            Programma.MetProef();
-            Ini.Zet("Run", "PostInstall", "1");
+            RensaRioTests.Begin();
             Ini.Zet("Run", "Checkdated", Ini.Vandaag);
             string[] sets = { "Noord", "Oost", "Zuid", "West", "Midden", "Buiten" };
             for (int i = 0; i < sets.Length; i++)

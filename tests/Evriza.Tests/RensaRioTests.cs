@@ -16,11 +16,15 @@ namespace Evriza.Tests
     {
         static string Map;
 
-        static void Begin()
+        internal static void Begin()
         {
             Map = Programma.MetProef();
             Ini.Zet("Run", "PostInstall", "1");   // as Evriza_PostInstall leaves a user: done, with its Temp folder
             Directory.CreateDirectory(Path.Combine(Ini.Lokaal, "Temp"));
+            // the classic window keeps the sets it read in a static list, empty at a real start; in this process an earlier
+            // window may have left it filled
+            System.Reflection.Assembly.LoadFrom(Path.Combine(Programma.Bin, "RensaRio.exe")).GetType("RensaRio.ds")
+                .GetField("ovlsetsdb").SetValue(null, new List<string>());
         }
 
         static string[] Namen(string sectie)

@@ -49,6 +49,7 @@ namespace Evriza.Tests
                         else f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
+                if (tikken > 650) Application.ExitThread();   // not even when the program's window never showed
             };
             var klok = new Timer { Interval = 300 };
             klok.Tick += (s, e) =>
