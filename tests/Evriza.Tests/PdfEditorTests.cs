@@ -221,7 +221,7 @@ namespace Evriza.Tests
                     Assert.Contains("tweede.pdf", Vensters());
                     Assert.False(eerste.HasExited);
                 }
-                finally { eerste.Kill(); }
+                finally { if (!eerste.HasExited) eerste.Kill(); }
             }
         }
 
