@@ -49,6 +49,7 @@ namespace Evriza.Tests
                         else f.Close();
                     }
                 if (++tikken > 600) foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();   // never hang
+                if (tikken > 650) Application.ExitThread();   // not even when the program's window never showed
             };
             var klok = new Timer { Interval = 300 };
             klok.Tick += (s, e) =>
@@ -98,6 +99,23 @@ namespace Evriza.Tests
                 m = t.GetMethod(methode, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, new[] { e.GetType() }, null);
             try { m.Invoke(c, new object[] { e }); }
             catch (TargetInvocationException ex) { Application.OnThreadException(ex.InnerException); }
+        }
+
+        /// <summary>Answers a file dialog (Mono's open or save dialog) with this path, as typed in and confirmed.</summary>
+        public static Action<Form> Bestand(string pad)
+        {
+            return f =>
+            {
+                Alle(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = pad;
+                Knop(f, "Open", "Save");
+            };
+        }
+
+        /// <summary>Calls a method of the program's own (by name and number of arguments), as its buttons and menu items do.</summary>
+        public static object Roep(object o, string naam, params object[] args)
+        {
+            return o.GetType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                .First(m => m.Name == naam && m.GetParameters().Length == args.Length).Invoke(o, args);
         }
 
         /// <summary>Drops files and folders on a control, as from the file manager.</summary>

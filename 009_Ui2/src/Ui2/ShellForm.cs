@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using RensaRio;
 
 namespace PDFixer.Ui2
 {
@@ -1690,7 +1691,13 @@ namespace PDFixer.Ui2
 				MessageBox.Show(this, TekstFlyout.Vertaal("ui2_preview_failed", "Het eindresultaat kon niet worden klaargezet."), "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				return;
 			}
-			try { System.Diagnostics.Process.Start(pad); Telemetry.ViewerOpened(); }
+			try
+			{
+				// Buiten Windows opent Mono een bestand niet met zijn standaardprogramma: daar doet xdg-open dat.
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Diagnostics.Process.Start(pad);
+				else System.Diagnostics.Process.Start("xdg-open", "\"" + pad + "\"");
+				Telemetry.ViewerOpened();
+			}
 			catch (Exception ex) { Ui2Log.Fout("viewer openen", ex); }
 		}
 
@@ -2643,7 +2650,8 @@ namespace PDFixer.Ui2
 			{
 				if (_eigenKader == null)
 				{
-					try { _eigenKader = Settings.Get("UI", "TabsInTitelbalk", "1") != "0"; }
+					// the own title bar lives on Windows' non-client messages (user32); elsewhere the window manager draws the frame
+					try { _eigenKader = Environment.OSVersion.Platform == PlatformID.Win32NT && Settings.Get("UI", "TabsInTitelbalk", "1") != "0"; }
 					catch { _eigenKader = true; }
 				}
 				return _eigenKader.Value;
