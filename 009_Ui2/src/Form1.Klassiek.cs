@@ -358,7 +358,7 @@ namespace PDFixer
 
         private bool LicenseUi_EnsureAllowed()
         {
-            if (LicentiePoort.MagOpslaan(this)) return true;
+            if (LicentiePoort.MagOpslaanStil()) return true;
             string t = string.IsNullOrEmpty(clnnovalidlic) ? "Zonder geldige licentie kan PDFixer niet opslaan." : clnnovalidlic;
             MessageBox.Show(this, t, "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return false;
