@@ -85,22 +85,17 @@ namespace PDFixer.Ui2
         public int LaatsteOngedaanPagina { get; private set; }
 
         /// <summary>De laatste documentbewerking terugdraaien: de vorige versie terugzetten.</summary>
-        public bool BewerkingOngedaan()
-        {
-            if (!IsOpen || _t.DocTerug.Count == 0) return false;
-            var s = _t.DocTerug[_t.DocTerug.Count - 1];
-            _t.DocTerug.RemoveAt(_t.DocTerug.Count - 1);
-            _t.DocVooruit.Add(new DocStap { Data = _t.Data, Overlays = KopieOverlays(_t.Overlays), Wat = s.Wat, Pagina = s.Pagina });
-            ZetTerug(s);
-            return true;
-        }
+        public bool BewerkingOngedaan() { return Verschuif(_t.DocTerug, _t.DocVooruit); }
 
-        public bool BewerkingOpnieuw()
+        public bool BewerkingOpnieuw() { return Verschuif(_t.DocVooruit, _t.DocTerug); }
+
+        /// <summary>De laatste stap van <paramref name="van"/> terugzetten; de huidige versie gaat naar <paramref name="naar"/>.</summary>
+        private bool Verschuif(List<DocStap> van, List<DocStap> naar)
         {
-            if (!IsOpen || _t.DocVooruit.Count == 0) return false;
-            var s = _t.DocVooruit[_t.DocVooruit.Count - 1];
-            _t.DocVooruit.RemoveAt(_t.DocVooruit.Count - 1);
-            _t.DocTerug.Add(new DocStap { Data = _t.Data, Overlays = KopieOverlays(_t.Overlays), Wat = s.Wat, Pagina = s.Pagina });
+            if (!IsOpen || van.Count == 0) return false;
+            var s = van[van.Count - 1];
+            van.RemoveAt(van.Count - 1);
+            naar.Add(new DocStap { Data = _t.Data, Overlays = KopieOverlays(_t.Overlays), Wat = s.Wat, Pagina = s.Pagina });
             ZetTerug(s);
             return true;
         }
