@@ -408,6 +408,7 @@ namespace PDFixer
             this._startView.OpenClicked += (s, e) => btnopnfile_Click(this, System.EventArgs.Empty);
             this._startView.ExampleClicked += (s, e) => OpenExamplePdf();
             this._startView.PracticeSignatureClicked += (s, e) => StartSignaturePractice();
+            this._startView.LetterheadDemoClicked += (s, e) => Letterhead_Demo();
             this._startView.RecentClicked += (s, pad) => OpenPdfPath(pad);
             this._startView.AndereWeergaveClicked += (s, e) => WisselNaarNieuweWeergave();
             //

@@ -375,49 +375,128 @@ namespace PDFixer
         }
 
         // ---------------------------------------------------------------
-        // Briefpapier (019's sets): het paneel lhPanel kiest de set; toegepast bij opslaan
+        // Briefpapier (019's sets): het paneel lhPanel kiest de set en de plaats; gelegd zoals het nieuwe venster
+        // (DocumentController.LegBriefpapier), nu of bij opslaan
         // ---------------------------------------------------------------
+
+        private int _lhOpDoc;            // het document (docid) waar het briefpapier al op staat
+        private int _lhVoorbeeld;        // kopie van het document met het briefpapier, voor het voorbeeld; 0 = geen
+        private bool _lhVoorbeeldTonen;
+        private LetterheadManagerControl _setsBeheer;
 
         private void Letterhead_AfterAppInit()
         {
             lhPanel.FillSets(LetterheadStore.GetKiesbareSetNames(), LetterheadStore.GetLastSet());
             lhPanel.ApplyChecked = Settings.Get("Letterhead", "ApplyOnSave", "0") == "1";
+            lhPanel.ApplyTranslations();   // vult de posities, die ShowPosition kiest
             lhPanel.ShowPosition(Settings.Get("Letterhead", "InFront", "0") == "1" ? 0 : 1);
-            lhPanel.SetChanged += (s, e) => { LetterheadStore.SetLastSet(lhPanel.SelectedSetName); Letterhead_RenderPreview(); };
-            lhPanel.ApplyChanged += (s, e) => Settings.Set("Letterhead", "ApplyOnSave", lhPanel.ApplyChecked ? "1" : "0");
-            lhPanel.PositionChanged += (s, e) => Settings.Set("Letterhead", "InFront", lhPanel.SelectedPosition == 0 ? "1" : "0");
+            lhPanel.SetChanged += (s, e) => { LetterheadStore.SetLastSet(lhPanel.SelectedSetName); Letterhead_Vernieuw(); };
+            lhPanel.ApplyChanged += (s, e) => { Settings.Set("Letterhead", "ApplyOnSave", lhPanel.ApplyChecked ? "1" : "0"); Letterhead_Vernieuw(); };
+            lhPanel.PositionChanged += (s, e) => { Settings.Set("Letterhead", "InFront", lhPanel.SelectedPosition == 0 ? "1" : "0"); Letterhead_Vernieuw(); };
+            lhPanel.PreviewChanged += (s, e) => Letterhead_Vernieuw();
+            lhPanel.ApplyNowClicked += (s, e) => Letterhead_Toepassen();
+            lhPanel.ReloadClicked += (s, e) => OpenPdfPath(inpfile);
+            lhPanel.ManageClicked += (s, e) => Letterhead_SetsBeheren();
             lhPanel.Visible = true;
         }
 
+        /// <summary>Na een andere set, plaats of keuze: het paneel en de pagina's opnieuw, met of zonder het voorbeeld.</summary>
+        private void Letterhead_Vernieuw()
+        {
+            lhPanel.SetAppliedState(docid != 0 && _lhOpDoc == docid);
+            if (docid != 0)
+            {
+                deljpgfrom_page(1, fname);
+                NavigateLargeView(act_pagei);
+                rebuild_small(Math.Max(1, Math.Min(pagescroll2.Value, curpdf_maxpag)));
+            }
+            Letterhead_RenderPreview();
+        }
+
+        // Het plaatje van het paneel: pagina 1 zoals de set hem maakt (het voorblad, anders de eerste pagina met het briefpapier).
         private void Letterhead_RenderPreview()
         {
             LetterheadSet set = GekozenBriefpapier();
-            if (set != null) lhPanel.ShowParts(set);
+            lhPanel.ShowParts(set);
+            Image beeld = null;
+            if (set != null)
+            {
+                OmslagVoorbeeld omslagen = OmslagVoorbeeld.Bepaal(DPL, set);
+                if (omslagen.VoorAantal > 0) beeld = OmslagVoorbeeld.Render(DPL, omslagen.Voor[0], 40, tempdir, Program.DllDir);
+                else if (docid != 0 && Letterhead_MaakVoorbeeld())
+                {
+                    string jpg = Path.Combine(tempdir, "briefpapier-pagina1.jpg");
+                    DPL.SelectDocument(_lhVoorbeeld);
+                    if (DPL.RenderPageToFile(40, 1, 1, jpg) == 1) using (var bron = Image.FromFile(jpg)) beeld = new Bitmap(bron);
+                }
+                if (docid != 0) DPL.SelectDocument(docid);
+            }
+            lhPanel.SetPreviewImage(beeld);
         }
 
         private void Letterhead_OnDocumentLoaded()
         {
             lhPanel.SetDocumentLoaded(true);
+            lhPanel.SetAppliedState(false);
+            Letterhead_RenderPreview();
         }
 
-        // Zonder voorbeeldweergave toont de pagina het origineel.
+        // Met 'Voorbeeld tonen' toont de pagina de kopie met het briefpapier; dezelfde plaatjes, die bij elke wijziging vervallen.
         private bool Letterhead_TryShowPreview(int docid0, PictureBox plaats, int pagenr, string filenaam)
         {
-            return false;
+            if (_lhVoorbeeldTonen || !lhPanel.PreviewWanted || !Letterhead_WantInCopy()) return false;
+            if (!File.Exists(Path.Combine(localdir, "temp", filenaam + "_" + pagenr.ToString("D3") + ".jpg")) && !Letterhead_MaakVoorbeeld()) return false;
+            _lhVoorbeeldTonen = true;
+            try { getimagofdocid(_lhVoorbeeld, plaats, pagenr, filenaam); }
+            finally { _lhVoorbeeldTonen = false; DPL.SelectDocument(docid0); }
+            return true;
+        }
+
+        // De kopie geldt voor dit ene bericht van het venster: een latere stap kan het document veranderen.
+        private bool Letterhead_MaakVoorbeeld()
+        {
+            if (_lhVoorbeeld != 0) return true;
+            _lhVoorbeeld = Letterhead_Kopie();
+            if (_lhVoorbeeld == 0) return false;
+            LetterheadSet set = Letterhead_Set();
+            if (set != null && _lhOpDoc != docid)
+            {
+                LetterheadDekkingControle.Voer(DPL, _lhVoorbeeld, set, null);
+                DPL.SelectDocument(_lhVoorbeeld);
+                string fout;
+                DocumentController.LegBriefpapier(DPL, set, LetterheadDekking.Standaard, false, out fout);
+            }
+            DPL.SelectDocument(docid);
+            BeginInvoke(new Action(Letterhead_VergeetVoorbeeld));
+            return true;
+        }
+
+        /// <summary>Een kopie van het geopende document in DPL, geselecteerd; 0 als dat niet lukt.</summary>
+        private int Letterhead_Kopie()
+        {
+            string kopie = Path.Combine(tempdir, "briefpapier-kopie.pdf");
+            DPL.SelectDocument(docid);
+            if (DPL.SaveToFile(kopie) == 1 && DPL.LoadFromFile(kopie, "") == 1) return DPL.SelectedDocument();
+            DPL.SelectDocument(docid);
+            return 0;
+        }
+
+        private void Letterhead_VergeetVoorbeeld()
+        {
+            if (_lhVoorbeeld == 0) return;
+            DPL.RemoveDocument(_lhVoorbeeld);
+            _lhVoorbeeld = 0;
+            if (docid != 0) DPL.SelectDocument(docid);
         }
 
         private bool Letterhead_WantInCopy()
         {
-            return lhPanel.ApplyChecked && GekozenBriefpapier() != null;
+            return lhPanel.ApplyChecked && _lhOpDoc != docid && GekozenBriefpapier() != null;
         }
 
         private void Letterhead_ApplyBeforeSave()
         {
-            if (Letterhead_WantInCopy() && Letterhead_ApplyToCopy(DPL))
-            {
-                deljpgfrom_page(1, fname);
-                lhPanel.SetAppliedState(true);
-            }
+            if (Letterhead_WantInCopy()) Letterhead_Toepassen();
         }
 
         private LetterheadSet GekozenBriefpapier()
@@ -426,27 +505,92 @@ namespace PDFixer
             return string.IsNullOrEmpty(naam) ? null : LetterheadStore.GetSet(naam);
         }
 
-        /// <summary>Zet de eerste papierlaag van de gekozen set op elke pagina van lib.</summary>
+        /// <summary>De gekozen set, op de plaats die het paneel kiest.</summary>
+        private LetterheadSet Letterhead_Set()
+        {
+            LetterheadSet set = GekozenBriefpapier();
+            if (set != null) set.FrontBack = lhPanel.SelectedPosition;
+            return set;
+        }
+
+        /// <summary>Zet de gekozen set op het geselecteerde document van lib (de kopie van "Voorbeeld").</summary>
         private bool Letterhead_ApplyToCopy(DebenuPDFLibraryDLL1611.PDFLibrary lib)
         {
             if (!Letterhead_WantInCopy()) return false;
-            LetterheadOverlay papier = GekozenBriefpapier().PaperOverlay(0);
-            if (papier == null || !File.Exists(papier.File)) return false;
-            int doel = lib.SelectedDocument();
-            if (lib.LoadFromFile(papier.File, "") != 1) { lib.SelectDocument(doel); return false; }
-            int bron = lib.SelectedDocument();
-            lib.SelectDocument(doel);
-            lib.MergeDocument(bron);
-            int n = lib.PageCount();
-            int vel = lib.CapturePage(n);
-            for (int p = 1; p < n; p++)
+            string fout;
+            return DocumentController.LegBriefpapier(lib, Letterhead_Set(), LetterheadDekking.Standaard, true, out fout);
+        }
+
+        /// <summary>"Nu toepassen" en opslaan: de set op een kopie van het geopende document, die daarna het document is;
+        /// achter de inhoud eerst de controle op wat het briefpapier zou bedekken, en de keuze die daaruit komt.</summary>
+        private void Letterhead_Toepassen()
+        {
+            LetterheadSet set = Letterhead_Set();
+            if (docid == 0 || _lhOpDoc == docid || set == null) return;
+            SaveCurrentPageOverlays();
+            int kopie = Letterhead_Kopie();
+            if (kopie == 0) return;
+            var controle = LetterheadDekkingControle.Voer(DPL, kopie, set, this);
+            int voor = OmslagVoorbeeld.Bepaal(DPL, set).VoorAantal;
+            DPL.SelectDocument(kopie);
+            string fout = null;
+            if (controle.Afgebroken || !DocumentController.LegBriefpapier(DPL, set, controle.Dekking, true, out fout))
             {
-                lib.SelectPage(p);
-                lib.SetOrigin(0);
-                lib.DrawCapturedPage(vel, 0, lib.PageHeight(), lib.PageWidth(), lib.PageHeight());
+                DPL.RemoveDocument(kopie);
+                DPL.SelectDocument(docid);
+                if (!controle.Afgebroken) ShellForm.MeldBriefpapierFout(this, fout ?? "leeg");
+                return;
             }
-            lib.SetOrigin(1);
-            return true;
+            if (controle.ErIsIetsHersteld) WitVlakMelding.Toon(this, controle.HersteldePaginas);
+            DPL.RemoveDocument(docid);
+            docid = _lhOpDoc = kopie;
+            DPL.SelectDocument(docid);
+            lhPanel.SetAppliedState(true);
+            RenumberOverlays(p => p + voor);
+            currentOverlayPage = 0;
+            NaPaginaWijziging(1, act_pagei + voor);
+            Letterhead_RenderPreview();
+        }
+
+        /// <summary>"Sets beheren…": het setbeheer in het venster, zoals het nieuwe venster het toont.</summary>
+        private void Letterhead_SetsBeheren()
+        {
+            if (_setsBeheer == null)
+            {
+                _setsBeheer = new LetterheadManagerControl();
+                Controls.Add(_setsBeheer);
+                _setsBeheer.Closed += (s, e) =>
+                {
+                    _setsBeheer.Visible = false;
+                    lhPanel.FillSets(LetterheadStore.GetKiesbareSetNames(), LetterheadStore.GetLastSet());
+                    Letterhead_Vernieuw();
+                };
+                _setsBeheer.OpenClassicRequested += (s, e) => ShellForm.OpenKlassiekSetbeheer(this);
+            }
+            _setsBeheer.Init(DPL, tempdir, Letterhead_HerstelMotor);
+            _setsBeheer.ApplyTranslations();
+            _setsBeheer.SetBounds(bp1panel.Left, bp1panel.Top, Math.Max(400, ClientSize.Width - bp1panel.Left - 8), Math.Max(300, ClientSize.Height - bp1panel.Top - 8));
+            _setsBeheer.ShowFor(lhPanel.SelectedSetName);
+        }
+
+        /// <summary>Na het werk van het setbeheer of de demoset met de gedeelde motor: het eigen document en de oorsprong terug.</summary>
+        private void Letterhead_HerstelMotor()
+        {
+            if (docid != 0) DPL.SelectDocument(docid);
+            DPL.SetOrigin(1);
+        }
+
+        // "Briefpapier proberen" op het beginscherm: de demoset klaar, aan bij opslaan, op de voorbeeld-PDF.
+        private void Letterhead_Demo()
+        {
+            string set = LetterheadDemoSet.EnsureCreated(DPL);
+            Letterhead_HerstelMotor();
+            if (set == null) { MessageBox.Show(this, floaderror, "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            LetterheadStore.SetLastSet(set);
+            Settings.Set("Letterhead", "ApplyOnSave", "1");
+            lhPanel.FillSets(LetterheadStore.GetKiesbareSetNames(), set);
+            lhPanel.ApplyChecked = lhPanel.PreviewChecked = true;
+            OpenExamplePdf();
         }
     }
 }

@@ -50,9 +50,9 @@ namespace PDFixer
                 cbdirection.SelectedIndex = 0;
             }
 
-            localdir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\PDFixer";
-            tempdir = localdir + "\\Temp";
-            Directory.CreateDirectory(localdir + "\\temp");
+            localdir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PDFixer");
+            tempdir = Path.Combine(localdir, "Temp");
+            Directory.CreateDirectory(Path.Combine(localdir, "temp"));
             Directory.CreateDirectory(tempdir);
 
             if (DPL == null)

@@ -143,14 +143,26 @@ namespace PDFixer.Ui2
             if (naam.Length == 0) { reden = "geenset"; return null; }
             var set = SetOfNull(naam);
             if (set == null) { reden = "setweg:" + naam; return null; }
-            var vellen = set.Overlays.Where(o => o.Soort == 0 && o.PageOpt != 0).ToList();
-            foreach (var o in vellen) if (!File.Exists(o.File)) { reden = "ontbreekt:" + o.File; return null; }
-            var voor = omslagen ? OmslagBestanden(set, true) : new List<string>();
-            var achter = omslagen ? OmslagBestanden(set, false) : new List<string>();
-            bool achterInhoud = set.FrontBack != 0;
+            foreach (var o in set.Overlays.Where(o => o.Soort == 0 && o.PageOpt != 0)) if (!File.Exists(o.File)) { reden = "ontbreekt:" + o.File; return null; }
             bool iets = false;
             string fout = null;
-            byte[] uit = MetDocument(data, dpl =>
+            byte[] uit = MetDocument(data, dpl => iets = LegBriefpapier(dpl, set, LetterheadDekking.Standaard, omslagen, out fout));
+            if (uit == null) reden = fout ?? (iets ? "fout" : "leeg");
+            return uit;
+        }
+
+        /// <summary>De set op het gekozen document van dpl (ook het klassieke venster legt zo): elke papierlaag op de pagina's
+        /// van zijn paginakeuze, achter de inhoud (set.FrontBack, niet bij dekking Voorgrond; bij Vermenigvuldigen met de inhoud
+        /// doorzichtig erover) of ervoor, met de omslagen. Geeft of er iets op kwam; fout is "fout" zolang het niet af is.</summary>
+        internal static bool LegBriefpapier(PDFLibrary dpl, LetterheadSet set, LetterheadDekking dekking, bool omslagen, out string fout)
+        {
+            fout = "fout";
+            var vellen = set.Overlays.Where(o => o.Soort == 0 && o.PageOpt != 0).ToList();
+            var voor = omslagen ? OmslagBestanden(set, true) : new List<string>();
+            var achter = omslagen ? OmslagBestanden(set, false) : new List<string>();
+            bool achterInhoud = set.FrontBack != 0 && dekking != LetterheadDekking.Voorgrond;
+            var doorzichtig = new HashSet<int>();
+            bool iets = false;
             {
                 int hoofd = dpl.SelectedDocument();
                 int n = dpl.PageCount();
@@ -173,6 +185,7 @@ namespace PDFixer.Ui2
                     foreach (int p in doelen)
                     {
                         dpl.SelectPage(p);
+                        if (achterInhoud && dekking == LetterheadDekking.Vermenigvuldigen && doorzichtig.Add(p)) dpl.SetPageContentBlendMode("Multiply");
                         dpl.SetOrigin(1); dpl.SetMeasurementUnits(0);
                         dpl.NormalizePage(3);
                         NieuweStroom(dpl);
@@ -190,10 +203,9 @@ namespace PDFixer.Ui2
                 foreach (string b in voor) ervoor += VoegPaginasIn(dpl, hoofd, b, ervoor);
                 foreach (string b in achter) VoegPaginasIn(dpl, hoofd, b, dpl.PageCount());
                 iets |= voor.Count + achter.Count > 0;
+                fout = null;
                 return iets;
-            });
-            if (uit == null) reden = fout ?? (iets ? "fout" : "leeg");
-            return uit;
+            }
         }
 
         /// <summary>Alle pagina's van bestand invoegen na positie; geeft het aantal.</summary>

@@ -1716,7 +1716,7 @@ namespace PDFixer.Ui2
 			try { gelukt = _doc.PasBriefpapierNuToe(out reden); } finally { Cursor = Cursors.Default; }
 
 			if (gelukt) Tel(() => Telemetry.BriefpapierToegepast());
-			else if (!string.IsNullOrEmpty(reden)) MeldBriefpapierFout(reden);
+			else if (!string.IsNullOrEmpty(reden)) MeldBriefpapierFout(this, reden);
 			_geweigerdeSet = null;
 
 			_strip.Vernieuw();
@@ -1758,7 +1758,7 @@ namespace PDFixer.Ui2
 		}
 
 		/// <summary>De foutcodes van het toepassen van briefpapier, in gewone taal.</summary>
-		private void MeldBriefpapierFout(string reden)
+		internal static void MeldBriefpapierFout(IWin32Window eigenaar, string reden)
 		{
 			string boodschap;
 			int dubbele = reden.IndexOf(':');
@@ -1772,7 +1772,7 @@ namespace PDFixer.Ui2
 				case "leeg": boodschap = TekstFlyout.Vertaal("ui2_lh_err_empty", "Deze set zet op geen enkele pagina van dit document briefpapier. Kijk bij \"Sets beheren...\" op welke pagina's het vel hoort."); break;
 				default: boodschap = TekstFlyout.Vertaal("ui2_lh_apply_failed", "Het briefpapier kon niet worden toegepast.") + (deel.Length > 0 ? "\n(" + deel + ")" : ""); break;
 			}
-			MessageBox.Show(this, boodschap, "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+			MessageBox.Show(eigenaar, boodschap, "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 
 		/// <summary>Opnieuw inladen van het opgeslagen bestand, na bevestiging.</summary>
@@ -1900,7 +1900,7 @@ namespace PDFixer.Ui2
 						_strip.Vernieuw();
 						WerkBriefpapierBij();
 					};
-					_setsBeheer.OpenClassicRequested += (s, e) => OpenKlassiekSetbeheer();
+					_setsBeheer.OpenClassicRequested += (s, e) => OpenKlassiekSetbeheer(this);
 				}
 				_setsBeheer.Init(_doc.Bibliotheek, _doc.TempMap, () => _doc.HerstelStand());
 				_setsBeheer.ApplyTranslations();
@@ -1926,7 +1926,7 @@ namespace PDFixer.Ui2
 		}
 
 		/// <summary>Het oorspronkelijke briefpapierbeheervenster, voor wie liever ziet wat hij gewend is.</summary>
-		private void OpenKlassiekSetbeheer()
+		internal static void OpenKlassiekSetbeheer(IWin32Window eigenaar)
 		{
 			string[] kandidaten =
 			{
@@ -1941,7 +1941,7 @@ namespace PDFixer.Ui2
 					catch { continue; }
 					return;
 				}
-			MessageBox.Show(this, TekstFlyout.Vertaal("lh_noclassic", "Set-beheer is niet gevonden op deze computer."),
+			MessageBox.Show(eigenaar, TekstFlyout.Vertaal("lh_noclassic", "Set-beheer is niet gevonden op deze computer."),
 				"PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Information);
 		}
 

@@ -386,7 +386,7 @@ namespace PDFixer
                     DPL.SelectDocument(docid);
                     SelectedFname.Visible = true;
                     hdtitle.Visible = true;                                                             /// Usefull info
-                    actpage.Text = "001";
+                    adjust_pagnr("1");
                     deljpgfrom_page(1, fname);                                                           /// Delete previous created jpgs
                     getmaxpag();                                                                        /// set maximum paghe number
                     int slots = Math.Max(8, _thumbPbs.Count);                        /// Pagina's per scherm = thumbnails
@@ -452,6 +452,7 @@ namespace PDFixer
             if (!SavePdfSafely(inpfile)) { label1.Visible = false; return false; }
             Telemetry.PdfSaved();
             change_in_doc1 = 0;
+            knoptext();
             addEasePanelControl1.ShowSavedFeedback(inpfile);
             addEasePanelControl1.SetActiveFile(inpfile);
             HideLabelAfter(label1, 3000);
@@ -482,6 +483,7 @@ namespace PDFixer
                 Telemetry.PdfSaved();
                 Telemetry.PdfSavedAs();
                 change_in_doc1 = 0;
+                knoptext();
                 HideLabelAfter(label1, 3000);
                 BeginInvoke(new Action(delegate { StoreRating.MaybeAsk(this); }));
             }
@@ -555,7 +557,7 @@ namespace PDFixer
                 {
                     i = DPL.RotatePage(rotate_page);
 
-                    string jpg = localdir + @"\temp\" + fname + "_" + pagn + ".jpg";
+                    string jpg = Path.Combine(localdir, "temp", fname + "_" + pagn + ".jpg");
                     if (File.Exists(jpg))
                     {
                         File.Delete(jpg);
@@ -629,7 +631,7 @@ namespace PDFixer
                 }
                 pagescroll2.Value = org_page;
                 deljpgfrom_page(org_page, fname);
-                DirectoryInfo xxf = new DirectoryInfo(localdir + @"\temp");
+                DirectoryInfo xxf = new DirectoryInfo(Path.Combine(localdir, "temp"));
                 FileInfo[] filesf = xxf.GetFiles(fname + "_*.jpg"); //Getting all images.
                 foreach (FileInfo imgf in filesf)
                 {
@@ -642,7 +644,8 @@ namespace PDFixer
         public void deljpgfrom_page(int pagenr, string fname)
         {
             string tmp1 = pagenr.ToString("D3");
-            DirectoryInfo xxf = new DirectoryInfo(localdir + @"\temp");
+            Letterhead_VergeetVoorbeeld();
+            DirectoryInfo xxf = new DirectoryInfo(Path.Combine(localdir, "temp"));
             FileInfo[] filesf = xxf.GetFiles(fname + "_*.jpg"); //Getting all images.
             foreach (FileInfo imgf in filesf)
             {
@@ -658,7 +661,7 @@ namespace PDFixer
             if (!File.Exists(inpfile)) return 0;
             string tmpfich;
             string pg = pagenr.ToString("D3");
-            tmpfich = localdir + @"\temp\" + fname + "_" + pg + ".jpg";
+            tmpfich = Path.Combine(localdir, "temp", fname + "_" + pg + ".jpg");
             if (!File.Exists(tmpfich))
             {
                 string render = Path.Combine(Program.DllDir, "Evriza_render.dll");
@@ -672,7 +675,7 @@ namespace PDFixer
                 curpdf_rotation = DPL.PageRotation();
                 curpdf_curpag = pagenr;
                 curpdf_name = inpfile;
-                tmpfich = localdir + @"\temp\" + fname + "_" + pg + ".jpg";
+                tmpfich = Path.Combine(localdir, "temp", fname + "_" + pg + ".jpg");
                 if (File.Exists(tmpfich))
                 {
                     File.Delete(tmpfich);
@@ -693,7 +696,7 @@ namespace PDFixer
             if (Letterhead_TryShowPreview(docid0, plaats, pagenr, filenaam)) return 0;
             string tmpfich;
             string pg = pagenr.ToString("D3");
-            tmpfich = localdir + @"\temp\" + filenaam + "_" + pg + ".jpg";
+            tmpfich = Path.Combine(localdir, "temp", filenaam + "_" + pg + ".jpg");
             if (!File.Exists(tmpfich))
             {
                 string render = Path.Combine(Program.DllDir, "Evriza_render.dll");
