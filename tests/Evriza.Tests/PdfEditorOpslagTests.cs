@@ -197,24 +197,120 @@ namespace Evriza.Tests
             Assert.Equal("Een\fTwee\f", KleinePdf.Tekst(bron).Replace("\n", ""));
         }
     
-        [Fact]
-        public void MetUiShell1OpentHetKlassiekeVensterDatEenPaginaDraaitEnOpslaat()
+        /// <summary>The classic window (ini UI\Shell = 1) as a new user gets it, with RensaRio's demo set (RensaRio.exe /demoset);
+        /// gives the temp folder.</summary>
+        static string Klassiek()
         {
             string map = Programma.MetProef();
             Ini.Zet("UI", "Shell", "1");
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset", map));
+            return map;
+        }
+
+        /// <summary>A PDF dropped on the classic window.</summary>
+        static Action<Form> OpenKlassiek(string pdf)
+        {
+            return venster => Scherm.Laat(Scherm.Veld<Control>(venster, "_startView"), pdf);
+        }
+
+        static T Paneel<T>(Form venster, string veld) { return Scherm.Veld<T>(Scherm.Veld<Control>(venster, "lhPanel"), veld); }
+
+        static Action<Form> Opslaan = venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnsavefile"), "OnClick", EventArgs.Empty);
+
+        [Fact]
+        public void MetUiShell1OpentHetKlassiekeVensterDatEenPaginaEnHetDocumentDraaitEnOpslaat()
+        {
+            string map = Klassiek();
             string pdf = KleinePdf.Paginas(Path.Combine(map, "scan.pdf"), "Scan");
             string venstersoort = null;
-            Scherm.Draai("TalbeNiaixer.exe", "", venster =>
+            System.Drawing.Image beeld = null;
+            // started through Main, which shows the classic window; its load runs to its end (in this process it also takes
+            // the runner's first argument for a file sent to it, which is no PDF: that message is read and closed)
+            List<string> vensters = Scherm.Draai("TalbeNiaixer.exe", "", venster =>
             {
                 venstersoort = venster.GetType().FullName;
-                // in this process the command line is the test runner's, which the window takes as a file sent to it
-                venster.GetType().GetField("parmfilename", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(venster, "");
-                Scherm.Laat(Scherm.Veld<Control>(venster, "_startView"), pdf);
+                OpenKlassiek(pdf)(venster);
             }, venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnrotatepage"), "OnClick", EventArgs.Empty),
-               venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnsavefile"), "OnClick", EventArgs.Empty));
+               venster => Scherm.Doe(Scherm.Veld<Button>(venster, "btnrotatefile"), "OnClick", EventArgs.Empty),
+               venster => beeld = (System.Drawing.Image)Scherm.Veld<PictureBox>(venster, "pageview").Image.Clone(),
+               Opslaan);
             Assert.Equal("PDFixer.Form1", venstersoort);
-            Assert.Contains("Page rot:        90", Uit("pdfinfo", "\"" + pdf + "\""));
+            Assert.DoesNotContain(vensters, v => v.Contains("Er is iets misgegaan"));
+            Assert.Contains("Page rot:        180", Uit("pdfinfo", "\"" + pdf + "\""));
+            Assert.True(beeld.Height > beeld.Width, "the page view shows the page turned twice, upright");   // not the image of one turn
             Assert.Contains("Scan", KleinePdf.Tekst(pdf));
+        }
+
+        /// <summary>Where the saved page's contents draw the letterhead (a captured page, Do) against its own text.</summary>
+        static bool BriefpapierVoorTekst(string pdf, int pagina, string tekst)
+        {
+            string qdf = Ontleed(pdf);
+            string inhoud = qdf.Substring(qdf.IndexOf("%% Contents for page " + pagina));
+            return inhoud.IndexOf(" Do") < inhoud.IndexOf("(" + tekst + ")");
+        }
+
+        [Fact]
+        public void HetKlassiekeVensterLegtHetBriefpapierAchterOfVoorDeInhoudEenKeerEnBijEenScanZoalsGekozen()
+        {
+            string map = Klassiek();
+            string achter = KleinePdf.Paginas(Path.Combine(map, "achter.pdf"), "Een", "Twee");
+            string voor = KleinePdf.Paginas(Path.Combine(map, "voor.pdf"), "Een", "Twee");
+            string scan = KleinePdf.Schrijf(Path.Combine(map, "scan.pdf"), "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /XObject << /Im1 5 0 R >> >> /Contents 4 0 R >>",
+                KleinePdf.Stroom("", "q 595 0 0 842 0 0 cm /Im1 Do Q"),
+                KleinePdf.Stroom("/Type /XObject /Subtype /Image /Width 2 /Height 2 /ColorSpace /DeviceGray /BitsPerComponent 8", "\u00F0\u00F0\u00F0\u00F0"));
+            Action<Form> plaats(int index) => venster =>
+            {
+                Paneel<CheckBox>(venster, "chkApply").Checked = true;
+                Paneel<ComboBox>(venster, "cmbPos").SelectedIndex = index;   // 0 behind the content, 1 in front
+                Opslaan(venster);
+            };
+            var vragen = new List<string>();
+            Scherm.Draai("TalbeNiaixer.exe", "", OpenKlassiek(achter), plaats(0), Opslaan, OpenKlassiek(voor), plaats(1), OpenKlassiek(scan), venster =>
+            {
+                Scherm.Antwoorden.Enqueue(f => { vragen.Add(Scherm.Tekst(f)); Scherm.Knop(f, "Inhoud doorzichtig maken (aanbevolen)"); });
+                plaats(0)(venster);
+            });
+            // the demo set: a front cover, the letterhead on page 1, the follow-on paper on the rest, a back cover; saved twice, once on
+            Assert.Contains("Pages:           4", Uit("pdfinfo", "\"" + achter + "\""));
+            Assert.True(BriefpapierVoorTekst(achter, 2, "Een"));
+            Assert.True(BriefpapierVoorTekst(achter, 3, "Twee"));
+            Assert.Contains("Pages:           4", Uit("pdfinfo", "\"" + voor + "\""));
+            Assert.False(BriefpapierVoorTekst(voor, 2, "Een"));
+            Assert.Contains("Dit document bevat gescande pagina's", Assert.Single(vragen));
+            Assert.Contains("/BM /Multiply", Ontleed(scan));
+        }
+
+        /// <summary>The pixels of a page image darker than light grey, every third one counted.</summary>
+        static int Inkt(PictureBox plaats)
+        {
+            var bmp = (System.Drawing.Bitmap)plaats.Image;
+            int n = 0;
+            for (int y = 0; y < bmp.Height; y += 3)
+                for (int x = 0; x < bmp.Width; x += 3)
+                    if (bmp.GetPixel(x, y).GetBrightness() < 0.8f) n++;
+            return n;
+        }
+
+        [Fact]
+        public void HetKlassiekeVensterToontDePaginaMetHetBriefpapierEnPagina1VanDeSetInHetPaneel()
+        {
+            string map = Klassiek();
+            string pdf = KleinePdf.Paginas(Path.Combine(map, "brief.pdf"), "Een");
+            int met = 0, zonder = 0;
+            bool paneel = false;
+            Scherm.Draai("TalbeNiaixer.exe", "", OpenKlassiek(pdf), venster =>
+            {
+                zonder = Inkt(Scherm.Veld<PictureBox>(venster, "pageview"));
+                Paneel<CheckBox>(venster, "chkApply").Checked = true;   // "Voorbeeld tonen" is on
+                met = Inkt(Scherm.Veld<PictureBox>(venster, "pageview"));
+                paneel = Paneel<PictureBox>(venster, "picPrev").Image != null;
+                Paneel<CheckBox>(venster, "chkPreview").Checked = false;
+                Assert.Equal(zonder, Inkt(Scherm.Veld<PictureBox>(venster, "pageview")));
+            });
+            Assert.True(met > zonder * 2, met + " / " + zonder);
+            Assert.True(paneel);
+            Assert.DoesNotContain("Meridiaan", KleinePdf.Tekst(pdf));   // only shown
         }
     }
 }
