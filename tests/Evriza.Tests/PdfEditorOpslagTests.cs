@@ -88,7 +88,8 @@ namespace Evriza.Tests
                 });
                 Scherm.Antwoorden.Enqueue(Scherm.Bestand(doel));
                 Menu(venster, "OpslaanMetWachtwoord");
-            });
+            }, venster => Scherm.Roep(venster, "Opslaan", false));   // and a plain save after it keeps the rights and both passwords
+            Assert.Contains("Supplied password is owner password", Uit("qpdf", "--password=eigenaar9 --show-encryption \"" + doel + "\""));
             string versleuteling = Uit("qpdf", "--password=open123 --show-encryption \"" + doel + "\"");
             Assert.Contains("R = 6", versleuteling);
             Assert.Contains("AESv3", versleuteling);

@@ -55,13 +55,21 @@ namespace Evriza.Tests
         }
 
         [Fact]
-        public void BeveiligdePdfOpentNaHetWachtwoord()
+        public void EenBestandDatGeenPdfIsWordtMeteenGeweigerd()
+        {
+            string tekst = Path.Combine(Programma.MetProef(), "x.pdf");
+            File.WriteAllText(tekst, "gewoon een tekstbestand");
+            Assert.Contains("kon niet worden geopend", Assert.Single(Scherm.Draai("TalbeNiaixer.exe", "", Open(tekst))));   // no password prompt
+        }
+
+        [Fact]
+        public void BeveiligdePdfOpentNaHetWachtwoordEnOpslaanHoudtDeRechten()
         {
             string map = Programma.MetProef();
             string open = KleinePdf.Paginas(Path.Combine(map, "open.pdf"), "Geheim");
             string dicht = Path.Combine(map, "dicht.pdf");
             string uit;
-            Assert.Equal(0, KleinePdf.Gereedschap("qpdf", "--encrypt geheim eigenaar 256 -- \"" + open + "\" \"" + dicht + "\"", out uit));
+            Assert.Equal(0, KleinePdf.Gereedschap("qpdf", "--encrypt geheim eigenaar 256 --print=none -- \"" + open + "\" \"" + dicht + "\"", out uit));
 
             var vragen = Scherm.Draai("TalbeNiaixer.exe", "", new Dictionary<string, Action<Form>>
             {
@@ -74,8 +82,14 @@ namespace Evriza.Tests
             {
                 Assert.Equal(dicht, Van<string>(Doc(venster), "BestandsPad"));
                 Assert.Equal("geheim", Van<string>(Doc(venster), "Openwachtwoord"));
+                Scherm.Roep(Doc(venster), "RoteerPagina", 1, 90);
+                Scherm.Roep(venster, "Opslaan", false);
             });
             Assert.Contains("dicht.pdf", Assert.Single(vragen));
+            // saved again: the open password still opens it, as a user, and printing stays refused
+            KleinePdf.Gereedschap("qpdf", "--password=geheim --show-encryption \"" + dicht + "\"", out uit);
+            Assert.Contains("Supplied password is user password", uit);
+            Assert.Contains("print low resolution: not allowed", uit);
         }
 
         /// <summary>The open panel (flyout) of the window by its class name.</summary>

@@ -58,7 +58,6 @@ namespace PDFixer.Ui2
 
         public int Rechtenwaarde(Rechtenkeuze k)
         {
-            if (k == null) return _dpl.EncodePermissions(1, 1, 1, 1, 1, 1, 1, 1);
             return _dpl.EncodePermissions(k.Afdrukken ? 1 : 0, k.Kopieren ? 1 : 0, k.Bewerken ? 1 : 0, k.Aantekenen ? 1 : 0,
                 k.Formulieren ? 1 : 0, k.Toegankelijkheid ? 1 : 0, k.Ordenen ? 1 : 0, k.Afdrukken ? 1 : 0);
         }
@@ -160,17 +159,16 @@ namespace PDFixer.Ui2
             return MetDocument(data, Versleutel);
         }
 
-        private bool Versleutelt { get { return Beveiliging != null || !string.IsNullOrEmpty(_t.Wachtwoord); } }
+        private bool Versleutelt { get { return Beveiliging != null || _t.Beveiligd != null; } }
 
-        /// <summary>Het geselecteerde document in de motor versleutelt bij het bewaren.</summary>
+        /// <summary>Het geselecteerde document in de motor versleutelt bij het bewaren: volgens de wens, anders zoals het bestand was.</summary>
         private bool Versleutel(PDFLibrary dpl)
         {
-            var wens = Beveiliging;
-            string open = wens != null ? (wens.Openwachtwoord ?? "") : _t.Wachtwoord;
-            string eigen = wens != null ? (string.IsNullOrEmpty(wens.Rechtenwachtwoord) ? open : wens.Rechtenwachtwoord) : _t.Wachtwoord;
-            int rechten = wens != null ? wens.Rechten : Rechtenwaarde(null);
+            var wens = Beveiliging ?? _t.Beveiligd;
+            string open = wens.Openwachtwoord ?? "";
+            string eigen = wens.Rechtenwachtwoord;
             if (string.IsNullOrEmpty(eigen)) eigen = Guid.NewGuid().ToString("N");
-            return dpl.Encrypt(eigen, open, 4, rechten) == 1 || dpl.Encrypt(eigen, open, 3, rechten) == 1;
+            return dpl.Encrypt(eigen, open, 4, wens.Rechten) == 1 || dpl.Encrypt(eigen, open, 3, wens.Rechten) == 1;
         }
 
         /// <summary>Of opslaan de digitale handtekening laat staan: alleen velden ingevuld, als toevoeging achteraan.</summary>
@@ -253,7 +251,7 @@ namespace PDFixer.Ui2
                     VulPaginaInfo(_t);
                 }
                 _t.Pad = pad;
-                if (Beveiliging != null) _t.Wachtwoord = string.IsNullOrEmpty(Beveiliging.Openwachtwoord) ? null : Beveiliging.Openwachtwoord;
+                if (Beveiliging != null) { _t.Wachtwoord = string.IsNullOrEmpty(Beveiliging.Openwachtwoord) ? null : Beveiliging.Openwachtwoord; _t.Beveiligd = Beveiliging; }
                 _t.Gewijzigd = false;
                 _t.Ondertekend = false;
                 _t.AlleenVelden = true;

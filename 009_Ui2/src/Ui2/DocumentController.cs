@@ -27,6 +27,7 @@ namespace PDFixer.Ui2
             internal string Wachtwoord;
             internal byte[] Data;                 // de werkversie, zonder versleuteling
             internal bool WasVersleuteld;
+            internal Beveiligingswens Beveiligd;  // de beveiliging van het bestand, voor gewoon opslaan
             internal readonly Dictionary<int, List<PdfOverlayObject>> Overlays = new Dictionary<int, List<PdfOverlayObject>>();
             internal readonly Dictionary<int, OverlayCanvas.History> Geschiedenis = new Dictionary<int, OverlayCanvas.History>();
             internal readonly List<DocStap> DocTerug = new List<DocStap>();
@@ -136,6 +137,8 @@ namespace PDFixer.Ui2
                 nogmaals = true;
             }
             var t = new Toestand { Pad = pad, Data = data, Wachtwoord = versleuteld ? pw : null, WasVersleuteld = versleuteld };
+            // De rechten blijven bij opslaan; het eigenaarswachtwoord is niet bekend.
+            if (versleuteld) t.Beveiligd = new Beveiligingswens { Openwachtwoord = pw, Rechten = TalbeNia.PdfDocument.LoadFile(pad, pw).SourceCrypto.Permissions };
             VulPaginaInfo(t);
             if (t.Paginas.Count == 0) return false;
             OnderzoekBijOpenen(t, pad);
@@ -157,13 +160,11 @@ namespace PDFixer.Ui2
                     var d = TalbeNia.PdfDocument.LoadFile(pad, wachtwoord ?? "");
                     versleuteld = d.WasEncrypted;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Zonder wachtwoord niet te lezen: dan is het versleuteld.
-                    var zonder = SafeLoad(pad);
-                    versleuteld = zonder == null || zonder.WasEncrypted;
-                    if (zonder != null && !zonder.WasEncrypted) return false;
-                    if (versleuteld) return false;
+                    // Alleen een wachtwoord dat niet klopt maakt het versleuteld; wat de motor niet kan laden, is geen PDF.
+                    versleuteld = ex is TalbeNia.Cos.PdfPasswordException;
+                    return false;
                 }
                 if (_dpl.LoadFromFile(pad, wachtwoord ?? "") != 1) return false;
                 id = _dpl.SelectedDocument();
@@ -173,11 +174,6 @@ namespace PDFixer.Ui2
             }
             catch (Exception ex) { Ui2Log.Fout("openen " + pad, ex); return false; }
             finally { if (id != 0) Verwijder(id); }
-        }
-
-        private static TalbeNia.PdfDocument SafeLoad(string pad)
-        {
-            try { return TalbeNia.PdfDocument.LoadFile(pad); } catch (Exception) { return null; }
         }
 
         private void OnderzoekBijOpenen(Toestand t, string pad)
