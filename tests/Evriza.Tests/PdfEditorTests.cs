@@ -131,8 +131,10 @@ namespace Evriza.Tests
             Assert.StartsWith("A1", paginas[0]);
             Assert.StartsWith("Erbij", paginas[1]);
             Assert.StartsWith("A3", paginas[2]);
-            Assert.Contains("- 4 -", paginas[1]);   // numbered before the move and the delete
+            Assert.Contains("-4-", paginas[1].Replace(" ", ""));   // numbered before the move and the delete
             string info;
+            KleinePdf.Gereedschap("pdffonts", "\"" + pdf + "\"", out info);
+            Assert.DoesNotContain("Courier", info);   // the panel's Helvetica, as every font chosen came out in Courier
             KleinePdf.Gereedschap("pdfinfo", "-f 1 -l 3 \"" + pdf + "\"", out info);
             Assert.Matches(@"Page +1 rot: +90\n", info);
             Assert.Matches(@"Page +2 rot: +0\n", info);

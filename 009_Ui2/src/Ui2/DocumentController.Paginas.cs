@@ -302,8 +302,8 @@ namespace PDFixer.Ui2
         }
 
         /// <summary>
-        /// Paginanummers op de pagina's zetten. sjabloon met # voor het nummer; font 0 Helvetica, 1 Times,
-        /// 2 Courier; horizontaal 0 links, 1 midden, 2 rechts; marges in millimeter.
+        /// Paginanummers op de pagina's zetten. sjabloon met # voor het nummer; font het standaardfont van de motor
+        /// (0 Courier, 4 Helvetica, 8 Times-Roman, ...); horizontaal 0 links, 1 midden, 2 rechts; marges in millimeter.
         /// </summary>
         public bool VoegNummeringToe(int vanafPagina, int beginNummer, string sjabloon, int font, int grootte,
             bool boven, int horizontaal, int margeOnder, int margeZijkant)
@@ -312,8 +312,6 @@ namespace PDFixer.Ui2
             int n = PaginaAantal;
             if (vanafPagina < 1 || vanafPagina > n) return false;
             if (string.IsNullOrEmpty(sjabloon) || !sjabloon.Contains("#")) sjabloon = "- # -";
-            int[] standaard = { 4, 8, 0 };   // Helvetica, Times-Roman, Courier (Debenu-nummers)
-            int fontId = standaard[Math.Max(0, Math.Min(2, font))];
             double mm = 72.0 / 25.4;
             return Wijzig("Paginanummers", vanafPagina, dpl =>
             {
@@ -323,7 +321,7 @@ namespace PDFixer.Ui2
                     dpl.NormalizePage(0);
                     dpl.SetOrigin(0);
                     dpl.SetMeasurementUnits(0);
-                    int f = dpl.AddStandardFont(fontId);
+                    int f = dpl.AddStandardFont(font);
                     if (f != 0) dpl.SelectFont(f);
                     dpl.SetTextSize(Math.Max(4, grootte));
                     dpl.SetTextColor(0, 0, 0);
