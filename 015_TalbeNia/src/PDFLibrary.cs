@@ -51,7 +51,7 @@ namespace TalbeNia
         {
             if (transparency < 0) transparency = 0;
             if (transparency > 100) transparency = 100;
-            _opacityPct = transparency;
+            _opacityPct = 100 - transparency;   // transparantie: 0 dekkend, 100 onzichtbaar
             return 1;
         }
 

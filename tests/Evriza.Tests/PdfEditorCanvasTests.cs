@@ -122,7 +122,7 @@ namespace Evriza.Tests
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> /Annots [6 0 R 7 0 R] >>",
                 KleinePdf.Stroom("", "BT /F1 12 Tf 100 640 Td (Formulier) Tj ET"),
                 KleinePdf.Helvetica,
-                veld + "/T (bedrag) /Rect [100 600 300 624] /AA << /F << /S /JavaScript /JS (AFNumber_Format(2, 2, 0, 0, \"EUR \", true);) >> >> >>",
+                veld + "/T (bedrag) /Rect [100 600 300 624] /AA << /F << /S /JavaScript /JS (AFNumber_Format(2, 2, 0, 0, \"\\\\u20AC \", true);) >> >> >>",
                 veld + "/T (datum) /V (01-01-2024) /Rect [100 550 300 574] /AA << /F << /S /JavaScript /JS (AFDate_FormatEx(\"dd-mm-yyyy\");) >> >> >>");
         }
 
@@ -144,14 +144,14 @@ namespace Evriza.Tests
             {
                 Assert.Contains(Application.OpenForms.Cast<Form>(), f => Scherm.Tekst(f).Contains("\"morgen\""));
                 Muis(venster, "OnMouseDown", 200, 612);
-                Assert.Equal("EUR 1.234,50", veldVak(venster).Text);
-                Typ(veldVak(venster), "EUR 1.234,50");
+                Assert.Equal("\u20AC 1.234,50", veldVak(venster).Text);
+                Typ(veldVak(venster), "\u20AC 1.234,50");
             }));
             string qdf;
             KleinePdf.Gereedschap("qpdf", "--qdf --object-streams=disable \"" + pdf + "\" -", out qdf);
-            Assert.Contains("/V (EUR 1.234,50)", qdf);
+            Assert.Contains("/V <feff" + string.Concat("\u20AC 1.234,50".Select(c => ((int)c).ToString("x4"))) + ">", qdf);
             Assert.Contains("/V (01-01-2024)", qdf);
-            Assert.Contains("EUR 1.234,50", KleinePdf.Tekst(pdf));   // and shown on the page
+            Assert.Contains("\u20AC 1.234,50", KleinePdf.Tekst(pdf));   // and shown on the page
 
             // a date in another notation is written in the field's own
             Assert.Empty(Bewerk(pdf, venster =>

@@ -22,10 +22,16 @@ namespace Evriza.Tests
             return Scherm.Draai("TalbeNiaixer.exe", "", venster => Scherm.Roep(venster, "OpenBestand", pdf), venster =>
             {
                 foreach (Action<Form> a in antwoorden) Scherm.Antwoorden.Enqueue(a);
-                Scherm.Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), gereedschap));
-                IList open = Scherm.Veld<IList>(venster, "_open");
-                doe(venster, open.Count > 0 ? (Control)open[0] : null);
+                doe(venster, Paneel(venster, gereedschap));
             }, venster => Assert.True((bool)Scherm.Roep(venster, "Opslaan", false)));
+        }
+
+        /// <summary>Opens the tool as its rail button does; gives its panel, or null for a tool without one.</summary>
+        private static Control Paneel(Form venster, string gereedschap)
+        {
+            Scherm.Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), gereedschap));
+            IList open = Scherm.Veld<IList>(venster, "_open");
+            return open.Count > 0 ? (Control)open[0] : null;
         }
 
         private static void Klik(Control paneel, string knop) { Scherm.Doe(Scherm.Veld<Control>(paneel, knop), "OnClick", EventArgs.Empty); }
@@ -161,9 +167,16 @@ namespace Evriza.Tests
             string pdf = KleinePdf.Schrijf(Path.Combine(_map, "zwart.pdf"), "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R >>",
                 KleinePdf.Stroom("", "0 g 0 0 595 842 re f"));
-            Bewerk(pdf, "Verbergen", (venster, paneel) => Plaats(paneel));
+            // after a save with a watermark (60 % transparent) in the same session
+            Bewerk(pdf, "Watermerk", (venster, paneel) =>
+            {
+                Scherm.Veld<ComboBox>(paneel, "_tekst").Text = "CONCEPT";
+                Assert.True((bool)Scherm.Roep(venster, "Opslaan", false));
+                Plaats(Paneel(venster, "Verbergen"));
+            });
             Assert.Equal(System.Drawing.Color.White.ToArgb(), Pixel(pdf, 297, 421).ToArgb());   // mid page, where the panel puts it
             Assert.Equal(System.Drawing.Color.Black.ToArgb(), Pixel(pdf, 20, 20).ToArgb());
+            Assert.Contains("/ca 0.4", Qdf(pdf));
         }
 
         [Fact]

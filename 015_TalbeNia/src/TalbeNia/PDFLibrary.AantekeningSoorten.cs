@@ -415,7 +415,7 @@ namespace TalbeNia
                 return ix >= 0 && ix < formaten.Length ? "datum:" + formaten[ix] : "";
             }
             m = Regex.Match(java, @"AFNumber_Format\s*\(\s*(-?\d+)\s*,\s*(\d+)\s*,\s*\d+\s*,\s*\d+\s*,\s*""([^""]*)""\s*,\s*(true|false)");
-            if (m.Success) return "getal:" + m.Groups[1].Value + ":" + m.Groups[2].Value + ":" + m.Groups[3].Value + ":" + m.Groups[4].Value;
+            if (m.Success) return "getal:" + m.Groups[1].Value + ":" + m.Groups[2].Value + ":" + Regex.Unescape(m.Groups[3].Value) + ":" + m.Groups[4].Value;   // JavaScript-escapes als \u20AC
             return "";
         }
 
