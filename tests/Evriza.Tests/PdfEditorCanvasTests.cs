@@ -111,7 +111,28 @@ namespace Evriza.Tests
             Assert.Matches("xMin=\"72[.0-9]*\" yMin=\"6[0-9][.0-9]*\" xMax=\"[.0-9]*\" yMax=\"[.0-9]*\">Nieuw<", vakken);
         }
 
-        /// <summary>A page with two AcroForm text fields: an amount (AFNumber_Format, 2 decimals, comma, "EUR " before)
+        [Fact]
+        public void BlokBewerkenHoudtZijnRegelafstand()
+        {
+            string pdf = KleinePdf.Schrijf(Path.Combine(Programma.MetProef(), "blok.pdf"), "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                KleinePdf.Stroom("", "BT /F1 18 Tf 72 768 Td (Eerste regel) Tj 0 -30 Td (Tweede regel) Tj ET"), KleinePdf.Helvetica);
+            Assert.Empty(Bewerk(pdf, venster =>
+            {
+                Muis(venster, "OnMouseDown", 100, 772);
+                Muis(venster, "OnMouseUp", 100, 772);
+                TextBox blok = Scherm.Veld<TextBox>(Canvas(venster), "_ebVakje");
+                blok.Text = blok.Text.Replace("Eerste", "Derde");
+            }));
+            string vakken;
+            KleinePdf.Gereedschap("pdftotext", "-bbox \"" + pdf + "\" -", out vakken);
+            var onder = System.Text.RegularExpressions.Regex.Matches(vakken, "yMax=\"([.0-9]+)\">(Derde|Tweede)<");
+            Assert.Equal(30, double.Parse(onder[1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)
+                - double.Parse(onder[0].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 1);   // the block's own 30 pt, not 1.2 × 18
+        }
+
+        /// <summary>A page with two AcroForm text fields: an amount (AFNumber_Format, 2 decimals, comma, "€ " before as Acrobat writes it)
         /// and a date (AFDate_FormatEx dd-mm-yyyy) holding 01-01-2024.</summary>
         static string Formulier(string pad)
         {

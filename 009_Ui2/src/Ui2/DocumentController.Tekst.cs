@@ -465,7 +465,7 @@ namespace PDFixer.Ui2
                     R = ((eerste.KleurRgb >> 16) & 255) / 255.0, G = ((eerste.KleurRgb >> 8) & 255) / 255.0, B = (eerste.KleurRgb & 255) / 255.0,
                     Links = l, Rechts = r, Onder = o, Boven = t,
                     EersteBasis = eerste.Y,
-                    Afstand = blok.Regels.Count > 1 ? Math.Abs(blok.Regels[0].Glyphs[0].Y - blok.Regels[1].Glyphs[0].Y) : eerste.Korps * 1.2,
+                    Afstand = Regelafstand(blok, eerste.Korps),
                     Meet = plan.Meet, Vervanging = plan.Vervanging
                 };
                 if (b.HaalWeg(gl))
@@ -476,6 +476,12 @@ namespace PDFixer.Ui2
                 return stijl;
             }
             catch (Exception ex) { Ui2Log.Fout("blok voorbereiden", ex); LaatsteWeigering = ex.Message; return null; }
+        }
+
+        /// <summary>De eigen regelafstand van een blok (tussen zijn eerste twee regels); bij één regel 1,2 × het korps.</summary>
+        private static double Regelafstand(BlokTreffer blok, double korps)
+        {
+            return blok != null && blok.Regels.Count > 1 ? Math.Abs(blok.Regels[0].Glyphs[0].Y - blok.Regels[1].Glyphs[0].Y) : korps * 1.2;
         }
 
         /// <summary>Een blok (of, zonder blok, nieuwe tekst) in het vak zetten, over de breedte verdeeld.</summary>
@@ -503,7 +509,7 @@ namespace PDFixer.Ui2
                 if (plan.Meet == null) { b.Redenen.Add(plan.RedenCode ?? plan.Reden); return false; }
                 double links = opmaak != null && !double.IsNaN(opmaak.NieuwLinks) ? opmaak.NieuwLinks : l;
                 double rechts = opmaak != null && !double.IsNaN(opmaak.NieuwRechts) ? opmaak.NieuwRechts : r;
-                double afstand = opmaak != null && opmaak.Regelafstand > 0 ? opmaak.Regelafstand : korps * 1.2;
+                double afstand = opmaak != null && opmaak.Regelafstand > 0 ? opmaak.Regelafstand : Regelafstand(blok, korps);
                 var regels = new List<TekstRegel>();
                 double y = eerste != null ? eerste.Y : t - korps;
                 foreach (var deel in tekst.Replace("\r\n", "\n").Split('\n'))
