@@ -54,7 +54,7 @@ namespace Evriza.Tests
             return pad;
         }
 
-        /// <summary>A PDF of one page that is only a scan: a JPEG of the text, no text layer.</summary>
+        /// <summary>A PDF of a page that is only a scan (a JPEG of the text, no text layer) and a page of text.</summary>
         private static string Scan(string pad, string tekst)
         {
             var jpeg = new MemoryStream();
@@ -68,11 +68,13 @@ namespace Evriza.Tests
                 }
                 b.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
-            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            return KleinePdf.Schrijf(pad, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R 6 0 R] /Count 2 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /XObject << /Im0 5 0 R >> >> >>",
                 KleinePdf.Stroom("", "q 595 0 0 149 0 600 cm /Im0 Do Q"),
                 KleinePdf.Stroom("/Type /XObject /Subtype /Image /Width 1200 /Height 300 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode",
-                    System.Text.Encoding.GetEncoding(28591).GetString(jpeg.ToArray())));
+                    System.Text.Encoding.GetEncoding(28591).GetString(jpeg.ToArray())),
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 7 0 R /Resources << /Font << /F1 8 0 R >> >> >>",
+                KleinePdf.Stroom("", "BT /F1 24 Tf 72 700 Td (Tekstpagina hier) Tj ET"), KleinePdf.Helvetica);
         }
 
         /// <summary>The file as qpdf --qdf writes it: every object and content stream readable.</summary>
@@ -193,7 +195,7 @@ namespace Evriza.Tests
         public void BriefpapierUitEenSet()
         {
             string brief = KleinePdf.Paginas(Path.Combine(_map, "brief.pdf"), "KANTOOR BRIEFPAPIER");
-            Ini.Zet("Run", "LastSet", "Kantoor");   // a set of one letterhead layer, as 019's manager writes it
+            // a set of one letterhead layer, as 019's manager writes it; none chosen yet (Run\LastSet): the panel shows the first
             Ini.Zet("Overlay_DB\\Setnames", "Kantoor", "001");
             Ini.Zet("Overlay_DB\\Set_Def", "Kantoor", "1");
             Ini.Zet("Overlay_DB\\Set_Def\\Kantoor", "Kantoor-laag-1", "");
@@ -210,12 +212,13 @@ namespace Evriza.Tests
         }
 
         [Fact]
-        public void TekstherkenningOpEenScan()
+        public void TekstherkenningOpDeScanNietOpDeTekstpagina()
         {
             string pdf = Scan(Path.Combine(_map, "scan.pdf"), "EVRIZA SCAN");
             Assert.DoesNotContain("EVRIZA", KleinePdf.Tekst(pdf));
             Bewerk(pdf, "Ocr", (venster, paneel) => Assert.Null(paneel), vraag => Scherm.Knop(vraag, "OK"), wacht => { });
             Assert.Contains("EVRIZA", KleinePdf.Tekst(pdf));
+            Assert.Equal("Tekstpagina hier", KleinePdf.Tekst(pdf).Split('\f')[1].Trim());   // the text page keeps its one text layer
         }
 
         [Fact]

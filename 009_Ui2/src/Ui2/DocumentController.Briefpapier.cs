@@ -23,9 +23,16 @@ namespace PDFixer.Ui2
         public bool BriefpapierToegepast { get { return IsOpen && _t.BriefpapierSet != null; } }
         public string ToegepasteSet { get { return _t.BriefpapierSet ?? ""; } }
 
+        /// <summary>De set die het briefpapierpaneel toont: de laatst gekozen, anders de eerste kiesbare.</summary>
         private static string GekozenSet()
         {
-            try { return LetterheadStore.GetLastSet() ?? ""; } catch (Exception) { return ""; }
+            try
+            {
+                string laatste = LetterheadStore.GetLastSet() ?? "";
+                var namen = LetterheadStore.GetKiesbareSetNames();
+                return namen.Contains(laatste) ? laatste : namen.FirstOrDefault() ?? "";
+            }
+            catch (Exception) { return ""; }
         }
 
         /// <summary>Het briefpapier gaat mee bij opslaan (instelling Letterhead/ApplyOnSave), als het er nog niet in zit.</summary>

@@ -306,16 +306,20 @@ namespace PDFixer.Ui2
         private byte[] MetDocument(byte[] data, Func<PDFLibrary, bool> handeling)
         {
             if (data == null) return null;
-            int id = Laad(data);
-            if (id == 0) return null;
-            try
+            // De motor is gedeeld: de tekstherkenning gebruikt hem op een achtergronddraad terwijl het venster tekent.
+            lock (_dpl)
             {
-                if (!handeling(_dpl)) return null;
-                _dpl.SelectDocument(id);
-                return BewaarGeselecteerd();
+                int id = Laad(data);
+                if (id == 0) return null;
+                try
+                {
+                    if (!handeling(_dpl)) return null;
+                    _dpl.SelectDocument(id);
+                    return BewaarGeselecteerd();
+                }
+                catch (Exception ex) { Ui2Log.Fout("bewerking in de motor", ex); return null; }
+                finally { Verwijder(id); }
             }
-            catch (Exception ex) { Ui2Log.Fout("bewerking in de motor", ex); return null; }
-            finally { Verwijder(id); }
         }
 
         /// <summary>Een documentbewerking: uitvoeren, als stap vastleggen en melden.</summary>
