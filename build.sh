@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-pakketten=(mono-devel libgdiplus xvfb xauth ghostscript fonts-liberation2 fonts-dejavu-core qpdf poppler-utils softhsm2 opensc openssl xdotool tesseract-ocr cups printer-driver-cups-pdf)
+pakketten=(mono-devel libgdiplus xvfb xauth ghostscript fonts-liberation2 fonts-dejavu-core qpdf poppler-utils softhsm2 opensc openssl xdotool tesseract-ocr cups printer-driver-cups-pdf xdg-utils mupdf)
 ontbreekt=()
 for p in "${pakketten[@]}"; do dpkg -s "$p" >/dev/null 2>&1 || ontbreekt+=("$p"); done
 if [ ${#ontbreekt[@]} -gt 0 ]; then

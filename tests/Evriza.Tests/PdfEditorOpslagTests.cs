@@ -156,20 +156,18 @@ namespace Evriza.Tests
         public void HetEindresultaatGaatAlsKopieNaarDeStandaardviewer()
         {
             string map = Programma.MetProef();
-            // Mono opens a file by its type with xdg-open from PATH (the desktop's default viewer); here one that notes the file
-            string viewer = Path.Combine(map, "viewer");
-            Directory.CreateDirectory(viewer);
-            string gezien = Path.Combine(map, "viewer.log");
-            File.WriteAllText(Path.Combine(viewer, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + gezien + "\"\n");
-            Uit("chmod", "+x \"" + Path.Combine(viewer, "xdg-open") + "\"");
-            Environment.SetEnvironmentVariable("PATH", viewer + ":" + Environment.GetEnvironmentVariable("PATH"));
             string bron = KleinePdf.Paginas(Path.Combine(map, "offerte.pdf"), "Offerte 12");
             string kopie = null, tekst = null;
             Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster => Menu(venster, "ToonEindresultaat"), venster =>
             {
-                for (int i = 0; i < 50 && !File.Exists(gezien); i++) System.Threading.Thread.Sleep(100);
-                kopie = File.ReadAllText(gezien).Trim();
+                // xdg-open opens it in the default viewer for PDF, mupdf (build.sh installs both); the viewer of this window's copy
+                string eigen = "ui2_" + System.Diagnostics.Process.GetCurrentProcess().Id + "/";
+                System.Diagnostics.Process viewer = null;
+                for (int i = 0; i < 50 && viewer == null; i++, System.Threading.Thread.Sleep(100))
+                    viewer = System.Diagnostics.Process.GetProcessesByName("mupdf-x11").FirstOrDefault(p => File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(eigen));
+                kopie = File.ReadAllText("/proc/" + viewer.Id + "/cmdline").Split('\0')[1];
                 tekst = KleinePdf.Tekst(kopie);   // while the window is open: its temp folder goes when it closes
+                viewer.Kill();
             });
             Assert.Equal("offerte - voorbeeld.pdf", Path.GetFileName(kopie));
             Assert.NotEqual(bron, kopie);
