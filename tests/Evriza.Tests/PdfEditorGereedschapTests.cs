@@ -205,8 +205,10 @@ namespace Evriza.Tests
             Bewerk(pdf, "Briefpapier", (venster, paneel) =>
             {
                 Assert.Equal("Kantoor", Scherm.Veld<ComboBox>(paneel, "_sets").SelectedItem);
+                Scherm.Veld<ComboBox>(paneel, "_positie").SelectedIndex = 1;   // in front of the content
                 Klik(paneel, "_nuToepassen");
             });
+            Assert.False(PdfEditorOpslagTests.BriefpapierVoorTekst(pdf, 1, "Evriza archief"));
             Assert.Contains("BRIEFPAPIER", KleinePdf.Tekst(pdf));
             Assert.Contains("Evriza archief", KleinePdf.Tekst(pdf));
         }

@@ -241,7 +241,7 @@ namespace Evriza.Tests
         }
 
         /// <summary>Where the saved page's contents draw the letterhead (a captured page, Do) against its own text.</summary>
-        static bool BriefpapierVoorTekst(string pdf, int pagina, string tekst)
+        internal static bool BriefpapierVoorTekst(string pdf, int pagina, string tekst)
         {
             string qdf = Ontleed(pdf);
             string inhoud = qdf.Substring(qdf.IndexOf("%% Contents for page " + pagina));

@@ -150,6 +150,7 @@ namespace PDFixer.Ui2
             if (naam.Length == 0) { reden = "geenset"; return null; }
             var set = SetOfNull(naam);
             if (set == null) { reden = "setweg:" + naam; return null; }
+            set.FrontBack = Settings.Get("Letterhead", "InFront", "0") == "1" ? 0 : 1;   // de plaats die het paneel toont
             foreach (var o in set.Overlays.Where(o => o.Soort == 0 && o.PageOpt != 0)) if (!File.Exists(o.File)) { reden = "ontbreekt:" + o.File; return null; }
             bool iets = false;
             string fout = null;
