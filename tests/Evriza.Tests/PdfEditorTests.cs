@@ -117,6 +117,7 @@ namespace Evriza.Tests
 
                 Scherm.Roep(venster, "Nummering");
                 Control nummering = Paneel(venster, "NummeringFlyout");
+                Scherm.Veld<ComboBox>(nummering, "_font").SelectedItem = "Helvetica cursief";
                 Scherm.Doe(Scherm.Veld<Control>(nummering, "_toepassen"), "OnClick", EventArgs.Empty);
 
                 // the page menu's items: rotate page 1, page 4 up, delete page 2
@@ -134,7 +135,7 @@ namespace Evriza.Tests
             Assert.Contains("-4-", paginas[1].Replace(" ", ""));   // numbered before the move and the delete
             string info;
             KleinePdf.Gereedschap("pdffonts", "\"" + pdf + "\"", out info);
-            Assert.DoesNotContain("Courier", info);   // the panel's Helvetica, as every font chosen came out in Courier
+            Assert.Contains("Helvetica-Oblique", info);   // the font the panel names (every choice came out in Courier)
             KleinePdf.Gereedschap("pdfinfo", "-f 1 -l 3 \"" + pdf + "\"", out info);
             Assert.Matches(@"Page +1 rot: +90\n", info);
             Assert.Matches(@"Page +2 rot: +0\n", info);

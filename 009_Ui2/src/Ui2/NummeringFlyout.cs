@@ -62,8 +62,8 @@ namespace PDFixer.Ui2
             _font.DropDownStyle = ComboBoxStyle.DropDownList;
             _font.Font = Theme.Normaal;
             _font.Items.AddRange(new object[] {
-                "Courier", "Courier vet", "Courier cursief", "Courier vet-cursief",
-                "Helvetica", "Helvetica vet", "Helvetica cursief", "Helvetica vet-cursief",
+                "Courier", "Courier vet", "Courier vet-cursief", "Courier cursief",
+                "Helvetica", "Helvetica vet", "Helvetica vet-cursief", "Helvetica cursief",
                 "Times", "Times vet", "Times cursief", "Times vet-cursief", "Symbol" });
             _font.SelectedIndex = 4;
             _font.SetBounds(0, y, half, 22);
