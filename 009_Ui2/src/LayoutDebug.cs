@@ -158,7 +158,7 @@ namespace PDFixer
                 }
             }
 
-            sb.AppendLine("Proces-DPI          : " + form.DeviceDpi);
+            sb.AppendLine("Proces-DPI          : " + ObneVio.Beeld.Dpi(form));
             sb.AppendLine("UI-schaalfactor     : " + uiScale.ToString("0.###") + "  (door PDFixer toegepast)");
 
             sb.AppendLine("Venster             : status=" + form.WindowState

@@ -191,6 +191,34 @@ namespace Evriza.Tests
             Assert.True(Blauw(Pixel(pdf, 350, 250)));
         }
 
+        /// <summary>Right-clicks the page and picks the item of the menu that opens (Mono keeps every ToolStrip in ToolStripManager's list).</summary>
+        static void Menukeuze(Form venster, double x, double y, string tekst)
+        {
+            Muis(venster, "OnMouseUp", x, y, MouseButtons.Right);
+            var lijst = (System.Collections.IEnumerable)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            lijst.Cast<WeakReference>().Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible)
+                .SelectMany(m => m.Items.Cast<ToolStripItem>()).First(i => i.Text.StartsWith(tekst)).PerformClick();
+        }
+
+        [Fact]
+        public void RechtsklikmenuVerwijdertVeldEnVervangtAfbeelding()
+        {
+            string map = Programma.MetProef();
+            string formulier = Formulier(Path.Combine(map, "formulier.pdf")), pdf = MetAfbeelding(Path.Combine(map, "beeld.pdf"));
+            Assert.Empty(Bewerk(formulier, venster => Menukeuze(venster, 200, 562, "Veld verwijderen")));
+            string qdf;
+            KleinePdf.Gereedschap("qpdf", "--qdf --object-streams=disable \"" + formulier + "\" -", out qdf);
+            Assert.Contains("(bedrag)", qdf);
+            Assert.DoesNotContain("(datum)", qdf);
+            string blauw = Plaatje(Path.Combine(map, "blauw.png"), Color.Blue);
+            Assert.Empty(Bewerk(pdf, venster =>
+            {
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(blauw));
+                Menukeuze(venster, 150, 450, "Afbeelding vervangen");
+            }));
+            Assert.True(Blauw(Pixel(pdf, 150, 450)));
+        }
+
         [Fact]
         public void GeplaatsteObjectenSelecterenUitlijnenKopierenPlakkenEnVerwijderen()
         {

@@ -243,7 +243,7 @@ namespace PDFixer.Ui2
                 menu.Items.Add(TekstFlyout.Vertaal("ui2_field_fill", "Invullen"), null, (s, e) => BeginInvullen(veld, false));
             // Werk: het formulierveld wordt een eigen object, dat vrij verhuist en mag overlappen
             menu.Items.Add(TekstFlyout.Vertaal("ui2_field_move", "Veld verplaatsen of op maat maken"), null, (s, e) => NeemVeldOver(veld));
-            int maat = Math.Max(16, (int)Math.Round(16 * DeviceDpi / 96f));
+            int maat = Math.Max(16, (int)Math.Round(16 * ObneVio.Beeld.Dpi(this) / 96f));
             var prullaken = new Bitmap(maat, maat);
             using (var gg = Graphics.FromImage(prullaken))
             {

@@ -577,7 +577,7 @@ namespace PDFixer.Ui2
             int dpi = 96;
             try
             {
-                dpi = DeviceDpi;
+                dpi = ObneVio.Beeld.Dpi(this);
             }
             catch (Exception) { }
             ZetZoom((int)Math.Round(100.0 * dpi / 150.0));

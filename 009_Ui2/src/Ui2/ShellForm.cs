@@ -2689,7 +2689,7 @@ namespace PDFixer.Ui2
 		/// <summary>De dikte van de vensterrand bij de huidige DPI.</summary>
 		private int RandDikte()
 		{
-			try { return GetSystemMetricsForDpi(SM_CYFRAME, (uint)DeviceDpi) + GetSystemMetricsForDpi(SM_CXPADDEDBORDER, (uint)DeviceDpi); }
+			try { return GetSystemMetricsForDpi(SM_CYFRAME, (uint)ObneVio.Beeld.Dpi(this)) + GetSystemMetricsForDpi(SM_CXPADDEDBORDER, (uint)ObneVio.Beeld.Dpi(this)); }
 			catch (EntryPointNotFoundException) { return GetSystemMetrics(SM_CYFRAME) + GetSystemMetrics(SM_CXPADDEDBORDER); }
 		}
 

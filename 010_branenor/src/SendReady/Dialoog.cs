@@ -57,19 +57,3 @@ namespace RalviTra
         protected static string Tekst(string sleutel, string terugval) { return VwoForm.TekstVoor(sleutel, terugval); }
     }
 }
-
-namespace RalviTra
-{
-    /// <summary>Control.DeviceDpi (.NET 4.7) is er niet in de WinForms van Mono; daar telt het scherm als 96 dpi.</summary>
-    internal static class Beeld
-    {
-        public static int Dpi(Control c)
-        {
-            try { return DeviceDpi(c); }
-            catch (MissingMethodException) { return 96; }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static int DeviceDpi(Control c) { return c.DeviceDpi; }
-    }
-}

@@ -227,4 +227,17 @@ namespace ObneVio
             return venster;
         }
     }
+
+    /// <summary>Control.DeviceDpi (.NET 4.7) is er niet in de WinForms van Mono; daar telt het scherm als 96 dpi.</summary>
+    public static class Beeld
+    {
+        public static int Dpi(Control c)
+        {
+            try { return DeviceDpi(c); }
+            catch (MissingMethodException) { return 96; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int DeviceDpi(Control c) { return c.DeviceDpi; }
+    }
 }

@@ -63,7 +63,7 @@ namespace PDFixer.Ui2
                 return;
             }
             ContextMenuStrip menu = new ContextMenuStrip();
-            int zijde = Math.Max(16, (int)Math.Round(16 * DeviceDpi / 96.0));
+            int zijde = Math.Max(16, (int)Math.Round(16 * ObneVio.Beeld.Dpi(this) / 96.0));
             Bitmap bakje = new Bitmap(zijde, zijde);
             using (Graphics bg = Graphics.FromImage(bakje))
             {
