@@ -206,9 +206,22 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void HandtekeningtoolZegtInHetEngelsDatHierGeenCameraIs()
+        {
+            var gezien = Scherm.Draai("EvrizaSignatureTool.exe", "", new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
+            {
+                Scherm.Veld<Button>(venster, "btnWebcam").PerformClick();
+                venster.Close();
+            })) });
+            Assert.Contains(gezien, t => t.Contains("No camera is available here."));
+        }
+
+        [Fact]
         public void HandtekeningtoolBewaartEenHandtekeningDieBeldeTixAanbiedt()
         {
-            string foto = Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Black), opgeslagen = Path.Combine(_map, "mijn-handtekening.png");
+            string foto = Path.Combine(_map, "foto.jpg"), opgeslagen = Path.Combine(_map, "mijn-handtekening.png");
+            // a JPEG without a resolution (JFIF units 0), as a camera may write it: Mono reads 0 dpi there
+            using (var b = new System.Drawing.Bitmap(Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Black))) b.Save(foto, System.Drawing.Imaging.ImageFormat.Jpeg);
             // SignToolForm is TalbeNiaixer's: the window is answered as a named one, and works after the answer returns
             Scherm.Draai("EvrizaSignatureTool.exe", "", new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
             {

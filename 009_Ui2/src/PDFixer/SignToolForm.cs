@@ -482,6 +482,7 @@ namespace PDFixer
         {
             if (_masterImage != null) _masterImage.Dispose();
             _masterImage = new Bitmap(path);
+            if (_masterImage.HorizontalResolution <= 0 || _masterImage.VerticalResolution <= 0) _masterImage.SetResolution(96, 96);   // Mono: 0 dpi waar Windows 96 geeft
             _originalImage = (Bitmap)((Bitmap)_masterImage.Clone()).Fit2PictureBox(pcbImage);
             _currentImage = (Bitmap)_originalImage.Clone();
             pcbImage.Image = _currentImage;
