@@ -49,7 +49,7 @@ namespace Evriza.Tests
         }
 
         /// <summary>The runs of this program that this test process started (Mono names them all mono-sgen).</summary>
-        static List<Process> Kinderen(string exe)
+        internal static List<Process> Kinderen(string exe)
         {
             string ik = Process.GetCurrentProcess().Id.ToString();
             return Process.GetProcesses().Where(p =>

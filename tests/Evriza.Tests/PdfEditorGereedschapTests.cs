@@ -216,14 +216,14 @@ namespace Evriza.Tests
             Assert.Contains(gezien, t => t.Contains("No camera is available here."));
         }
 
-        [Fact]
-        public void HandtekeningtoolBewaartEenHandtekeningDieBeldeTixAanbiedt()
+        /// <summary>Makes a signature of a photo in EvrizaSignatureTool.exe, started with these arguments, and saves it.</summary>
+        private string MaakHandtekening(string argumenten)
         {
             string foto = Path.Combine(_map, "foto.jpg"), opgeslagen = Path.Combine(_map, "mijn-handtekening.png");
             // a JPEG without a resolution (JFIF units 0), as a camera may write it: Mono reads 0 dpi there
             using (var b = new System.Drawing.Bitmap(Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Black))) b.Save(foto, System.Drawing.Imaging.ImageFormat.Jpeg);
             // SignToolForm is TalbeNiaixer's: the window is answered as a named one, and works after the answer returns
-            Scherm.Draai("EvrizaSignatureTool.exe", "", new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
+            Scherm.Draai("EvrizaSignatureTool.exe", argumenten, new Dictionary<string, Action<Form>> { ["SignToolForm"] = venster => venster.BeginInvoke((Action)(() =>
             {
                 Scherm.Antwoorden.Enqueue(Scherm.Bestand(foto));
                 Scherm.Veld<Button>(venster, "btnSelectPicture").PerformClick();
@@ -231,12 +231,33 @@ namespace Evriza.Tests
                 Scherm.Antwoorden.Enqueue(Scherm.Bestand(opgeslagen));
                 Scherm.Veld<Button>(venster, "btnSaveSignature").PerformClick();
             })) });
+            return opgeslagen;
+        }
+
+        [Fact]
+        public void HandtekeningtoolBewaartEenHandtekeningDieBeldeTixAanbiedt()
+        {
+            // started by the dashboard's step "sig": once saved, the step is done
+            string opgeslagen = MaakHandtekening("/startstap:sig");
+            Assert.Equal("1", Ini.Lees("Onboarding", "Klaar_sig"));
             using (var b = new System.Drawing.Bitmap(opgeslagen)) Assert.Equal(0, b.GetPixel(2, 2).A);   // the paper made transparent
 
             // BeldeTix reads it under Signtool (the registry's names know no case): its example set places it
             Scherm.Draai("BeldeTix.exe", "/voorbeeld", venster => { });
             using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Ini.Tak + "\\Sign_DB\\Sign_Files"))
                 Assert.Contains(opgeslagen, k.GetValueNames());
+        }
+
+        [Fact]
+        public void DeRondleidingHandtekeningGaatNaHetBewarenVerderInBeldeTix()
+        {
+            MaakHandtekening("/startstap:rhs");
+            System.Diagnostics.Process beldeTix = BradeToTests.Kinderen("BeldeTix.exe").Single();
+            string opdracht = File.ReadAllText("/proc/" + beldeTix.Id + "/cmdline");
+            beldeTix.Kill();
+            beldeTix.WaitForExit();
+            Assert.Contains("/startstap:rhs", opdracht);
+            Assert.Contains("/voorbeeld", opdracht);
         }
     }
 }

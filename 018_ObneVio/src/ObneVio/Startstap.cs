@@ -117,7 +117,8 @@ namespace ObneVio
             return FB.linivar("Onboarding", "Klaar_" + kort, "") == "1";
         }
 
-        internal static void ZetKlaar(string kort)
+        /// <summary>Deze stap is afgerond (ook buiten een pagina met Stand, bv. als het programma zelf het werk ziet gebeuren).</summary>
+        public static void ZetKlaar(string kort)
         {
             if (!string.IsNullOrEmpty(kort)) FB.winivar("Onboarding", "Klaar_" + kort, "1");
         }
