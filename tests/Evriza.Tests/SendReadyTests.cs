@@ -157,9 +157,14 @@ namespace Evriza.Tests
         public void VanuitHetDashboardZetDeDemoHaarDocumentEnAdresKlaar()
         {
             Begin();
-            string adres = null;
+            string adres = null, lagen = null;
             List<string> vensters = Scherm.Draai("Evriza_SendReady.exe", "/demostart", Antwoorden(("MessageBoxForm", Ja)),
-                venster => { }, venster => adres = (string)Scherm.Veld<ListBox>(venster, "emaillst").SelectedItem);
+                venster => { }, venster => adres = (string)Scherm.Veld<ListBox>(venster, "emaillst").SelectedItem, venster =>
+                {
+                    TreeView boom = Scherm.Veld<TreeView>(venster, "boom");
+                    boom.SelectedNode = boom.Nodes.Find("set/i/Demo-letterhead", true)[0];
+                    lagen = Scherm.Veld<Label>(venster, "vkSetSub").Text;
+                });
 
             Assert.Equal("support@vendor.example", adres);
             Assert.Equal("123123", Regel("support@vendor.example").Split(';')[2]);
@@ -171,6 +176,7 @@ namespace Evriza.Tests
             Assert.Contains("// Evriza SendReady demo v3", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_Demo-letterhead.txt")));
             Assert.Equal("Demo-letterhead", Ini.Lees("Letterhead", "DemoSetName"));   // the set RensaRio's /demoset made is the one the label names
             Assert.Contains(vensters, v => v.StartsWith("Evriza PDF SendReady"));   // asked first
+            Assert.Contains("Evriza-demo-briefpapier.pdf, Evriza-demo-vervolgpapier.pdf, Evriza-demo-specificatie.pdf", lagen);   // the set's layers in their order
         }
     
         /// <summary>The portal stand-in on a free port, the licence state its check would leave, the organisation key made here.</summary>

@@ -211,7 +211,7 @@ namespace RalviTra
                 using (RegistryKey sl = Registry.CurrentUser.OpenSubKey(FB.IniFile(null) + "\\Overlay_DB\\Set_Def\\" + set))
                 {
                     if (sl != null)
-                        foreach (string regNaam in sl.GetValueNames())
+                        foreach (string regNaam in FB.WaardenamenOpVolgorde(FB.IniFile(null) + "\\Overlay_DB\\Set_Def\\" + set))
                         {
                             string bestand = FB.linivar("Overlay_DB\\Ovl_Def\\" + regNaam, "File", "");
                             if (bestand.Length == 0)
