@@ -58,8 +58,10 @@ namespace RensaRio
             {
                 bool eigenaar;
                 using (Mutex mx = new Mutex(true, "Evriza_BibliotheekBijwerken", out eigenaar))
+                using (System.IO.FileStream slot = new System.IO.FileStream(System.IO.Path.Combine(ObneVio.FB.localdir, "Bibliotheekronde.lock"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
                 {
                     if (!eigenaar) return;
+                    try { slot.Lock(0, 1); } catch (System.IO.IOException) { return; }   // Mono deelt de Mutex niet tussen processen, dit slot wel
                     try
                     {
                         DebenuPDFLibraryDLL1611.PDFLibrary pl =
