@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace Evriza.Tests
 {
@@ -46,6 +47,10 @@ namespace Evriza.Tests
                         Xdotool("key --window " + id + " Return");
                     }
                 }
+                // PelroRen's rounds start the library round (RensaRio.exe of this bin/) without waiting: it runs on into no other test
+                string rensaRio = Path.Combine(Bin, "RensaRio.exe");
+                for (int i = 0; i < 300 && Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(d + "/cmdline").Contains(rensaRio); } catch (Exception) { return false; } }); i++)
+                    System.Threading.Thread.Sleep(200);
                 return p.ExitCode;
             }
         }

@@ -455,11 +455,8 @@ namespace Evriza.Tests
             for (int i = 0; i < 32; i++) KleinePdf.Paginas(Path.Combine(bedrijf, "blad" + i + ".pdf"), "BLAD " + i);
             Ini.Zet("Briefpapier", "Bedrijfsmap", bedrijf);
 
-            // DAILY starts the round twice, once without waiting: wait till no round of this bin/ runs
+            // DAILY starts the round twice, the first time without waiting
             Assert.Equal(0, Programma.StartEnBeantwoord("PelroRen.exe", "DAILY", Map, "PelroRen", new List<string>()));
-            string rensaRio = Path.Combine(Programma.Bin, "RensaRio.exe");
-            for (int i = 0; i < 300 && Directory.GetDirectories("/proc").Any(d => { try { return File.ReadAllText(d + "/cmdline").Contains(rensaRio); } catch (Exception) { return false; } }); i++)
-                System.Threading.Thread.Sleep(200);
             string log = File.ReadAllText(Bibliotheek("Briefpapierbron.log"));
             Assert.Equal(32, log.Split('\n').Count(r => r.Contains("nieuw in de bibliotheek")));
             Assert.DoesNotContain("niet bijgewerkt", log);
