@@ -176,7 +176,7 @@ namespace Evriza.Tests
             Assert.Contains("// Evriza SendReady demo v3", File.ReadAllText(Path.Combine(Ini.Lokaal, "Email_user_Demo-letterhead.txt")));
             Assert.Equal("Demo-letterhead", Ini.Lees("Letterhead", "DemoSetName"));   // the set RensaRio's /demoset made is the one the label names
             Assert.Contains(vensters, v => v.StartsWith("Evriza PDF SendReady"));   // asked first
-            Assert.Contains("Evriza-demo-briefpapier.pdf, Evriza-demo-vervolgpapier.pdf, Evriza-demo-specificatie.pdf", lagen);   // the set's layers in their order
+            Assert.Contains("Evriza-demo-briefpapier.pdf (First page only), Evriza-demo-vervolgpapier.pdf (Page 2 to the end), Evriza-demo-specificatie.pdf (Last page only)", lagen);   // the set's layers in their order, with their pages
         }
     
         /// <summary>The portal stand-in on a free port, the licence state its check would leave, the organisation key made here.</summary>
