@@ -272,6 +272,11 @@ namespace Evriza.Tests
                 System.Windows.Forms.Timer klok = Scherm.Veld<System.Windows.Forms.Timer>(venster, "_aanvraagKlok");
                 Assert.True(klok.Enabled);
                 Assert.Equal(60000, klok.Interval);
+            }, venster =>
+            {
+                // the check runs on a thread of the pool, which on a busy machine can start late, behind the background work
+                // (offer, revocation check, expiry and usage reports) of this and earlier windows: the window stays until the check has reported back
+                for (int i = 0; i < 600 && Scherm.Veld<bool>(venster, "_aanvraagBezig"); i++) { Application.DoEvents(); Thread.Sleep(100); }
             }));
             WachtOp(() => (Ini.Lees("LicProcCloud", "AanvraagNakeken") ?? "").StartsWith(DateTime.Now.ToString("yyyy-MM-dd")));
             Assert.Equal("wacht", Ini.Lees("LicProcCloud", "AanvraagStand"));   // the server is out of reach: still waiting

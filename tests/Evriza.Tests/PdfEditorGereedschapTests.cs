@@ -184,11 +184,32 @@ namespace Evriza.Tests
         [Fact]
         public void Watermerk()
         {
-            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste pagina");
-            Bewerk(pdf, "Watermerk", (venster, paneel) => Scherm.Veld<ComboBox>(paneel, "_tekst").Text = "CONCEPT");
-            string tekst;
-            KleinePdf.Gereedschap("pdftotext", "-raw \"" + pdf + "\" -", out tekst);   // diagonal: one letter a line
-            Assert.Contains("CONCEPT", tekst.Replace("\n", ""));
+            foreach (int richting in new[] { 0, 1 })   // diagonal, straight
+            {
+                string pdf = KleinePdf.Paginas(Path.Combine(_map, "a" + richting + ".pdf"), "");
+                Bewerk(pdf, "Watermerk", (venster, paneel) =>
+                {
+                    Scherm.Veld<ComboBox>(paneel, "_richting").SelectedIndex = richting;
+                    Scherm.Veld<ComboBox>(paneel, "_tekst").Text = "CONCEPT";
+                });
+                string tekst;
+                KleinePdf.Gereedschap("pdftotext", "-raw \"" + pdf + "\" -", out tekst);   // diagonal: one letter a line
+                Assert.Contains("CONCEPT", tekst.Replace("\n", ""));
+                // as the preview (WatermerkTekenaar) shows it: 0.55 of the diagonal or 0.7 of the width long, in the page's middle
+                Pixel(pdf, 0, 0);
+                var inkt = new List<System.Drawing.Point>();
+                using (var b = new System.Drawing.Bitmap(pdf + ".png"))
+                    for (int y = 0; y < b.Height; y++)
+                        for (int x = 0; x < b.Width; x++)
+                            if (b.GetPixel(x, y).GetBrightness() < 0.9f) inkt.Add(new System.Drawing.Point(x, y));
+                double hoek = richting == 0 ? Math.Atan2(842, 595) : 0, lengte = richting == 0 ? Math.Sqrt(595 * 595 + 842 * 842) * 0.55 : 595 * 0.7;
+                // along the text and across it, from the page's middle
+                var langs = inkt.Select(p => (p.X + 0.5 - 297.5) * Math.Cos(hoek) - (p.Y + 0.5 - 421) * Math.Sin(hoek)).ToList();
+                var dwars = inkt.Select(p => (p.X + 0.5 - 297.5) * Math.Sin(hoek) + (p.Y + 0.5 - 421) * Math.Cos(hoek)).ToList();
+                Assert.InRange(langs.Max() - langs.Min(), lengte * 0.95, lengte * 1.01);
+                Assert.InRange((langs.Max() + langs.Min()) / 2, -5, 5);
+                Assert.InRange((dwars.Max() + dwars.Min()) / 2, -5, 5);
+            }
         }
     
         [Fact]

@@ -280,6 +280,28 @@ namespace Evriza.Tests
             Assert.Contains("/BM /Multiply", Ontleed(scan));
         }
 
+        [Fact]
+        public void NaBriefpapierProberenZonderSetsKanHetBriefpapierOokVoorDeInhoud()
+        {
+            string map = Programma.MetProef();
+            Ini.Zet("UI", "Shell", "1");
+            string voor = KleinePdf.Paginas(Path.Combine(map, "voor.pdf"), "Een");
+            bool zonderSets = true;
+            Scherm.Draai("TalbeNiaixer.exe", "", venster =>
+            {
+                zonderSets = Paneel<ComboBox>(venster, "cmbPos").Enabled;
+                Scherm.Doe(Scherm.Veld<Control>(Scherm.Veld<Control>(venster, "_startView"), "_briefpapier"), "OnClick", EventArgs.Empty);
+            }, OpenKlassiek(voor), venster =>
+            {
+                Assert.True(Paneel<ComboBox>(venster, "cmbPos").Enabled);
+                Paneel<ComboBox>(venster, "cmbPos").SelectedIndex = 1;   // in front
+                Opslaan(venster);
+            });
+            Assert.False(zonderSets);
+            Assert.Contains("Pages:           3", Uit("pdfinfo", "\"" + voor + "\""));
+            Assert.False(BriefpapierVoorTekst(voor, 2, "Een"));
+        }
+
         /// <summary>The pixels of a page image darker than light grey, every third one counted.</summary>
         static int Inkt(PictureBox plaats)
         {

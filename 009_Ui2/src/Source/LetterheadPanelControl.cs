@@ -231,6 +231,7 @@ namespace PDFixer {
             bool any = cmbSet.Items.Count > 0;
             cmbSet.Enabled = any;
             chkApply.Enabled = any;
+            cmbPos.Enabled = any;
             chkPreview.Enabled = any && chkApply.Checked;
             btnApplyNow.Enabled = any && _docLoaded;
             _updating = false;

@@ -126,7 +126,10 @@ namespace PDFixer.Ui2
         {
             int f = dpl.AddStandardFont(wm.Vet ? 5 : 4);
             if (f != 0) dpl.SelectFont(f);
-            double korps = Math.Max(12, Math.Min(w, h) / Math.Max(4, wm.Tekst.Length) * 1.6);
+            // Zoals het voorbeeld (WatermerkTekenaar): 0,55 van de diagonaal bij schuin, anders 0,7 van de breedte.
+            dpl.SetTextSize(40);
+            double breed40 = dpl.GetTextWidth(wm.Tekst), gewenst = wm.Schuin ? Math.Sqrt(w * w + h * h) * 0.55 : w * 0.7;
+            double korps = breed40 > 0 ? Math.Max(6, Math.Min(400, 40 * gewenst / breed40)) : 40;
             dpl.SetTextSize(korps);
             dpl.SetTextColor(wm.Kleur.R / 255.0, wm.Kleur.G / 255.0, wm.Kleur.B / 255.0);
             dpl.SetTransparency(Math.Max(0, Math.Min(95, wm.Transparantie)));
@@ -134,8 +137,8 @@ namespace PDFixer.Ui2
             if (wm.Schuin)
             {
                 double hoek = Math.Atan2(h, w);
-                double cx = w / 2 - Math.Cos(hoek) * tb / 2 - Math.Sin(hoek) * korps / 3;
-                double cy = h / 2 + Math.Sin(hoek) * tb / 2 - Math.Cos(hoek) * korps / 3;
+                double cx = w / 2 - Math.Cos(hoek) * tb / 2 + Math.Sin(hoek) * korps / 3;
+                double cy = h / 2 + Math.Sin(hoek) * tb / 2 + Math.Cos(hoek) * korps / 3;
                 dpl.DrawRotatedText(cx, cy, hoek * 180 / Math.PI, wm.Tekst);
             }
             else dpl.DrawText((w - tb) / 2, h / 2 + korps / 3, wm.Tekst);

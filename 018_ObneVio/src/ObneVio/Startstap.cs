@@ -156,7 +156,7 @@ namespace ObneVio
         private int _nu;
 
         private readonly Label _stap = new Label { AutoSize = true, ForeColor = Suitestijl.Grijs };
-        private readonly Label _tekst = new Label { AutoSize = true, ForeColor = Suitestijl.Inkt, MaximumSize = new Size(340, 0) };
+        private readonly Label _tekst = new Label { AutoSize = true, ForeColor = Suitestijl.Inkt, MaximumSize = new Size(340, 0), UseMnemonic = false };
         private readonly FlowLayoutPanel _knoppen = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, MaximumSize = new Size(340, 0) };
 
         private Startstapvenster(Form eigenaar, string kort, Startstap.Actie actie)
