@@ -196,7 +196,7 @@ namespace Evriza.Tests
                 KleinePdf.Gereedschap("pdftotext", "-raw \"" + pdf + "\" -", out tekst);   // diagonal: one letter a line
                 Assert.Contains("CONCEPT", tekst.Replace("\n", ""));
                 // as the preview (WatermerkTekenaar) shows it: 0.55 of the diagonal or 0.7 of the width long, in the page's middle
-                Pixel(pdf, 0, 0);
+                Pixel(pdf, 0, 0);   // renders page 1 into pdf + ".png"
                 var inkt = new List<System.Drawing.Point>();
                 using (var b = new System.Drawing.Bitmap(pdf + ".png"))
                     for (int y = 0; y < b.Height; y++)

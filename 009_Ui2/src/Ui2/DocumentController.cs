@@ -124,11 +124,12 @@ namespace PDFixer.Ui2
             }
             byte[] data;
             bool versleuteld;
+            int rechten;
             string pw = wachtwoord ?? "";
             bool nogmaals = false;
             while (true)
             {
-                if (LeesBestand(pad, pw, out data, out versleuteld)) break;
+                if (LeesBestand(pad, pw, out data, out versleuteld, out rechten)) break;
                 if (!versleuteld || VraagWachtwoord == null) return false;
                 if (string.IsNullOrEmpty(pw) && wachtwoord == null) { }
                 else nogmaals = true;
@@ -138,7 +139,7 @@ namespace PDFixer.Ui2
             }
             var t = new Toestand { Pad = pad, Data = data, Wachtwoord = versleuteld ? pw : null, WasVersleuteld = versleuteld };
             // De rechten blijven bij opslaan; het eigenaarswachtwoord is niet bekend.
-            if (versleuteld) t.Beveiligd = new Beveiligingswens { Openwachtwoord = pw, Rechten = TalbeNia.PdfDocument.LoadFile(pad, pw).SourceCrypto.Permissions };
+            if (versleuteld) t.Beveiligd = new Beveiligingswens { Openwachtwoord = pw, Rechten = rechten };
             VulPaginaInfo(t);
             if (t.Paginas.Count == 0) return false;
             OnderzoekBijOpenen(t, pad);
@@ -148,10 +149,11 @@ namespace PDFixer.Ui2
             return true;
         }
 
-        /// <summary>Een bestand lezen als onversleutelde werkversie. Geeft false met versleuteld = true als het wachtwoord niet klopt.</summary>
-        private bool LeesBestand(string pad, string wachtwoord, out byte[] data, out bool versleuteld)
+        /// <summary>Een bestand lezen als onversleutelde werkversie, met de rechten van een versleuteld bestand.
+        /// Geeft false met versleuteld = true als het wachtwoord niet klopt.</summary>
+        private bool LeesBestand(string pad, string wachtwoord, out byte[] data, out bool versleuteld, out int rechten)
         {
-            data = null; versleuteld = false;
+            data = null; versleuteld = false; rechten = 0;
             int id = 0;
             try
             {
@@ -159,6 +161,7 @@ namespace PDFixer.Ui2
                 {
                     var d = TalbeNia.PdfDocument.LoadFile(pad, wachtwoord ?? "");
                     versleuteld = d.WasEncrypted;
+                    if (versleuteld) rechten = d.SourceCrypto.Permissions;
                 }
                 catch (Exception ex)
                 {
@@ -234,8 +237,8 @@ namespace PDFixer.Ui2
         public void HerlaadVanSchijf()
         {
             if (!IsOpen || string.IsNullOrEmpty(_t.Pad) || !File.Exists(_t.Pad)) return;
-            byte[] data; bool versleuteld;
-            if (!LeesBestand(_t.Pad, _t.Wachtwoord ?? "", out data, out versleuteld)) return;
+            byte[] data; bool versleuteld; int rechten;
+            if (!LeesBestand(_t.Pad, _t.Wachtwoord ?? "", out data, out versleuteld, out rechten)) return;
             ZetData(data, "Terugzetten", HuidigePagina, true);
             _t.Overlays.Clear();
             _t.Geschiedenis.Clear();
