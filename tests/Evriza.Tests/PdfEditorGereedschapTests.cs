@@ -211,6 +211,21 @@ namespace Evriza.Tests
                 Assert.InRange((dwars.Max() + dwars.Min()) / 2, -5, 5);
             }
         }
+
+        [Fact]
+        public void WatermerkInHetGekozenLettertype()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "");
+            Bewerk(pdf, "Watermerk", (venster, paneel) =>
+            {
+                Scherm.Veld<ComboBox>(paneel, "_lettertype").SelectedItem = "Times New Roman";   // "Vet" is ticked by default
+                Scherm.Veld<ComboBox>(paneel, "_tekst").Text = "CONCEPT";
+            });
+            string fonts;
+            KleinePdf.Gereedschap("pdffonts", "\"" + pdf + "\"", out fonts);
+            Assert.Matches(@"\+LiberationSerif-Bold +TrueType +WinAnsi +yes", fonts);   // fonts-liberation2 stands in for Times New Roman
+            Assert.DoesNotContain("Helvetica-Bold", fonts);   // the page's own text is in Helvetica
+        }
     
         [Fact]
         public void BriefpapierUitEenSet()

@@ -114,6 +114,31 @@ namespace Evriza.Tests
         }
     
         [Fact]
+        public void MetPdf20BrotliInDeInstellingenIsHetOpgeslagenBestandPdf20EnGaatHetWeerOpen()
+        {
+            string map = Programma.MetProef();
+            string bron = KleinePdf.Paginas(Path.Combine(map, "brief.pdf"), "Offerte voor een PDF 2.0 met Brotli");
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                Scherm.Roep(venster, "ToonInstellingen");   // the gear
+                Scherm.Antwoorden.Enqueue(f => Scherm.Knop(f, "OK"));   // the warning
+                Scherm.Veld<CheckBox>(Scherm.Veld<System.Collections.IList>(venster, "_open")[0], "_brotli").Checked = true;
+                Assert.True((bool)Scherm.Roep(venster, "Opslaan", false));
+            });
+            string inhoud = File.ReadAllText(bron, System.Text.Encoding.GetEncoding(28591));
+            Assert.StartsWith("%PDF-2.0", inhoud);
+            Assert.Contains("/BrotliDecode", inhoud);
+            string tekst = null;
+            Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
+            {
+                object doc = Scherm.Veld<object>(venster, "_doc");
+                var regel = ((System.Collections.IList)doc.GetType().GetMethod("Tekstregels").Invoke(doc, new object[] { 1 }))[0];
+                tekst = (string)regel.GetType().GetField("Tekst").GetValue(regel);
+            });
+            Assert.Equal("Offerte voor een PDF 2.0 met Brotli", tekst);
+        }
+    
+        [Fact]
         public void OndertekenenMetHetCertificaatOpDeKaartGeeftEenIntacteHandtekeningDieDeStatusbalkToont()
         {
             string map = Programma.MetProef();

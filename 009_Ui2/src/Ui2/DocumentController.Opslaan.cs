@@ -124,7 +124,10 @@ namespace PDFixer.Ui2
 
         private static void TekenWatermerk(PDFLibrary dpl, WatermerkInstelling wm, double w, double h)
         {
-            int f = dpl.AddStandardFont(wm.Vet ? 5 : 4);
+            // Het gekozen lettertype ingebed (met "Bold" in de naam het vette bestand); zonder keuze of bestand Helvetica.
+            string bestand = string.IsNullOrEmpty(wm.Lettertype) ? null : TalbeNia.Zetwerk.InbedbaarFontBestand(wm.Lettertype + (wm.Vet ? " Bold" : ""));
+            int f = bestand != null ? dpl.AddTrueTypeFontFromFile(bestand) : 0;
+            if (f <= 0) f = dpl.AddStandardFont(wm.Vet ? 5 : 4);
             if (f != 0) dpl.SelectFont(f);
             // Zoals het voorbeeld (WatermerkTekenaar): 0,55 van de diagonaal bij schuin, anders 0,7 van de breedte.
             dpl.SetTextSize(40);
@@ -231,12 +234,13 @@ namespace PDFixer.Ui2
                 {
                     if (Versleutelt && !Versleutel(_dpl)) return false;
                     string tijdelijk = pad + ".tmp";
+                    _dpl.OutputPdf20Brotli = Settings.Get("Opslaan", "Pdf20Brotli", "0") == "1";   // InstellingenFlyout; alleen voor dit bestand
                     if (_dpl.SaveToFile(tijdelijk) != 1) { if (Versleutelt) return false; File.WriteAllBytes(tijdelijk, werk); }
                     PdfAOpslag = _dpl.LastPdfAOpslag;
                     if (File.Exists(pad)) File.Delete(pad);
                     File.Move(tijdelijk, pad);
                 }
-                finally { Verwijder(id); }
+                finally { _dpl.OutputPdf20Brotli = false; Verwijder(id); }
 
                 // De objecten zitten nu in het bestand: de werkversie wordt wat er staat (terug te draaien).
                 if (!ReferenceEquals(gebakken, _t.Data))
