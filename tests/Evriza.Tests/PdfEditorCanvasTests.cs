@@ -277,6 +277,36 @@ namespace Evriza.Tests
             Assert.True(Blauw(Pixel(pdf, 183, 290)) && Wit(Pixel(pdf, 183, 345)));     // its copy 8 pt right and down
         }
 
+        [Fact]
+        public void TekstvakOpDePaginaKomtInDePdf()
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(Programma.MetProef(), "a.pdf"), "Appelboom");
+            Assert.Empty(Bewerk(pdf, venster =>
+            {
+                Scherm.Roep(venster, "ToonFlyout", Enum.Parse(venster.GetType().Assembly.GetType("PDFixer.Ui2.Gereedschap"), "Tekst"));
+                Scherm.Doe(Scherm.Veld<Control>(Scherm.Veld<System.Collections.IList>(venster, "_open")[0], "_tekstvak"), "OnClick", EventArgs.Empty);
+                Sleep(venster, 72, 500, 400, 470);
+                Scherm.Veld<TextBox>(Canvas(venster), "_ebVakje").Text = "Nieuw tekstvak Zonnebloem";
+            }));
+            Assert.Contains("Nieuw tekstvak Zonnebloem", KleinePdf.Tekst(pdf));
+        }
+
+        [Fact]
+        public void AfbeeldingOnderDeTekstKomtVoorDeTekstVanDePagina()
+        {
+            string map = Programma.MetProef();
+            string pdf = KleinePdf.Paginas(Path.Combine(map, "a.pdf"), "Appelboom"), rood = Plaatje(Path.Combine(map, "rood.png"), Color.Red);
+            Assert.Empty(Bewerk(pdf, venster =>
+            {
+                Scherm.Roep(venster, "PlaatsAfbeelding", rood, false);
+                Control balk = Scherm.Veld<Control>(Canvas(venster), "_balk");
+                Scherm.Doe(Scherm.Alle(balk).First(k => Scherm.Veld<ToolTip>(balk, "_tip").GetToolTip(k) == "Onder de tekst leggen"), "OnClick", EventArgs.Empty);
+            }));
+            string inhoud;   // the page's content streams as one, in their order
+            KleinePdf.Gereedschap("qpdf", "--qdf --coalesce-contents --object-streams=disable \"" + pdf + "\" -", out inhoud);
+            Assert.InRange(inhoud.IndexOf(" Do", StringComparison.Ordinal), 0, inhoud.IndexOf("BT", StringComparison.Ordinal));
+        }
+
         /// <summary>How many pixels of the canvas as drawn have the orange of a search hit.</summary>
         static int Gemarkeerd(Control canvas)
         {

@@ -102,12 +102,14 @@ namespace PDFixer.Ui2
                 dpl.SetOrigin(1); dpl.SetMeasurementUnits(0);
                 dpl.NormalizePage(3);
                 double w = dpl.PageWidth(), h = dpl.PageHeight();
-                // Achtergrondbeelden eerst, zodat ze onder de rest liggen.
+                // Achtergrondbeelden eerst, zodat ze onder de rest liggen; hun stroom gaat vóór de eigen inhoud (zoals briefpapier achter).
+                int onder = 0;
                 foreach (var obj in lijst.OrderBy(o => o is ImageOverlayObject && ((ImageOverlayObject)o).Achter ? 0 : 1))
                 {
                     NieuweStroom(dpl);
                     try { obj.ApplyToPdf(dpl, w, h, fonts, namen, ids); }
                     catch (Exception ex) { Ui2Log.Fout("object tekenen", ex); }
+                    if (obj is ImageOverlayObject && ((ImageOverlayObject)obj).Achter) dpl.MoveContentStream(dpl.ContentStreamCount(), ++onder);
                 }
                 if (merk) { NieuweStroom(dpl); TekenWatermerk(dpl, wm, w, h); }
                 if (proefstempel) { NieuweStroom(dpl); TekenProefstempel(dpl, w, h); }

@@ -442,11 +442,22 @@ namespace PDFixer.Ui2
         {
             achter = null;
             LaatsteWeigering = null;
-            if (blok == null || blok.Regels.Count == 0) return null;
+            if (blok != null && blok.Regels.Count == 0) return null;
             PdfDocument doc; PaginaModel model;
             if (!LeesModel(pagina, out doc, out model)) return null;
             try
             {
+                if (blok == null)
+                {
+                    // een nieuw vak: de opmaak en het lettertype die ZetBlok zal gebruiken
+                    var op = CanvasHost.NieuweBlokOpmaak();
+                    var nplan = new Bewerking(doc, doc.Pages[pagina - 1], model).KiesFont(StijlVan(model, null, op.Familie, op.Korps, (op.R << 16) | (op.G << 8) | op.B, false, false), "");
+                    if (nplan.Meet == null) { LaatsteWeigering = nplan.Reden ?? nplan.RedenCode; return null; }
+                    double nl, no, nr, nt;
+                    VakNaarPdf(pagina, nieuwVak, out nl, out no, out nr, out nt);
+                    return new BlokStijl { Familie = op.Familie, Korps = op.Korps, R = op.R / 255.0, G = op.G / 255.0, B = op.B / 255.0,
+                        Links = nl, Rechts = nr, Onder = no, Boven = nt, EersteBasis = nt - op.Korps, Afstand = Regelafstand(null, op.Korps), Meet = nplan.Meet };
+                }
                 var gl = Zoek(model, blok.Regels.SelectMany(r => r.Glyphs));
                 if (gl.Count == 0) { LaatsteWeigering = "leeg"; return null; }
                 if (gl.All(g => g.Tr == 3)) { LaatsteWeigering = "ocr"; return null; }
