@@ -30,7 +30,7 @@ namespace PDFixer
         /// <summary>Het venster opent de lettertype-/kleurkeuze voor het gekozen object; false = er is er geen.</summary>
         public Func<bool> FontDialogForSelection;
         public Func<bool> ColorDialogForSelection;
-        public Action<float> SizeChangedForSelection;
+        public Func<float, bool> SizeChangedForSelection;
 
         private readonly Panel _kolom = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
         private readonly List<Blok> _blokken = new List<Blok>();
@@ -74,7 +74,12 @@ namespace PDFixer
             Regel(b, _fontKnop, 24);
             _kleurKnop.Click += (s, e) => { if (ColorDialogForSelection == null || !ColorDialogForSelection()) KiesKleur(); };
             Regel(b, _kleurKnop, 24);
-            _maat.ValueChanged += (s, e) => { if (!_vullen && SizeChangedForSelection != null) SizeChangedForSelection((float)_maat.Value); };
+            _maat.ValueChanged += (s, e) =>
+            {
+                if (_vullen || (SizeChangedForSelection != null && SizeChangedForSelection((float)_maat.Value))) return;
+                OverlayFont = new Font(OverlayFont.FontFamily, (float)_maat.Value, OverlayFont.Style);   // niets gekozen: de maat van nieuwe tekst
+                ShowSelectionFont(OverlayFont);
+            };
             Regel(b, _maat, 22);
             Knop(b, "ae_plaatsTekst", "Tekst plaatsen", () => PlaatsTekstRequested, true);
             Knop(b, "ae_plaatsFoto", "Afbeelding invoegen", () => PlaatsFotoRequested, true);
@@ -168,6 +173,13 @@ namespace PDFixer
             _hint.Text = Ui2.TekstFlyout.Vertaal("ae_sigHint", "Kies je handtekening en klik op Handtekening plaatsen.");
             foreach (Blok b in _blokken) if (b.Sleutel == "ae_secSignature") b.Ingeklapt = false;
             Schik();
+        }
+
+        /// <summary>Vult de lijst opnieuw en kiest deze handtekening (null: de keuze blijft).</summary>
+        public void RefreshSignatures(string naam)
+        {
+            LaadLijsten();
+            if (naam != null) _handtekeningen.SelectedItem = naam;
         }
 
         public void ShowSelectionFont(Font f)

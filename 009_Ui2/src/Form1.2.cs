@@ -188,17 +188,18 @@ namespace PDFixer {
             }
             return true;
         }
-        private void ApplySelectedObjectSize(float size) {
-            if (size < 1f) return;
+        private bool ApplySelectedObjectSize(float size) {
+            if (size < 1f) return true;
             var txt = _overlayCanvas.SelectedObject as TextOverlayObject;
             var fld = _overlayCanvas.SelectedObject as FormFieldOverlayObject;
             System.Drawing.Font cur = txt != null ? txt.Font : fld != null ? fld.Font : null;
-            if (cur == null || System.Math.Abs(cur.Size - size) < 0.01f) return;
+            if (cur == null || System.Math.Abs(cur.Size - size) < 0.01f) return cur != null;
             _overlayCanvas.PushUndoBatched();
             var f = new System.Drawing.Font(cur.FontFamily, size, cur.Style);
             if (txt != null) { txt.Font = f; ResizeTextObjectToFit(txt); }
             else { fld.Font = f; GrowFieldToFitFont(fld); }
             _overlayCanvas.Invalidate();
+            return true;
         }
 
         private void ResizeTextObjectToFit(TextOverlayObject txt) {

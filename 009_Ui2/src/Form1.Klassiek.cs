@@ -327,8 +327,10 @@ namespace PDFixer
             {
                 if (!string.IsNullOrEmpty(path)) f.InitialImagePath = path;
                 Telemetry.SignToolOpened();
-                return f.ShowDialog(this) == DialogResult.OK;
+                if (f.ShowDialog(this) != DialogResult.OK) return false;
             }
+            addEasePanelControl1.RefreshSignatures(SignatureLibrary.SaveFromSignTool(null));
+            return true;
         }
 
         private void ModifyPage_Click(object sender, EventArgs e)

@@ -51,6 +51,24 @@ namespace PDFixer
             ZetInBibliotheek(pad, true);
         }
 
+        /// <summary>
+        /// Na een OK van de handtekeningtool: een kopie van het beeld dat die schreef (SignTool\LastSignatureFile),
+        /// zodat het bronbestand niet vast blijft zitten, onder deze naam of anders die van het bestand; wordt
+        /// LastSignatureName. Geeft de naam, of null als de tool geen beeld achterliet.
+        /// </summary>
+        public static string SaveFromSignTool(string naam)
+        {
+            string bestand = Settings.Get("SignTool", "LastSignatureFile", "");
+            if (string.IsNullOrEmpty(bestand) || !File.Exists(bestand)) return null;
+            if (string.IsNullOrEmpty(naam)) naam = Sanitize(Path.GetFileNameWithoutExtension(bestand));
+            if (string.IsNullOrEmpty(naam)) naam = "handtekening";
+            using (var bron = new Bitmap(bestand))
+            using (var kopie = new Bitmap(bron))
+                Save(naam, kopie);
+            Settings.Set("SignTool", "LastSignatureName", naam);
+            return naam;
+        }
+
         /// <summary>Geeft de nieuwe (opgeschoonde) naam terug; bestaat die al, dan met een volgnummer.</summary>
         public static string Rename(string oud, string nieuw)
         {

@@ -288,6 +288,25 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void HetKlassiekeVensterToontDeHandtekeningVanDeToolInZijnLijst()
+        {
+            Ini.Zet("UI", "Shell", "1");
+            string foto = Beeld(Path.Combine(_map, "foto.png"), System.Drawing.Color.Black);
+            Scherm.Draai("TalbeNiaixer.exe", "", venster =>
+            {
+                Control paneel = Scherm.Veld<Control>(venster, "addEasePanelControl1");
+                Scherm.Antwoorden.Enqueue(Scherm.Bestand(foto));
+                Scherm.Antwoorden.Enqueue(tool =>
+                {
+                    Scherm.Antwoorden.Enqueue(Scherm.Bestand(Path.Combine(_map, "Jan.png")));
+                    Scherm.Veld<Button>(tool, "btnSaveSignature").PerformClick();
+                });
+                Scherm.Doe(Scherm.Alle(paneel).First(c => c.Text == "Van een afbeelding…"), "OnClick", EventArgs.Empty);
+                Assert.Equal("Jan", Scherm.Veld<ComboBox>(paneel, "_handtekeningen").SelectedItem);
+            });
+        }
+
+        [Fact]
         public void DeRondleidingHandtekeningGaatNaHetBewarenVerderInBeldeTix()
         {
             MaakHandtekening("/startstap:rhs");

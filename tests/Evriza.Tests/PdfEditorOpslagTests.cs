@@ -302,6 +302,53 @@ namespace Evriza.Tests
             Assert.False(BriefpapierVoorTekst(voor, 2, "Een"));
         }
 
+        /// <summary>In the classic window: opens a PDF, lets <paramref name="kies"/> make the choices of the text panel, with
+        /// nothing selected (its dialogs get <paramref name="antwoorden"/>), presses "Tekst plaatsen" and saves; gives the file.</summary>
+        static string KlassiekeTekst(Action<Control> kies, params Action<Form>[] antwoorden)
+        {
+            string pdf = KleinePdf.Paginas(Path.Combine(Programma.MetProef(), "a.pdf"), "Een");
+            Ini.Zet("UI", "Shell", "1");
+            Scherm.Draai("TalbeNiaixer.exe", "", OpenKlassiek(pdf), venster =>
+            {
+                Control paneel = Scherm.Veld<Control>(venster, "addEasePanelControl1");
+                foreach (Action<Form> a in antwoorden) Scherm.Antwoorden.Enqueue(a);
+                kies(paneel);
+                Scherm.Doe(Scherm.Alle(paneel).First(c => c.Text == "Tekst plaatsen"), "OnClick", EventArgs.Empty);
+                Opslaan(venster);
+            });
+            return pdf;
+        }
+
+        [Fact]
+        public void GrijzeTekstVanHetKlassiekeVensterIsGrijs()
+        {
+            string pdf = KlassiekeTekst(paneel => Scherm.Doe(Scherm.Veld<Button>(paneel, "_kleurKnop"), "OnClick", EventArgs.Empty), kleur =>
+            {
+                Scherm.Veld<ColorDialog>(kleur, "owner").Color = System.Drawing.Color.Gray;   // Mono's colour dialog (its form's owner): grey, 128, 128, 128
+                Scherm.Knop(kleur, "OK");
+            });
+            Assert.Contains("0.502 0.502 0.502 rg", Ontleed(pdf));
+        }
+
+        [Fact]
+        public void VetteArialVanHetKlassiekeVensterIsVet()
+        {
+            string pdf = KlassiekeTekst(paneel => Scherm.Doe(Scherm.Veld<Button>(paneel, "_fontKnop"), "OnClick", EventArgs.Empty), lettertype =>
+            {
+                // Mono's font dialog, on the panel's Arial: Bold
+                Scherm.Alle(lettertype).OfType<ListBox>().First(l => l.Items.Contains("Bold")).SelectedItem = "Bold";
+                Scherm.Knop(lettertype, "OK");
+            });
+            Assert.Contains("LiberationSans-Bold", Uit("pdffonts", "\"" + pdf + "\""));
+        }
+
+        [Fact]
+        public void DeMaatZonderSelectieIsDieVanDeNieuweTekst()
+        {
+            string pdf = KlassiekeTekst(paneel => Scherm.Veld<NumericUpDown>(paneel, "_maat").Value = 30);
+            Assert.Contains(" 30 Tf", Ontleed(pdf));
+        }
+
         /// <summary>The pixels of a page image darker than light grey, every third one counted.</summary>
         static int Inkt(PictureBox plaats)
         {

@@ -471,7 +471,7 @@ namespace PDFixer
             for (int i = 0; i < delen.Count; i++)
             {
                 var d = delen[i];
-                dpl.SetTextColor(d.Kleur.R, d.Kleur.G, d.Kleur.B);
+                dpl.SetTextColor(d.Kleur.R / 255.0, d.Kleur.G / 255.0, d.Kleur.B / 255.0);
                 if (d.Font != null)
                     ZetFont(dpl, d.Font, fntNames, fntIds);
                 dpl.DrawText(l, top, d.Tekst);
@@ -550,7 +550,7 @@ namespace PDFixer
                 }
             }
             catch { /* geen toegang tot register: geen exact bestand */ }
-            return null;
+            return TalbeNia.Zetwerk.InbedbaarFontBestand(styledName); // geen register (Mono): op naam en stijl
         }
     }
 

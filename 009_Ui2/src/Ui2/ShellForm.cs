@@ -1590,23 +1590,7 @@ namespace PDFixer.Ui2
 					if (dlg.ShowDialog(this) != DialogResult.OK) return;
 				}
 
-				string bestand = Settings.Get("SignTool", "LastSignatureFile", "");
-				if (string.IsNullOrEmpty(bestand) || !File.Exists(bestand))
-				{
-					if (flyout != null) flyout.Laad();
-					return;
-				}
-
-				string naam = !string.IsNullOrEmpty(beginBestand) && !string.IsNullOrEmpty(dieNaam)
-					? dieNaam : SignatureLibrary.Sanitize(Path.GetFileNameWithoutExtension(bestand));
-				if (string.IsNullOrEmpty(naam)) naam = "handtekening";
-
-				// Een kopie van het beeld opslaan, zodat het bronbestand niet vast blijft zitten.
-				using (var bron = new System.Drawing.Bitmap(bestand))
-				using (var kopie = new System.Drawing.Bitmap(bron))
-					SignatureLibrary.Save(naam, kopie);
-				Settings.Set("SignTool", "LastSignatureName", naam);
-
+				string naam = SignatureLibrary.SaveFromSignTool(string.IsNullOrEmpty(beginBestand) ? null : dieNaam);
 				if (flyout != null) { flyout.Laad(); flyout.Kies(naam); }
 			}
 			catch (Exception ex) { Ui2Log.Fout("signtool", ex); }
