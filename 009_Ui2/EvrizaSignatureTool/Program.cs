@@ -17,10 +17,9 @@ namespace PDFixer
             try { Settings.Init(); Lang.Init(SuiteConfig.SuiteLanguage()); } catch (Exception ex) { Ui2.Ui2Log.Fout("taal starten", ex); }
             SignToolForm venster = new SignToolForm();
             Application.Run(Voorgrond.Bij(Startstap.Koppel(venster, args, null, null)));
-            // bewaard: de stap "sig" van het dashboard is klaar, de rondleiding "rhs" gaat verder in BeldeTix (de voorbeeldset)
+            // bewaard (de stap "sig" zette SignToolForm zelf op klaar): de rondleiding "rhs" gaat verder in BeldeTix (de voorbeeldset)
             if (venster.DialogResult != DialogResult.OK) return;
             string stap = Startstap.UitOpdrachtregel(args);
-            if (stap == "sig") Startstap.ZetKlaar(stap);
             if (stap == "rhs") Startstap.Start("BeldeTix.exe", stap, "/voorbeeld");
         }
     }

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using ObneVio;
 using Xunit;
 
 namespace Evriza.Tests
@@ -138,6 +139,19 @@ namespace Evriza.Tests
                 Assert.True(Scherm.Veld<bool>(venster, "_onbActief"));
                 Assert.Equal("1", Ini.Lees("Onboarding", "Heropend"));
             }));
+        }
+
+        [Fact]
+        public void DsigEnConfKrijgenHunVinkjeVanDeTellingVan006EnVanEenAdresMetWachtwoord()
+        {
+            Ini.Schoon();
+            Verwerking.Ondertekend();   // as 006 counts a batch-signed PDF
+            Profielopslag.Bewaar(FB.IniFile(null), new[] { "anna@voorbeeld.nl;nolabel;" + Wachtwoordveld.VeldIn("Geheim-123") + ";" + FB.MD5Hash("Geheim-123") + ";0;;Future use;Directory;MetOfZonder" });
+            foreach (string doel in new[] { "dsig", "conf" })
+            {
+                Ini.Zet("Onboarding", "Doel", doel);
+                Assert.Empty(Dashboard("", venster => Assert.True(Scherm.Veld<bool>(Stap(venster, doel), "Klaar"), doel)));
+            }
         }
 
         [Fact]

@@ -276,8 +276,8 @@ namespace Evriza.Tests
         [Fact]
         public void HandtekeningtoolBewaartEenHandtekeningDieBeldeTixAanbiedt()
         {
-            // started by the dashboard's step "sig": once saved, the step is done
-            string opgeslagen = MaakHandtekening("/startstap:sig");
+            // started from the dashboard's tile, without a step: once saved, the step "sig" is done
+            string opgeslagen = MaakHandtekening("");
             Assert.Equal("1", Ini.Lees("Onboarding", "Klaar_sig"));
             using (var b = new System.Drawing.Bitmap(opgeslagen)) Assert.Equal(0, b.GetPixel(2, 2).A);   // the paper made transparent
 

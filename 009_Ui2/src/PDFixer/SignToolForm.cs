@@ -762,6 +762,7 @@ namespace PDFixer
                 Settings.Set("SignTool", "LastSignatureFile", sfd.FileName);
                 pcbImage.Image.Save(sfd.FileName);
                 Telemetry.TransparentSignatureMade();
+                ObneVio.Startstap.ZetKlaar("sig");   // de stap "sig" van het dashboard, hoe de tool ook gestart is
                 DialogResult = DialogResult.OK; // herkenbaar voor de aanroeper (bv. invoegen na stap Opslaan)
                 Close();
             }

@@ -486,6 +486,7 @@ namespace PDFixer.Ui2
 				SluitWenk();
 				WerkBriefpapierBij();
 				try { Telemetry.PdfOpened(); } catch (Exception) { }
+				if (!ExamplePdf.IsExamplePath(pad)) ObneVio.Startstap.ZetKlaar("fix");   // een eigen PDF: de stap "fix" van het dashboard
 				VoegToeAanRecent(pad);
 				VernieuwStatusBalk(pad);
 				MeldXfa();

@@ -11,7 +11,7 @@ namespace ObneVio
     /// De rondleidingen van "Aan de slag" (het dashboard): een stap (kort: rlh, rhs, rsr, rds, lh ...) gaat van programma
     /// naar programma mee op de opdrachtregel; het programma koppelt zijn venster eraan en toont het
     /// <see cref="Startstapvenster"/> met de pagina's die het zelf maakt. Een stap is klaar als een pagina met
-    /// <see cref="Pagina.Stand"/> in beeld kwam (ini Onboarding\Klaar_kort).
+    /// <see cref="Pagina.Stand"/> in beeld kwam (ini Onboarding\Klaar_kort), of zie <see cref="Klaar"/>.
     /// </summary>
     public static class Startstap
     {
@@ -111,10 +111,20 @@ namespace ObneVio
             venster.FormClosed += delegate { lock (_stappen) _stappen.Remove(venster); };
         }
 
-        /// <summary>Is deze stap ooit afgerond?</summary>
+        // Stappen die het werk al tellen (Verwerking): klaar zodra hun teller er is.
+        private static readonly Dictionary<string, string> _tellers = new Dictionary<string, string>
+        {
+            { "pdf", "ok" }, { "sigset", Verwerking.TELLER_HANDTEKENING }, { "dsig", Verwerking.TELLER_ONDERTEKEND },
+            { "rlh", Verwerking.TELLER_VOORBEELD }, { "rhs", Verwerking.TELLER_VOORBEELD_HANDTEKENING }, { "rsr", Verwerking.TELLER_VOORBEELD_MAIL },
+        };
+
+        /// <summary>Is deze stap ooit afgerond? Ook als zijn teller loopt of (conf) een adres een wachtwoord heeft.</summary>
         public static bool Klaar(string kort)
         {
-            return FB.linivar("Onboarding", "Klaar_" + kort, "") == "1";
+            string teller;
+            return FB.linivar("Onboarding", "Klaar_" + kort, "") == "1"
+                || (_tellers.TryGetValue(kort ?? "", out teller) && Verwerking.Stand(teller) > 0)
+                || (kort == "conf" && Wachtwoordportaal.EenAdresMetWachtwoord());
         }
 
         /// <summary>Deze stap is afgerond (ook buiten een pagina met Stand, bv. als het programma zelf het werk ziet gebeuren).</summary>

@@ -817,6 +817,7 @@ namespace RensaRio
                 WriteOverlay(oname, 0, l.PageOpt, range, l.File);
                 SetVal("Overlay_DB\\Set_Def\\" + naam, oname, laag.ToString());
                 EnsureLibraryFile(l.File);
+                if (!LetterheadDemoSet.IsDemoBestand(l.File)) ObneVio.Startstap.ZetKlaar("lh");   // eigen briefpapier: de stap "lh" van het dashboard
             }
 
             int voor = 0, achter = 0;

@@ -422,6 +422,7 @@ namespace PDFixer
                     Letterhead_OnDocumentLoaded();
                     if (!ExamplePdf.IsExamplePath(inpfile))
                     {
+                        ObneVio.Startstap.ZetKlaar("fix");   // een eigen PDF: de stap "fix" van het dashboard
                         RecentFiles.Add(inpfile);
                         _startView.SetRecentFiles(RecentFiles.GetExisting());
                     }

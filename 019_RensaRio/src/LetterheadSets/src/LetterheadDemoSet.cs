@@ -83,6 +83,13 @@ namespace RensaRio
             catch { return ""; }
         }
 
+        /// <summary>Is dit een blad van de demo-set: in de bibliotheekmap, onder een naam die de demo-set heeft of had?</summary>
+        public static bool IsDemoBestand(string pad)
+        {
+            string namen = "|" + Settings.Get("Letterhead", "DemoFiles", "") + "|" + string.Join("|", OUDE_NAMEN) + "|";
+            return LetterheadStore.IsInLibraryFolder(pad) && namen.IndexOf("|" + Path.GetFileName(pad) + "|", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
         /// <summary>Markeert de demo-set als opgeruimd.</summary>
         public static void MarkeerOpgeruimd(string setName)
         {
