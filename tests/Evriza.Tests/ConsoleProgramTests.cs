@@ -122,6 +122,26 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void RalriRelNeemtDeHandtekeningenVanDeEditorMee()
+        {
+            Ini.Schoon();
+            string png = Path.Combine(Ini.Lokaal, "Handtekeningen", "Jan.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(png));
+            File.WriteAllText(png, "handtekening van Jan");
+            Ini.Zet("Sign_DB\\Sign_Files", png, "");   // as the editor's SignatureLibrary keeps it
+            string map = Programma.TijdelijkeMap();
+            string exp = Path.Combine(map, "overzet.exp");
+
+            Assert.Equal(0, Programma.Start("RalriRel.exe", "Export \"" + exp + "\"", map));
+            Ini.Schoon();
+            Assert.Equal(0, Programma.StartEnBeantwoord("RalriRel.exe", "Import \"" + exp + "\"", map, "PelroRen", new List<string>()));
+
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Ini.Tak + "\\Sign_DB\\Sign_Files"))
+                Assert.Equal(png, Assert.Single(k.GetValueNames()));   // back in Handtekeningen, where the editor lists them
+            Assert.Equal("handtekening van Jan", File.ReadAllText(png));
+        }
+
+        [Fact]
         public void RalriRelWeigertEenSetbestandEnEenOntbrekendBestand()
         {
             Ini.Schoon();

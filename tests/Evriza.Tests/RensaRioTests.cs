@@ -528,6 +528,34 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void NaHetKlassiekeBeheerKentSendReadyDeSetsNogVoorConfirm()
+        {
+            Begin();
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            Ini.Zet("Run", "Checkdated", Ini.Vandaag);
+            Scherm.Draai("RensaRio.exe", "/klassiek", venster => { });   // loads, saves, and saves again when closed
+            Assert.Equal(new[] { "Kantoor" }, ObneVio.Wachtwoordportaal.ConfirmSets());
+        }
+
+        [Fact]
+        public void DeKlassiekeBibliotheekToontDeDemobestandenEnMaaktErEenLaagVan()
+        {
+            Begin();
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset", Map));
+            string[] demo = Ini.Lees("Letterhead", "DemoFiles").Split('|').Select(Bibliotheek).OrderBy(b => b).ToArray();
+            Ini.Zet("Run", "Checkdated", Ini.Vandaag);
+            Scherm.Draai("RensaRio.exe", "/klassiek", venster =>
+            {
+                Assert.Equal(demo, Scherm.Veld<ListBox>(venster, "lbopenlib").Items.Cast<string>().OrderBy(b => b));
+                foreach (string klik in new[] { "picfnd1_Click", "picfnd1_DoubleClick" })   // the first picture, then on to the layer tab
+                    Scherm.Roep(venster, klik, venster, EventArgs.Empty);
+                Scherm.Veld<TextBox>(venster, "textBox1").Text = "Uit-de-bibliotheek";
+                Scherm.Veld<Button>(venster, "button5").PerformClick();
+            });
+            Assert.Contains(Ini.Lees("Overlay_DB\\Ovl_Def\\Uit-de-bibliotheek", "File"), demo);
+        }
+
+        [Fact]
         public void HetKlassiekeBeheerBewerktDezelfdeSets()
         {
             Begin();

@@ -214,7 +214,7 @@ namespace RalriRel
                 {
                     continue;
                 }
-                if (pad.ToLowerInvariant().StartsWith(volkerenOnder))
+                if ((Path.GetDirectoryName(pad) + Path.DirectorySeparatorChar).ToLowerInvariant() == volkerenOnder)
                 {
                     continue;
                 }
@@ -323,7 +323,8 @@ namespace RalriRel
             {
                 foreach (string pad0 in BestandenVanElders())
             {
-                string naam0 = Path.GetFileName(pad0);
+                // een bestand uit een submap van Evriza (Handtekeningen) houdt die submap
+                string naam0 = pad0.StartsWith(EvrizaDir() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? pad0.Substring(EvrizaDir().Length + 1) : Path.GetFileName(pad0);
                 // gelijke namen uit andere mappen krijgen een volgnummer
                 int telling = 2;
                 while (eigen.Contains(naam0))
@@ -334,6 +335,7 @@ namespace RalriRel
                 eigen.Add(naam0);
                 try
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(werk, "files", naam0)));
                     File.Copy(pad0, Path.Combine(werk, "files", naam0), true);
                     vertaal.Add(new KeyValuePair<string, string>(pad0, Path.Combine(EvrizaDir(), naam0)));
                 }
@@ -580,9 +582,11 @@ namespace RalriRel
             string kopieerFout = default(string);
             if (!alleenInstellingen && map != "" && Directory.Exists(map))
             {
-                foreach (string bestandPad in Directory.GetFiles(map))
+                foreach (string bestandPad in Directory.GetFiles(map, "*", SearchOption.AllDirectories))
                 {
-                if (BestandMag(bestandPad) && !ObneVio.Bestand.Kopieer(bestandPad, Path.Combine(EvrizaDir(), Path.GetFileName(bestandPad)), true, out kopieerFout))
+                string doel = Path.Combine(EvrizaDir(), bestandPad.Substring(map.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(doel));
+                if (BestandMag(bestandPad) && !ObneVio.Bestand.Kopieer(bestandPad, doel, true, out kopieerFout))
                 {
                     uitkomst.Add("fout=" + kopieerFout);
                 }

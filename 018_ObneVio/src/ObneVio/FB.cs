@@ -208,6 +208,7 @@ namespace ObneVio
                             string w = i == 1 ? SetVeldUit(d[i + 3]) : i == 3 ? pswd_ToCrypt(SetVeldUit(d[i + 3])) : d[i + 3];
                             winivar("Overlay_DB\\Set_Opt\\" + d[2], SetOpties[i], w);
                         }
+                        winivar("Overlay_DB\\Set_Def", d[2], linivar("Overlay_DB\\Set_Opt\\" + d[2], "FrontBack", "1"));
                         break;
                     case "2":
                         if (d.Length > 2) winivar("Overlay_DB\\Set_Def\\" + d[1], d[2], (Waardenamen("Overlay_DB\\Set_Def\\" + d[1]).Length + 1).ToString());

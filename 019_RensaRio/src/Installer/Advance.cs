@@ -456,9 +456,9 @@ namespace RensaRio
             foreach (string line in ds.ovlsetsdb)
             {
                 string[] arrayy = line.Split(';');
-                if (arrayy[0] == "5" && arrayy[1].ToLower() != sample_pdf && !lbopenlib.Items.Contains(arrayy[1].ToLower()))
+                if (arrayy[0] == "5" && arrayy[1].ToLower() != sample_pdf && !lbopenlib.Items.Contains(arrayy[1]))
                 {
-                    lbopenlib.Items.Add(arrayy[1].ToLower());
+                    lbopenlib.Items.Add(arrayy[1]);
                     GetpdfPage_count(arrayy[1]);
                 }
             }
@@ -485,9 +485,9 @@ namespace RensaRio
                 tmplb.Items.Clear();
                 foreach (string p in lbopenlib.Items)
                 {
-                    if (!tmplb.Items.Contains(p.ToLower()))
+                    if (!tmplb.Items.Contains(p))
                     {
-                        tmplb.Items.Add(p.ToLower());
+                        tmplb.Items.Add(p);
                     }
                     else { a++; }
                 }
@@ -497,7 +497,7 @@ namespace RensaRio
                     lbopenlib.Items.Clear();
                     foreach (string p in tmplb.Items)
                     {
-                        lbopenlib.Items.Add(p.ToLower());
+                        lbopenlib.Items.Add(p);
                     }
                     write_openlib();
                 }
@@ -520,8 +520,8 @@ namespace RensaRio
             }
             foreach (string p in lbopenlib.Items)
             {
-                if (ds.ovlsetsdb.IndexOf("5;" + p.ToLower()) == -1)
-                { ds.ovlsetsdb.Add("5;" + p.ToLower()); }
+                if (ds.ovlsetsdb.IndexOf("5;" + p) == -1)
+                { ds.ovlsetsdb.Add("5;" + p); }
             }
 
         }
@@ -538,12 +538,12 @@ namespace RensaRio
                 {
                     if (l.ToLower() != sample_pdf)
                     {
-                        if (!lbopenlib.Items.Contains(l.ToLower()))
-                        { lbopenlib.Items.Add(l.ToLower()); }
+                        if (!lbopenlib.Items.Contains(l))
+                        { lbopenlib.Items.Add(l); }
                     }
                     else
                     {
-                        if (!cbnosample.Checked) { lbopenlib.Items.Add(l.ToLower()); }  
+                        if (!cbnosample.Checked) { lbopenlib.Items.Add(l); }  
                     }
                 }
             }
@@ -646,11 +646,10 @@ namespace RensaRio
                 try  {  Directory.CreateDirectory(temp); }  catch  {}
                 foreach (string fname in OFilDiag1.FileNames)
                 {
-                    ds.ovldir = Path.GetDirectoryName(fname.ToLower());
+                    ds.ovldir = Path.GetDirectoryName(fname);
                     string name = LetterheadImport.Import(this, objPDF, temp, fname, false);
                     if (name != null)
                     {
-                        name = name.ToLower();
                         if (!lbopenlib.Items.Contains(name))  { lbopenlib.Items.Add(name); }
                         if (ds.ovlsetsdb.IndexOf("5;" + name) == -1) { ds.ovlsetsdb.Add("5;" + name); }
                     }
@@ -782,7 +781,7 @@ namespace RensaRio
             button13.Enabled = false;
             string name = picnames[0];
             lbopenlib.Items.Remove(name);
-            if (name.StartsWith(localdir.ToLower()))
+            if (name.StartsWith(localdir, StringComparison.OrdinalIgnoreCase))
             {
                 string tmpt = localdir + "\\temp\\" + Path.GetFileNameWithoutExtension(name) + ".jpg";
                 if (File.Exists(tmpt))
