@@ -128,14 +128,18 @@ namespace Evriza.Tests
             string inhoud = File.ReadAllText(bron, System.Text.Encoding.GetEncoding(28591));
             Assert.StartsWith("%PDF-2.0", inhoud);
             Assert.Contains("/BrotliDecode", inhoud);
-            string tekst = null;
+            string tekst = null; int inkt = 0;
             Scherm.Draai("TalbeNiaixer.exe", "", Open(bron), venster =>
             {
                 object doc = Scherm.Veld<object>(venster, "_doc");
                 var regel = ((System.Collections.IList)doc.GetType().GetMethod("Tekstregels").Invoke(doc, new object[] { 1 }))[0];
                 tekst = (string)regel.GetType().GetField("Tekst").GetValue(regel);
+                // the page on screen shows it too (PDFium itself reads no Brotli)
+                using (var beeld = (System.Drawing.Bitmap)doc.GetType().GetMethod("RenderPagina").Invoke(doc, new object[] { 1, 36 }))
+                    inkt = Enumerable.Range(0, beeld.Width * beeld.Height).Count(i => beeld.GetPixel(i % beeld.Width, i / beeld.Width).GetBrightness() < 0.5f);
             });
             Assert.Equal("Offerte voor een PDF 2.0 met Brotli", tekst);
+            Assert.True(inkt > 20, "page rendered blank");
         }
     
         [Fact]

@@ -147,6 +147,28 @@ namespace TalbeNia
             }
         }
 
+        /// <summary>PDFium kent geen /BrotliDecode (PDF 2.0, "Opslaan als PDF 2.0"): zulke streams gaan voor de
+        /// weergave eerst naar Flate, zoals bij de PDF/A-omzetting. Lukt dat niet, dan het document zoals het is.</summary>
+        private static byte[] ZonderBrotli(byte[] pdf)
+        {
+            if (!Signing.OndertekeningScan.Bevat(pdf, "/BrotliDecode")) return pdf;
+            try
+            {
+                PdfDocument doc = PdfDocument.Load(pdf);
+                bool omgezet = false;
+                foreach (var s in doc.Objects.Values)
+                {
+                    var st = s as Cos.PdfStream;
+                    if (st == null || !Cos.Filters.BevatBrotli(st.Dict, doc.Resolve)) continue;
+                    st.Raw = Cos.Filters.TranscodeerBrotli(st.Dict, st.Raw, doc.Resolve);
+                    st.Dict.Set("Length", new Cos.PdfNumber(st.Raw.Length));
+                    omgezet = true;
+                }
+                return omgezet ? doc.Save(false) : pdf;
+            }
+            catch (Exception) { return pdf; }
+        }
+
         /// <summary>Rauwe pagina: ongemanipuleerde BGRA-pixels (voor beeldvergelijking).</summary>
         public static RauwBeeld RenderPageRaw(byte[] pdf, int pageNumber, double dpi)
         {
@@ -154,6 +176,7 @@ namespace TalbeNia
             if (!Beschikbaar(out reden))
                 throw new InvalidOperationException(reden);
 
+            pdf = ZonderBrotli(pdf);
             lock (PdfiumSlot)
             {
                 var gc = GCHandle.Alloc(pdf, GCHandleType.Pinned);

@@ -62,7 +62,7 @@ namespace TalbeNia.Signing
         }
 
         // ruwe ASCII-zoektocht in de bytes van het bestand
-        private static bool Bevat(byte[] d, string ascii)
+        internal static bool Bevat(byte[] d, string ascii)
         {
             byte[] n = Encoding.ASCII.GetBytes(ascii);
             int last = d.Length - n.Length;
