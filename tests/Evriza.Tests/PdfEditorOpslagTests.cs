@@ -135,8 +135,8 @@ namespace Evriza.Tests
                 var regel = ((System.Collections.IList)doc.GetType().GetMethod("Tekstregels").Invoke(doc, new object[] { 1 }))[0];
                 tekst = (string)regel.GetType().GetField("Tekst").GetValue(regel);
                 // the page on screen shows it too (PDFium itself reads no Brotli)
-                using (var beeld = (System.Drawing.Bitmap)doc.GetType().GetMethod("RenderPagina").Invoke(doc, new object[] { 1, 36 }))
-                    inkt = Enumerable.Range(0, beeld.Width * beeld.Height).Count(i => beeld.GetPixel(i % beeld.Width, i / beeld.Width).GetBrightness() < 0.5f);
+                using (var beeld = (System.Drawing.Image)doc.GetType().GetMethod("RenderPagina").Invoke(doc, new object[] { 1, 72 }))
+                    inkt = Inkt(beeld);
             });
             Assert.Equal("Offerte voor een PDF 2.0 met Brotli", tekst);
             Assert.True(inkt > 20, "page rendered blank");
@@ -379,9 +379,9 @@ namespace Evriza.Tests
         }
 
         /// <summary>The pixels of a page image darker than light grey, every third one counted.</summary>
-        static int Inkt(PictureBox plaats)
+        static int Inkt(System.Drawing.Image beeld)
         {
-            var bmp = (System.Drawing.Bitmap)plaats.Image;
+            var bmp = (System.Drawing.Bitmap)beeld;
             int n = 0;
             for (int y = 0; y < bmp.Height; y += 3)
                 for (int x = 0; x < bmp.Width; x += 3)
@@ -398,12 +398,12 @@ namespace Evriza.Tests
             bool paneel = false;
             Scherm.Draai("TalbeNiaixer.exe", "", OpenKlassiek(pdf), venster =>
             {
-                zonder = Inkt(Scherm.Veld<PictureBox>(venster, "pageview"));
+                zonder = Inkt(Scherm.Veld<PictureBox>(venster, "pageview").Image);
                 Paneel<CheckBox>(venster, "chkApply").Checked = true;   // "Voorbeeld tonen" is on
-                met = Inkt(Scherm.Veld<PictureBox>(venster, "pageview"));
+                met = Inkt(Scherm.Veld<PictureBox>(venster, "pageview").Image);
                 paneel = Paneel<PictureBox>(venster, "picPrev").Image != null;
                 Paneel<CheckBox>(venster, "chkPreview").Checked = false;
-                Assert.Equal(zonder, Inkt(Scherm.Veld<PictureBox>(venster, "pageview")));
+                Assert.Equal(zonder, Inkt(Scherm.Veld<PictureBox>(venster, "pageview").Image));
             });
             Assert.True(met > zonder * 2, met + " / " + zonder);
             Assert.True(paneel);

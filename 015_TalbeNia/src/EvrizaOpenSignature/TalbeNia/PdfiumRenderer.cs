@@ -148,10 +148,22 @@ namespace TalbeNia
         }
 
         /// <summary>PDFium kent geen /BrotliDecode (PDF 2.0, "Opslaan als PDF 2.0"): zulke streams gaan voor de
-        /// weergave eerst naar Flate, zoals bij de PDF/A-omzetting. Lukt dat niet, dan het document zoals het is.</summary>
+        /// weergave eerst naar Flate, zoals bij de PDF/A-omzetting. Lukt dat niet, dan het document zoals het is.
+        /// De editor rendert pagina na pagina uit dezelfde bytes: de laatste uitkomst blijft bewaard (onder PdfiumSlot).</summary>
         private static byte[] ZonderBrotli(byte[] pdf)
         {
-            if (!Signing.OndertekeningScan.Bevat(pdf, "/BrotliDecode")) return pdf;
+            if (!ReferenceEquals(pdf, _brotliBron))
+            {
+                _brotliBron = pdf;
+                _brotliUit = Signing.OndertekeningScan.Bevat(pdf, "/BrotliDecode") ? BrotliNaarFlate(pdf) : pdf;
+            }
+            return _brotliUit;
+        }
+
+        private static byte[] _brotliBron, _brotliUit;
+
+        private static byte[] BrotliNaarFlate(byte[] pdf)
+        {
             try
             {
                 PdfDocument doc = PdfDocument.Load(pdf);
@@ -176,9 +188,9 @@ namespace TalbeNia
             if (!Beschikbaar(out reden))
                 throw new InvalidOperationException(reden);
 
-            pdf = ZonderBrotli(pdf);
             lock (PdfiumSlot)
             {
+                pdf = ZonderBrotli(pdf);
                 var gc = GCHandle.Alloc(pdf, GCHandleType.Pinned);
                 try
                 {
