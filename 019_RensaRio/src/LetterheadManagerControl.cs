@@ -1059,6 +1059,7 @@ namespace RensaRio
         {
             if (_virtueel && !string.IsNullOrEmpty(_loadedName))
             {
+                if (string.IsNullOrEmpty(_edit.Name)) _edit.Name = _loadedName;
                 LetterheadWriter.MaakStandaardEcht(_loadedName);
                 _virtueel = false;
             }

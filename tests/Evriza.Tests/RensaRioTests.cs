@@ -507,6 +507,25 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void EenLaagInDeVermeldeStandaardMaaktDeStandaardEcht()
+        {
+            Begin();
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/demoset", Map));   // a fresh install: no classic paper, the default only listed
+            string brief = KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF");
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Antwoorden(Kies("brief.pdf"));
+                Control beheer = Beheer(venster);
+                Assert.Equal("Standaard", Scherm.Veld<ListBox>(beheer, "lstSets").SelectedItem);
+                Scherm.Veld<Button>(beheer, "btnAddLayer").PerformClick();
+            }));
+            Assert.Contains("Standaard", Namen("Overlay_DB\\Setnames"));
+            Assert.Equal(new[] { brief }, Namen("Overlay_DB\\Set_Def\\Standaard").Select(l => Ini.Lees("Overlay_DB\\Ovl_Def\\" + l, "File")));
+            Scherm.Draai("RensaRio.exe", "", venster =>
+                Assert.Contains("Standaard", Scherm.Veld<ListBox>(Beheer(venster), "lstSets").Items.Cast<string>()));
+        }
+
+        [Fact]
         public void DeRondleidingenLatenDeSetsEnHetOndertekenenZienEnGaanDoorNaarDragAndDrop()
         {
             Begin();
