@@ -349,7 +349,7 @@ namespace PeldaVex
                             oRange = Microsoft.Office.Interop.Word.WdPrintOutRange.wdPrintCurrentPage;
                         }
 
-                        app.PrintOut(false, oMissing, oRange, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oRange, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing);
+                        app.PrintOut(false, oMissing, oRange, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing, oMissing);
                         
                         app.ActivePrinter = strActivePrinter;
                         Logger.GetLogger(typeof(TalbeNiaHandler)).Warn("Resetting Active Printer back to == " + strActivePrinter);
@@ -656,7 +656,7 @@ namespace PeldaVex
                 string strPort = System.Text.RegularExpressions.Regex.Match(strDevices, @"(Ne\d+:)", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Value;
 
                 Logger.GetLogger(typeof(TalbeNiaHandler)).Info("finishing");
-                string strActiveTrans = "on";
+                string strActiveTrans = " on ";
                 GetActivePrinterTranslation(ref strActiveTrans);
 
                 return "Evriza PDF Creator (Printer)" + strActiveTrans + strPort;
