@@ -65,14 +65,14 @@ namespace PeldaVex
                 foreach (  string val in valueNames)
                 {
                     object value=subKey.GetValue(val);
-                    valueKeyPair.Add(value.ToString(), val);
+                    valueKeyPair.Add(val, value.ToString());
                 }
 
                 List<string> keys = valueKeyPair.Keys.ToList();
-                keys.Sort();
+                keys.Sort((a, b) => string.Compare(valueKeyPair[a], valueKeyPair[b]));
                 foreach (string key in keys)
                 {
-                    names.Add(valueKeyPair[key]);
+                    names.Add(key);
                 }
             }
             catch (Exception ex)
