@@ -145,6 +145,8 @@ namespace SyreVik
     /// </summary>
     public class FormFieldOverlayObject : PdfOverlayObject
     {
+        private static int _fieldCounter;
+
         public string      Text { get; set; }
         public Font        Font { get; set; }
 
@@ -169,14 +171,15 @@ namespace SyreVik
             double x = NormalizedBounds.X * pdfW;
             double y = NormalizedBounds.Y * pdfH;
             double w = NormalizedBounds.Width * pdfW;
+            double h = NormalizedBounds.Height * pdfH;
             float  sz = Font?.Size ?? 10f;
 
             dpl.SetNeedAppearances(1);
-            int fld = dpl.NewFormField("Field", 1);
+            int fld = dpl.NewFormField("Field" + System.Threading.Interlocked.Increment(ref _fieldCounter), 1);
             dpl.SetFormFieldTextSize(fld, sz);
             dpl.SetFormFieldStandardFont(fld, 5);
             dpl.SetFormFieldValue(fld, Text ?? "");
-            dpl.SetFormFieldBounds(fld, x, y, w, sz);
+            dpl.SetFormFieldBounds(fld, x, y, w, h);
             dpl.SetFormFieldAlignment(fld, 0);
         }
     }
