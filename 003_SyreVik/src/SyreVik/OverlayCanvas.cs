@@ -277,6 +277,7 @@ namespace SyreVik
                 default: return;
             }
 
+            PushUndo();
             sb.X = Math.Max(0f, Math.Min(Width  - sb.Width,  sb.X));
             sb.Y = Math.Max(0f, Math.Min(Height - sb.Height, sb.Y));
             _selected.SetFromScreenBounds(sb, cs);
