@@ -450,7 +450,10 @@ namespace SyreVik
             }
             if (tok.StartsWith("<") && tok.EndsWith(">"))
             {
-                string hex = tok.Substring(1, tok.Length - 2).Trim();
+                var hexSb = new StringBuilder();
+                foreach (char hc in tok.Substring(1, tok.Length - 2))
+                    if (!char.IsWhiteSpace(hc)) hexSb.Append(hc);
+                string hex = hexSb.ToString();
                 if (hex.Length % 2 != 0) hex += "0";
                 byte[] b = new byte[hex.Length / 2];
                 for (int j = 0; j < b.Length; j++)
@@ -531,6 +534,7 @@ namespace SyreVik
                     && content[i] != '{' && content[i] != '}'
                     && content[i] != '%') i++;
                 if (i > start) tokens.Add(content.Substring(start, i - start));
+                else i++;
             }
             return tokens;
         }
