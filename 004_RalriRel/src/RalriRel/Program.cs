@@ -323,6 +323,10 @@ namespace RalriRel
             {
                 foreach (string pad0 in BestandenVanElders())
             {
+                if (voorSupport && Array.IndexOf(SLEUTEL_EXTENSIES, Path.GetExtension(pad0).ToLowerInvariant()) >= 0)
+                {
+                    continue;
+                }
                 // een bestand uit een submap van Evriza (Handtekeningen) houdt die submap
                 string naam0 = pad0.StartsWith(EvrizaDir() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? pad0.Substring(EvrizaDir().Length + 1) : Path.GetFileName(pad0);
                 // gelijke namen uit andere mappen krijgen een volgnummer
@@ -403,7 +407,7 @@ namespace RalriRel
             {
                 File.Delete(pad);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(pad));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(pad)));
             ZipFile.CreateFromDirectory(werk, pad);
             try
             {
