@@ -506,6 +506,7 @@ namespace PelriBex
                 {
                     label5.Text = converting + " " + file;
                     label5.Refresh();
+                    FB.winivar("Run", "LastCreatedFile", "");
                     evriza_convert(i_file);
                     i_file = FB.linivar("Run", "LastCreatedFile", "");
                     file = Path.GetFileName(i_file);
@@ -550,6 +551,7 @@ namespace PelriBex
             buttontext = button1.Text;
             button1.Text = procactive;
             button1.Refresh();
+            if (File.Exists(temp_filename)) File.Delete(temp_filename);
             int j;
             j = pdfL.UnlockKey(FB.debenukey);
             if (j == 1 & SharedState.readyfiles.Count > 0)
@@ -625,10 +627,11 @@ namespace PelriBex
                 if (Directory.Exists(p))
                 {
                     PDF_Merger(lastoutput);
+                    FB.winivar("Run", "LastCreatedFile", "");
                     evriza_proc();
                     FB.IniFile();
                     var tempname = FB.linivar("Run", "LastCreatedFile", "");
-                    if (checkBox1.Checked)
+                    if (tempname != "" && checkBox1.Checked)
                     {
                         if (!Bestand.VervangDoor(label4.Text, tempname, true, out var melding))
                         {
@@ -636,7 +639,7 @@ namespace PelriBex
                             label4.Text = tempname;
                         }
                     }
-                    else
+                    else if (tempname != "")
                     {
                         label4.Text = tempname;
                     }
