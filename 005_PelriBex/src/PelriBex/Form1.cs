@@ -110,11 +110,11 @@ namespace PelriBex
             if (pdfL.UnlockKey(FB.debenukey) != 1 || bestanden.Count == 0) return;
             label2.Text = FB.trkw("procactive");
             label2.Refresh();
-            pdfL.LoadFromFile(bestanden[0], "");
+            if (pdfL.LoadFromFile(bestanden[0], "") != 1) { label2.Text = FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")); return; }
             int basedoc = pdfL.SelectedDocument();
             for (int i = 1; i < bestanden.Count; i++)
             {
-                pdfL.LoadFromFile(bestanden[i], "");
+                if (pdfL.LoadFromFile(bestanden[i], "") != 1) { label2.Text = FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")); return; }
                 int mergdoc = pdfL.SelectedDocument();
                 pdfL.SelectDocument(basedoc);
                 pdfL.MergeDocument(mergdoc);
