@@ -297,7 +297,7 @@ namespace Fabreasy_PostInstall
 					ltempdir = argline.Substring(pos1 + 3);
 					ltempdir = ltempdir.Replace("@username@", username);
 					int pos2 = ltempdir.IndexOf(" -o ");
-					ltempdir = ltempdir.Substring(0, pos2);
+					if (pos2 > -1) ltempdir = ltempdir.Substring(0, pos2);
 				}
 				string temp_local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Temp";
 				if (ltempdir.ToUpper() == temp_local.ToUpper()) lb.Items.Add("Argument Temp dir gelijk aan Windows Temp dir");
