@@ -593,7 +593,7 @@ namespace PDFixer
         private void RenumberOverlays(Func<int, int> nieuw)
         {
             // Ook de historie verhuist mee met de pagina.
-            if (allPageOverlays.Count == 0 && _pageHistories.Count == 0)
+            if (allPageOverlays.Count == 0 && _pageHistories.Count == 0 && currentOverlayPage <= 0)
                 return;
             var oud = new Dictionary<int, List<PdfOverlayObject>>(allPageOverlays);
             allPageOverlays.Clear();
