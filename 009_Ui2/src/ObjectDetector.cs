@@ -359,7 +359,7 @@ namespace PDFixer
             }
             if (tok.StartsWith("<") && tok.EndsWith(">"))
             {
-                string hex = tok.Substring(1, tok.Length - 2).Trim();
+                string hex = new string(Array.FindAll(tok.Substring(1, tok.Length - 2).ToCharArray(), c => !char.IsWhiteSpace(c)));
                 if (hex.Length % 2 != 0) hex += "0";
                 var bytes = new byte[hex.Length / 2];
                 for (int i = 0; i < bytes.Length; i++)
@@ -459,10 +459,11 @@ namespace PDFixer
             {
                 using (var org = new System.Drawing.Bitmap(filePath))
                 {
-                    _image = new System.Drawing.Bitmap(org);
                     // Telefoonfoto's bewaren hun stand vaak alleen als EXIF-oriëntatie,
                     // dan ligt het beeld scheef op de pagina. Draai het op basis van EXIF.
-                    if (ZetRechtVolgensExif(_image))
+                    bool gedraaid = ZetRechtVolgensExif(org);
+                    _image = new System.Drawing.Bitmap(org);
+                    if (gedraaid)
                         BewaarBewerkt();
                 }
             }
