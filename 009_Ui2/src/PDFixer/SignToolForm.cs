@@ -377,9 +377,9 @@ namespace PDFixer
         void pcbImage_MouseUp(object sender, MouseEventArgs e)
         {
             if (!_selectRegion || pcbImage.Image == null) return;
+            _selecting = false;
             if (e.X < pcbImage.Image.Width && e.Y < pcbImage.Height)
             {
-                _selecting = false;
                 UpdateUI(SignToolStatus.RegionSelected);
             }
         }
@@ -480,8 +480,9 @@ namespace PDFixer
         // Laadt de bronafbeelding en past een kopie in de PictureBox, waarop de handtekening gemaakt wordt.
         void LoadSourceImage(string path)
         {
+            Bitmap loaded = new Bitmap(path);
             if (_masterImage != null) _masterImage.Dispose();
-            _masterImage = new Bitmap(path);
+            _masterImage = loaded;
             if (_masterImage.HorizontalResolution <= 0 || _masterImage.VerticalResolution <= 0) _masterImage.SetResolution(96, 96);   // Mono: 0 dpi waar Windows 96 geeft
             _originalImage = (Bitmap)((Bitmap)_masterImage.Clone()).Fit2PictureBox(pcbImage);
             _currentImage = (Bitmap)_originalImage.Clone();
