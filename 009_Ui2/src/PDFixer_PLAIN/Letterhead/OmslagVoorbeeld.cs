@@ -146,8 +146,7 @@ namespace PDFixer
             }
             try
             {
-                using (FileStream fs = new FileStream(pad, FileMode.Open, FileAccess.Read))
-                    return Image.FromStream(fs);
+                return Image.FromStream(new MemoryStream(File.ReadAllBytes(pad)));
             }
             catch (Exception)
             {
