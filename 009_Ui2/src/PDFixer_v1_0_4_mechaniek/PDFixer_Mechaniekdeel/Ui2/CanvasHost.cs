@@ -51,7 +51,7 @@ namespace PDFixer.Ui2
         private void PlaatsZoekBalk()
         {
             if (_zoek == null || !_zoek.Visible) { return; }
-            Point p = new Point(-AutoScrollPosition.X + ClientSize.Width - _zoek.Width - 20, -AutoScrollPosition.Y + 12);
+            Point p = new Point(ClientSize.Width - _zoek.Width - 20, 12);
             if (_zoek.Location != p) { _zoek.Location = p; }
         }
         // rechtsklik op een object dat al gekozen is: enkel "Verwijderen", geen verplaatsen opnieuw
