@@ -395,7 +395,7 @@ namespace PDFixer
                 var handle = _selected.HitTest(pt, pageSize);
                 if (handle != ResizeHandle.None)
                 {
-                    PushUndo();
+                    _undoStack.Push(TakeSnapshot());
                     _preDragNorm = _selected.NormalizedBounds;
                     _activeHandle = handle;
                     _dragStart = e.Location;
@@ -410,7 +410,7 @@ namespace PDFixer
                 if (_objects[i].GetScreenBounds(pageSize).Contains(pt))
                 {
                     DoSelect(_objects[i]);
-                    PushUndo();
+                    _undoStack.Push(TakeSnapshot());
                     _preDragNorm = _selected.NormalizedBounds;
                     _activeHandle = ResizeHandle.Body;
                     _dragStart = e.Location;
@@ -490,9 +490,9 @@ namespace PDFixer
                 if (_selected.NormalizedBounds == _preDragNorm)
                 {
                     // Een klik zonder sleep: de undo-stap weer weghalen.
-                    if (_undoStack.Count > 0) { _undoStack.Pop(); UndoStap?.Invoke(_gebonden, -1); }
+                    if (_undoStack.Count > 0) _undoStack.Pop();
                 }
-                else { ObjectManipulated?.Invoke(_selected); NotifyChanged(); }
+                else { _redoStack.Clear(); UndoStap?.Invoke(_gebonden, +1); ObjectManipulated?.Invoke(_selected); NotifyChanged(); }
             }
                 
             _activeHandle = ResizeHandle.None;
