@@ -214,9 +214,12 @@ namespace PDFixer
             if (!oudeOpt.ContainsKey("UsePassword")) oudeOpt["UsePassword"] = "1";
             if (!oudeOpt.ContainsKey("PDFPassword")) oudeOpt["PDFPassword"] = "";
 
+            bool wasStandaard = !string.IsNullOrEmpty(originalName) &&
+                string.Equals(originalName, LetterheadStore.StandaardOvergezet, StringComparison.OrdinalIgnoreCase);
             if (!string.IsNullOrEmpty(originalName) &&
                 !string.Equals(originalName, name, StringComparison.OrdinalIgnoreCase))
                 DeleteSet(originalName);
+            if (wasStandaard) MaakStandaardEcht(name);
 
             string fb = edit.FrontBack.ToString();
 
@@ -266,7 +269,7 @@ namespace PDFixer
                 SetVal("Overlay_DB\\Add_pages_connect", name + ";" + cov, "0");
             }
 
-            if (string.Equals(name, LetterheadStore.StandaardOvergezet, StringComparison.OrdinalIgnoreCase))
+            if (wasStandaard || string.Equals(name, LetterheadStore.StandaardOvergezet, StringComparison.OrdinalIgnoreCase))
                 SchrijfKlassiek(edit);
         }
 
