@@ -274,9 +274,18 @@ namespace PDFixer.Ui2
         {
             if (BewerkingenNaBriefpapier() < 0) return false;
             var voor = _t.DocTerug[_t.BriefpapierStap];
+            // Omslagen vooraan schoven de pagina's op; die verschuiving gaat terug.
+            int omslag = 0;
+            var s = SetOfNull(_t.BriefpapierSet);
+            if (s != null) foreach (string b in OmslagBestanden(s, true)) omslag += PaginasIn(b);
+            var oud = KopieOverlays(_t.Overlays);
+            var oudG = new Dictionary<int, OverlayCanvas.History>(_t.Geschiedenis);
             _t.BriefpapierSet = null;
             var huidig = _t.Pagina;
             ZetData(voor.Data, "Briefpapier eraf", huidig, true);
+            int n = PaginaAantal;
+            if (omslag > 0) HernummerObjecten(Enumerable.Range(omslag + 1, n).ToList(), oud, oudG);
+            _t.Pagina = Math.Max(1, Math.Min(n, huidig - omslag));
             _t.BriefpapierStap = -1;
             VernieuwBriefpapierVoorbeeld();
             MeldDocument();
