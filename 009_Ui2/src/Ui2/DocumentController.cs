@@ -155,6 +155,7 @@ namespace PDFixer.Ui2
         {
             data = null; versleuteld = false; rechten = 0;
             int id = 0;
+            lock (_dpl)
             try
             {
                 try
