@@ -398,7 +398,10 @@ namespace PDFixer.Ui2
 					dlg.InitialImagePath = foto;
 					if (dlg.ShowDialog(this) != DialogResult.OK) return;
 				}
+				string naam = SignatureLibrary.SaveFromSignTool(null);
 				ToonFlyout(Gereedschap.Handtekening);
+				var sig = Zoek<HandtekeningFlyout>();
+				if (sig != null) { sig.Laad(); sig.Kies(naam); }
 			}
 			catch (Exception ex) { Ui2Log.Fout("handtekening-oefening", ex); }
 		}
