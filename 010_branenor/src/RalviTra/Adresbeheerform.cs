@@ -250,12 +250,13 @@ namespace RalviTra {
                 bool ok = Wachtwoordportaal.VerplaatsenMeer(sel.ConvertAll(delegate(LicentieAdres a) { return a.Email; }), f.Laag, f.AfdelingId, out gelukt, out misluk, out fout);
                 Cursor = Cursors.Default;
                 if (!ok) { MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return; }
-                status.Text = string.Format(Tekst("SR_AB_VERPLAATST", "{0} adres(sen) verplaatst."), gelukt) + (fout.Length > 0 ? "  " + fout : "");
-                if (misluk > 0) { Laad(); return; }
+                string melding = string.Format(Tekst("SR_AB_VERPLAATST", "{0} adres(sen) verplaatst."), gelukt) + (fout.Length > 0 ? "  " + fout : "");
+                if (misluk > 0) { Laad(); status.Text = melding; return; }
                 string naam = "";
                 foreach (Afdeling a in Wachtwoordportaal.Afdelingen()) if (a.Id == f.AfdelingId) naam = a.Naam;
                 foreach (LicentieAdres x in sel) { x.Laag = f.Laag; x.AfdelingId = f.Laag == "afdeling" ? f.AfdelingId : 0; x.Afdeling = f.Laag == "afdeling" ? naam : ""; x.Wees = false; }
                 Vul();
+                status.Text = melding;
             }
         }
 
@@ -419,10 +420,10 @@ namespace RalviTra {
             if (!Wachtwoordportaal.Uitnodigen(nu.Email, nu.Uitgenodigd, out uitkomst, out code, out fout)) {
                 MessageBox.Show(fout, Tekst("TITSENDREADY", "Evriza SendReady")); return;
             }
+            nu.Uitgenodigd = true; Vul();
             status.Text = Wachtwoordportaal.LaatsteGemaild
                 ? string.Format(Tekst("SR_PORTAAL_UITG_GEMAILD", "Evriza heeft {0} de uitnodiging gemaild, uit uw naam."), nu.Email)
                 : string.Format(Tekst("SR_PORTAAL_UITG_NIETGEMAILD", "De uitnodiging aan {0} kon niet worden gemaild. Probeer het straks opnieuw via de link bij het adres."), nu.Email);
-            nu.Uitgenodigd = true; Vul();
         }
 
         void Verwijderen() {
@@ -461,16 +462,18 @@ namespace RalviTra {
             int gelukt = 0; int mislukt = 0; string xfout = ""; string fout = null;
             if (wissen.Count == 1) {
                 if (Wachtwoordportaal.VerwijderenUit(wissen[0].Email, out fout, out xfout)) gelukt = 1;
+                else { Cursor = Cursors.Default; MessageBox.Show(xfout, Tekst("TITSENDREADY", "Evriza SendReady")); return; }
             } else if (!Wachtwoordportaal.VerwijderenMeer(wissen.ConvertAll<string>(delegate (LicentieAdres a) { return a.Email; }), out gelukt, out mislukt, out xfout)) {
                 Cursor = Cursors.Default; MessageBox.Show(xfout, Tekst("TITSENDREADY", "Evriza SendReady")); return;
             }
             Cursor = Cursors.Default;
-            status.Text = (wissen.Count == 1 && gelukt == 1 ? string.Format(Tekst("SR_AB_VERWIJDERD", "{0} verwijderd."), wissen[0].Email) : string.Format(Tekst("SR_AB_VERWIJDERD_N", "{0} adressen verwijderd."), gelukt)) + (xfout.Length > 0 ? "  " + xfout : "");
+            string melding = (wissen.Count == 1 && gelukt == 1 ? string.Format(Tekst("SR_AB_VERWIJDERD", "{0} verwijderd."), wissen[0].Email) : string.Format(Tekst("SR_AB_VERWIJDERD_N", "{0} adressen verwijderd."), gelukt)) + (xfout.Length > 0 ? "  " + xfout : "");
             if (gelukt != wissen.Count) Laad();      // er is iets anders gebeurd: het opnieuw ophalen klopt het
             else {
                 foreach (LicentieAdres x in wissen) adressen.Remove(x);
                 Vul();
             }
+            status.Text = melding;
         }
 
         static string Tekst(string sleutel, string terugval) { return VwoForm.TekstVoor(sleutel, terugval); }
