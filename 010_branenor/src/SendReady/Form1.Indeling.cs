@@ -11,6 +11,9 @@ namespace RalviTra
         // Na het eerste tonen krijgt de lijst (of de boom) bij het activeren de focus.
         private bool vkZetFocus;
 
+        // Het zoekwoord waarop de setlijst het laatst is gezet.
+        private string laatsteSetZoek = "";
+
         /// <summary>
         /// De kaartenindeling: 1 adres, 2 briefpapierset, 3 label (met het portaal), 4 e-mailbericht, en de knoppen
         /// bovenin. De verkennerindeling neemt de besturing daaruit over.
@@ -167,7 +170,7 @@ namespace RalviTra
         private void VernieuwSetLijst()
         {
             string zoek = zoekSet == null ? "" : zoekSet.Text.Trim().ToLowerInvariant();
-            if (zoek.Length == 0 || alleSets.Count == 0)
+            if ((zoek.Length == 0 && laatsteSetZoek.Length == 0) || alleSets.Count == 0)
                 alleSets = lblabels.Items.Cast<object>().Select(o => o.ToString()).ToList();
             object gekozen = lblabels.SelectedItem;
             lblabels.BeginUpdate();
@@ -175,6 +178,7 @@ namespace RalviTra
             foreach (string s in alleSets)
                 if (s.ToLowerInvariant().Contains(zoek)) lblabels.Items.Add(s);
             lblabels.EndUpdate();
+            laatsteSetZoek = zoek;
             if (gekozen != null && lblabels.Items.Contains(gekozen)) lblabels.SelectedItem = gekozen;
             WerkSchermBij();
         }
