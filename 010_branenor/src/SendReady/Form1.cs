@@ -539,7 +539,7 @@ namespace RalviTra
       for (int it = 0; it < lb.Items.Count; it++)
       {
         string itstring = lb.Items[it].ToString();
-        if (itstring.Contains(searchString)) return it;
+        if (itstring == searchString || itstring.StartsWith(searchString + ";", StringComparison.Ordinal)) return it;
       }
       return -1;
     }
