@@ -354,8 +354,8 @@ namespace TeltaNor
             t = FB.linivar("Splitter", "Voorgrond", "n");
             if (t.ToLower() == "y") { TopMost = true; checkBox3.Checked = true; }
             string metz = FB.linivar("Splitter", "Addletterhead", "1");
-            if (metz == "1") { metzonfun = " /A+ "; usebriefpap.Checked = true; }
-            if (metz == "0") { metzonfun = " /A- "; usebriefpap.Checked = false; }
+            if (metz == "1") { metzon = "1"; metzonfun = " /A+ "; usebriefpap.Checked = true; }
+            if (metz == "0") { metzon = "0"; metzonfun = " /A- "; usebriefpap.Checked = false; }
             DownloadState.cur_land = FB.linivar("Opties", "Country", "001");
             directsave = FB.linivar("Opties", "Directsave", "1");
             if (DnDdefault != null)
@@ -492,6 +492,7 @@ namespace TeltaNor
                     string runerr = "DEBENU" + errorcode.ToString("D3");
                     string debnuerr = FB.trkw(runerr);
                     MessageBox.Show(debnuerr + errorcode.ToString() + " :" + fn, "TeltaNor");
+                    return;
                 }
                 rtn = 0;
                 int maxpages = pdf.PageCount();
