@@ -90,7 +90,7 @@ namespace TeltaNor
             if (radioReeks.Checked) reeksen.Add(textBox2.Text);
             else
             {
-                int numpages = int.Parse(textBox1.Text), maxpages = pdf.PageCount();
+                int numpages = Math.Max(1, int.Parse(textBox1.Text)), maxpages = pdf.PageCount();
                 for (int start = 1; start <= maxpages; start += numpages)
                     reeksen.Add(start + "-" + Math.Min(maxpages, start + numpages - 1));
             }
