@@ -174,7 +174,9 @@ namespace JalnoRex
             File.WriteAllText(kopie, inhoud, System.Text.Encoding.Default);
 
             int plek = argumenten.IndexOf(optiesverwijzing, StringComparison.Ordinal);
-            return argumenten.Substring(0, plek) + "@" + kopie
+            bool alGeciteerd = plek > 0 && argumenten[plek - 1] == '"';
+            string nieuweVerwijzing = alGeciteerd ? "@" + kopie : "\"@" + kopie + "\"";
+            return argumenten.Substring(0, plek) + nieuweVerwijzing
                  + argumenten.Substring(plek + optiesverwijzing.Length);
         }
 
