@@ -125,6 +125,11 @@ namespace BeldeTix
             _melder.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             _melder.RechterRand = btnClose.Left - 12;
             Resize += delegate { _melder.RechterRand = btnClose.Left - 12; };
+            FormClosing += delegate
+            {
+                // Sluiten met Enter verlaat het veld niet; de code wordt dan hier bewaard.
+                if (TextRuleStore.ScanId != txtScanId.Text) TextRuleStore.ScanId = txtScanId.Text;
+            };
             Controls.Add(_melder);
             Controls.AddRange(new Control[] { lblIntro, chkScan, lblScanId, txtScanId,
                 lblTags, _list, btnAdd, lblExample, txtExample, btnCopy, lblCopied, lblSizeHint, btnClose });
