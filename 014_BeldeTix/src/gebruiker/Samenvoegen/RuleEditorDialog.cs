@@ -191,6 +191,7 @@ namespace BeldeTix
       _lblUitlijn.Text = T("sig_rule_uitlijn", "begint bij");
       _lblUitlijn.SetBounds(cx, y + 3, 150, 16);
       _cmbUitlijn.DropDownStyle = ComboBoxStyle.DropDownList;
+      _cmbUitlijn.SelectedIndexChanged += (s, e) => GetalGewijzigd();
       _cmbUitlijn.Items.AddRange(new object[] { T("sig_rule_uitlijn_links", "begin van de regel"), T("sig_rule_uitlijn_midden", "midden van de regel"), T("sig_rule_uitlijn_rechts", "einde van de regel") });
       _cmbUitlijn.SetBounds(cx + 170, y, 160, 21); y += 26;
       _lblRechts.Text = T("sig_rule_rechts", "naar rechts (mm)");
