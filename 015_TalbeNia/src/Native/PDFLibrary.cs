@@ -645,10 +645,17 @@ namespace TalbeNia
             var catalog = doc.Catalog;
             var pagesRootRef = catalog.Get("Pages");
             var pagesRoot = doc.ResolveDict(pagesRootRef);
+            if (startPage <= n)
+            {
+                pagesRootRef = refPage.Dict.Get("Parent");
+                pagesRoot = doc.ResolveDict(pagesRootRef);
+            }
             var kids = doc.Resolve(pagesRoot.Get("Kids")) as PdfArray;
             if (kids == null)
                 return 0;
-            int at = Math.Min(startPage - 1, kids.Count);
+            int at = startPage <= n ? KidIndex(kids, refPage.ObjNum) : kids.Count;
+            if (at < 0)
+                return 0;
             for (int i = 0; i < pageCount; i++)
             {
                 var page = new PdfDict();
@@ -693,11 +700,39 @@ namespace TalbeNia
             }
             if (from < 0)
                 return 0;
+            var tgt = doc.Pages[newPosition - 1];
+            var tparentRef = tgt.Dict.Get("Parent");
+            var tparent = doc.ResolveDict(tparentRef);
+            var tkids = tparent != null ? doc.Resolve(tparent.Get("Kids")) as PdfArray : null;
+            if (tkids == null)
+                return 0;
+            int to = KidIndex(tkids, tgt.ObjNum);
+            if (to < 0)
+                return 0;
+            if (newPosition > _sel.Page) to++;
+            if (tkids == kids && from < to) to--;
             var item = kids[from];
             kids.Items.RemoveAt(from);
-            kids.Items.Insert(newPosition - 1, item);
+            tkids.Items.Insert(to, item);
+            if (tparent != parent)
+            {
+                pg.Dict.Set("Parent", tparentRef);
+                BumpCount(doc, parent, -1);
+                BumpCount(doc, tparent, 1);
+            }
             doc.InvalidatePages();
             return 1;
+        }
+
+        private static int KidIndex(PdfArray kids, int objNum)
+        {
+            for (int i = 0; i < kids.Count; i++)
+            {
+                var e = kids[i] as PdfRef;
+                if (e != null && e.Num == objNum)
+                    return i;
+            }
+            return -1;
         }
 
         // ---------- Paginaformaat ----------
