@@ -381,7 +381,17 @@ namespace TalbeNia
             if (stream == null) return;
             byte[] data;
             try { data = stream.GetDecoded(doc.Resolve); }
-            catch { data = stream.Raw; }
+            catch
+            {
+                // Leave the stream as it is and put the text in its own stream beside it.
+                int pos = suffix.Length > 0 ? index + 1 : index;
+                var extra = new PdfRef(doc.AddObject(PdfStream.FromPlain(new PdfDict(),
+                    Encoding.ASCII.GetBytes(prefix + suffix), flate: true)), 0);
+                arr.Add(extra);
+                for (int i = arr.Count - 1; i > pos; i--) arr[i] = arr[i - 1];
+                arr[pos] = extra;
+                return;
+            }
             byte[] pre = Encoding.ASCII.GetBytes(prefix);
             byte[] post = Encoding.ASCII.GetBytes(suffix);
             byte[] combined = new byte[pre.Length + data.Length + post.Length];
