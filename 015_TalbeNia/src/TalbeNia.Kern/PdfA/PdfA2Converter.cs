@@ -359,15 +359,41 @@ namespace TalbeNia.PdfA
             fd.Set("Widths", breedtes);
             if (basis != "WinAnsiEncoding" && basis != "MacRomanEncoding")
             {
-                // Standaardcodering: WinAnsi als basis, met de twee aanhalingstekens die daarin anders staan.
+                // Standaardcodering: WinAnsi als basis, met als verschillen elke code die daarin anders staat.
                 var enc = new PdfDict();
                 enc.Set("Type", new PdfName("Encoding"));
                 enc.Set("BaseEncoding", new PdfName("WinAnsiEncoding"));
-                var dif = verschillen ?? new PdfArray(new PdfNumber(39), new PdfName("quoteright"), new PdfNumber(96), new PdfName("quoteleft"));
+                var dif = Verschillen(uni, verschillen);
                 enc.Set("Differences", dif);
                 fd.Set("Encoding", enc);
             }
             _r.Wijzigingen.Add("lettertype " + naam + " ingesloten als " + bestand.Replace(".ttf", "") + " (deelset)");
+        }
+
+        private PdfArray Verschillen(int[] uni, PdfArray verschillen)
+        {
+            var namen = new Dictionary<int, string> { { 39, "quoteright" }, { 96, "quoteleft" } };
+            if (verschillen != null)
+            {
+                int code = 0;
+                foreach (PdfObject o in verschillen.Items)
+                {
+                    PdfObject v = _doc.Resolve(o);
+                    if (v is PdfNumber) code = ((PdfNumber)v).Int;
+                    else if (v is PdfName && code >= 0 && code < 256) namen[code++] = ((PdfName)v).Value;
+                }
+            }
+            var dif = new PdfArray();
+            for (int c = 32; c < 256; c++)
+            {
+                if (uni[c] == AglNamen.WinAnsi(c)) continue;
+                string n;
+                if (!namen.TryGetValue(c, out n))
+                    n = uni[c] <= 0 ? ".notdef" : uni[c] > 0xFFFF ? "u" + uni[c].ToString("X6") : "uni" + uni[c].ToString("X4");
+                dif.Add(new PdfNumber(c));
+                dif.Add(new PdfName(n));
+            }
+            return dif;
         }
 
         private static int EenhedenPerEm(byte[] ttf)
