@@ -486,7 +486,7 @@ namespace TalbeNia.Bewerken
                 int breedte, hoogte;
                 int nb = PDFLibrary.EmbedImage(Doc, paar.Value, out breedte, out hoogte);
                 // de nieuwe afbeelding registreren onder een naam die nog niet in het beeldbronnenblad staat
-                var beelden = Doc.ResolveDict(e.Stroom.Bronnen.Get("XObject"));
+                var beelden = Doc.ResolveDict((e.Stroom.Bronnen ?? PaginaBronnen()).Get("XObject"));
                 string naam; int j = 1;
                 do naam = "FbI" + j++; while (beelden.Has(naam));
                 beelden.Set(naam, new PdfRef(nb, 0));
@@ -524,7 +524,8 @@ namespace TalbeNia.Bewerken
             for (int i = 0; i < glyphs.Count;)
             {
                 var g = glyphs[i]; int eind = i + 1;
-                while (eind < glyphs.Count && ZelfdeStaat(glyphs[eind - 1], glyphs[eind])) eind++;
+                while (eind < glyphs.Count && ZelfdeStaat(glyphs[eind - 1], glyphs[eind])
+                    && _naar[glyphs[eind - 1]].SequenceEqual(_naar[glyphs[eind]])) eind++;
                 double[] naar = _naar[g];
                 double[] tm = PaginaModel.Mul(PaginaModel.Mul(PaginaModel.Mul(g.Tm, g.Ctm), new[] { 1.0, 0, 0, 1, naar[0], naar[1] }), inv);
                 sb.Append("\nq\n");
