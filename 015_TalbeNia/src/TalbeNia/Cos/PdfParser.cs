@@ -63,7 +63,7 @@ namespace TalbeNia.Cos
             }
             if (!ok)
             {
-                if (_crypto == null && R.Trailer.Has("Encrypt")) SetupDecryption();
+                if (_crypto == null && R.Trailer.Has("Encrypt")) TrySetupDecryption();
                 RebuildByScan();
                 if (!R.Trailer.Has("Root"))
                     throw new PdfException("Geen /Root (Catalog) gevonden");
@@ -109,6 +109,22 @@ namespace TalbeNia.Cos
             _crypto = PdfCrypto.ForReading(enc, id0, _password, DirectResolve);
             R.WasEncrypted = true;
             R.Crypto = _crypto;
+        }
+
+        private void TrySetupDecryption()
+        {
+            try
+            {
+                SetupDecryption();
+            }
+            catch (PdfPasswordException)
+            {
+                throw;
+            }
+            catch (Exception e)
+            {
+                R.Warnings.Add("versleuteling niet in te stellen: " + e.Message);
+            }
         }
 
         private PdfObject DirectResolve(PdfObject o)
@@ -448,8 +464,10 @@ namespace TalbeNia.Cos
                     P = numStart;
                     int num, gen;
                     PdfObject o = ParseIndirectHere(out num, out gen);
+                    if (_crypto != null && num != _encryptObjNum) DecryptObject(o, num, gen);
                     R.Objects[num] = o;
                     R.Gens[num] = gen;
+                    _xref[num] = new XEntry { Type = 1, A = numStart, B = gen };
                     i = P - 1; // vanaf het einde van dit object verder
                 }
                 catch
@@ -487,6 +505,15 @@ namespace TalbeNia.Cos
                     }
                     PdfStream s = kv.Value as PdfStream;
                     if (s != null && s.Dict.NameValue("Type") == "XRef") MergeTrailer(s.Dict);
+                }
+            }
+            if (_crypto == null && R.Trailer.Has("Encrypt"))
+            {
+                TrySetupDecryption();
+                if (_crypto != null)
+                {
+                    foreach (KeyValuePair<int, PdfObject> kv in R.Objects)
+                        if (kv.Key != _encryptObjNum) DecryptObject(kv.Value, kv.Key, R.Gens[kv.Key]);
                 }
             }
         }
