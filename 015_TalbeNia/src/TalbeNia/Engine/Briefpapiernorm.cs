@@ -99,7 +99,7 @@ namespace TalbeNia
         private static readonly Regex _vluchtig = new Regex(
             @"/(ModDate|CreationDate)\s*\([^)]*\)" +
             @"|/ID\s*\[[^\]]*\]" +
-            @"|<xmp:(ModifyDate|MetadataDate|CreateDate)>[^<]*</xmp:\1>" +
+            @"|<xmp:(ModifyDate|MetadataDate|CreateDate)>[^<]*</xmp:\2>" +
             @"|<xmpMM:(DocumentID|InstanceID)>[^<]*</xmpMM:\3>",
             RegexOptions.CultureInvariant);
     }
