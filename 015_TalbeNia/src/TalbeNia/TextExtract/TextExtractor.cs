@@ -15,6 +15,7 @@ namespace TalbeNia.TextExtract
         private readonly List<TextRun> _runs = new List<TextRun>();
         private readonly Dictionary<PdfDict, ExtFont> _fontCache = new Dictionary<PdfDict, ExtFont>();
         private readonly Stack<GState> _gsStack = new Stack<GState>();
+        private int _gsBodem;                 // stapeldiepte die Q niet mag onderschrijden
         private double[] _ctm;               // inhoudsmatrix
         private double[] _tm;                // tekstmatrix
         private double[] _tlm;               // tekstregelmatrix
@@ -106,7 +107,7 @@ namespace TalbeNia.TextExtract
                     case "q": _gsStack.Push(Snapshot()); break;
                     case "Q":
                     {
-                        if (_gsStack.Count <= 0) break;
+                        if (_gsStack.Count <= _gsBodem) break;
                         var popped = _gsStack.Pop();
                         Restore(popped);
                         break;
@@ -246,6 +247,8 @@ namespace TalbeNia.TextExtract
             var st = _doc.Resolve(xobjects.Get(name)) as PdfStream;
             if (st == null || st.Dict.NameValue("Subtype") != "Form") return;
             _gsStack.Push(Snapshot());
+            int oudBodem = _gsBodem;
+            _gsBodem = _gsStack.Count;
             var mps = _doc.Resolve(st.Dict.Get("Matrix")) as PdfArray;
             if (mps != null && mps.Count == 6)
             {
@@ -257,6 +260,8 @@ namespace TalbeNia.TextExtract
             try { data = st.GetDecoded(_doc.Resolve); }
             catch (Exception) { data = new byte[0]; }
             Execute(data, inner, depth + 1);
+            while (_gsStack.Count > _gsBodem) _gsStack.Pop();
+            _gsBodem = oudBodem;
             Restore(_gsStack.Pop());
         }
 
