@@ -83,6 +83,7 @@ namespace TalbeNia
             List<int> ander = new List<int>();
             foreach (int code in zonder)
             {
+                beeld.Koppel(code);
                 string naam = beeld.MeerdeligeNaam(code);
                 if (naam != null)
                     gevonden[code] = naam;
@@ -246,6 +247,9 @@ namespace TalbeNia
             public readonly Dictionary<int, int> Gid = new Dictionary<int, int>();
             public readonly Dictionary<int, double> Breedte = new Dictionary<int, double>();
             public bool Type0;
+            private byte[] _c2g;
+            private Dictionary<int, double> _w;
+            private double _dw;
             private static readonly Regex GNaam = new Regex(@"^g(\d{1,5})$", RegexOptions.CultureInvariant);
 
             public static FontBeeld Maak(PdfDocument doc, PdfDict fd)
@@ -326,21 +330,30 @@ namespace TalbeNia
                         }
                     }
                 }
+                _c2g = c2g;
+                _w = w;
+                _dw = dw;
                 HashSet<int> codes = new HashSet<int>(w.Keys);
                 foreach (int k in Bestaand.Keys)
                     codes.Add(k);
                 foreach (int code in codes)
-                {
-                    int gid = code;
-                    if (c2g != null)
-                        gid = 2 * code + 1 < c2g.Length ? (c2g[2 * code] << 8) | c2g[2 * code + 1] : -1;
-                    if (gid <= 0)
-                        continue;
-                    Gid[code] = gid;
-                    double bw;
-                    Breedte[code] = w.TryGetValue(code, out bw) ? bw : dw;
-                }
+                    Koppel(code);
                 return true;
+            }
+
+            /// <summary>Legt glyph en breedte van een Type0-code vast (ook bij standaardbreedte).</summary>
+            public void Koppel(int code)
+            {
+                if (!Type0 || _w == null || Gid.ContainsKey(code))
+                    return;
+                int gid = code;
+                if (_c2g != null)
+                    gid = 2 * code + 1 < _c2g.Length ? (_c2g[2 * code] << 8) | _c2g[2 * code + 1] : -1;
+                if (gid <= 0)
+                    return;
+                Gid[code] = gid;
+                double bw;
+                Breedte[code] = _w.TryGetValue(code, out bw) ? bw : _dw;
             }
 
             private bool Eenvoudig(PdfDocument doc, PdfDict fd)
