@@ -20,6 +20,7 @@ namespace TalbeNia.Signing
     {
         private Pkcs11Sessie _sessie;
         private readonly Pkcs11Certificaat _cert;
+        private readonly string _modulePad;
         public Pkcs11Certificaat Certificaat { get { return _cert; } }
         public bool Ontgrendeld { get { return _sessie != null && _sessie.Ingelogd; } }
 
@@ -85,6 +86,7 @@ namespace TalbeNia.Signing
         {
             if (cert == null) throw new Pkcs11Exception("Geen certificaat gekozen", 0);
             _cert = cert;
+            _modulePad = modulePad;
             _sessie = Pkcs11Sessie.Open(cert, modulePad);
         }
 
@@ -124,7 +126,7 @@ namespace TalbeNia.Signing
         private void Hersessie()
         {
             try { _sessie.Dispose(); } catch (Exception) { }
-            _sessie = Pkcs11Sessie.Open(_cert, null);
+            _sessie = Pkcs11Sessie.Open(_cert, _modulePad);
         }
 
         public byte[] Onderteken(byte[] pdf, SignOptions opts = null)
