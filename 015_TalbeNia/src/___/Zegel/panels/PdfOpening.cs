@@ -128,7 +128,7 @@ namespace TalbeNia.Signing
                     // handtekening verificeren met de INGESLOTEN certificaten
                     foreach (X509Certificate cert in sd.GetCertificates().EnumerateMatches(si.SignerID))
                     {
-                        info.Intact = si.Verify(cert);
+                        info.Intact = si.Verify(cert) && o2 + l2 == data.Length;
                         IList<string> cn = cert.SubjectDN.GetValueList(X509Name.CN);
                         if (cn.Count > 0) info.Ondertekenaar = Convert.ToString(cn[0]);
                         info.Onderwerp = cert.SubjectDN.ToString();
