@@ -72,8 +72,11 @@ namespace TalbeNia.Signing
                 acroNum = ar.Num;
             else
             {
-                acroForm = new PdfDict();
-                acroForm.Set("Fields", new PdfArray());
+                if (acroForm == null)
+                {
+                    acroForm = new PdfDict();
+                    acroForm.Set("Fields", new PdfArray());
+                }
                 acroNum = doc.AddObject(acroForm);
                 catalog.Set("AcroForm", new PdfRef(acroNum, 0));
             }
@@ -82,6 +85,11 @@ namespace TalbeNia.Signing
 
             string fieldName = "Signature" + (CountSigFields(doc, fields) + 1);
             fields.Add(new PdfRef(widgetNum, 0));
+            if (acroForm.Get("Fields") is PdfRef fr)
+            {
+                gens[fr.Num] = Gen(doc, fr.Num);
+                modified[fr.Num] = PdfWriter.EncodeValue(fields, crypto, fr.Num, gens[fr.Num]);
+            }
             acroForm.Set("SigFlags", new PdfNumber(3)); // SignaturesExist | AppendOnly
 
             // Het veld: onzichtbaar (Rect 0 0 0 0) tenzij er een afbeelding is.
