@@ -245,7 +245,7 @@ namespace OpenMailNs.ArgumentProviders
 
         public string AddLine(string value)
         {
-            return string.Format("{0}<BR>", value);
+            return string.Format("{0}<BR>", (value ?? "").Replace("\"", "&quot;").Replace("'", "&#39;"));
         }
 
         public string AddAttachment(string path)
