@@ -178,8 +178,13 @@ namespace OpenMailNs
             if(mailClientName == null | mailClientName == "")
                 throw new System.Exception("Could not detect an e-mail client on this computer.");
 
-            string keyPath = string.Format(@"{0}\{1}\shell\open\command", Utils.HKLMMailPath, mailClientName);
-            string commandLine = (string)Registry.GetValue(keyPath, "", "none");
+            string keyPath = string.Format(@"{0}\{1}\shell\open\command", Utils.HKCUMailPath, mailClientName);
+            string commandLine = (string)Registry.GetValue(keyPath, "", null);
+            if (string.IsNullOrEmpty(commandLine))
+            {
+                keyPath = string.Format(@"{0}\{1}\shell\open\command", Utils.HKLMMailPath, mailClientName);
+                commandLine = (string)Registry.GetValue(keyPath, "", null);
+            }
 
             if (commandLine != null)
             {
@@ -192,6 +197,10 @@ namespace OpenMailNs
 
                 pathToExecutable = splittedCmdLine[0];
             }
+            else if (mailClientName.CompareTo("Microsoft Outlook") == 0 || mailClientName.CompareTo("Mozilla Thunderbird") == 0 || mailClientName.CompareTo("Windows Live Mail") == 0)
+                throw new System.Exception(string.Format(
+                "Could not find path to the e-mail client {0}. Try to repair it from Control Panel and try again later.",
+                mailClientName));
             else
                 pathToExecutable = "cmd.exe";
 
