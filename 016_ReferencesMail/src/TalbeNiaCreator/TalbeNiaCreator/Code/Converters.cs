@@ -34,7 +34,7 @@ namespace Evriza
             System.IO.FileInfo fi = new System.IO.FileInfo(filename);
             String bestand = fi.Name;
             String extensie = fi.Extension;
-            String pdf_bestand = bestand.Replace(extensie, ".pdf");
+            String pdf_bestand = extensie.Length == 0 ? bestand + ".pdf" : bestand.Replace(extensie, ".pdf");
             // Temp-map is per gebruiker
             string outpdf = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Evriza", "temp", pdf_bestand);
             return outpdf;
@@ -84,7 +84,7 @@ namespace Evriza
             System.IO.FileInfo fi = new System.IO.FileInfo(filename);
             String bestand = fi.Name;
         
-            string soort = fi.Extension.Substring(1).ToUpper();
+            string soort = fi.Extension.TrimStart('.').ToUpper();
             Boolean result;
             string type = "9";
             foreach (string extension in extensions)
@@ -160,6 +160,7 @@ namespace Evriza
             {
                 System.Console.WriteLine("Failed to convert :" + outputfile +" "+ e.ToString());
                 Onthoud(e);
+                outputfile = input_file;
             }
             finally
             {
@@ -221,12 +222,14 @@ namespace Evriza
             //Ini variabelen settings
             string sKey_prn = @"HKEY_CURRENT_USER\SOFTWARE\Evriza PDF Creator (Printer)";
             RegistryKey key_devices = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Devices", false);
-            Object cvalue = key_devices.GetValue("Evriza PDF Creator (Printer)");
+            Object cvalue = key_devices == null ? null : key_devices.GetValue("Evriza PDF Creator (Printer)");
             if (cvalue != null)
                 printer = cvalue as string;
             if (printer == "")
                 printer = "Noppes";
             string[] printer_option = printer.Split(',');
+            if (printer_option.Length < 2)
+                return outputfile;
             string foximport = printer_option[1];
             string config = (string)Registry.GetValue(sKey_prn, "BypassSaveAs", "0");
             string config_S = (string)Registry.GetValue(sKey_prn, "OutputFile", "0");
@@ -243,15 +246,17 @@ namespace Evriza
 
             object oMissing = System.Reflection.Missing.Value;
             string import = Temp_PDF_Name(input_file);
+            Microsoft.Office.Interop.Excel.Application excelApp = null;
+            Microsoft.Office.Interop.Excel.Workbook workbook = null;
             try
             {
                 // Late binding: Excel via COM (geen PIA-assembly meer nodig)
-                Microsoft.Office.Interop.Excel.Application excelApp = (Microsoft.Office.Interop.Excel.Application)
+                excelApp = (Microsoft.Office.Interop.Excel.Application)
                     Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
                 excelApp.Visible = false;
                 excelApp.ScreenUpdating = false;
 
-                Microsoft.Office.Interop.Excel.Workbook workbook = excelApp.Workbooks.Open(input_file, Type.Missing, Type.Missing, Type.Missing,
+                workbook = excelApp.Workbooks.Open(input_file, Type.Missing, Type.Missing, Type.Missing,
                                                 Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                                                 Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 string oldPrinter = excelApp.ActivePrinter;
@@ -291,8 +296,18 @@ namespace Evriza
                 Registry.SetValue(sKey_prn, "OutputFile", config_S, RegistryValueKind.String);
                 string message = e.Message;
                 Onthoud(e);
+                if (workbook != null)
+                {
+                    try { workbook.Close(false, oMissing, oMissing); } catch { }
+                    try { Marshal.ReleaseComObject(workbook); } catch { }
+                }
+                if (excelApp != null)
+                {
+                    try { excelApp.Quit(); } catch { }
+                    try { Marshal.ReleaseComObject(excelApp); } catch { }
+                }
                 outputfile = input_file;
-                outputfile= message;
+                System.Console.WriteLine(message);
                 return (outputfile);
             }
         }
@@ -303,22 +318,25 @@ namespace Evriza
         }
         public static string PD_Doc(string input_file)
         {
+            string sKey_prn = null, config = null, config_S = null, config_V = null;
+            Microsoft.Office.Interop.Word.Application winword = null;
+            Microsoft.Office.Interop.Word.Document doc = null;
             try
             {
                 string default_printer = input_file;
                 //Naam van te creeren bestand
                 default_printer = create_output(input_file);
                 //Ini variabelen settings
-                string sKey_prn = @"HKEY_CURRENT_USER\SOFTWARE\Evriza PDF Creator (Printer)";
+                sKey_prn = @"HKEY_CURRENT_USER\SOFTWARE\Evriza PDF Creator (Printer)";
 
 
 
 
                 //Hij moet weten waar het heenmoet!!
                 //3.2.0.6 Geen vrager Word
-                string config = (string)Registry.GetValue(sKey_prn, "BypassSaveAs", "0");
-                string config_S = (string)Registry.GetValue(sKey_prn, "OutputFile", "0");
-                string config_V = (string)Registry.GetValue(sKey_prn, "ViewPDF", "1");
+                config = (string)Registry.GetValue(sKey_prn, "BypassSaveAs", "0");
+                config_S = (string)Registry.GetValue(sKey_prn, "OutputFile", "0");
+                config_V = (string)Registry.GetValue(sKey_prn, "ViewPDF", "1");
                 //Wis als bestand bestaat
                 if (System.IO.File.Exists(default_printer))
                 {
@@ -336,10 +354,10 @@ namespace Evriza
                 object type_ext = (object)true;
 
                 // Late binding: Word via COM (geen PIA-assembly meer nodig)
-                Microsoft.Office.Interop.Word.Application winword = (Microsoft.Office.Interop.Word.Application)
+                winword = (Microsoft.Office.Interop.Word.Application)
                     Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("000209FF-0000-0000-C000-000000000046")));
                 Microsoft.Office.Interop.Word.Documents documents = winword.Documents;
-                Microsoft.Office.Interop.Word.Document doc;
+                doc = null;
                 object readOnly = input_file;
                 doc = documents.Open(ref readOnly, ref oMissing, ref as_print_file, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref type_ext, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
@@ -370,6 +388,13 @@ namespace Evriza
             catch (Exception e)
             {
                 Onthoud(e);
+                Sluit(ref doc, ref winword, WdSaveOptions.wdDoNotSaveChanges, System.Reflection.Missing.Value);
+                if (config != null)
+                {
+                    Registry.SetValue(sKey_prn, "BypassSaveAs", config, RegistryValueKind.String);
+                    Registry.SetValue(sKey_prn, "ViewPDF", config_V, RegistryValueKind.String);
+                    Registry.SetValue(sKey_prn, "OutputFile", config_S, RegistryValueKind.String);
+                }
                 string result = "Failed to convert :" + input_file;
                 System.Console.WriteLine(result);
                 return input_file;
