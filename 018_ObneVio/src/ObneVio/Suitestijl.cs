@@ -75,7 +75,7 @@ namespace ObneVio
         public void SluitAf(int hoogte, int breedte)
         {
             bool links = false;
-            foreach (Control c in _voet.Controls) links |= c.Visible;
+            foreach (Control c in _voet.Controls) links |= c is Voetlink ? ((Voetlink)c).Zichtbaar : c.Visible;
             _voet.Location = new Point(22, hoogte + 4);
             ClientSize = new Size(breedte, hoogte + (links ? _voet.Height + 12 : 14));
         }
@@ -209,6 +209,17 @@ namespace ObneVio
             ActiveLinkColor = Suitestijl.Accent;
             LinkBehavior = LinkBehavior.HoverUnderline;
             Margin = new Padding(0, 0, 16, 0);
+        }
+
+        private bool _zichtbaar = true;
+
+        /// <summary>Of de link getoond moet worden, ook zolang het venster nog verborgen is.</summary>
+        internal bool Zichtbaar { get { return _zichtbaar; } }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            _zichtbaar = value;
+            base.SetVisibleCore(value);
         }
     }
 
