@@ -438,6 +438,17 @@ namespace ObneVio
     }
     static string Kort(string r) { return r.Length > 60 ? r.Substring(0, 60) + "..." : r; }
 
+    static string OudOntsnappen(string s)
+    {
+      StringBuilder sb = new StringBuilder();
+      for (int i = 0; i < s.Length; i++)
+      {
+        if (s[i] == '\\' && i + 1 < s.Length) i++;
+        sb.Append(s[i]);
+      }
+      return sb.ToString();
+    }
+
     /// <summary>Oud formaat: registerexport met alleen tekstwaarden onder de programmawortel.</summary>
     static Inhoud Parse1(string[] regels, string doelTakNaam)
     {
@@ -468,8 +479,8 @@ namespace ObneVio
         if (!r.StartsWith("\"") || gelDelimiter < 1 || !r.EndsWith("\"")) continue;
         huidig.Waarden.Add(new Waarde
         {
-          Naam = r.Substring(1, gelDelimiter - 1),
-          Data = r.Substring(gelDelimiter + 3, r.Length - gelDelimiter - 4)
+          Naam = OudOntsnappen(r.Substring(1, gelDelimiter - 1)),
+          Data = OudOntsnappen(r.Substring(gelDelimiter + 3, r.Length - gelDelimiter - 4))
         });
       }
       Inhoud uit = new Inhoud { OudFormaat = true };
