@@ -475,6 +475,7 @@ namespace ObneVio
             Dictionary<string, int> afbeeldingen =
                 new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             Dictionary<int, int> inhoud = new Dictionary<int, int>();
+            HashSet<Treffer> getekend = new HashSet<Treffer>();
             int geplaatst = 0;
             pdf.SetMeasurementUnits(0);
             foreach (Treffer t in treffers)
@@ -512,6 +513,7 @@ namespace ObneVio
                 pdf.SelectImage(pic);
                 pdf.DrawImage(t.X, t.Y, t.Breedte, t.Hoogte);
                 geplaatst++;
+                getekend.Add(t);
                 Zeg("geplaatst pagina " + t.Pagina.ToString()
                     + " l=" + F(t.X) + " t=" + F(t.Y)
                     + " w=" + F(t.Breedte) + " h=" + F(t.Hoogte));
@@ -521,7 +523,8 @@ namespace ObneVio
             {
                 foreach (Treffer t in treffers)
                 {
-                    if (t.Soort != TrefferSoort.Tag || string.IsNullOrEmpty(t.Code))
+                    if (t.Soort != TrefferSoort.Tag || string.IsNullOrEmpty(t.Code)
+                        || !getekend.Contains(t))
                         continue;
                     pdf.SelectPage(t.Pagina);
                     int aant = pdf.RemovePageText(t.Code);
