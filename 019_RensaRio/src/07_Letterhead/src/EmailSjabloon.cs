@@ -57,8 +57,9 @@ namespace RensaRio
             bool gezet = false;
             // The language's file is set aside while the dialog works on it and
             // put back afterwards, whatever the outcome.
-            if (File.Exists(huidig)) gezet = Bestand.Kopieer(huidig, bewaard, true, out per);
-            if (File.Exists(eigen)) Bestand.Kopieer(eigen, huidig, true, out per);
+            bool nieuw = !File.Exists(huidig);
+            if (!nieuw) gezet = Bestand.Kopieer(huidig, bewaard, true, out per);
+            if ((gezet || nieuw) && File.Exists(eigen)) Bestand.Kopieer(eigen, huidig, true, out per);
             bool opgeslagen;
             using (var f = new edtemailForm())
             {
@@ -84,6 +85,10 @@ namespace RensaRio
             {
                 Bestand.Kopieer(bewaard, huidig, true, out per);
                 try { File.Delete(bewaard); } catch (Exception) { }
+            }
+            else if (nieuw)
+            {
+                try { File.Delete(huidig); } catch (Exception) { }
             }
             return opgeslagen;
         }
