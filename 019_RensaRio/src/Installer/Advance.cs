@@ -707,9 +707,10 @@ namespace RensaRio
                         len = n.IndexOf('-');
                         if (len < 0) { v2 = s; }
                         else { s = n.Substring(0, len); v2 = n.Substring(len + 1); }
-                        p = int.Parse(s);
-                        len = int.Parse(v2);
+                        if (!int.TryParse(s, out p) || !int.TryParse(v2, out len)) { continue; }
                         if (p > len) { j = p; p = len; len = j; }
+                        if (p < 0) { p = 0; }
+                        if (len > 1000) { len = 1000; }
                         for (i = p; i <= len; i++) { value[i] = i; }
                     }
                 }
@@ -728,7 +729,7 @@ namespace RensaRio
                     end = i - 1;
                     if (start != 999) res = res + start.ToString() + "-" + end + ",";
                 } while (i < 999);
-                inp2 = res.Substring(0, res.Length - 1);
+                inp2 = res.Length > 0 ? res.Substring(0, res.Length - 1) : "";
                 return inp2;
             }
             return inp2;
@@ -1860,7 +1861,7 @@ namespace RensaRio
                 {
                      lbcovdefined2.Items.RemoveAt(j);
                 }
-                string id = "6;" + textBox5.Text + ";" + coverfunc.SelectedIndex + ";";
+                string id = "6;" + textBox5.Text + ";";
                 string tmp_line = "";
                 foreach (string line in ds.ovlsetsdb)
                 {
