@@ -778,7 +778,12 @@ namespace RensaRio
                 && !string.Equals(originalName, naam,
                     StringComparison.OrdinalIgnoreCase))
             {
+                bool wasStandaard = string.Equals(originalName,
+                    LetterheadStore.StandaardOvergezet,
+                    StringComparison.OrdinalIgnoreCase);
                 DeleteSet(originalName);
+                if (wasStandaard)
+                    SetVal("Overlay_DB", "Standaard_set", naam);
             }
             else if (!string.IsNullOrEmpty(originalName)
                 && !string.Equals(originalName, naam,
