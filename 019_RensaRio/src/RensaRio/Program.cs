@@ -139,6 +139,7 @@ namespace RensaRio
                     if (c == 0) return null;                                      // geannuleerd
                     if (c == 1)
                     {
+                        byte[] origineel = File.ReadAllBytes(tmpFile);
                         Comprimeer(dpl, libDoc);
                         try { File.Delete(tmpFile); } catch { }
                         if (dpl.SaveToFile(tmpFile) != 1 || !File.Exists(tmpFile)) return null;
@@ -152,6 +153,7 @@ namespace RensaRio
                             if (MessageBox.Show(owner, string.Format(csTekst, Fmt(csize)),
                                 "Evriza PDF Creator", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                                 return null;
+                            File.WriteAllBytes(tmpFile, origineel);
                         }
                     }
                 }
