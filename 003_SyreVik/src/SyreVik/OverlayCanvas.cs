@@ -158,7 +158,7 @@ namespace SyreVik
                 ResizeHandle h = _selected.HitTest(pt, cs);
                 if (h != ResizeHandle.None)
                 {
-                    PushUndo();
+                    _undoStack.Push(TakeSnapshot());
                     _preDragNorm  = _selected.NormalizedBounds;
                     _activeHandle = h;
                     _dragStart    = e.Location;
@@ -173,7 +173,7 @@ namespace SyreVik
                 if (_objects[i].GetScreenBounds(cs).Contains(pt))
                 {
                     DoSelect(_objects[i]);
-                    PushUndo();
+                    _undoStack.Push(TakeSnapshot());
                     _preDragNorm    = _selected.NormalizedBounds;
                     _activeHandle   = ResizeHandle.Body;
                     _dragStart      = e.Location;
@@ -233,7 +233,7 @@ namespace SyreVik
             // Verwijder undo-state als er niets gewijzigd is (gewoon klik zonder sleep)
             if (_activeHandle != ResizeHandle.None && _selected != null)
             {
-                if (_selected.NormalizedBounds != _preDragNorm) ObjectManipulated?.Invoke(_selected);
+                if (_selected.NormalizedBounds != _preDragNorm) { _redoStack.Clear(); ObjectManipulated?.Invoke(_selected); }
                 else if (_undoStack.Count > 0) _undoStack.Pop();
             }
             _activeHandle = ResizeHandle.None;
