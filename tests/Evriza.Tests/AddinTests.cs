@@ -68,6 +68,15 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void SetsMetHetzelfdeVolgnummerStaanAllebeiInDeKeuze()
+        {
+            Ini.Schoon();
+            Ini.Zet("Overlay_DB\\Setnames", "Kantoor", "1");
+            Ini.Zet("Overlay_DB\\Setnames", "Thuis", "1");
+            Assert.Equal(new[] { "Kantoor", "Thuis" }, new TalbeNiaHandler().GetLetterheadSetsFromRegistry().Skip(1).OrderBy(s => s));
+        }
+
+        [Fact]
         public void RibbonTaalGeeftDeTekstUitDeTaaltabel()
         {
             Ini.Schoon();

@@ -252,6 +252,22 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void TagcodeBlijftBewaardBijSluitenMetEnter()
+        {
+            Begin();
+            Assert.Empty(Scherm.Draai("BeldeTix.exe", "", venster =>
+            {
+                Scherm.Antwoorden.Enqueue(tags =>
+                {
+                    Scherm.Veld<TextBox>(tags, "txtScanId").Text = "{SIG}";
+                    ((Button)tags.AcceptButton).PerformClick();
+                });
+                Scherm.Doe(Scherm.Veld<Control>(venster, "cardTags"), "OnClick", EventArgs.Empty);
+            }));
+            Assert.Equal("{SIG}", Tekenopslag.ScanId);
+        }
+
+        [Fact]
         public void BibliotheekNeemtEenAfbeeldingOpEnHaaltHemMetBestandWeg()
         {
             Begin();

@@ -159,6 +159,20 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void RalriRelExporteertVoorSupportNaarEenKaleNaamZonderSleutelbestand()
+        {
+            Ini.Schoon();
+            string map = Programma.TijdelijkeMap();
+            string sleutel = Path.Combine(map, "ondertekening.pfx");
+            File.WriteAllText(sleutel, "sleutel");
+            Ini.Zet("Signing", "PVKFile", sleutel);
+
+            Assert.Equal(0, Programma.Start("RalriRel.exe", "Export support.exp /support", map));
+            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(map, "support.exp")))
+                Assert.DoesNotContain(zip.Entries, e => e.FullName.EndsWith(".pfx"));
+        }
+
+        [Fact]
         public void TorsaTorSchrijftHetOndertekenrapportVanDeProgrammamap()
         {
             Ini.Schoon();

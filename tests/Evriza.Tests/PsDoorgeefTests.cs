@@ -47,6 +47,18 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void EenTMapMetSpatiesGeeftPStillTochHetOptiebestand()
+        {
+            string map = Programma.TijdelijkeMap();
+            string tmap = Directory.CreateDirectory(Path.Combine(map, "met spatie")).FullName;
+            File.WriteAllText(Path.Combine(map, "in.ps"), PS);
+            File.WriteAllText(Path.Combine(map, "opties.txt"), "-T \"" + tmap + "\" -o \"%1%\" \"%2%\"");
+
+            Assert.Equal(0, Programma.Start("Evriza-PsDoorgeef.exe", "@opties.txt uit.pdf in.ps", map));
+            Assert.True(File.Exists(Path.Combine(map, "uit.pdf")));
+        }
+
+        [Fact]
         public void NaDeVervaldatumGeenKopieEnNooitMeerDanTien()
         {
             Directory.CreateDirectory(Bewaarmap);
