@@ -472,7 +472,7 @@ namespace TeltaNor
         public void PdfFilesplit(string fn, string pageopt)
         {
             int start = 1;
-            int numpages = int.Parse(pageopt);
+            int numpages = Math.Max(1, int.Parse(pageopt));
             int max;
             string destpdf;
 
