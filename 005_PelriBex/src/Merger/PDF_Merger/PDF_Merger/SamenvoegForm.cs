@@ -558,6 +558,7 @@ namespace PelriBex
             {
                 int basedoc;
                 basedoc = pdfL.LoadFromFile(SharedState.readyfiles[0], "");
+                if (basedoc != 1) { MessageBox.Show(FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")) + SharedState.readyfiles[0], "Evriza"); return; }
                 count = 1;
 
                 basedoc = pdfL.SelectedDocument();
@@ -569,6 +570,7 @@ namespace PelriBex
                         label5.Refresh();
                         int mergdoc;
                         mergdoc = pdfL.LoadFromFile(SharedState.readyfiles[count], "");
+                        if (mergdoc != 1) { MessageBox.Show(FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")) + SharedState.readyfiles[count], "Evriza"); return; }
                         mergdoc = pdfL.SelectedDocument();
                         pdfL.SelectDocument(basedoc);
                         pdfL.MergeDocument(mergdoc);
