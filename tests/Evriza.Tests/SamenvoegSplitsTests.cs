@@ -116,6 +116,37 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void EenOnleesbarePdfInDeLijstStoptHetSamenvoegenMetDeMelding()
+        {
+            Begin();
+            string a = KleinePdf.Paginas(Path.Combine(Map, "a.pdf"), "A1");
+            string kapot = Path.Combine(Map, "kapot.pdf");
+            File.WriteAllText(kapot, "geen pdf");
+            string uit = Path.Combine(Map, "uit");
+            Directory.CreateDirectory(uit);
+            Ini.Zet("Merger", "Outdirectory", uit);
+
+            Assert.Empty(Scherm.Draai("PelriBex.exe", "/klassiek", venster =>
+            {
+                Scherm.Laat(Scherm.Veld<ListBox>(venster, "listBox1"), a, kapot);
+                Scherm.Veld<TextBox>(venster, "textBox1").Text = Path.Combine(uit, "klassiek.pdf");
+                Scherm.Veld<Button>(venster, "button1").PerformClick();
+                Assert.Equal("The PDF file could not be opened. ", Scherm.Veld<Label>(venster, "label2").Text);
+            }));
+            List<string> meldingen = Scherm.Draai("PelriBex.exe", "", venster =>
+            {
+                Scherm.Laat(Scherm.Veld<Control>(venster, "dropzone"), a, kapot);
+                TextBox naam = Scherm.Veld<TextBox>(venster, "textBox1");
+                naam.Text = "samen";
+                Scherm.Doe(naam, "OnLeave", EventArgs.Empty);
+                Scherm.Veld<Button>(venster, "button1").PerformClick();
+            });
+
+            Assert.Contains(meldingen, m => m.Contains("The PDF file could not be opened. " + kapot));
+            Assert.Empty(Directory.GetFiles(uit));
+        }
+
+        [Fact]
         public void SplitsenOmDeTweePaginasEnInReeksenNaarDeGekozenEnDeStandaardmap()
         {
             Begin();
@@ -146,6 +177,7 @@ namespace Evriza.Tests
             Assert.Equal(new[] { "P1", "P4", "P5" }, Paginas(Directory.GetFiles(standaard).Single()));
             Assert.Equal(4, EvrizaAanroepen().Count(r => r.Contains(" /f /O+ ") && r.Contains(" /A- ") && !r.Contains("/A+") && r.Contains("/FROMPGM=Splitter")));
             Assert.True(Directory.Exists(Path.Combine(Ini.Lokaal, "Temp", "splitter")));
+            Assert.Equal("0", Ini.Lees("Splitter", "Addletterhead"));   // letterhead off stays off
         }
 
         [Fact]
