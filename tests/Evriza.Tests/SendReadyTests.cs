@@ -122,6 +122,33 @@ namespace Evriza.Tests
         }
     
         [Fact]
+        public void EenAdresBinnenEenAnderAdresKrijgtZijnEigenWachtwoordEnDeSetsKomenTerugNaHetZoeken()
+        {
+            Begin();
+            Ini.Zet("SendReady", "Indeling", "kaarten");
+            Ini.Zet(@"Overlay_DB\Setnames", "offerte", "1");
+            Ini.Zet(@"Overlay_DB\Setnames", "factuur", "2");
+            string regkey = FB.IniFile(null);
+            Profielopslag.Lees(regkey);
+            Profielopslag.Bewaar(regkey, new[] { "Anna-123", "Na-456" }.Select(ww => ww.Split('-')[0].ToLowerInvariant() + "@voorbeeld.nl;nolabel;"
+                + Wachtwoordveld.VeldIn(ww) + ";" + FB.MD5Hash(ww) + ";0;;Future use;Directory;MetOfZonder"));
+
+            Scherm.Draai("Evriza_SendReady.exe", "", Antwoorden(("MessageBoxForm", Ja)), venster =>
+            {
+                Scherm.Veld<ListBox>(venster, "emaillst").SelectedItem = "na@voorbeeld.nl";
+                Assert.Equal("Na-456", Scherm.Veld<TextBox>(venster, "tbpswd").Text);
+
+                ListBox sets = Scherm.Veld<ListBox>(venster, "lblabels");
+                int alle = sets.Items.Count;
+                TextBox zoek = Scherm.Veld<TextBox>(venster, "zoekSet");
+                zoek.Text = "off";
+                Assert.Equal(new[] { "offerte" }, sets.Items.Cast<string>());
+                zoek.Text = "";
+                Assert.Equal(alle, sets.Items.Count);
+            });
+        }
+
+        [Fact]
         public void HetBerichtVanEenBriefpapiersetBewerkenEnHetLabelVanAdresEnSet()
         {
             Begin();
