@@ -278,6 +278,25 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void NaOngedaanMaaktEenKlikOpHetObjectOpnieuwNietOnmogelijk()
+        {
+            string map = Programma.MetProef();
+            string pdf = KleinePdf.Paginas(Path.Combine(map, "a.pdf"), "Objecten"), rood = Plaatje(Path.Combine(map, "rood.png"), Color.Red);
+            Assert.Empty(Bewerk(pdf, venster =>
+            {
+                Scherm.Roep(venster, "PlaatsAfbeelding", rood, false);
+                dynamic a = ((System.Collections.IList)Scherm.Roep(Vlak(venster), "GetObjects"))[0];
+                a.NormalizedBounds = new RectangleF(0.2f, 0.4f, 0.1f, 0.1f);
+                Sleep(venster, 149, 463, 349, 263);
+                Toets(venster, Keys.Control | Keys.Z);
+                Muis(venster, "OnMouseDown", 149, 463);   // a click on it, without dragging
+                Muis(venster, "OnMouseUp", 149, 463);
+                Toets(venster, Keys.Control | Keys.Y);
+            }));
+            Assert.True(Rood(Pixel(pdf, 349, 263)) && Wit(Pixel(pdf, 149, 463)));
+        }
+
+        [Fact]
         public void TekstvakOpDePaginaKomtInDePdf()
         {
             string pdf = KleinePdf.Paginas(Path.Combine(Programma.MetProef(), "a.pdf"), "Appelboom");
