@@ -250,6 +250,45 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void BriefpapierMetVoorbladErafLaatHetObjectOpZijnPagina()
+        {
+            string brief = KleinePdf.Paginas(Path.Combine(_map, "brief.pdf"), "KANTOOR BRIEFPAPIER");
+            string voorblad = KleinePdf.Paginas(Path.Combine(_map, "voorblad.pdf"), "VOORBLAD");
+            Ini.Zet("Overlay_DB\\Setnames", "Kantoor", "001");
+            Ini.Zet("Overlay_DB\\Set_Def", "Kantoor", "1");
+            Ini.Zet("Overlay_DB\\Set_Def\\Kantoor", "Kantoor-laag-1", "");
+            Ini.Zet("Overlay_DB\\Set_Def\\Kantoor", "Kantoor-voorblad", "");
+            foreach (var (n, w) in new[] { ("Opt1", "0"), ("Opt2", "2"), ("PageRange", ""), ("File", brief) })
+                Ini.Zet("Overlay_DB\\Ovl_Def\\Kantoor-laag-1", n, w);
+            foreach (var (n, w) in new[] { ("Opt1", "1"), ("Opt2", "0"), ("PageRange", ""), ("File", voorblad) })
+                Ini.Zet("Overlay_DB\\Ovl_Def\\Kantoor-voorblad", n, w);
+            string pdf = KleinePdf.Paginas(Path.Combine(_map, "a.pdf"), "Eerste blad", "Tweede blad");
+            string rood = Path.Combine(_map, "rood.png");
+            using (var b = new System.Drawing.Bitmap(40, 40))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(b)) g.Clear(System.Drawing.Color.Red);
+                b.Save(rood, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            Bewerk(pdf, "Briefpapier", (venster, paneel) =>
+            {
+                Scherm.Roep(Scherm.Veld<object>(venster, "_doc"), "KiesPagina", 2);
+                Scherm.Roep(venster, "PlaatsAfbeelding", rood, false);
+                dynamic a = ((IList)Scherm.Roep(Scherm.Veld<Control>(Scherm.Veld<Control>(venster, "_canvas"), "_overlay"), "GetObjects"))[0];
+                a.NormalizedBounds = new System.Drawing.RectangleF(0.4f, 0.4f, 0.2f, 0.1f);
+                Klik(paneel, "_nuToepassen");
+                Klik(paneel, "_eraf");
+            }, vraag => Scherm.Knop(vraag, "Yes"));
+            Assert.DoesNotContain("VOORBLAD", KleinePdf.Tekst(pdf));
+            string log;
+            KleinePdf.Gereedschap("pdftoppm", "-png -r 72 -f 2 -l 2 -singlefile \"" + pdf + "\" \"" + pdf + "\"", out log);
+            using (var b = new System.Drawing.Bitmap(pdf + ".png"))
+            {
+                var c = b.GetPixel(297, 379);
+                Assert.True(c.R > 200 && c.G < 60 && c.B < 60);   // the image stays on page 2
+            }
+        }
+
+        [Fact]
         public void TekstherkenningOpDeScanNietOpDeTekstpagina()
         {
             string pdf = Scan(Path.Combine(_map, "scan.pdf"), "EVRIZA SCAN");
