@@ -28,6 +28,7 @@ namespace TalbeNia.Bewerken
         // De staat; (Q) herstelt wat (q) bewaarde.
         private Staat _s = new Staat();
         private readonly Stack<Staat> _stapel = new Stack<Staat>();
+        private int _stapelBodem;           // een vorm herstelt niet voorbij zijn eigen begin
 
         // De tekstmatrix en de matrix van het regelbegin, alleen binnen BT/ET.
         private double[] _tm;
@@ -155,7 +156,7 @@ namespace TalbeNia.Bewerken
                     _stapel.Push(_s.Kopie());
                     break;
                 case "Q":
-                    if (_stapel.Count > 0) _s = _stapel.Pop();
+                    if (_stapel.Count > _stapelBodem) _s = _stapel.Pop();
                     if (_qGroepen.Count > 0 && ReferenceEquals(_qGroepen.Peek().St, st))
                     {
                         var gr = _qGroepen.Pop();
@@ -536,6 +537,8 @@ namespace TalbeNia.Bewerken
             var ctmA = (double[])_s.Ctm.Clone();
             // Een vorm erft de staat, maar wijzigt hem niet voor wie hem aanroept.
             _stapel.Push(_s.Kopie());
+            int bodemA = _stapelBodem;
+            _stapelBodem = _stapel.Count;
             // De tekstmatrices van wie hem aanroept komen na de vorm terug.
             var tmA = _tm; var tlmA = _tlm;
             int mA = _markering.Count;
@@ -554,6 +557,7 @@ namespace TalbeNia.Bewerken
             }
             Voer(st, diepte + 1);
             while (_stapel.Count > stapelA + 1) _stapel.Pop();
+            _stapelBodem = bodemA;
             while (_qGroepen.Count > qA) _qGroepen.Pop();
             _s = _stapel.Pop();
             SluitGroep(ouder, opdracht, opdracht, tellerA, ctmA, _s.ClipVak, _s.ClipSoort);
