@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using TalbeNia;
@@ -60,6 +61,30 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void VerplaatsenEnInvoegenInEenPaginaboomMetTussenknopen()
+        {
+            // The root holds two /Pages nodes of two pages each, as larger files have them.
+            var objecten = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 4 >>",
+                "<< /Type /Pages /Parent 2 0 R /Kids [6 0 R 8 0 R] /Count 2 >>", "<< /Type /Pages /Parent 2 0 R /Kids [10 0 R 12 0 R] /Count 2 >>", KleinePdf.Helvetica };
+            for (int p = 1; p <= 4; p++)
+            {
+                objecten.Add("<< /Type /Page /Parent " + (p < 3 ? 3 : 4) + " 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents " + (objecten.Count + 2) + " 0 R >>");
+                objecten.Add(KleinePdf.Stroom("", "BT /F1 24 Tf 72 700 Td (P" + p + ") Tj ET"));
+            }
+            var pdf = new DebenuPDFLibraryDLL1611.PDFLibrary();
+            Assert.Equal(1, pdf.LoadFromFile(KleinePdf.Schrijf(Path.Combine(_map, "boom.pdf"), objecten.ToArray()), ""));
+            pdf.SelectPage(1);
+            Assert.Equal(1, pdf.MovePage(3));
+            Assert.Equal(1, pdf.InsertPages(4, 1));
+            string uit = Path.Combine(_map, "boom-uit.pdf");
+            Assert.Equal(1, pdf.SaveToFile(uit));
+            Assert.True(KleinePdf.QpdfAkkoord(uit));
+            Assert.Equal("P2|P3|P1||P4", Paginas(uit));
+            PdfDocument doc = PdfDocument.LoadFile(uit);
+            Assert.Equal(5, doc.ResolveDict(doc.Catalog.Get("Pages")).IntValue("Count", 0));
+        }
+
+        [Fact]
         public void PaginatekstEnDocumentinformatie()
         {
             string bron = KleinePdf.Paginas(Path.Combine(_map, "info.pdf"), "Hallo Evriza");
@@ -103,6 +128,13 @@ namespace Evriza.Tests
             Assert.Equal(1, pdf.SecurityInfo(3));       // printing allowed
             Assert.Equal(0, pdf.SecurityInfo(5));       // copying not
             Assert.Equal(1, pdf.LoadFromFile(dicht, "eigenaar"));
+
+            // A wrong startxref: the scan rebuilds the file and decrypts what it finds.
+            string tekst = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(dicht));
+            File.WriteAllText(dicht, tekst.Substring(0, tekst.LastIndexOf("startxref") + 10) + "99999\n%%EOF\n", Encoding.GetEncoding(28591));
+            Assert.Equal(1, pdf.LoadFromFile(dicht, "gebruiker"));
+            pdf.SelectPage(1);
+            Assert.Contains("Geheim", pdf.GetPageText(0));
         }
 
         [Fact]
