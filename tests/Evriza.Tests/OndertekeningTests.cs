@@ -5,7 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using TalbeNia;
+using TalbeNia.Cos;
 using TalbeNia.Signing;
 using Xunit;
 
@@ -143,6 +146,28 @@ echo ""$module""";
             string gewijzigd = Path.Combine(map, "gewijzigd.pdf");
             File.WriteAllBytes(gewijzigd, b);
             Assert.NotEqual(true, OndertekeningScan.Onderzoek(gewijzigd).Intact);
+
+            // An update appended after signing gives the page another text: the file is no longer what was signed.
+            string getekend = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(doel));
+            string vorige = Regex.Match(getekend, @"startxref\s+(\d+)\s+%%EOF\s*$").Groups[1].Value;
+            string grootte = Regex.Matches(getekend, @"/Size (\d+)").Cast<Match>().Last().Groups[1].Value;
+            string obj = "4 0 obj\n" + KleinePdf.Stroom("", "BT /F1 24 Tf 72 760 Td (Gewijzigd) Tj ET") + "\nendobj\n";
+            string bijgewerkt = Path.Combine(map, "bijgewerkt.pdf");
+            File.WriteAllText(bijgewerkt, getekend + obj + "xref\n0 1\n0000000000 65535 f \n4 1\n" + getekend.Length.ToString("D10") + " 00000 n \ntrailer\n<< /Size "
+                + grootte + " /Root 1 0 R /Prev " + vorige + " >>\nstartxref\n" + (getekend.Length + obj.Length) + "\n%%EOF\n", Encoding.GetEncoding(28591));
+            Assert.Contains("Gewijzigd", KleinePdf.Tekst(bijgewerkt));
+            Assert.False(OndertekeningScan.Onderzoek(bijgewerkt).Intact);
+        }
+
+        [Fact]
+        public void HetHandtekeningveldKomtBijDeVeldenVanHetFormulier()
+        {
+            // The catalog holds the form itself; its field list is an object of its own, with a text field.
+            string bron = KleinePdf.EenPagina(Path.Combine(Programma.TijdelijkeMap(), "formulier.pdf"), "/AcroForm << /Fields 6 0 R >>",
+                "[7 0 R]", "<< /FT /Tx /T (Naam) /Type /Annot /Subtype /Widget /Rect [0 0 0 0] /P 3 0 R >>");
+            PdfDocument doc = PdfDocument.Load(PadesSigner.Sign(File.ReadAllBytes(bron), ondertekend => new byte[] { 0x30, 0 }));
+            var velden = (PdfArray)doc.Resolve(doc.ResolveDict(doc.Catalog.Get("AcroForm")).Get("Fields"));
+            Assert.Equal(new[] { "Naam", "Signature1" }, velden.Items.Select(v => ((PdfString)doc.Resolve(doc.ResolveDict(v).Get("T"))).Text));
         }
 
         [Fact]
