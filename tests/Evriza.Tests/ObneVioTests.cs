@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
 using ObneVio;
 using Xunit;
 
@@ -120,6 +122,36 @@ namespace Evriza.Tests
             Assert.Equal(0, FB.VergelijkVersies("3.0.104", FB.Evriza_versie.Value.ToString()));
             Assert.True(FB.VergelijkVersies("3.0.110", "3.0.104") > 0);
             Assert.True(FB.VergelijkVersies("3.0.9", "3.0.104") < 0);
+        }
+
+        [Fact]
+        public void EenOudExportbestandGeeftZijnPadenEnAanhalingstekensTerug()
+        {
+            string reg = "Windows Registry Editor Version 5.00\r\n\r\n"
+                + "[HKEY_CURRENT_USER\\Software\\Evriza PDF Creator (Settings)\\Evriza\\Opties]\r\n"
+                + "\"DocMap\"=\"C:\\\\Users\\\\jan\\\\Documenten\"\r\n"
+                + "\"Titel\"=\"Zeg \\\"ja\\\"\"\r\n";
+
+            Instellingenbestand.Inhoud inhoud = Instellingenbestand.Parse(reg, "Evriza");
+
+            Assert.True(inhoud.OudFormaat);
+            Assert.Equal(new[] { "DocMap=C:\\Users\\jan\\Documenten", "Titel=Zeg \"ja\"" },
+                inhoud.Sleutels.Single().Waarden.Select(w => w.Naam + "=" + w.Data));
+        }
+
+        [Fact]
+        public void DeVoetregelKrijgtRuimteAlVoordatHetVensterTeZienIs()
+        {
+            using (SuiteForm venster = new SuiteForm())
+            {
+                venster.VoegVoetlinkToe("Setup", null).Visible = false;
+                venster.SluitAf(200, 400);
+                Assert.Equal(214, venster.ClientSize.Height);
+
+                venster.VoegVoetlinkToe("Help", null);
+                venster.SluitAf(200, 400);
+                Assert.True(venster.ClientSize.Height > 214);
+            }
         }
     }
 }
