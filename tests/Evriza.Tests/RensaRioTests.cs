@@ -507,6 +507,29 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void DeStandaardsetHernoemenHoudtHemDeStandaard()
+        {
+            Begin();
+            string brief = KleinePdf.Paginas(Path.Combine(Map, "brief.pdf"), "BRIEF");
+            Ini.Zet("Overlay", "Brief papier", brief);
+            Ini.Zet("Opties", "BriefPapier", "2");
+            Assert.Equal(0, Programma.Start("RensaRio.exe", "/standaard-overzetten", Map));
+
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "", venster =>
+            {
+                Control beheer = Beheer(venster);
+                Scherm.Veld<ListBox>(beheer, "lstSets").SelectedItem = "Standaard";
+                TextBox naam = Scherm.Veld<TextBox>(beheer, "txtName");
+                naam.Text = "Huisstijl";
+                Scherm.Doe(naam, "OnLeave", EventArgs.Empty);
+            }));
+
+            Assert.Equal(new[] { "Huisstijl" }, Namen("Overlay_DB\\Setnames"));
+            Assert.Equal("Huisstijl", Ini.Lees("Overlay_DB", "Standaard_set"));
+            Assert.Equal(brief, Ini.Lees("Overlay", "Brief papier"));
+        }
+
+        [Fact]
         public void EenLaagInDeVermeldeStandaardMaaktDeStandaardEcht()
         {
             Begin();
@@ -601,6 +624,33 @@ namespace Evriza.Tests
             Assert.Equal(new[] { "Nieuw" }, Namen("Overlay_DB\\Setnames"));
             Assert.Equal("Output", Ini.Lees("Overlay_DB\\Set_Opt\\Nieuw", "FileSuffix"));
             Assert.Empty(Namen("Overlay_DB\\Set_Def\\Kantoor"));
+        }
+
+        [Fact]
+        public void HetKlassiekeBeheerOrdentEenPaginakeuzeEnBewaartEenGewijzigdVoorbladEenmaal()
+        {
+            Begin();
+            string voorblad = KleinePdf.Paginas(Bibliotheek("voorblad.pdf"), "VOORBLAD");
+            ZetSet("Kantoor", new[] { KleinePdf.Paginas(Bibliotheek("brief.pdf"), "BRIEF") });
+            Ini.Zet("Run", "Checkdated", Ini.Vandaag);
+            string keuze = null;
+            Assert.Empty(Scherm.Draai("RensaRio.exe", "/klassiek", venster => { }, venster =>
+            {
+                TextBox paginas = Scherm.Veld<TextBox>(venster, "textBox3");
+                paginas.Text = "3,x,1-2";
+                Scherm.Doe(paginas, "OnEnter", EventArgs.Empty);
+                keuze = paginas.Text;
+                Scherm.Veld<TextBox>(venster, "textBox5").Text = "Voorblad";
+                Scherm.Veld<Label>(venster, "label39").Text = voorblad;
+                foreach (int functie in new[] { 0, 1 })
+                {
+                    Scherm.Veld<ComboBox>(venster, "coverfunc").SelectedIndex = functie;
+                    Scherm.Roep(venster, "button21_Click", venster, EventArgs.Empty);
+                }
+            }));
+
+            Assert.Equal("1-3", keuze);
+            Assert.Equal(new[] { "Voorblad;1;" + voorblad }, Namen("Overlay_DB\\Add_pages"));
         }
     }
 }
