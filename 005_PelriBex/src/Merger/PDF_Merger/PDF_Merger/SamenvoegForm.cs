@@ -506,6 +506,7 @@ namespace PelriBex
                 {
                     label5.Text = converting + " " + file;
                     label5.Refresh();
+                    FB.winivar("Run", "LastCreatedFile", "");
                     evriza_convert(i_file);
                     i_file = FB.linivar("Run", "LastCreatedFile", "");
                     file = Path.GetFileName(i_file);
@@ -550,12 +551,14 @@ namespace PelriBex
             buttontext = button1.Text;
             button1.Text = procactive;
             button1.Refresh();
+            if (File.Exists(temp_filename)) File.Delete(temp_filename);
             int j;
             j = pdfL.UnlockKey(FB.debenukey);
             if (j == 1 & SharedState.readyfiles.Count > 0)
             {
                 int basedoc;
                 basedoc = pdfL.LoadFromFile(SharedState.readyfiles[0], "");
+                if (basedoc != 1) { MessageBox.Show(FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")) + SharedState.readyfiles[0], "Evriza"); return; }
                 count = 1;
 
                 basedoc = pdfL.SelectedDocument();
@@ -567,6 +570,7 @@ namespace PelriBex
                         label5.Refresh();
                         int mergdoc;
                         mergdoc = pdfL.LoadFromFile(SharedState.readyfiles[count], "");
+                        if (mergdoc != 1) { MessageBox.Show(FB.trkw("DEBENU" + pdfL.LastErrorCode().ToString("D3")) + SharedState.readyfiles[count], "Evriza"); return; }
                         mergdoc = pdfL.SelectedDocument();
                         pdfL.SelectDocument(basedoc);
                         pdfL.MergeDocument(mergdoc);
@@ -625,10 +629,11 @@ namespace PelriBex
                 if (Directory.Exists(p))
                 {
                     PDF_Merger(lastoutput);
+                    FB.winivar("Run", "LastCreatedFile", "");
                     evriza_proc();
                     FB.IniFile();
                     var tempname = FB.linivar("Run", "LastCreatedFile", "");
-                    if (checkBox1.Checked)
+                    if (tempname != "" && checkBox1.Checked)
                     {
                         if (!Bestand.VervangDoor(label4.Text, tempname, true, out var melding))
                         {
@@ -636,7 +641,7 @@ namespace PelriBex
                             label4.Text = tempname;
                         }
                     }
-                    else
+                    else if (tempname != "")
                     {
                         label4.Text = tempname;
                     }
