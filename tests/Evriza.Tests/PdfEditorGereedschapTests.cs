@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Evriza.Tests
 {
-    /// <summary>009 TalbeNiaixer.exe (issue M): the tool rail's panels applied to a page and saved, and EvrizaSignatureTool.exe.</summary>
+    /// <summary>009 TalbeNiaixer.exe: the tool rail's panels applied to a page and saved, and EvrizaSignatureTool.exe.</summary>
     public class PdfEditorGereedschapTests
     {
         private readonly string _map = Programma.MetProef();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Evriza.Tests
 {
-    /// <summary>015 TalbeNia (issue B): documents and pages through PDFLibrary, as the programs call it.</summary>
+    /// <summary>015 TalbeNia: documents and pages through PDFLibrary, as the programs call it.</summary>
     public class TalbeNiaDocumentTests
     {
         private readonly string _map = Programma.TijdelijkeMap();
