@@ -357,7 +357,6 @@ namespace Evriza
                 winword = (Microsoft.Office.Interop.Word.Application)
                     Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("000209FF-0000-0000-C000-000000000046")));
                 Microsoft.Office.Interop.Word.Documents documents = winword.Documents;
-                doc = null;
                 object readOnly = input_file;
                 doc = documents.Open(ref readOnly, ref oMissing, ref as_print_file, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                                         ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref type_ext, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
