@@ -384,12 +384,8 @@ namespace TalbeNia
             catch
             {
                 // Leave the stream as it is and put the text in its own stream beside it.
-                int pos = suffix.Length > 0 ? index + 1 : index;
-                var extra = new PdfRef(doc.AddObject(PdfStream.FromPlain(new PdfDict(),
-                    Encoding.ASCII.GetBytes(prefix + suffix), flate: true)), 0);
-                arr.Add(extra);
-                for (int i = arr.Count - 1; i > pos; i--) arr[i] = arr[i - 1];
-                arr[pos] = extra;
+                arr.Items.Insert(suffix.Length > 0 ? index + 1 : index, new PdfRef(doc.AddObject(PdfStream.FromPlain(new PdfDict(),
+                    Encoding.ASCII.GetBytes(prefix + suffix), flate: true)), 0));
                 return;
             }
             byte[] pre = Encoding.ASCII.GetBytes(prefix);
