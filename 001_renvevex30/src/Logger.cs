@@ -146,8 +146,8 @@ namespace PeldaVex
             {
                 log4net.Config.XmlConfigurator.Configure();
             }
-            InitializeLogger();
             _logInitialized = true;
+            InitializeLogger();
         }
 
         private void EnsureInitialized()

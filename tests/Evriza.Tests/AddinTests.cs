@@ -77,6 +77,24 @@ namespace Evriza.Tests
         }
 
         [Fact]
+        public void EenLocalAppDataDieGeenTekstIsGeeftTochEenLogger()
+        {
+            Ini.Schoon();
+            // the printer's LocalAppData stored as a number: reading it fails, which the new logger logs itself
+            using (RegistryKey printer = Registry.CurrentUser.CreateSubKey(Ini.Printer))
+            {
+                printer.SetValue("LocalAppData", 1, RegistryValueKind.DWord);
+                printer.Flush();   // the new domain reads the registry from disk
+            }
+            AppDomain domein = AppDomain.CreateDomain("logger", null, AppDomain.CurrentDomain.SetupInformation);
+            try { domein.DoCallBack(EersteLogger); }
+            finally { AppDomain.Unload(domein); }
+            Assert.Contains("Eerste logger", File.ReadAllText(Path.Combine(Ini.Lokaal, "PeldaVex.Log.txt")));
+        }
+
+        static void EersteLogger() { PeldaVex.Logger.GetLogger(typeof(AddinTests)).Info("Eerste logger"); }
+
+        [Fact]
         public void RibbonTaalGeeftDeTekstUitDeTaaltabel()
         {
             Ini.Schoon();
