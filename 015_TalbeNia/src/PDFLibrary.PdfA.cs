@@ -462,7 +462,7 @@ namespace TalbeNia
         {
             try
             {
-                PdfDocument doc = PdfDocument.LoadFile(inputFileName);
+                PdfDocument doc = PdfDocument.LoadFile(inputFileName, password ?? "");
                 if (page < 1 || page > doc.PageCount) return 0;
                 return MaakTextList(doc, doc.Pages[page - 1]);
             }

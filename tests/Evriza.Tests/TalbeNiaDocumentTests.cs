@@ -128,6 +128,7 @@ namespace Evriza.Tests
             Assert.Equal(1, pdf.SecurityInfo(3));       // printing allowed
             Assert.Equal(0, pdf.SecurityInfo(5));       // copying not
             Assert.Equal(1, pdf.LoadFromFile(dicht, "eigenaar"));
+            Assert.Contains("Geheim", pdf.GetTextBlockText(pdf.ExtractFilePageTextBlocks(dicht, "gebruiker", 1, 0), 1));
 
             // A wrong startxref: the scan rebuilds the file and decrypts what it finds.
             string tekst = Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(dicht));
