@@ -171,6 +171,23 @@ echo ""$module""";
         }
 
         [Fact]
+        public void LtvInformatieHoudtDeDssVanEenEerdereHandtekening()
+        {
+            // The document has a DSS already, from an earlier signature: a certificate and a VRI entry of its own.
+            string bron = KleinePdf.EenPagina(Path.Combine(Programma.TijdelijkeMap(), "dss.pdf"), "/DSS 6 0 R",
+                "<< /Certs [7 0 R] /VRI << /EERDER << /Cert [7 0 R] >> >> >>", KleinePdf.Stroom("", "eerder"));
+            var cms = new Org.BouncyCastle.Cms.CmsSignedDataGenerator();
+            cms.AddCertificate(new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(SoftHsmKaart.Op("Evriza Kaart").Certificaat.RawData));
+            byte[] getekend = PadesSigner.Sign(File.ReadAllBytes(bron), ondertekend => cms.Generate(new Org.BouncyCastle.Cms.CmsProcessableByteArray(ondertekend), false).GetEncoded("DER"));
+
+            PdfDocument doc = PdfDocument.Load(LtvExtender.AddValidationInfo(getekend));
+            PdfDict dss = doc.ResolveDict(doc.Catalog.Get("DSS"));
+            Assert.Equal(2, ((PdfArray)doc.Resolve(dss.Get("Certs"))).Count);
+            Assert.Contains("EERDER", doc.ResolveDict(dss.Get("VRI")).Items.Keys);
+            Assert.Equal(2, doc.ResolveDict(dss.Get("VRI")).Items.Keys.Count());
+        }
+
+        [Fact]
         public void EenVerkeerdePincodeWaarschuwtEnNaDrieKeerStopt()
         {
             var vensters = new List<List<string>>();

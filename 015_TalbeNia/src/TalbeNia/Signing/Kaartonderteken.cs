@@ -288,12 +288,17 @@ namespace TalbeNia.Signing
             int vriNum = next++;
             toWrite[vriNum] = PdfWriter.EncodeValue(vriEntry); gens[vriNum] = 0;
 
-            PdfDict vriDict = new PdfDict();
+            // een eerdere DSS (van een eerdere handtekening of verlenging) blijft: zijn certificaten, CRL's en VRI-regels komen mee
+            PdfDict oudeDss = doc.ResolveDict(catalog.Get("DSS"));
+            PdfDict vriDict = (oudeDss != null ? doc.ResolveDict(oudeDss.Get("VRI")) : null) ?? new PdfDict();
             vriDict.Set(vriKey, new PdfRef(vriNum, 0));
             int vriWrapNum = next++;
             toWrite[vriWrapNum] = PdfWriter.EncodeValue(vriDict); gens[vriWrapNum] = 0;
 
-            PdfDict dss = new PdfDict();
+            PdfDict dss = oudeDss ?? new PdfDict();
+            PdfArray oudeCerts = doc.Resolve(dss.Get("Certs")) as PdfArray, oudeCrls = doc.Resolve(dss.Get("CRLs")) as PdfArray;
+            if (oudeCerts != null) certArr.Items.InsertRange(0, oudeCerts.Items);
+            if (oudeCrls != null) crlArr.Items.InsertRange(0, oudeCrls.Items);
             if (certArr.Count > 0) dss.Set("Certs", certArr);
             if (crlArr.Count > 0) dss.Set("CRLs", crlArr);
             dss.Set("VRI", new PdfRef(vriWrapNum, 0));
