@@ -192,6 +192,17 @@ namespace TorsaTor
 						return false;
 					}
 
+					// ---------------------------------------------------------------
+					// 2b. Hash-check: is de inhoud sinds het ondertekenen gewijzigd?
+					// ---------------------------------------------------------------
+					if (!Handtekening.HashKlopt(filePath))
+					{
+						shortMessage = "Bestand gewijzigd na ondertekening (hash klopt niet)";
+
+						Log(shortMessage);
+						return false;
+					}
+
 
 					// ---------------------------------------------------------------
 					// 3. Certificaatketen controleren:
